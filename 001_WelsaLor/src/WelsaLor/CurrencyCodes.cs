@@ -1,0 +1,14 @@
+namespace WelsaLor
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class CurrencyCodes
+    {
+        public CurrencyCodes()
+        {
+
+        }
+ 
+    }
+}

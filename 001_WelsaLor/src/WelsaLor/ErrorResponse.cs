@@ -1,0 +1,7 @@
+namespace WelsaLor
+{
+    [Meta.MessageStructure("ERROR")]
+    public class ErrorResponse : ResponseBase 
+    {
+    }
+}

@@ -1,0 +1,250 @@
+using System;
+using WelsaLor.Meta;
+
+namespace WelsaLor {
+
+    /// <summary>Constants for names of POS Requests and Responses with no implied functionality.</summary>
+    [Serializable()]
+    public enum POSRequestType {
+        /// <summary>Heartbeat method based on Status.</summary>
+        [EnumValue("Heartbeat")]
+            Heartbeat,
+        /// <summary>Transaction type for all Selrivo tender authorization methods.</summary>
+        [EnumValue("Auth")]
+            Auth,
+        /// <summary>Transaction type for all Selrivo tender capture methods.</summary>
+        [EnumValue("Capture")]
+            Capture,
+        /// <summary>Transaction type for all Selrivo tender sale methods.</summary>
+        [EnumValue("Sale")]
+            Sale,
+        /// <summary>Transaction type for all Selrivo tender refund methods.</summary>
+        [EnumValue("Refund")]
+            Refund,
+        /// <summary>Transaction type for all Selrivo tender void methods.</summary>
+        [EnumValue("Void")]
+            Void,
+        /// <summary>Transaction type for all Selrivo tender cancel methods.</summary>
+        [EnumValue("Cancel")]
+            Cancel,
+        /// <summary>General database query.</summary>
+        [EnumValue("QueryRequest")]
+            QueryRequest,
+        /// <summary>Disable credit card processing by Selrivo</summary>
+        [EnumValue("GoOffline")]
+            GoOffline,
+        /// <summary>Enable  credit card processing by Selrivo</summary>
+        [EnumValue("GoOnline")]
+            GoOnline,
+        /// <summary>Database cleanup</summary>
+        [EnumValue("TruncateDatabase")]
+            TruncateDatabase,
+        /// <summary>Register a new token with Selrivo</summary>
+        [EnumValue("CreateToken")]
+            CreateToken,
+        /// <summary>Update the Selrivo token on record</summary>
+        [EnumValue("UpdateToken")]
+            UpdateToken,
+        /// <summary>Duplicate-free transaction id information</summary>
+        [EnumValue("EodSettlement")]
+            EodSettlement,
+        /// <summary>Followup information</summary>
+        [EnumValue("Followup")]
+            Followup,
+        /// <summary>Add DCC Rates to Receipt</summary>
+        [EnumValue("DccRateLookup")]
+            DccRateLookup,
+        /// <summary>Get Signature only if requested</summary>
+        [EnumValue("Signature")]
+            Signature,
+        /// <summary>Force Device Firmware Update for device that was disconnected</summary>
+        [EnumValue("ForceDeviceUpdate")]
+            ForceDeviceUpdate,
+        /// <summary>Trigger offline replay by Selrivo</summary>
+        [EnumValue("ForceOfflineReplay")]
+            ForceOfflineReplay,
+        /// <summary>For Freeway</summary>
+        [EnumValue("FreewayFollowup")]
+            FreewayFollowup,
+        /// <summary>Reads Card without Amount</summary>
+        [EnumValue("CardRead")]
+            CardRead,
+        /// <summary>Aborts Device</summary>
+        [EnumValue("Abort")]
+            Abort,
+        /// <summary>Get Replay Status</summary>
+        [EnumValue("GetReplayStatus")]
+            GetReplayStatus,
+        /// <summary>Update Encryption Key</summary>
+        [EnumValue("RefreshToken")]
+            RefreshToken,
+        /// <summary>Gift Card Activation</summary>
+        [EnumValue("Activate")]
+            Activate,
+        /// <summary>Gift Card Reload</summary>
+        [EnumValue("Reload")]
+            Reload,
+        /// <summary>Gift Card Issue</summary>
+        [EnumValue("Issue")]
+            Issue,
+        /// <summary>Cash out Gift Card</summary>
+        [EnumValue("Cashout")]
+            Cashout,
+        /// <summary>Inquiry of Gift Card Balance</summary>
+        [EnumValue("Inquiry")]
+            Inquiry,
+        /// <summary>Deactivation of Gift Card Function</summary>
+        [EnumValue("Deactivate")]
+            Deactivate,
+        /// <summary>Counterpart to the Capture message, but for cards that don't need capture, i.e. Gift Card</summary>
+        [EnumValue("Payment")]
+            Payment,
+        /// <summary>Special Request</summary>
+        Special,
+    }
+
+    /// <summary>Source of information for a payment method in use.</summary>
+    [Serializable()]
+    public enum PaymentDataSource {
+        /// <summary>Not known</summary>
+        [EnumValue("U")]
+            Unknown,
+        /// <summary>Data read from a physical card</summary>
+        [EnumValue("C")]
+            Card,
+        /// <summary>Data synthesized from something that looks like a request code</summary>
+        [EnumValue("R")]
+            RequestId,
+    };
+
+    /// <summary>Receipt Data Format designations -- used to select what merchant names and defaults
+    /// are used to populate Receipt Data.</summary>
+    public enum ReceiptDataFormat {
+        /// <summary>Legacy API not using ReceiptDataFormat arg</summary>
+        legacy = -1,
+        /// <summary>Not Specified</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        unspecified = 0,
+        /// <summary>Standard US format</summary>
+        us = 1,
+        /// <summary>Standard Canadian format</summary>
+        gpehcan = 2
+    }
+
+    /// <summary>Categorizes ingenico request types.</summary>
+    [Serializable()]
+    public enum RequestType {
+        /// <summary>Handles general device-level things (e.g. ReviewLastTransaction)</summary>
+        Transport = 1,
+        /// <summary>Handles tender-related things.</summary>
+        Transaction = 2,
+        /// <summary>Handles form entry messages (e.g. EnterCustomerCode)</summary>
+        FormEntry = 3,
+        /// <summary>Handles device info messages (e.g. QueryModel)</summary>
+        DevInfo = 4,
+        /// <summary>Handles Line Display messages</summary>
+        LineDisplay = 5,
+        /// <summary>Handles Signature Capture messages</summary>
+        SigCap = 6
+    }
+
+    /// <summary>Recognizable formats for signature data</summary>
+    public enum SignatureFormatType {
+        /// <summary>Not Specified</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        unspecified = 0,
+        /// <summary>No OEM-specific format, for use with standard image data formats</summary>
+        [EnumValue("none")]
+            none = 1,
+        /// <summary>Ingenico OEM-specific format</summary>
+        [EnumValue("sde308200")]
+            sde308200 = 2,
+        /// <summary>VeriFone OEM-specific format</summary>
+        [EnumValue("scd1")]
+            scd1 = 3,
+        /// <summary>Standard image data</summary>
+        [EnumValue("png")]
+            png = 4,
+        /// <summary>Older OEM-specific format about which little is known</summary>
+        [EnumValue("oldpoints")]
+            oldpoints = 5,
+    }
+
+
+    /// <summary>Describes the permissible values for TransactionMode.</summary>
+    [Serializable()]
+    public enum TransactionMode {
+        /// <summary>Auth only</summary>
+        [EnumValue("A")]
+            AuthOnly = 1,
+        /// <summary>Capture only d</summary>
+        [EnumValue("C")]
+            CaptureOnly,
+        /// <summary>Sale (auth+capture)</summary>
+        [EnumValue("S")]
+            SaleMode,
+        /// <summary>Invalid mode</summary>
+        [EnumValue("N")]
+            None
+    }
+
+    /// <summary>Bits that can be passed as the RequestProperties field.</summary>
+    [Serializable()]
+    [Flags()]
+    public enum TransactionOptions
+    {
+        /// <summary>Empty, all default behavior</summary>
+        None = 0
+    }
+
+    /// <summary>Describes the permissible values for TransactionType.</summary>
+    [Serializable()]
+    public enum TransactionType
+    {
+        /// <summary>Unknown action (default)</summary>
+        [EnumValue("U")]
+            Unknown = 0,
+
+        /* 1-99 are non-negative */
+        /// <summary>Standard Sale or Credit</summary>
+        [EnumValue("P", "S")]
+            Purchase = 1,
+
+        /* 100-199 are non-positive */
+        _NegativeBase = 100,
+        /// <summary>Standard Return, Refund, or Void.</summary>
+        [EnumValue("R")]
+            Return = 101,
+        /// <summary>Return a portion of the original amount</summary>
+        [EnumValue("V")]
+            Void = 102,
+        /// <summary>Return all of the original amount</summary>
+        [EnumValue("F")]
+            FullVoid = 103,
+        /// <summary>Send a confirmation message to the host</summary>
+        [EnumValue("W")]
+            FollowUp = 104,
+        /// <summary>Gift Card activation</summary>
+        [EnumValue("A")]
+            Activate = 105,
+        /// <summary>Gift Card reload</summary>
+        [EnumValue("L")]
+            Reload = 106,
+        /// <summary>Gift Card issue</summary>
+        [EnumValue("I")]
+            Issue = 107,
+        /// <summary>Gift Card cashout</summary>
+        [EnumValue("C")]
+            Cashout = 108,
+        /// <summary>Gift Card inquiry</summary>
+        [EnumValue("Q")]
+            Inquiry = 109,
+        /// <summary>Gift Card deactivate</summary>
+        [EnumValue("D")]
+            Deactivate = 110,
+        /// <summary>Special Gift Card Payment</summary>
+        [EnumValue("Y")]
+            Payment = 111
+    };
+
+}

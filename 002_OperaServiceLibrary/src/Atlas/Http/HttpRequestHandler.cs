@@ -1,0 +1,5 @@
+using MsrLib.Logging;
+
+namespace Atlas.Http
+{
+}

@@ -1,0 +1,5 @@
+using OperaServiceLibrary.NordaRex;
+
+namespace OperaServiceLibrary.NordaRex
+{
+}

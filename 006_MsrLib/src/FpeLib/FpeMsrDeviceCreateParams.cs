@@ -1,0 +1,14 @@
+using MsrLib;
+
+namespace FpeLib
+{
+    /// <summary>
+    /// FpeMsrDeviceCreateParams
+    /// </summary>
+    class FpeMsrDeviceCreateParams
+    {
+        public IGenericStreamDevice Device;
+
+        public IStreamPump Pump;
+    }
+}

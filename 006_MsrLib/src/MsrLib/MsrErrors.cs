@@ -1,0 +1,11 @@
+namespace MsrLib 
+{
+    static class MsrErrors
+    {
+        /// <summary>
+        /// The 0x20000001 value is fixed, so any caller that compares against it keeps working only
+        /// while it stays unchanged.
+        /// </summary>
+        public const int MsrDeviceNotAttached = 0x20000001;
+    }
+}

@@ -1,0 +1,13 @@
+using System.Text;
+
+using MsrLib;
+using MsrLib.Rba;
+
+namespace ObviRia
+{
+    partial class RbaMsrDevice
+    {
+        protected internal static readonly Encoding RbaEncoding = GetRbaEncoding();
+
+    }
+}
