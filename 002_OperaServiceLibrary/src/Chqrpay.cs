@@ -4,7 +4,6 @@ using System.Text;
 using WelsaLor;
 using WelsaLor.Utilities;
 using OperaServiceLibrary.SyroLix;
-using Accelerated.Data;
 
 namespace OperaServiceLibrary
 {

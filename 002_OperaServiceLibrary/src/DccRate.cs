@@ -1,6 +1,5 @@
 using System;
 using System.Net.Sockets;
-using Accelerated.Data;
 using WelsaLor.Utilities;
 using WelsaLor;   
 

@@ -1,7 +1,7 @@
 using System.Text;
 using System.Threading;
-using SYTATO.WelsaLor;
-using SYTATO.WelsaLor.Utilities;
+using WelsaLor;
+using WelsaLor.Utilities;
 
 namespace OperaServiceLibrary
 {

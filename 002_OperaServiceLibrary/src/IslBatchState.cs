@@ -2,8 +2,6 @@ using System;
 using WelsaLor.Utilities;
 using WelsaLor;
 using Microsoft.Win32;
-using Accelerated.Data;
-using Accelerated.PayFirst;
 
 
 namespace OperaServiceLibrary

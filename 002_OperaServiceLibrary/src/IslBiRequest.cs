@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Accelerated.Data;
 using WelsaLor;
 using WelsaLor.Utilities;
 

@@ -2,9 +2,6 @@ using System;
 using System.Linq;
 using WelsaLor;
 using WelsaLor.Utilities;
-using SRef = WelsaLor.ResponseStatus;
-using SCfg = WelsaLor.Utilities.Configuration;
-using Accelerated.PayFirst;
 
 namespace OperaServiceLibrary
 {

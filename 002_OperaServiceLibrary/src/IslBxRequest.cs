@@ -1,11 +1,7 @@
 using System;
 using System.Linq;
-using Accelerated.PayFirst;
 using WelsaLor;
 using WelsaLor.Utilities;
-using SCfg =WelsaLor.Utilities.Configuration;
-using Accelerated.Data;
-using SRef = WelsaLor.ResponseStatus;
 
 
 namespace OperaServiceLibrary

@@ -1,7 +1,7 @@
 using System;
-using SYTATO.WelsaLor;
+using WelsaLor;
 using System.Data.SqlClient;
-using SYTATO.WelsaLor.Utilities;
+using WelsaLor.Utilities;
 
 namespace OperaServiceLibrary
 {

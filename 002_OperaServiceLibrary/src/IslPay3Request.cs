@@ -1,6 +1,6 @@
 using System;
-using SYTATO.WelsaLor;
-using SYTATO.WelsaLor.Utilities;
+using WelsaLor;
+using WelsaLor.Utilities;
 
 namespace OperaServiceLibrary
 {

@@ -1,6 +1,6 @@
 using System.Data;
 using System.Data.SqlClient;
-using SYTATO.WelsaLor.Utilities;
+using WelsaLor.Utilities;
 
 namespace OperaServiceLibrary
 {

@@ -1,12 +1,9 @@
-using WelsaLor.DTO;
 using WelsaLor.Utilities;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 
 using OperaServiceLibrary.OpiAdapter;
 
-using SRequests = WelsaLor.POSRequest.Request;
-using SResponses = WelsaLor.POSResponse.Response;
 
 using OpCodes   = OperaServiceLibrary.NordaRex.PosMessageType;
 using OErrCodes = OperaServiceLibrary.ErrorCode;

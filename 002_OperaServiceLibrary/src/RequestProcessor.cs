@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using WelsaLor;
 using WelsaLor.SynolixConn;
 using WelsaLor.Utilities;
-using WelsaLor.Contract;
 using WelsaLor.Util;
 
 using Freeway.Clients.SoapWebReference;

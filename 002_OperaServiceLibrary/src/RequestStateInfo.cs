@@ -1,10 +1,8 @@
 using System;
 using System.Xml.Serialization;
-using OperaServiceLibrary.Properties;
 
 namespace OperaServiceLibrary
 {
-    using FCCCommon;
     using ResponseBase = WelsaLor.ResponseBase;
 
     //

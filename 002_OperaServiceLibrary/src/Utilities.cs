@@ -6,7 +6,6 @@ using Freeway.Clients.SoapWebReference;
 using WelsaLor;
 using MsrLib;
 using WelsaLor.Utilities;
-using WelsaLor.Hosting;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;

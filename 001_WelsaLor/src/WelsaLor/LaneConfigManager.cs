@@ -7,7 +7,6 @@ using System.Timers;
 using System.Text;
 using WelsaLor.Util;
 using WelsaLor.Logging;
-using Atlas.Atl.TransactionConfiguration;
 using System.Diagnostics;
 
 using MsrLib.Logging;

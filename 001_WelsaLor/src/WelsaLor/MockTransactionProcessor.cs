@@ -4,8 +4,6 @@ using System.Xml.Serialization;
 using MsrLib;
 using MsrLib.Logging;
 using MsrLib.Bluetooth;
-using MsrLib.Scat;
-using MsrLib.Streams;
 
 namespace WelsaLor
 {

@@ -1,4 +1,3 @@
-using Freeway.Logging;
 using WelsaLor.Logging;
 using WelsaLor.Util;
 using System;

@@ -5,9 +5,6 @@ using System;
 using System.ServiceModel;
 using System.Security.Cryptography.X509Certificates;
 using Freeway.Clients.SoapWebReference;
-using FreePosXml;
-using Pos.Common;
-using Freeway.Logging;
 
 namespace WelsaLor
 {

@@ -1,8 +1,5 @@
-using Freeway.Logging;
 using MsrLib;
 using MsrLib.Logging;
-using Pos.Common;
-using WelsaLor.SUB;
 using WelsaLor.Util;
 using System;
 using System.ServiceModel;

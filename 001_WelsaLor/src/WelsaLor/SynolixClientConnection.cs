@@ -1,6 +1,5 @@
 using System;
 using System.Net.Sockets;
-using Freeway.Logging;
 using WelsaLor.Logging;
 using MsrLib;
 using WelsaLor.Util;

@@ -15,8 +15,8 @@ using System.Net;
 using Freeway.Clients.SoapWebReference;
 
 using MsrLib;
-using MsrLib.ChipTags;
-using MsrLib.ChipTags.Formats;
+using static MsrLib.ChipTags;
+using static MsrLib.ChipTags.Formats;
 using MsrLib.Logging;
 using MsrLib.Rba;
 using MsrLib.SigCap;

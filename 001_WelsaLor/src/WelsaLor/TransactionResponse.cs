@@ -4,9 +4,6 @@ using System.Xml.Serialization;
 using WelsaLor.Meta;
 using MsrLib;
 using WelsaLor;
-using WelsaLor.Comm;
-using WelsaLor.MsrCl;
-using Freeway.Logging;
 
 namespace WelsaLor
 {

@@ -1,4 +1,3 @@
-using WelsaLor.DTO;
 using System.Linq;
 
 namespace OperaServiceLibrary.NordaRex

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 
-using BondedServices.Hosted.NordaRex.Json;
 
 namespace OperaServiceLibrary.NordaRex
 {

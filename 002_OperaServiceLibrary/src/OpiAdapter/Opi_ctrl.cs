@@ -1,7 +1,4 @@
-using ZENLEVIO.SiO.Common;
-using FC.Core.Helpers;
 using WelsaLor;
-using WelsaLor.Protocols;
 using System;
 using System.Xml.Serialization;
 
@@ -10,12 +7,9 @@ using OperaServiceLibrary.ReceiptData;
 using MsrLib.Logging;
 
 using MPOSResponse     = WelsaLor.POSResponse;
-using MTransactionData = WelsaLor.Utilities.TransactionData;
 using MTransactionRequest = WelsaLor.TransactionRequest;
 using MTransactionResponse = WelsaLor.TransactionResponse;
 using MMessage         = OperaServiceLibrary.NordaRex.IMessage;
-using OMessage         = OperaOpiOpenMotion.PosiTouchMessage;
-using OOMMessage       = OperaServiceLibrary.ISLMessage;
 using MLogEntry        = WelsaLor.Utilities.LogEntry;
 
 namespace OperaServiceLibrary.OpiAdapter

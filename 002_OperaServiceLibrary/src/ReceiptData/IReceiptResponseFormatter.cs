@@ -1,17 +1,8 @@
 using Atlas.Utilities;
 using WelsaLor.Utilities;
 using WelsaLor;
-using FCC.v9.Configuration;
 using System.Data.SqlClient;
-using WelsaLor.DTO;
-using OpLib.Logging;
 
-using QueryType   = Atlas.Utilities.ReceiptQueryHelper.QueryType;
-using Amount      = FC.Core.Protocols.UnifiedAmount;
-using FC.Core.Shared.IO;
-using FC.Core.TerminalProtocol;
-using FC.Core.TerminalProtocol.Receipt;
-using FC.Core.Iso8583.MessageIO;
 
 namespace OperaServiceLibrary.ReceiptData
 {

@@ -4,7 +4,6 @@ using System.Text;
 using MsrLib;
 using MsrLib.Logging;
 
-using FormData = MsrLib.RallaTixMessageData.FormData;
 
 namespace FpeLib
 {

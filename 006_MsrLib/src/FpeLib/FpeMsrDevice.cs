@@ -15,8 +15,6 @@ using MsrLib.Logging;
 
 namespace FpeLib
 {
-    using FormData = PosPortalMessageData.FormData;
-    using FormDataType = PosPortalMessageData.FormDataType;
 
     internal class FpeMsrDevice : MsrDeviceDriverBase
     {

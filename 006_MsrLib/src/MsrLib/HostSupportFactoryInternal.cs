@@ -10,14 +10,8 @@ namespace MsrLib
 	/// through our public API.
 	/// </summary>
 	[SuppressMessage ("Microsoft.Design", "CA1063:ImplementIDisposableCorrectly")]
-	public abstract class HostSupportFactoryInternal : IDisposable
+	public abstract class HostSupportFactory : IDisposable
 	{
-		/// <summary>
-		/// Called once per host support instance; the factory receives the kernel, logger, local
-		/// storage and device properties to pass along.
-		/// </summary>
-		public abstract HostSupportInternal CreateInstance (MsrLibKernelImpl kernel, IMsrLogger logger, LocalStorageHelper lsh, MsrDeviceProperties props);
-
 		public virtual void Dispose()
 		{
 		}

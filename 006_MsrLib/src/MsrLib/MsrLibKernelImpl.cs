@@ -2,7 +2,6 @@ using MsrLib.InternalUtil;
 using System;
 using System.Collections.Generic;
 using MsrLib.Logging;
-using MsrLib.InternalUtil.Lists;
 using System.Collections;
 using System.Text;
 using System.Threading;

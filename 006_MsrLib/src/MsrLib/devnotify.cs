@@ -7,26 +7,6 @@ namespace MsrLib
     using LibUsbDotNet.Main;
     using Logging;
 
-    /// <summary>
-    /// None and __WindowHandle are both zero, so a window handle is the recipient unless
-    /// __ServiceHandle sets bit 0.
-    /// </summary>
-    [Flags]
-    enum DeviceNotifyFlags : int
-    {
-        None = 0x0000,
-        __WindowHandle = 0x0000,
-        __ServiceHandle = 0x0001,
-        
-        AllInterfaceClasses = 0x0004,
-
-        /// <summary>
-        /// Masks off the two low recipient bits and keeps the option bits, e.g. (__ServiceHandle |
-        /// AllInterfaceClasses) &amp; OptionsMask = 0x4.
-        /// </summary>
-        OptionsMask = ~0x0003,
-    }
-
     enum DevBroadcastType : int
     {
         OEM = 0x00000000,

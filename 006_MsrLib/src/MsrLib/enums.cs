@@ -200,20 +200,6 @@ namespace MsrLib
     }
 
     /// <summary>
-    /// Byte-sized, running from 0 to 5 in declaration order. PromptState is zero and is what a
-    /// default value reads as. IMsrDeviceDriver.BeginPayment returns this type.
-    /// </summary>
-    public enum PaymentState : byte
-    {
-        PromptState = 0,
-        PromptEx1State,
-        PromptEx2State,
-        DccPromptEx,
-        SignCapNeededState,
-        CardData,
-    }
-
-    /// <summary>
     /// Unspecified is zero and is the default. DUKPT is 1 and Session is 2.
     /// </summary>
     internal enum KeyManagementMode : int

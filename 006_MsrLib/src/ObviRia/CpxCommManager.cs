@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using RbaUtil;
+using static ObviRia.RbaUtil;
 using MsrLib.Logging;
 
 namespace ObviRia

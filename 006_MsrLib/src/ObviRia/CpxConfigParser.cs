@@ -1,7 +1,6 @@
 namespace ObviRia
 {
   using MsrLib;
-  using MsrLib.Opos.Util;
 
   internal class CpxConfigParser
   {

@@ -6,10 +6,9 @@ using System.Linq;
 using System.Text;
 using MsrLib;
 using MsrLib.Logging;
-using RbaUtil;
-using ZalroNo.Ingenico;
+using static ObviRia.RbaUtil;
 using ZalroNo;
-using ZalroNo.Message;
+using static ZalroNo.Message;
 
 namespace ObviRia
 {

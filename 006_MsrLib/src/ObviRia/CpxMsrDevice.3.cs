@@ -3,7 +3,6 @@ using System.Threading;
 using MsrLib;
 using MsrLib.Logging;
 using MsrTypes = MsrLib;
-using alib.Xml;
 using System.Text;
 using ZalroNo;
 

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using ZalroNo;
-using ZalroNo.Message;
+using static ZalroNo.Message;
 using MsrLib;
 using MsrLib.Logging;
 

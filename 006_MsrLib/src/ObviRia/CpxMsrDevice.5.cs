@@ -5,7 +5,7 @@ using MsrLib;
 using System.Threading;
 using System.IO;
 using MsrLib.Logging;
-using ZalroNo.Message;
+using static ZalroNo.Message;
 
 namespace ObviRia
 {

@@ -7,9 +7,8 @@ using System.Text.RegularExpressions;
 using System.Reflection;
 using MsrLib;
 using ZalroNo;
-using ZalroNo.CommonObject;
-using ZalroNo.ConfigObject;
-using ZalroNo.TxnObject;
+using static ZalroNo.ConfigObject;
+using static ZalroNo.TxnObject;
 
 namespace ObviRia
 {

@@ -6,13 +6,11 @@ using System.Globalization;
 using System.Diagnostics.Contracts;
 
 using ZalroNo;
-using ZalroNo.ConfigObject;
-using ZalroNo.Message;
-using ZalroNo.PinpadTlv;
+using static ZalroNo.ConfigObject;
+using static ZalroNo.Message;
 
 using MsrLib;
 using MsrLib.Logging;
-using B2.Security;
 using System.Threading;
 using System.Text.RegularExpressions;
 using System.Xml.XPath;

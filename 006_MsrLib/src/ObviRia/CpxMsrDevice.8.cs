@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 
 using MsrLib;
 
-using CardType = ZalroNo.ConfigObject.PaymentMethod;
 
 namespace ObviRia
 {

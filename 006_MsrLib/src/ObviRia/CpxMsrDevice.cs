@@ -73,15 +73,6 @@ namespace ObviRia
         private CpxEngine _engine;
         private Mutex _deviceLock;
 
-        private enum DeviceOwner
-        {
-            None,
-            Engine,
-            InputPump,
-            IdleScript,
-            Flush,
-        }
-
         /// <summary>
         /// Set only in GrabDevice while the device mutex is held.
         /// </summary>

@@ -2,10 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using MsrLib;
-using MsrLib.Cryptography;
-using MsrLib.Cryptography.Algorithms;
 using MsrLib.Logging;
-using MsrLib.MacBlocks;
 
 namespace ObviRia {
 	internal abstract class SessionKeyManager {

@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading;
 using MsrLib;
 using MsrLib.Logging;
-using MsrLib.System_Drawing;
 
 
 namespace ObviRia

@@ -8,8 +8,6 @@ using MsrLib;
 using MsrLib.Logging;
 using MsrLib.Rba;
 using MsrLib.Utility;
-using Win32;
-using MsrLib.Media;
 using Microsoft.Win32;
 
 namespace ObviRia

@@ -1,7 +1,5 @@
 using System;
 using MsrLib;
-using MsrLib.Cryptography;
-using MsrLib.Cryptography.Algorithms;
 using MsrLib.Logging;
 
 namespace ObviRia {

@@ -391,32 +391,6 @@ namespace ObviRia
 
         private RbaSessionKeyManager _sessionKeyManager;
 
-        private class RbaSessionKeyManager : ISessionKeyManager
-        {
-            RbaMsrDevice owner;
-
-            public RbaSessionKeyManager(RbaMsrDevice owner)
-            {
-                this.owner = owner;
-            }
-
-            #region ISessionKeyManager Members
-
-            public bool LoadMacSessionKey(string sessionKey)
-            {
-                owner.LoadMacKey(sessionKey);
-                return true;
-            }
-
-            public bool LoadPinSessionKey(string sessionKey)
-            {
-                owner.LoadPinKey(sessionKey);
-                return true;
-            }
-
-            #endregion
-        }
-
         private SimObjectBase simobj;
 
         private HardResetAction _hardResetAction;
@@ -1096,26 +1070,6 @@ namespace ObviRia
             PreAuthHookResult,
         }
 
-        internal enum KludgeOptions
-        {
-            None = 0,
-            ManualEntryHack = 0x00000001,
-            AssumeUnencrypted = 0x00000002
-        }
-
-        enum HardResetAction
-        {
-            IgnoreOnce,
-            ShortResetTimer,
-            RestartTransaction
-        }
-
-        enum CardRemovalAction
-        {
-            Ignore,
-            RestartTransaction
-        }
-
         /// <summary>
         /// Letters outside the map give "unknown" followed by the character, for example
         /// "unknownZ".
@@ -1156,31 +1110,6 @@ namespace ObviRia
         }
 
         bool _manualEntryKludge { get { return ((_kludges & KludgeOptions.ManualEntryHack) != 0); } }
-
-        [Flags]
-        enum CompatFlags
-        {
-            None,
-
-            /// <summary>
-            /// RBA 17.x messages have a bug where they reply with a 1401 response when an interprocess message is received
-            /// early in the boot process.  That behavior was removed in 19.x.  This flag indicates that the RBA version
-            /// needs the workaround.
-            /// </summary>
-            Suppress1401 = 0x0001,
-
-            /// <summary>
-            /// RBA 19.x uses a different protocol for 01.x commands.  Instead of receiving a 24.x response after
-            /// accepting the 01.x command, it will reply with 24.x after the terminal goes back online after use.
-            /// </summary>
-            OnlineWithoutResponse = 0x0002,
-
-            /// <summary>
-            /// RBA 2.0 STB always has the OnGuard features compiled in, but disabled.
-            /// Only enable it if there's an OnGuard key present.
-            /// </summary>
-            RBA20STB = 0x0010,
-        }
 
         /// <summary>
         /// Versions are compared as ordinal strings, so they must share a fixed-width format such

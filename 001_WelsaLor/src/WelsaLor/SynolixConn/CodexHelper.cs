@@ -3,11 +3,9 @@ using System.IO;
 using System.Text;
 using System.Net;
 using System.Net.Sockets;
-using WelsaLor.Synolix.Codec.Standard;
+using Synolix.Codec.Standard;
 using WelsaLor.Utilities;
-using WelsaLor.Synolix.Codec; 
-using WelsaLor.Synolix.CodecHAL; 
-using WelsaLor.Synolix.CodecLAL;
+using Synolix.Codec; 
 using WelsaLor;
 
 namespace WelsaLor.SynolixConn

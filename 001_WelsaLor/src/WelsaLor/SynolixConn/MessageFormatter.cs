@@ -1,6 +1,5 @@
 using System.IO;
-using WelsaLor.Synolix.Codec.Standard;
-using WelsaLor.Synolix.CodecLAL;
+using Synolix.Codec.Standard;
 
 namespace WelsaLor.SynolixConn
 {

@@ -1,6 +1,6 @@
 using System.IO;
 using System.Text;
-using WelsaLor.Synolix.Codec.Standard;
+using Synolix.Codec.Standard;
 using System.Collections.Generic;
 
 namespace WelsaLor.SynolixConn

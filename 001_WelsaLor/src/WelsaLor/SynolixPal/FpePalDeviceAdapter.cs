@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Atlas.PalEngine;
-using Freeway.Utilities;
 using MsrLib.Fpe;
 
 namespace WelsaLor.SynolixPal

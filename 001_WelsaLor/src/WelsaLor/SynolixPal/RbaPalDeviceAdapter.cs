@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Atlas.PalEngine;
-using Freeway.Utilities;
 
 namespace WelsaLor.SynolixPal
 {

@@ -1,5 +1,4 @@
 using MsrLib.Logging;
-using OpLib.Logging;
 using OperaServiceLibrary;
 
 namespace Atlas.Http
