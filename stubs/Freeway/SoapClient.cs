@@ -1,0 +1,147 @@
+// Stands in for the payment gateway's client library (Freeway.Clients) and for the gateway behind it:
+// a plain stand-in that never contacts a network and answers each request from the request itself.
+//  - Decline rule: a charge amount (purchaseTotals.chargeAmount) whose cents are 13, e.g. "10.13", is
+//    declined. A decline is decision "REJECT", reasonCode "203"; an approval is "ACCEPT", "100".
+//  - orderRequestID names an earlier accepted request (capture, void, credit, follow-up, reauth); an id it
+//    does not know is declined, and so is a void, a follow-up or a lone capture without one.
+//  - A card number (card.accountNumber or a clear track 2) gives a token derived from it; a card of type
+//    "token" must carry a token issued here. Accepted requests and issued tokens stay in memory.
+//  - Each service set to run gets its reply block, with the amount echoed on approval.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using Freeway.Clients.SoapWebReference;
+
+namespace Freeway.Clients
+{
+    public enum CredentialMixMode
+    {
+        SoapCredentialsOverrideConfiguration,
+        MixDigitalIdentityWithTransactionNumbers
+    }
+
+    public class FreewayConfiguration
+    {
+        public string ServerUrl { get; set; }
+        public string ClientId { get; set; }
+        public string StoreId { get; set; }
+        public string TerminalId { get; set; }
+        public CredentialMixMode MixCredentials { get; set; }
+        public int Timeout { get; set; }
+    }
+
+    public class SoapClient
+    {
+        internal const string Approved = "100", Declined = "203";
+
+        private static readonly Dictionary<string, Tuple<TokenInformation, string>> Requests = new Dictionary<string, Tuple<TokenInformation, string>>();
+        internal static readonly Dictionary<string, TokenInformation> Tokens = new Dictionary<string, TokenInformation>();
+
+        public ReplyMessage RunTransaction(FreewayConfiguration cfg, RequestMessage req)
+        {
+            var rsp = new ReplyMessage { requestID = NewRequestId(), merchantReferenceCode = req.merchantReferenceCode };
+            string amount = req.purchaseTotals == null ? null : req.purchaseTotals.chargeAmount;
+            TokenInformation ti = TokenInformationOf(req.card, req.pos);
+            Tuple<TokenInformation, string> prior = null;
+            bool needsPrior = Run(req.voidService?.run) || Run(req.ccFollowupService?.run) || (Run(req.ccCaptureService?.run) && !Run(req.ccAuthService?.run));
+            bool known;
+            lock (Requests)
+                known = string.IsNullOrEmpty(req.orderRequestID) ? !needsPrior : Requests.TryGetValue(req.orderRequestID, out prior);
+            if (prior != null)
+            {
+                ti = ti ?? prior.Item1;
+                amount = amount ?? prior.Item2;
+            }
+            decimal value;
+            bool approved = known && !(req.card != null && req.card.cardType == "token" && ti == null)
+                && !(decimal.TryParse(amount, NumberStyles.Number, CultureInfo.InvariantCulture, out value) && (int)(value * 100) % 100 == 13);
+            rsp.decision = approved ? "ACCEPT" : "REJECT";
+            rsp.reasonCode = approved ? Approved : Declined;
+            if (Run(req.torService?.run))
+                return rsp;
+
+            string auth = approved ? rsp.requestID.Substring(0, 6).ToUpperInvariant() : null, echoed = approved ? amount : null;
+            string code = approved ? "00" : "05", message = approved ? "APPROVED" : "DECLINED";
+            if (Run(req.ccAuthService?.run))
+                rsp.ccAuthReply = new CCAuthReply { amount = echoed, authorizationCode = auth, partialAmount = "N", processorResponseCode = code, processorResponseMessage = message };
+            if (Run(req.ccCaptureService?.run))
+                rsp.ccCaptureReply = new CCCaptureReply { amount = echoed, partialAmount = "N", processorResponseCode = code, processorResponseMessage = message };
+            if (Run(req.ccCreditService?.run))
+                rsp.ccCreditReply = new CCCreditReply { amount = echoed, authorizationCode = auth, processorResponseCode = code, processorResponseMessage = message };
+            if (Run(req.voidService?.run) && approved)
+                rsp.voidReply = new VoidReply { prevRequestID = req.orderRequestID };
+            if (Run(req.dccService?.run) && approved && decimal.TryParse(req.dccService.amount, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+                rsp.dccReply = new DccReply { rate = "0.9000", margin = "3.50", foreignCurrency = "978", foreignCurrencyAlpha = "EUR", foreignAmount = (value * 0.9m).ToString("F2", CultureInfo.InvariantCulture) };
+            if (Run(req.adminService?.run) && approved)
+            {
+                rsp.adminReply = new AdminReply();
+                rsp.networkData = new NetworkData { macKey = DigitsOf(rsp.requestID + "mac", 32), pinKey = DigitsOf(rsp.requestID + "pin", 32), fieldKey = DigitsOf(rsp.requestID + "field", 32) };
+            }
+            if (Run(req.tokenCreateService?.run))
+                rsp.tokenCreateReply = new TokenCreateReply { reasonCode = ti == null ? Declined : Approved };
+            if (approved)
+            {
+                rsp.tokenInformation = ti;
+                lock (Requests)
+                    Requests[rsp.requestID] = Tuple.Create(ti, amount);
+            }
+            return rsp;
+        }
+
+        private static bool Run(string run)
+        {
+            return run == "true";
+        }
+
+        internal static string NewRequestId()
+        {
+            return Guid.NewGuid().ToString("N");
+        }
+
+        /// <summary>
+        /// The token information for a card number in the card or a clear track 2 (issuing its token),
+        /// or for a token issued earlier; null when there is neither.
+        /// </summary>
+        internal static TokenInformation TokenInformationOf(Card card, Pos pos)
+        {
+            TokenInformation ti;
+            lock (Tokens)
+            {
+                if (card != null && card.cardType == "token")
+                    return Tokens.TryGetValue(card.accountNumber ?? "", out ti) ? ti : null;
+                Match m = Regex.Match(card == null ? "" : card.accountNumber ?? "", @"^(\d{12,19})$");
+                if (!m.Success)
+                    m = Regex.Match(pos == null ? "" : pos.track2 ?? "", @"^;?(\d{12,19})=(\d\d)(\d\d)");
+                if (!m.Success)
+                    return null;
+                string pan = m.Groups[1].Value, last4 = pan.Substring(pan.Length - 4);
+                ti = new TokenInformation
+                {
+                    token = DigitsOf(pan, pan.Length - 4) + last4,
+                    accountNumberMasked = pan.Substring(0, 6) + new string('X', pan.Length - 10) + last4,
+                    cardExpirationMonth = m.Groups[2].Success ? m.Groups[3].Value : card?.expirationMonth,
+                    cardExpirationYear = m.Groups[2].Success ? m.Groups[2].Value : card?.expirationYear
+                };
+                Tokens[ti.token] = ti;
+                return ti;
+            }
+        }
+
+        /// <summary>
+        /// count decimal digits taken from the SHA-256 hash of text, so the same text gives the same digits.
+        /// </summary>
+        internal static string DigitsOf(string text, int count)
+        {
+            byte[] hash;
+            using (var sha = SHA256.Create())
+                hash = sha.ComputeHash(Encoding.UTF8.GetBytes(text));
+            var sb = new StringBuilder(count);
+            for (int i = 0; i < count; i++)
+                sb.Append(hash[i % hash.Length] % 10);
+            return sb.ToString();
+        }
+    }
+}
