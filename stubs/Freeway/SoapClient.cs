@@ -6,7 +6,9 @@
 //    does not know is declined, and so is a void, a follow-up or a lone capture without one.
 //  - A card number (card.accountNumber or a clear track 2) gives a token derived from it; a card of type
 //    "token" must carry a token issued here. Accepted requests and issued tokens stay in memory.
-//  - Each service set to run gets its reply block, with the amount echoed on approval.
+//  - Each service set to run gets its reply block, with the amount echoed on approval; a DCC quote is at
+//    a fixed 0.9 EUR (978) per unit, and a key change (adminService) gets keys derived from the request id.
+//  - A reversal (torService) gets only the decision.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
