@@ -369,7 +369,7 @@ namespace WelsaLor
 
                 try
                 {
-                    MsrLib.ChipData chip = trsp.ReceiptChipData;
+                    OperaServiceLibrary.SyroLix.ChipData chip = trsp.ReceiptChipData;
                     StringBuilder sb = new StringBuilder();
 
                     // always clear Tags for each transaction

@@ -119,7 +119,7 @@ namespace FpeLib
                 var cde = cdeList[i];
                 int x = GetE2EETag(cde.TagId);
                 if (x != cde.TagId)
-                    cdeList[i] = new MsrLib.ChipDataElement(x, cde.Value);
+                    cdeList[i] = new OperaServiceLibrary.SyroLix.ChipDataElement(x, cde.Value);
             }
         }
 

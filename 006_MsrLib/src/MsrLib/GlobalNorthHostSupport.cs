@@ -178,7 +178,7 @@ namespace MsrLib
 			if ((ctf & CardTypeFlags.VisaFallbackMagic) != 0) {
 				if (f.ChipMode)
 					_lastVisaChipWasFallback = false;
-				else if (f.FallbackReason != MsrLib.PaymentApplicationFallbackReason.NoFallback) {
+				else if (f.FallbackReason != FallbackMode.NoFallback) {
 					f.HostControlData = (this._lastVisaChipWasFallback ? "2" : "1");
 					this._lastVisaChipWasFallback = true;
 				}

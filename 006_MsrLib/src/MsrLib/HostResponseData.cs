@@ -1,4 +1,5 @@
 using System;
+using OperaServiceLibrary.SyroLix;
 
 namespace MsrLib {
     /// <summary>

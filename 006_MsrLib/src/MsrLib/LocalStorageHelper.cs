@@ -53,7 +53,7 @@ namespace MsrLib
          return _service.GetAllLaneConfigSettings(Lane);
       }
 
-      public KeyValuePair<string, string>[] GetLaneConfigSettings(string[] settingKeys)
+      public KeyValuePair<string, string>[] GetLaneConfigSettings(params string[] settingKeys)
       {
          if (_service == null)
             return null;
@@ -86,7 +86,7 @@ namespace MsrLib
          return GetSingleConfigSetting(settingKey, results);
       }
 
-      public void StoreLaneConfigSettings(KeyValuePair<string, string>[] settings)
+      public void StoreLaneConfigSettings(params KeyValuePair<string, string>[] settings)
       {
          if (_service == null)
             return;

@@ -44,6 +44,7 @@ namespace MsrLib
         OneWay = 1,
         ResponseRequired = 2,
         Informational = 3,
+        Completion = 4,
     }
 
     public enum MsrEventState
@@ -54,6 +55,9 @@ namespace MsrLib
         /// </summary>
         Interrupted = -1,
         NotHandled = 0,
+        Pending = NotHandled,
+        Active = NotHandled,
+        InProgress = NotHandled,
         Complete = 1,		// MSR event was fully handled by this client.  No further results needed.  
         Aborted = 2         // MSR event was fully handled, and MSR operation was aborted by client.
     }
@@ -83,6 +87,16 @@ namespace MsrLib
         UserInput = 1281,
         FormButton = 1282,            // 0x502
         KeyExchangeFailed = 1538,
+
+        PaymentCardRead = 1026,
+        ProcessChip = 1027,
+        RequestKeyExchange = 1028,
+        SigCap = 1029,
+        UserInterfaceMenuInput = 1283,
+        UserInterfaceUserCancelled = 1284,
+        PaymentEnded = 1539,
+        FinalSWCA = 1540,
+        FinalSWCD = 1541,
     }
 
     /// <summary>
@@ -123,6 +137,48 @@ namespace MsrLib
         DeviceBusy,         // 22
         InvalidPrompt,      // 23
         InvalidFormat,      // 24
+        Busy,
+        Cancel,
+        CinEntryCancel,
+        CinEntryTimeout,
+        CollectionMissingData,
+        CollectionTimeout,
+        ConfirmNo,
+        Decline,
+        DevUnknown,
+        Error,
+        InsufficientData,
+        InternalError,
+        InvalidData,
+        NoPower,
+        NotSupported,
+        NothingFound,
+        Timeout,
+        TransactionAborted,
+        UnrecognizedCard,
+        UnsupportedCard,
+        UnsupportedChipCard,
+        UnsupportedManualCard,
+        BadReadPleaseReswipe,
+        BankCommunicationError,
+        BankError,
+        CardInserted,
+        CardNotSupported,
+        ChipCardDecline,
+        ChipTransactionDeclined,
+        DataCaptureFailure,
+        DeviceInaccessible,
+        EndNotifiedButBadResult,
+        NotCompleted,
+        NotFound,
+        PrematureCardRemoval,
+        ProtocolError,
+        UnknownCard,
+        UserCanceled,
+        ReadCancelled,
+        APPROVED,
+        DECLINED,
+        TRANSACT_NOT_COMPLETED,
     }
 
     /// <summary>
@@ -195,6 +251,7 @@ namespace MsrLib
 
     public enum MsrOperationType
     {
+        None = 0,
         Payment = 1,
         KeyExchange = 2,
         SigCap = 3,
@@ -233,6 +290,15 @@ namespace MsrLib
         /// Return
         /// </summary>
         Return,
+        None,
+        Unknown,
+        Credit,
+        Debit,
+        CreditOnly,
+        CreditOrDebit,
+        TestCard,
+        Refund,
+        Sale,
     }
     
     /// <summary>
@@ -255,12 +321,16 @@ namespace MsrLib
     public enum UserInputMode
     {
         Unspecified = 0,
+        None = Unspecified,
+        Undefined = Unspecified,
 
         CustomForm = 1,
         Numeric = 2,
         Alphanumeric = 3,
         SingleKey = 4,
         TermsAndConditions = 5,
+        Immediate = 6,
+        Keypad = 7,
     }
 
     public enum UserInputFormat
@@ -274,6 +344,7 @@ namespace MsrLib
     public enum UserInputPrompt
     {
         Unspecified = 0,
+        None = Unspecified,
         Custom = 1,
         Tip = 2,
         Cashback = 3,

@@ -1,5 +1,6 @@
 using MsrLib.Logging;
 using System;
+using OperaServiceLibrary.SyroLix;
 
 namespace MsrLib
 {

@@ -3,6 +3,7 @@ using System.Text;
 using System.Collections;
 using System.Globalization;
 using USB.HID;
+using OperaServiceLibrary.SyroLix;
 
 namespace MsrLib
 {

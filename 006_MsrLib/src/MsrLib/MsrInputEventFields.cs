@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using USB.HID;
+using OperaServiceLibrary.SyroLix;
 
 namespace MsrLib
 {

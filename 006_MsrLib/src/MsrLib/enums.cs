@@ -122,11 +122,26 @@ namespace MsrLib
     }
 
     /// <summary>
+    /// A key pressed on the device's keypad; None is the default and means no key.
+    /// </summary>
+    public enum MsrDeviceKeys : int
+    {
+        None = 0,
+        Enter,
+        Cancel,
+        Clear,
+        F1,
+        F2,
+        F3,
+    }
+
+    /// <summary>
     /// Unspecified is zero and is the default. Savings is 1 and Checking is 2.
     /// </summary>
     public enum AccountType : int
     {
         Unspecified = 0,
+        Unknown = Unspecified,
 
         Savings,
 
@@ -172,7 +187,11 @@ namespace MsrLib
         /// for example, the paycap detected a communications error
         /// with the chip.
         /// </summary>
-        Technical = 3
+        Technical = 3,
+
+        SwipePlusManualBin = 4,
+
+        SwipePlusManualPan = 5
 
     } // end enum FallbackMode
 

@@ -252,5 +252,35 @@ namespace MsrLib
 
         void PostAsyncEvent(MsrOperationEventFields f);
     }
+
+    public interface IMsrKeyExchangeOperation : IMsrOperation
+    {
+    }
+
+    public interface IMsrSigCapOperation : IMsrOperation
+    {
+    }
+
+    public interface IMsrCardReadOperation : IMsrOperation
+    {
+    }
+
+    public interface IMsrUserInputOperation : IMsrOperation
+    {
+    }
     #endregion Operation interfaces
+
+    /// <summary>
+    /// A byte stream to a device (Bluetooth serial port, USB endpoint pair). Disconnected is
+    /// raised once when the link drops.
+    /// </summary>
+    internal interface IGenericStreamDevice : IDisposable
+    {
+        event EventHandler Disconnected;
+
+        int PreferredReceiveBufferLength { get; }
+
+        int Read(byte[] buffer, int offset, int count);
+        void Write(byte[] buffer, int offset, int count);
+    }
 }

@@ -5,6 +5,7 @@ namespace MsrLib
     using System.Collections.Generic;
     using System.Drawing;
     using Logging;
+    using OperaServiceLibrary.SyroLix;
 
     #region General MsrDevice internal interfaces
     /// <summary>
@@ -169,6 +170,7 @@ namespace MsrLib
         Configuration = 2,
         Status = 3,
         Diagnostics = 4,
+        Diagnostic = Diagnostics,
     }
 
     /// <summary>
@@ -187,6 +189,8 @@ namespace MsrLib
         AlphaInput = 6,
 
         AlphaKeyboard = 7,
+
+        SigCapGraph = 8,
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using MsrLib;
 
 namespace OperaServiceLibrary.SyroLix {
     public static class ChipTags {

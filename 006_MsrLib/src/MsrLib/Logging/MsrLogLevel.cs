@@ -28,6 +28,21 @@ namespace MsrLib.Logging
 
         Debug3 = 8,
 
-        Debug4 = 9
+        Debug4 = 9,
+
+        // Other names callers use for the same levels.
+        Fault = Critical,
+        Warn = Warning,
+        Important = Warning,
+        Info = Information,
+        INFO = Information,
+        Notice = Information,
+        High = Information,
+        Normal = Information,
+        Low = Verbose,
+        Trace = Verbose,
+        LOG_VERBOSE = Verbose,
+        Debug = Debug1,
+        DebugProtocol = Debug4
 	}
 }

@@ -6,6 +6,7 @@ namespace MsrLib.Rba
     public enum FormButtonState
     {
         Up,
-        Down
+        Down,
+        Disabled
     }
 }

@@ -183,7 +183,7 @@ namespace Synolix.Codec.Standard
 			_codec.AddField("promptMessage", "PromptMessage");
 			// Chip data for the receipt is a structured value, so it uses the response type's own
 			// deserialize and serialize delegates.
-			_codec.AddField<MsrLib.ChipData>("receiptChipData", "ReceiptChipData", 
+			_codec.AddField<OperaServiceLibrary.SyroLix.ChipData>("receiptChipData", "ReceiptChipData", 
                 TransactionResponse.DeserializeReceiptChipData, TransactionResponse.SerializeReceiptChipData);
 			_codec.AddField("nameOnCard", "NameOnCard");
 			_codec.AddField("cardData", "CardData");
