@@ -30,22 +30,22 @@ namespace MsrLib.Bluetooth
 
 		public void SetCallbackObject (IMsrDeviceEnumeratorCallbacks callbacks)
 		{
-			_inner.SetCallbackObject(callbacks);
+			((IMsrDeviceEnumerator)_inner).SetCallbackObject(callbacks);
 		}
 
 		public void Start ()
 		{
-			_inner.Start();
+			((IMsrDeviceEnumerator)_inner).Start();
 		}
 
 		public EnumeratedDeviceCollection FindDevices (bool manuallyTriggered)
 		{
-			return _inner.FindDevices(manuallyTriggered);
+			return ((IMsrDeviceEnumerator)_inner).FindDevices(manuallyTriggered);
 		}
 
 		public void Stop ()
 		{
-			_inner.Stop();
+			((IMsrDeviceEnumerator)_inner).Stop();
 		}
 
 		public bool AutoReconnect { get { return _inner.AutoReconnect; } set { _inner.AutoReconnect=(value); } }
