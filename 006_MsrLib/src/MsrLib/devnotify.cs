@@ -10,6 +10,7 @@ namespace MsrLib
     enum DevBroadcastType : int
     {
         OEM = 0x00000000,
+        None = OEM,
         Volume = 0x00000002,
         Port = 0x00000003,
         DeviceInterface = 0x00000005,
