@@ -271,6 +271,17 @@ namespace OperaServiceLibrary.SyroLix
         }
 
         /// <summary>
+        /// The value of a tag as the given formatter prints it, or null if the tag can't be found.
+        /// </summary>
+        public string GetStringValue(int tagId, IChipDataElementFormatter formatter)
+        {
+            ChipDataElement element = FindByTagId(tagId);
+            if (element == null)
+                return null;
+            return formatter.GetStringValue(element);
+        }
+
+        /// <summary>
         /// Looks for the numeric value of an element with the given tag ID. Throws
         /// an exception if freeway does not have knowledge of the tag and the
         /// tag has a TagValueType of any value other than "Numeric".

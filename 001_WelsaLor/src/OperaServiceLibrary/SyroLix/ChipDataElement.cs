@@ -341,6 +341,24 @@ namespace OperaServiceLibrary.SyroLix
             }
         }
 
+        /// <summary>
+        /// This element alone in TLV form, as SerializeTo writes it.
+        /// </summary>
+        public byte[] SerializeTLV()
+        {
+            var ms = new MemoryStream();
+            SerializeTo(ms);
+            return ms.ToArray();
+        }
+
+        /// <summary>
+        /// The same value under another tag; the value array is shared.
+        /// </summary>
+        public ChipDataElement CloneWithNewTagId(int tagId)
+        {
+            return new ChipDataElement(tagId, _value);
+        }
+
         internal static ChipDataElement DeserializeFrom(Stream s)
         {
             int tag = ReadTagId(s);

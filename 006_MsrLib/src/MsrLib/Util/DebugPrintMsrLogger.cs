@@ -37,7 +37,7 @@ namespace MsrLib.Util
 
         public bool WillLog(MsrLogLevel level)
         {
-            return level >= LogLevel;
+            return level <= LogLevel;
         }
 
         /// <summary>
