@@ -168,6 +168,14 @@ namespace WelsaLor {
         /// <summary>Older OEM-specific format about which little is known</summary>
         [EnumValue("oldpoints")]
             oldpoints = 5,
+        /// <summary>Not Specified (same as unspecified)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        None = unspecified,
+        /// <summary>Not Specified (same as unspecified)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Unknown = unspecified,
+        /// <summary>Signature kept as the captured points object, not serialized</summary>
+        RawSignatureData = 6,
     }
 
 

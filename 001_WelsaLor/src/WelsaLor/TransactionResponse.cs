@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 using WelsaLor.Meta;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using WelsaLor;
 
 namespace WelsaLor

@@ -600,7 +600,7 @@ namespace Atlas.Http
             }
             else
             {
-
+               this._request.QueryString = System.Web.HttpUtility.ParseQueryString(this._uri_query);
             }
 
             this._request.Url = new Uri(url);

@@ -7,7 +7,7 @@ namespace WelsaLor.Logging
     using ICSharpCode.SharpZipLib.GZip;
     using ICSharpCode.SharpZipLib.Zip.Compression;
     using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
-    using ICSharpCode.SharpZipLib.Checksums;
+    using ICSharpCode.SharpZipLib.Checksum;
 
     /// <summary>
     /// Writes a gzip header, the raw deflate data and a CRC32 plus length trailer by hand, so the
@@ -165,7 +165,7 @@ namespace WelsaLor.Logging
         public override void Write(byte[] buffer, int offset, int count)
         {
             // The CRC is computed over the uncompressed input, as the trailer requires.
-            crc32.Update(buffer, offset, count);
+            crc32.Update(new ArraySegment<byte>(buffer, offset, count));
             base.Write(buffer, offset, count);
         }
 

@@ -18,6 +18,11 @@ namespace Synolix.Codec.Cobol
         {
         }
 
+        protected TranA002Codec(string messageType)
+            : base(messageType)
+        {
+        }
+
         /// <summary>
         /// Fields are read in layout order at fixed widths. The shared decision, message and
         /// response code come first.
@@ -36,6 +41,7 @@ namespace Synolix.Codec.Cobol
             response.CardTypeCode           = r.ReadInteger(CardType3);
             // Only 'Y' counts as captured. Any other character decodes as false.
             response.SigCaptured            = r.ReadChar(SigCaptured) == 'Y';
+            r.ReadString(Reserved1);
             response.Token                  = r.ReadString(Token);
             response.ExpiryDate             = r.ReadString(ExpiryDate);
             response.CardIssuerName         = r.ReadString(CardIssuerName);

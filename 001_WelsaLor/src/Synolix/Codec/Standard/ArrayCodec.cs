@@ -26,13 +26,10 @@ namespace Synolix.Codec.Standard
 			int start_offset = 0;
 			int end_offset = s.Length-1;
 			bool has_delims = false;	// true => string had start/end delimiters
-			if (s[0] == StandardCodecUtil.SI_char)
+			// Only SI...SO together delimit the array: a structure element starts with SI too.
+			if (s[0] == StandardCodecUtil.SI_char && s[s.Length-1] == StandardCodecUtil.SO_char)
 			{
 				++start_offset;
-				has_delims = true;
-			}
-			if (s[s.Length-1] == StandardCodecUtil.SO_char)
-			{
 				--end_offset;
 				has_delims = true;
 			}
@@ -56,6 +53,8 @@ namespace Synolix.Codec.Standard
 		// Encode an array-of-structures
 		public string Encode(TElement[] obj)
 		{
+			if (obj == null)
+				return null;
 			var sb = new StringBuilder();
 			for (int i = 0; i < obj.Length; ++i)
 			{

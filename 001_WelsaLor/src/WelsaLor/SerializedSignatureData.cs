@@ -1,0 +1,17 @@
+namespace WelsaLor
+{
+    /// <summary>
+    /// A signature as carried in a message: its format and the encoded data.
+    /// </summary>
+    public class SerializedSignatureData
+    {
+        public SignatureFormatType Format { get; set; }
+        public string Data { get; set; }
+
+        public SerializedSignatureData(SignatureFormatType format, string data)
+        {
+            Format = format;
+            Data = data;
+        }
+    }
+}
