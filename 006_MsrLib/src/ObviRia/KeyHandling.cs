@@ -125,7 +125,7 @@ namespace ObviRia {
 			return Device.GetMacTerminalId();
 		}
 
-		private static PaymentState GetOrCreatePaymentState(MsrOperation op) {
+		private static PaymentState GetOrCreatePaymentState(MsrDeviceOperationBase op) {
 			PaymentState ps = null;
 			if ( op is IMsrPaymentOperation ) {
 				ps = ((IMsrPaymentOperation)op).PaymentState;
@@ -134,7 +134,7 @@ namespace ObviRia {
 			return ps ?? new PaymentState();
 		}
 
-		protected virtual bool LoadKeysInternal(HostResponseData keyData, bool isKeyExchange, MsrOperation currentOperation) {
+		protected virtual bool LoadKeysInternal(HostResponseData keyData, bool isKeyExchange, MsrDeviceOperationBase currentOperation) {
 			var logger = Device.LogTarget;
 			var tempPs = new PaymentState();
 			tempPs.HostControlData = keyData.HostControlData;
@@ -192,7 +192,7 @@ namespace ObviRia {
 			return true;
 		}
 
-		public bool LoadKeys(HostResponseData keyData, MsrOperation currentOperation) {
+		public bool LoadKeys(HostResponseData keyData, MsrDeviceOperationBase currentOperation) {
 			return LoadKeysInternal(keyData, true, currentOperation);
 		}
 

@@ -350,19 +350,19 @@ namespace ObviRia
                 case IOCTL_RBA_PING_DEVICE:
                     return PingDevice();
 
-                case IOCTL_DELETE_FILE:
+                case IOCTL_RBA_DELETE_FILE:
                     return IoctlDeleteFile(arg);
 
-                case IOCTL_FIND_FILE:
+                case IOCTL_RBA_FIND_FILE:
                     return IoctlFindFile(arg);
 
-                case IOCTL_PRINT_MESSAGE:
+                case IOCTL_RBA_PRINT_MESSAGE:
                     return IoctlPrintMessage((string)arg);
 
-                case IOCTL_IS_CHIPCARD_INSERTED:
+                case IOCTL_RBA_GET_CARD_INSERTED:
                     return QueryChipCardInserted();
 
-                case IOCTL_OFFLINE_CYCLE:
+                case IOCTL_RBA_CYCLE_OFFLINE:
                     return IoctlCycleOffline(arg);
 
                 default:

@@ -38,6 +38,7 @@ namespace ObviRia
         public const int IOCTL_RBA_GET_CARD_INSERTED = unchecked((int)0x00410041);
 
         public const int IOCTL_RBA_CYCLE_OFFLINE = unchecked((int)0x00410046);
+        public const int IOCTL_RBA_PING_DEVICE = unchecked((int)0x00410048);
 
         const int DefaultTimeout = 15*1000;
         const int InitialTimeout = 60 * 1000;

@@ -1,0 +1,84 @@
+namespace MsrLib
+{
+    using System;
+
+    /// <summary>
+    /// A payment on the device. When the device first needs keys, the payment begins once the
+    /// keys from the key-exchange event are loaded. The POS answers the Authorize event through
+    /// its callbacks, which hand the host response to the driver.
+    /// </summary>
+    internal class MsrDevicePaymentOperation : MsrDeviceOperationBase, IMsrPaymentOperation
+    {
+        private readonly PaymentOptions _options;
+        private PaymentState _paymentState;
+
+        public MsrDevicePaymentOperation(PaymentOptions options, MsrDeviceDriverBase device)
+            : base(device)
+        {
+            _options = options;
+        }
+
+        public override MsrOperationType OperationType
+        {
+            get { return MsrOperationType.Payment; }
+        }
+
+        public PaymentState PaymentState
+        {
+            get { return _paymentState; }
+        }
+
+        protected override void DoBegin()
+        {
+            if (Driver.KeysNeeded && Driver.BeginKeyExchange(false))
+            {
+                return;
+            }
+            _paymentState = Driver.BeginPayment(_options);
+        }
+
+        protected override void RequestAbortImpl(string message)
+        {
+            Driver.CancelPayment();
+        }
+
+        protected override MsrEventInternalCallbacks CreateEventCallbacks(MsrOperationEventFields f)
+        {
+            switch (f.EventType)
+            {
+                case MsrEventType.Authorize:
+                    return new AuthorizeEventCallbacks(this, Driver.LogTarget, ProcessAuthResponse);
+                case MsrEventType.KeyExchange:
+                    return new KeyExchangeEventCallbacks(this, Driver.LogTarget, LoadKeys);
+                default:
+                    return base.CreateEventCallbacks(f);
+            }
+        }
+
+        public virtual void ProcessAuthResponse(HostResponseData hrd)
+        {
+            HostResponseStatus status = Driver.ProcessHostResponse(hrd);
+            if (status < 0)
+            {
+                throw new MsrFailureException("ProcessHostResponse failed: " + status);
+            }
+        }
+
+        private void LoadKeys(HostResponseData hrd)
+        {
+            if (!Driver.LoadKeys(hrd))
+            {
+                FailOperation(MsrOperationResult.MacMismatch, true, "Key load failed");
+            }
+            else if (_paymentState == null)
+            {
+                _paymentState = Driver.BeginPayment(_options);
+            }
+        }
+
+        public virtual void CancelSignaturePrompt()
+        {
+            throw new NotSupportedException("This device cannot cancel the signature prompt");
+        }
+    }
+}
