@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using MsrLib;
 
 namespace OperaServiceLibrary.SyroLix
 {
@@ -267,6 +268,17 @@ namespace OperaServiceLibrary.SyroLix
             if (element == null)
                 return null;
             return element.StringValue;
+        }
+
+        /// <summary>
+        /// The value of a tag as the given formatter prints it, or null if the tag can't be found.
+        /// </summary>
+        public string GetStringValue(int tagId, IChipDataElementFormatter formatter)
+        {
+            ChipDataElement element = FindByTagId(tagId);
+            if (element == null)
+                return null;
+            return formatter.GetStringValue(element);
         }
 
         /// <summary>

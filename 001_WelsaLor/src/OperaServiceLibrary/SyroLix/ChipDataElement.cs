@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using MsrLib;
 
 namespace OperaServiceLibrary.SyroLix
 {
@@ -338,6 +339,24 @@ namespace OperaServiceLibrary.SyroLix
                 }
                 return ms.ToArray();
             }
+        }
+
+        /// <summary>
+        /// This element alone in TLV form, as SerializeTo writes it.
+        /// </summary>
+        public byte[] SerializeTLV()
+        {
+            var ms = new MemoryStream();
+            SerializeTo(ms);
+            return ms.ToArray();
+        }
+
+        /// <summary>
+        /// The same value under another tag; the value array is shared.
+        /// </summary>
+        public ChipDataElement CloneWithNewTagId(int tagId)
+        {
+            return new ChipDataElement(tagId, _value);
         }
 
         internal static ChipDataElement DeserializeFrom(Stream s)
