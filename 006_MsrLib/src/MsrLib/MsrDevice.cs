@@ -88,10 +88,10 @@ namespace MsrLib
         FormButton = 1282,            // 0x502
         KeyExchangeFailed = 1538,
 
-        PaymentCardRead = 1026,
-        ProcessChip = 1027,
-        RequestKeyExchange = 1028,
-        SigCap = 1029,
+        PaymentCardRead = CardRead,
+        ProcessChip = Authorize,
+        RequestKeyExchange = KeyExchange,
+        SigCap = SignatureData,
         UserInterfaceMenuInput = 1283,
         UserInterfaceUserCancelled = 1284,
         PaymentEnded = 1539,
