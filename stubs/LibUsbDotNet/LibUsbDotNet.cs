@@ -19,11 +19,50 @@ namespace LibUsbDotNet
 		{
 			get { return new UsbRegDeviceList(); }
 		}
+
+		public abstract UsbRegistry UsbRegistryInfo { get; }
+		public abstract string DevicePath { get; }
+		public abstract UsbEndpointReader OpenEndpointReader(ReadEndpointID readEndpointID);
+		public abstract UsbEndpointWriter OpenEndpointWriter(WriteEndpointID writeEndpointID);
+		public abstract bool Close();
+	}
+
+	internal abstract class UsbEndpointBase
+	{
+		public abstract UsbEndpointInfo EndpointInfo { get; }
+		public abstract bool Flush();
+	}
+
+	internal abstract class UsbEndpointReader : UsbEndpointBase
+	{
+		public abstract ErrorCode Read(byte[] buffer, int offset, int count, int timeout, out int transferLength);
+	}
+
+	internal abstract class UsbEndpointWriter : UsbEndpointBase
+	{
+		public abstract ErrorCode Write(byte[] buffer, int offset, int count, int timeout, out int transferLength);
 	}
 }
 
 namespace LibUsbDotNet.Main
 {
+	internal enum ErrorCode
+	{
+		None = 0,
+		IoTimedOut = -7,
+		DeviceNotFound = -4
+	}
+
+	internal sealed class UsbEndpointInfo
+	{
+		public UsbEndpointDescriptor Descriptor { get; set; }
+	}
+
+	internal sealed class UsbEndpointDescriptor
+	{
+		public short MaxPacketSize { get; set; }
+	}
+
 	internal sealed class UsbSymbolicName
 	{
 	}

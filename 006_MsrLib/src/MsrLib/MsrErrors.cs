@@ -7,5 +7,11 @@ namespace MsrLib
         /// while it stays unchanged.
         /// </summary>
         public const int MsrDeviceNotAttached = 0x20000001;
+
+        /// <summary>
+        /// Win32 codes the drivers keep as their last error: no reply in time, and no ACK.
+        /// </summary>
+        public const int DeviceTimedOut = 258;
+        public const int WriteFailed = 31;
     }
 }

@@ -5,6 +5,7 @@ using MsrLib.Logging;
 using System.Collections;
 using System.Text;
 using System.Threading;
+using ObviRia;
 
 namespace MsrLib
 {
@@ -1028,27 +1029,11 @@ namespace MsrLib
     #endregion
 
     /// <summary>
-    /// The driver factories, by type name; the last one registered is asked first. A factory whose
-    /// code is not in this assembly is skipped.
-    /// </summary>
-    private static readonly string[] DriverFactoryTypeNames =
-    {
-      "ObviRia.RbaMsrDeviceFactory",
-      "ObviRia.CpxMsrDeviceFactory",
-      "FpeLib.FpeMsrDeviceFactory",
-    };
-
-    /// <summary>
     /// Initializes this kernel instance: registers the driver factories.
     /// </summary>
     public void Initialize()
     {
-      foreach (string name in DriverFactoryTypeNames)
-      {
-        Type t = typeof(MsrLibKernelImpl).Assembly.GetType(name, false);
-        if (t != null)
-          RegisterMsrDeviceFactory((IMsrDeviceFactory)Activator.CreateInstance(t, this));
-      }
+      RegisterMsrDeviceFactory(new RbaMsrDeviceFactory(this));
     }
 
     /// <summary>

@@ -5,7 +5,7 @@ namespace MsrLib
 {
 	/// <summary>
 	/// Card data (tracks, PAN, PIN blocks) kept as ASCII bytes rather than a string, so it can be
-	/// wiped with Clear or Dispose. A cast from byte[] takes the array itself; a cast to byte[]
+	/// wiped with Clear or Dispose. A byte[] converts to it taking the array itself; a cast to byte[]
 	/// gives a copy.
 	/// </summary>
 	[Serializable]
@@ -25,7 +25,7 @@ namespace MsrLib
 			return new SecretString(data);
 		}
 
-		public static explicit operator SecretString(byte[] data)
+		public static implicit operator SecretString(byte[] data)
 		{
 			return data == null ? null : new SecretString(data);
 		}

@@ -278,6 +278,8 @@ namespace MsrLib
     {
         event EventHandler Disconnected;
 
+        string DevicePath { get; }
+
         int PreferredReceiveBufferLength { get; }
 
         int Read(byte[] buffer, int offset, int count);

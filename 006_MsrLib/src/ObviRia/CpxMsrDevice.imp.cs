@@ -6,17 +6,6 @@ using ObviRia;
 using SimpleMsrLib;
 
 namespace ObviRia {
-    /// <summary>
-    /// Codes start at 2 and Unknown is -1, so the default value of zero matches no member.
-    /// </summary>
-    internal enum RbaChipMessageType {
-        Unknown = -1,
-        TransPrep = 0x02,
-        AuthReq = 0x03,
-        AuthRsp = 0x04,
-        Confirm = 0x05
-    }
-
     ////////////////////////////////////////////////
     //
     //  CpxScriptCommandDelegate DELEGATE

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 
 namespace ObviRia
 {

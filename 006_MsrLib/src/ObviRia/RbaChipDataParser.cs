@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Globalization;
 
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using ObviRia;
 using MsrLib.Logging;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using MsrLib.Logging;
 using MsrLib.Rba;
 
@@ -100,6 +101,58 @@ namespace ObviRia
                 appid = null;
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Replies to 60./61./29. carry a status digit right after the id ('2' = success, the
+        /// WriteConfigResult codes). A 61. reply then repeats group and index, each ended by GS,
+        /// before the value; a 29. reply repeats '0' and the 6-digit variable id before the value.
+        /// A failed read still matches its request, with a null value.
+        /// </summary>
+        static bool TryParseWriteConfigResponse(string message, out WriteConfigResult result)
+        {
+            result = WriteConfigResult.Unspecified;
+            if (!message.StartsWith("60.", StringComparison.Ordinal))
+            {
+                return false;
+            }
+
+            if (message.Length > 3 && char.IsDigit(message[3]))
+            {
+                result = (WriteConfigResult)(message[3] - '0');
+            }
+            return true;
+        }
+
+        static bool TryParseReadConfigResponse(string message, out string value)
+        {
+            value = null;
+            if (!message.StartsWith("61.", StringComparison.Ordinal))
+            {
+                return false;
+            }
+
+            string[] parts = message.Substring(3).Split(GS_array, 3);
+            if (parts.Length == 3 && parts[0].Length > 0 && parts[0][0] == '2')
+            {
+                value = parts[2];
+            }
+            return true;
+        }
+
+        static bool TryParseReadVariableResponse(string message, out string value)
+        {
+            value = null;
+            if (!message.StartsWith("29.", StringComparison.Ordinal))
+            {
+                return false;
+            }
+
+            if (message.Length >= 11 && message[3] == '2')
+            {
+                value = message.Substring(11);
+            }
+            return true;
         }
 
         string[] GetApplicationId(int timeout)
@@ -241,6 +294,11 @@ namespace ObviRia
             return SendMessage(sb.ToString());
         }
 
+        static bool StartsWith(string s, string prefix)
+        {
+            return s.StartsWith(prefix, StringComparison.Ordinal);
+        }
+
         static bool Is34Response(string msg)
         {
             return msg.StartsWith("34.", StringComparison.Ordinal);
@@ -283,7 +341,7 @@ namespace ObviRia
 
                 if (!succeed)
                 {
-                    if ((LastError != MsrError.DeviceTimedOut) && (LastError != MsrError.WriteFailed))
+                    if ((LastError != MsrErrors.DeviceTimedOut) && (LastError != MsrErrors.WriteFailed))
                     {
                         break;
                     }

@@ -9,6 +9,7 @@ using System.Xml.Serialization;
 using InTheHand.Net;
 using InTheHand.Net.Sockets;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using MsrLib.Logging;
 
 namespace ObviRia

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Text;
 using System.Globalization;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using MsrLib.Rba;
 using MsrLib.Logging;
 using System.Collections.Generic;

@@ -904,7 +904,7 @@ namespace ObviRia
                 case PostTransactionBehavior.WaitForReset:
                     log.LogMessage(MsrLogLevel.Debug3, "PostTransactionBehavior is {0}, immediately going to idle state",
                        this.rbacfg_PostTransactionBehavior);
-                    GotoIdleState(isAlreadyReset: false); // eject chip and similar may not have been a full device reset
+                    GotoIdleState(false); // eject chip and similar may not have been a full device reset
                     return true;
                 case PostTransactionBehavior.Reset:
                     return false; // Reset the device to transition to the idle state (see HandleSigCapResponse())

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using MsrLib;
 using MsrLib.Logging;
 using MsrLib.Rba;
-using MsrLib.Utility;
+using CommBytes = WelsaLor.Utilities.AsciiChar;
 using Microsoft.Win32;
 
 namespace ObviRia
@@ -326,6 +326,46 @@ namespace ObviRia
                 PostAsyncEvent(evt);
             }
             
+            /// <summary>
+            /// The 25. reply: character 3 is the status, '0' accepted and '1' declined; the
+            /// button pressed follows.
+            /// </summary>
+            public void ProcessTcResponse(string message)
+            {
+                _isRunning = false;
+
+                MsrOperationEventFields evt = new MsrOperationEventFields();
+                evt.NotificationType = MsrEventNotificationType.OneWay;
+                evt.OperationComplete = true;
+                char c = message[3];
+                switch (c)
+                {
+                    case '0':
+                        evt.EventType = MsrEventType.UserInput;
+                        evt.Result = MsrOperationResult.Success;
+                        evt.InputData = message.Substring(4);
+                        break;
+
+                    case '1':
+                        evt.EventType = MsrEventType.OperationFailed;
+                        evt.Result = MsrOperationResult.UserCancel;
+                        break;
+
+                    case '9':
+                        evt.EventType = MsrEventType.OperationFailed;
+                        evt.Result = MsrOperationResult.DeviceBusy;
+                        break;
+
+                    default:
+                        evt.EventType = MsrEventType.OperationFailed;
+                        evt.Result = MsrOperationResult.UnknownError;
+                        evt.ErrorMessage = "Unknown status " + c;
+                        break;
+                }
+
+                PostAsyncEvent(evt);
+            }
+
             public void ProcessInputResponse(string message)
             {
                 _isRunning = false;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using MsrLib.Rba;
 
 namespace ObviRia
@@ -619,6 +620,14 @@ namespace ObviRia
         /// The kernel setting "emvOnlinePinAsDebit", when present, overrides the terminal's
         /// configuration.
         /// </summary>
+        /// <summary>
+        /// The kernel setting "noautop2pe" keeps the lane from switching P2PE on by itself.
+        /// </summary>
+        bool ShouldSuppressAutoP2PE()
+        {
+            return MsrLibConfig.GetBoolSetting(_kernel, "noautop2pe", false);
+        }
+
         bool ShouldTreatOnlinePinAsDebit()
         {
             bool? setting = MsrLibConfig.GetBoolSetting(_kernel, "emvOnlinePinAsDebit");
@@ -1012,6 +1021,8 @@ namespace ObviRia
 
         const char FS = '\u001C';
         const char GS = '\u001D';
+        const char CR = '\r';
+        const char BS = '\b';
         const string GS_string = "\u001D";
 
         const char NO_FORCED_CARD_TYPE = '9';

@@ -32,7 +32,7 @@ namespace ObviRia {
 
             // This ID is claimed as RBA only when the other factory's check for this kernel
             // returns true.
-            if (VidPid(0x079b, 0x28) == VidPid(vid, pid) && CpxMsrDeviceFactory.Treat079B0028AsRba(_kernel))
+            if (VidPid(0x079b, 0x28) == VidPid(vid, pid) && MsrLib.MsrLibConfig.GetBoolSetting(_kernel, "usb079B0028_is_rba", false))
                 return true;
 
             return false;

@@ -67,5 +67,14 @@ namespace ObviRia
             "ebtfood",
             "gc"
         };
+
+        /// <summary>
+        /// Prompt texts put over the terminal's own prompts at a step of the transaction.
+        /// </summary>
+        static class PromptTiming
+        {
+            // Shown at the insert prompt (311) once chip has failed and the card must be swiped.
+            public const string EmvInsert = "Please swipe card";
+        }
     }
 }

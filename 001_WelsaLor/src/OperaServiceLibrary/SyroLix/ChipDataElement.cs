@@ -182,9 +182,9 @@ namespace OperaServiceLibrary.SyroLix
             }
         }
 
-        public ChipTagInfo GetTagInfo(bool synth)
+        public ChipTagInfo GetTagInfo(bool throwOnError)
         {
-            return ChipTags.GetTagInfo(this.TagId, synth);
+            return ChipTags.GetTagInfo(this.TagId, throwOnError);
         }
 
         public string PrintableValue
@@ -208,7 +208,7 @@ namespace OperaServiceLibrary.SyroLix
                 if (info == null || info.Formatter == null)
                     throw new NotSupportedException("Do not know how to convert tag ID " + TagIdString + " value to text!");
 
-                // Unlike PrintableValue this passes synth false and throws when there is no
+                // Unlike PrintableValue this passes false and throws when there is no
                 // formatter, not falling back to a hex dump.
                 return _stringValue = info.Formatter.GetStringValue(this);
             }
