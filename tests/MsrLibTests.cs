@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("MsrLibKernel")]
     public class MsrLibTests
     {
         class TestLane : MsrDeviceLane

@@ -227,7 +227,9 @@ namespace MsrLib
 
         public virtual IMsrCardReadOperation OpenCardReadOperation(CardReadOptions options)
         {
-            throw new NotSupportedException("Card read operations are not supported by this device");
+            MsrDeviceCardReadOperation op = new MsrDeviceCardReadOperation(options, this);
+            SetCurrentOperation(op);
+            return op;
         }
 
         public virtual IMsrUserInputOperation OpenUserInputOperation(UserInputOptions options)

@@ -55,8 +55,23 @@ namespace MsrLib
             }
         }
 
+        /// <summary>
+        /// The host's answer is recorded in the payment state before the driver acts on it; the
+        /// payment-complete event is reported from it.
+        /// </summary>
         public virtual void ProcessAuthResponse(HostResponseData hrd)
         {
+            bool approved = hrd.Decision == "ACCEPT";
+            if (hrd.Offline)
+            {
+                _paymentState.HostAuthorizationStatus = HostAuthorizationStatus.Offline;
+                _paymentState.AuthorizationStatus = approved ? AuthorizationStatus.OfflineApproval : AuthorizationStatus.OfflineDecline;
+            }
+            else
+            {
+                _paymentState.HostAuthorizationStatus = approved ? HostAuthorizationStatus.OnlineApproval : HostAuthorizationStatus.OnlineDecline;
+                _paymentState.AuthorizationStatus = approved ? AuthorizationStatus.OnlineApproval : AuthorizationStatus.OnlineDecline;
+            }
             HostResponseStatus status = Driver.ProcessHostResponse(hrd);
             if (status < 0)
             {

@@ -1,0 +1,347 @@
+// Stands in for an RBA PIN pad terminal on the network: a plain loopback TCP listener (the host
+// connects out to it) that speaks the RBA framing, STX payload ETX LRC with ACK/NAK, and answers
+// the driver's messages by their id:
+//  - attach: 00. (offline), 11. status, 07. unit data, 08. health, 22. application id, 01. online;
+//  - 04. payment type is echoed;
+//  - 28. sets and 29. reads a variable, 60. writes and 61. reads a config setting (reply status
+//    '2' = success, '3' = unknown id), from the small tables below;
+//  - 10. hard reset is answered with a 10. reset message when config 0007/0009 is "1";
+//  - 87. card read: a swipe, "23.0M<track 1>FS<track 2>", with tracks built from the card number;
+//  - 13. amount: the same swipe as a 50. authorization request for that amount; the host's 50.
+//    approval or decline is kept in LastAuthorizationReply;
+//  - 20. signature: "20.0", with a short stroke in the signature variables 000712/000700;
+//  - every other message is only ACKed.
+// It serves one connection at a time and keeps no state between runs.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace RbaTerminal
+{
+	public sealed class Terminal
+	{
+		const byte STX = 0x02, ETX = 0x03, ACK = 0x06, NAK = 0x15;
+		const char FS = '\x1C', GS = '\x1D';
+		const string SerialNumber = "80000001";
+
+		static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+
+		readonly string _cardNumber;
+		readonly TcpListener _listener;
+		readonly Dictionary<string, string> _config = new Dictionary<string, string>();
+		readonly Dictionary<string, string> _variables = new Dictionary<string, string>();
+		readonly AutoResetEvent _ackOrNak = new AutoResetEvent(false);
+		Thread _acceptThread;
+		NetworkStream _stream;
+		bool _acked;
+		int _transactionNumber;
+
+		public Terminal(int port, string cardNumber)
+		{
+			_cardNumber = cardNumber;
+			_listener = new TcpListener(IPAddress.Loopback, port);
+
+			// Config group/index: save state on 20.x, auth complete timer, on-demand mode,
+			// post-transaction behavior (1: back to idle by itself), spin the BIN, kludges,
+			// key id, contactless, country, EMV, card type map, PIN/AID lists, 23.x reply format,
+			// reset message.
+			string[] config = {
+				"0009", "0006", "1", "0007", "0022", "25", "0007", "0015", "0",
+				"0007", "00023", "1", "0005", "0002", "0", "0014", "0003", "0",
+				"0091", "0015", "0", "0008", "0001", "0", "0007", "0044", "0",
+				"0019", "0001", "0", "0014", "0004", "", "0014", "0005", "",
+				"0014", "0006", "", "0014", "0007", "", "0013", "0014", "0", "0007", "0009", "0" };
+			for (int i = 0; i < config.Length; i += 3)
+				_config[config[i] + GS + config[i + 1]] = config[i + 2];
+
+			// Variables: key status (no keys), encryption status of 23.x and 50.x reads (0: clear
+			// tracks), payment type (B: credit), cash back cents.
+			_variables["000810"] = "";
+			_variables["000395"] = "0";
+			_variables["000414"] = "0";
+			_variables["000404"] = "B";
+			_variables["000305"] = "0";
+		}
+
+		public int Port
+		{
+			get { return ((IPEndPoint)_listener.LocalEndpoint).Port; }
+		}
+
+		/// <summary>
+		/// The host's last 50. message: "50." serial, '0', transaction number, "AP" or "ER", ...
+		/// </summary>
+		public string LastAuthorizationReply { get; private set; }
+
+		public void Start()
+		{
+			_listener.Start();
+			_acceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "RbaTerminal" };
+			_acceptThread.Start();
+		}
+
+		public void Stop()
+		{
+			_listener.Stop();
+			NetworkStream stream = _stream;
+			if (stream != null)
+				stream.Close();
+		}
+
+		void AcceptLoop()
+		{
+			try
+			{
+				while (true)
+				{
+					using (TcpClient client = _listener.AcceptTcpClient())
+					{
+						_stream = client.GetStream();
+						Serve(_stream);
+						_stream = null;
+					}
+				}
+			}
+			catch (SocketException)
+			{
+				// the listener was stopped (Mono throws InvalidOperationException for it)
+			}
+			catch (ObjectDisposedException)
+			{
+			}
+			catch (InvalidOperationException)
+			{
+			}
+		}
+
+		/// <summary>
+		/// Reads frames and ACK/NAK bytes; each good frame is ACKed and answered on a worker, so
+		/// the reader stays free to see the host's ACKs of the answers.
+		/// </summary>
+		void Serve(NetworkStream stream)
+		{
+			BlockingCollection<string> received = new BlockingCollection<string>();
+			Thread worker = new Thread(() =>
+			{
+				foreach (string message in received.GetConsumingEnumerable())
+					Answer(message);
+			}) { IsBackground = true };
+			worker.Start();
+
+			List<byte> frame = null;
+			byte lrc = 0;
+			bool waitLrc = false;
+			try
+			{
+				int b;
+				while ((b = stream.ReadByte()) >= 0)
+				{
+					if (waitLrc)
+					{
+						waitLrc = false;
+						bool good = (byte)(lrc ^ b) == 0;
+						stream.WriteByte(good ? ACK : NAK);
+						if (good)
+							received.Add(Latin1.GetString(frame.ToArray()));
+						frame = null;
+					}
+					else if (frame == null)
+					{
+						if (b == ACK || b == NAK)
+						{
+							_acked = b == ACK;
+							_ackOrNak.Set();
+						}
+						else if (b == STX)
+						{
+							frame = new List<byte>();
+							lrc = 0;
+						}
+					}
+					else
+					{
+						lrc ^= (byte)b;
+						if (b == ETX)
+							waitLrc = true;
+						else
+							frame.Add((byte)b);
+					}
+				}
+			}
+			catch (IOException)
+			{
+			}
+			catch (ObjectDisposedException)
+			{
+			}
+			received.CompleteAdding();
+			worker.Join();
+		}
+
+		/// <summary>
+		/// Sends one frame and waits for its ACK; a NAK or no answer in 2 s sends it again, three
+		/// tries in all.
+		/// </summary>
+		void Send(string message)
+		{
+			byte[] payload = Latin1.GetBytes(message);
+			byte[] frame = new byte[payload.Length + 3];
+			frame[0] = STX;
+			payload.CopyTo(frame, 1);
+			byte lrc = ETX;
+			foreach (byte b in payload)
+				lrc ^= b;
+			frame[payload.Length + 1] = ETX;
+			frame[payload.Length + 2] = lrc;
+			for (int tries = 0; tries < 3; tries++)
+			{
+				_ackOrNak.Reset();
+				try
+				{
+					_stream.Write(frame, 0, frame.Length);
+				}
+				catch (Exception)
+				{
+					return;
+				}
+				if (_ackOrNak.WaitOne(2000) && _acked)
+					return;
+			}
+		}
+
+		void Answer(string message)
+		{
+			int dot = message.IndexOf('.');
+			string id = dot < 0 ? message : message.Substring(0, dot);
+			string body = dot < 0 ? "" : message.Substring(dot + 1);
+			switch (id)
+			{
+				case "01":
+				case "04":
+					Send(message);
+					break;
+				case "07":
+					Send("07." + string.Join(FS.ToString(), "STANDIN", "SIM100", SerialNumber, "16384", "65536", "0100",
+						"0200", "0300", "1800", "0400", "0500", "100", "0", SerialNumber));
+					break;
+				case "08":
+					Send("08." + string.Join(FS.ToString(), "0", "0", "0", "0", "0", "1", "SIM100", SerialNumber, "0300",
+						"1800", "0200", "0100", "0400", "0500", "16384", "65536", "010120", "0", "PEN_OK", "RBA_SIM",
+						"STANDIN", "0100"));
+					break;
+				case "10":
+					if (GetConfig("0007" + GS + "0009") == "1")
+						Send("10.");
+					break;
+				case "11":
+					Send("11.00");
+					break;
+				case "13":
+					Send(AuthorizationRequest(body));
+					break;
+				case "20":
+					_variables["000712"] = "1";
+					_variables["000700"] = EncodeStroke(10, 10, 40, 30, 80, 20);
+					Send("20.0");
+					break;
+				case "22":
+					Send("22.RBA_SIM" + FS + "1800");
+					break;
+				case "28":
+					// 28.[9|1]0<6-digit id><value>
+					if (body.Length >= 8)
+						_variables[body.Substring(2, 6)] = body.Substring(8);
+					break;
+				case "29":
+					ReadVariable(body.Length >= 8 ? body.Substring(2, 6) : body);
+					break;
+				case "50":
+					LastAuthorizationReply = message;
+					break;
+				case "60":
+					string[] write = body.Split(new char[] { GS }, 3);
+					if (write.Length == 3)
+						_config[write[0] + GS + write[1]] = write[2];
+					Send("60." + (write.Length == 3 ? "2" : "5"));
+					break;
+				case "61":
+					string[] read = body.Split(GS);
+					string value = GetConfig(body);
+					Send("61." + (value == null ? "3" : "2") + read[0] + GS + (read.Length > 1 ? read[1] : "") + GS + value);
+					break;
+				case "87":
+					Swipe();
+					Send("23.0M" + _variables["000406"] + FS + _variables["000407"]);
+					break;
+			}
+		}
+
+		/// <summary>
+		/// Group 11 holds the card type entries: 26 characters, the last one ('0') meaning no
+		/// signature prompt after the authorization.
+		/// </summary>
+		string GetConfig(string key)
+		{
+			string value;
+			if (_config.TryGetValue(key, out value))
+				return value;
+			return key.StartsWith("11" + GS) ? new string('0', 26) : null;
+		}
+
+		void ReadVariable(string id)
+		{
+			string value;
+			bool known = _variables.TryGetValue(id, out value);
+			Send("29." + (known ? "2" : "3") + "0" + id + value);
+		}
+
+		/// <summary>
+		/// The card's tracks as a swipe leaves them in variables 000406/000407: expiry December
+		/// three years on, service code 101.
+		/// </summary>
+		void Swipe()
+		{
+			string expiry = ((DateTime.Now.Year + 3) % 100).ToString("00") + "12";
+			_variables["000406"] = "B" + _cardNumber + "^STANDIN/TEST CARD^" + expiry + "101" + "0000000000";
+			_variables["000407"] = _cardNumber + "=" + expiry + "101" + "0000000000";
+		}
+
+		/// <summary>
+		/// The 50. request: 43 characters the driver does not read, the serial number at 46, '0',
+		/// the transaction number at 55, '0', entry mode 'B' (swiped) at 60, then the fields
+		/// track 2, PIN data (none) and the amount in cents.
+		/// </summary>
+		string AuthorizationRequest(string cents)
+		{
+			Swipe();
+			_transactionNumber = (_transactionNumber + 1) % 10000;
+			return "50." + new string('0', 43) + SerialNumber + "0" + _transactionNumber.ToString("0000") + "0" + "B"
+				+ _variables["000407"] + FS + FS + int.Parse(cents, CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>
+		/// One pen stroke in the signature encoding: a segment start ('`'), the first point as
+		/// three characters (x bits 3-8, y bits 3-8, x and y bits 0-2), each later point as a
+		/// 9-bit two's-complement step, then pen up ('p'). Points stay below 512.
+		/// </summary>
+		static string EncodeStroke(params int[] xy)
+		{
+			StringBuilder sb = new StringBuilder("`");
+			int px = 0, py = 0;
+			for (int i = 0; i < xy.Length; i += 2)
+			{
+				int x = (xy[i] - px) & 0x1FF, y = (xy[i + 1] - py) & 0x1FF;
+				sb.Append((char)(32 + (x >> 3))).Append((char)(32 + (y >> 3))).Append((char)(32 + (((x & 7) << 3) | (y & 7))));
+				px = xy[i];
+				py = xy[i + 1];
+			}
+			return sb.Append('p').ToString();
+		}
+	}
+}
