@@ -28,5 +28,24 @@ namespace WelsaLor.Utilities
         return stringWriter.ToString();
       }
     }
+
+    /// <summary>
+    /// The inner XML of the first element of that name, or "" when there is none.
+    /// </summary>
+    public string InnerXml(string elementName)
+    {
+      XmlNode node = GetElementsByTagName(elementName).Item(0);
+      return node == null ? "" : node.InnerXml;
+    }
+
+    /// <summary>
+    /// Plain text as it stands inside an element, with the XML special characters escaped.
+    /// </summary>
+    public static string GetInnerXml(string text)
+    {
+      XmlElement element = new XmlDocument().CreateElement("text");
+      element.InnerText = text;
+      return element.InnerXml;
+    }
   }
 }
