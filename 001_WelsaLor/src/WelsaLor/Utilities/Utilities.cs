@@ -28,7 +28,7 @@ namespace WelsaLor.Utilities
 		GenericError = 3012,
 	}
 
-	public enum ArgType { Option, OptionWithArg, OptionHelp, PositionalOption };
+	public enum ArgType { Option, OptionWithArg, OptionHelp, PositionalOption, Onoff };
 
 	/// <summary>
 	/// The members match the ASCII control codes 0 to 31 by value, so a cast to byte gives the wire
