@@ -117,7 +117,7 @@ namespace OperaServiceLibrary
                     logger = logger, ListenAddress = listenAddress,
                     port = ConfigurationManagerEx.GetIntSetting("xmlPort", 0),
                     Post = new HttpPost(Post), RequestHandler = this, headerFields = headerFields, entryTitle = "XmlTransaction",
-                    protocol = Protocol.Xml
+                    protocol = Protocol.Http
                 },
                 new TcpListenerService()
                 {
@@ -125,35 +125,35 @@ namespace OperaServiceLibrary
                     port = ConfigurationManagerEx.GetIntSetting("sslXmlPort", 0),
                     Post = new HttpPost(Post), RequestHandler = this, headerFields = headerFields, entryTitle = "SslXmlTransaction",
                     sslCertificateThumbprint = ConfigurationManagerEx.GetStringSetting("sslCertificateThumbprint", ""),
-                    protocol = Protocol.SslXml
+                    protocol = Protocol.SslHttp
                 },
                 new TcpListenerService()
                 {
                     logger=logger, ListenAddress = listenAddress,
                     port = ConfigurationManagerEx.GetIntSetting("nvpPort", 0),
                     Post = new HttpPost(Post), RequestHandler = this, headerFields = headerFields, entryTitle = "NvpTransaction",
-                    protocol = Protocol.Nvp
+                    protocol = Protocol.NvPairs
                 },
                 new TcpListenerService()
                 {
                     logger = logger, ListenAddress = listenAddress,
                     port = ConfigurationManagerEx.GetIntSetting("islPort", 0),
                     Post = new HttpPost(Post), RequestHandler = this, headerFields = headerFields, entryTitle = "IslTransaction",
-                    protocol = Protocol.Isl
+                    protocol = Protocol.Simphony
                 },
                 new TcpListenerService()
                 {
                     logger = logger, ListenAddress = listenAddress,
                     port = ConfigurationManagerEx.GetIntSetting("clientPort", 0),
                     Post = new HttpPost(Post), RequestHandler = this, headerFields = headerFields, entryTitle = "ClientConnection",
-                    protocol = Protocol.ClientConnection
+                    protocol = Protocol.SynolixConn
                 },
                 new PosiTouch.TCPPositouchListener()
                 {
                     logger = logger, ListenAddress = listenAddress,
                     port = ConfigurationManagerEx.GetIntSetting("positouchPort", 0),
                     Post = new HttpPost(Post), RequestHandler = this, headerFields = headerFields, entryTitle = "PosiTouch",
-                    protocol = Protocol.PositouchListener
+                    protocol = Protocol.PosiTouch
                 },
             };
 
