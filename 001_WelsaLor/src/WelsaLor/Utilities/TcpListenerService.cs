@@ -88,6 +88,7 @@ namespace WelsaLor.Utilities
                 if (context.Stream == null) context.socket.Close();
             }
             if (protocol != Protocol.SynolixConn) context.Close();
+            RequestHandler.RequestEnding(context);
         }
 
         private void DoSynolix(HttpRequestContext context)
