@@ -86,13 +86,13 @@ namespace WelsaLor
 			byte[] buf = _vliBuffer;
 
 			int i = buf.Length - 1;
-			while (value >= 0x80 && i >= 0)
+			buf[i] = (byte)(value & 0x7F);
+			value >>= 7;
+			while (value > 0 && i > 0)
 			{
-				buf[i] = (byte)(0x80 | (value & 0x7F));
+				buf[--i] = (byte)(0x80 | (value & 0x7F));
 				value >>= 7;
-				--i;
 			}
-			buf[i] = (byte)value;
 
 			// Writes only the part of the scratch buffer that was used. The shared buffer means
 			// calls must not overlap.

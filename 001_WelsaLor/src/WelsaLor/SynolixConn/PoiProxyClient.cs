@@ -133,7 +133,7 @@ namespace WelsaLor.SynolixConn
 				ret = (ret << 7) | (b & 0x7F);
 				b = br.ReadByte();
 			}
-			ret |= b;
+			ret = (ret << 7) | b;
 			return ret;
 		}
 
