@@ -29,7 +29,7 @@ namespace WelsaLor
 			catch { }
 		}
 
-		public static SingleEventOperationResult RunSingleEventOperation(IMsrOperation op, CancellationToken cancelToken, int timeout)
+		public static SingleEventOperationResult RunSingleEventOperation(this IMsrOperation op, CancellationToken cancelToken, int timeout)
 		{
 			// Disposing the registration when the method returns stops a later cancel from
 			// aborting an operation that has already finished.

@@ -2819,10 +2819,10 @@ namespace WelsaLor
             _transState.ProductVersion = _prodVersion;
             _proc.ReverseAuthorization( _transState, _e );
             String requestId = req.RequestId;
-            base.Logger.LogMessage(MsrLogLevel.Low, "Voided Transaction for requestID" + Scrubber.Scrub(requestId,4,4));
+            base.Logger.LogMessage(MsrLogLevel.Low, "Voided Transaction for requestID" + Logging.Scrubber.Scrub(requestId,4,4));
             response.ApprovalCode = _transState.ApprovalCode;
             response.ApprovedAmount = _transState.ApprovedAmount;
-            response.RequestId = Scrubber.Scrub(_transState.RequestID, 4, 4);
+            response.RequestId = Logging.Scrubber.Scrub(_transState.RequestID, 4, 4);
             return response;
         }
 
