@@ -600,7 +600,14 @@ namespace Atlas.Http
             }
             else
             {
-               this._request.QueryString = System.Web.HttpUtility.ParseQueryString(this._uri_query);
+               // Parsed here: System.Web's parser swaps Mono's configuration system for the web one.
+               this._request.QueryString = new NameValueCollection();
+               foreach (string pair in this._uri_query.Split('&'))
+               {
+                  int eq = pair.IndexOf('=');
+                  this._request.QueryString.Add(Uri.UnescapeDataString((eq < 0 ? pair : pair.Substring(0, eq)).Replace('+', ' ')),
+                     eq < 0 ? null : Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' ')));
+               }
             }
 
             this._request.Url = new Uri(url);

@@ -70,7 +70,9 @@ namespace WelsaLor.Utilities
 
     private void EntryPoint()
     {
-      while (!terminating)
+      // The batch taken once terminating is set is the last, so nothing queued before shutdown is lost.
+      bool last = false;
+      while (!last)
       {
         lock (theQueue)
         {
@@ -79,6 +81,7 @@ namespace WelsaLor.Utilities
           // Moving everything into myQueue lets ProcessWorkItem run outside the lock.
           while (theQueue.Count > 0)
             myQueue.Enqueue(theQueue.Dequeue());
+          last = terminating;
         }
         while (myQueue.Count > 0)
           ProcessWorkItem(myQueue.Dequeue());
