@@ -41,7 +41,7 @@ namespace WelsaLor
 					// we dont' want to stomp a transaction with an incomplete result, but typically the server sends back a 
 					// PassThruIncompleteResult and also a PassThruError. The later (error) is typically what we want to show clients
 					// in the UI, so we only set this once. (But not only for success, because UI needs to know the real error too.)
-					if (result.Event == null || e.EventType != eMsrEventType.PassThruIncompleteResult) result.Event = e;
+					if (result.Event == null || e.EventType != MsrEventType.PassThruIncompleteResult) result.Event = e;
 				};
 				// The handler is attached before Begin so that early events are not missed.
 				op.Begin();

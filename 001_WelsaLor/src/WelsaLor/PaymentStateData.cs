@@ -58,7 +58,7 @@ namespace WelsaLor
       // overwrite it.
       if (string.IsNullOrEmpty(this.MaskedCardNumber) && e.CardType != "gc")
       {
-        MsrLib.MsrPaymentUtil paymentUtil = new MsrLib.MsrPaymentUtil(op, (MsrLib.MsrEventArgs) e);
+        MsrLib.MsrPaymentUtil paymentUtil = new MsrLib.MsrPaymentUtil(op, e);
         this.MaskedCardNumber = paymentUtil.GetMaskedPan64();
         this.MaskedLast4Stars = paymentUtil.GetMaskedPan('*', 0, 4);
       }

@@ -97,6 +97,7 @@ namespace MsrLib
         PaymentEnded = 1539,
         FinalSWCA = 1540,
         FinalSWCD = 1541,
+        PassThruIncompleteResult = 1542,
     }
 
     /// <summary>
