@@ -32,7 +32,7 @@ namespace WelsaLor
     /// <summary>
     /// A device lane that runs payment transactions on an attached card reader.
     /// </summary>
-    public class SynolixLane : MsrDeviceLane, IPalUiControl
+    public partial class SynolixLane : MsrDeviceLane, IPalUiControl
     {
         /// <summary>
         /// Guards the lane for callers that use the Lock property; the methods below never take it.
@@ -66,12 +66,6 @@ namespace WelsaLor
         private int _deviceUpdateTime;
         private string _rebootNeededStartTime;
         private string _rebootNeededEndTime;
-        /// <summary>
-        /// Static and shared across lanes. ProcessAuthorizeRequest sets it true at the start of
-        /// every authorization and clears it only while a conversion offer is in progress. It stays
-        /// true if the offer data is incomplete.
-        /// </summary>
-        private static bool noDCCAtAll = false;
         private string _remoteUpdateFiles;
         /// <summary>
         /// Lock object for getBinRange and WriteRBAFilesSafe. Bin-range loading and device file
@@ -107,14 +101,6 @@ namespace WelsaLor
             }
         }
 
-        /// <summary>
-        /// Returns whether or not this POS is setup to use DCC at all
-        /// This is determined based upon whether it requests DCC information.
-        /// </summary>
-        public static bool NoDccAtAll()
-        {
-            return noDCCAtAll;
-        }
 
               
 

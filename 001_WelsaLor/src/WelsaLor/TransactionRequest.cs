@@ -268,6 +268,13 @@ namespace WelsaLor
         [FieldName("serialItems")]
         public string SerialItems { get; set; }
 
+        /// <summary>The line items, carried on the wire as the SerialItems XML string.</summary>
+        public Item[] Items
+        {
+            get { return Utilities.Serialize.Deserialize<Item[]>(SerialItems, false); }
+            set { SerialItems = Utilities.Serialize.SerializeToXml(value, false); }
+        }
+
         [FieldName("isToken")]
         public bool IsToken { get; set; }
 

@@ -19,5 +19,21 @@ namespace WelsaLor.Utilities
       IPAddress address = Dns.GetHostAddresses(Dns.GetHostName()).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
       return (address ?? IPAddress.Loopback).ToString();
     }
+
+    /// <summary>
+    /// Expiry date as MMYY from the gateway's year and month, e.g. year "27" and month "9" give "0927".
+    /// </summary>
+    public static string MakeExpiryDate(string year, string month)
+    {
+      return month == null ? null : month.PadLeft(2, '0') + year;
+    }
+
+    /// <summary>
+    /// Whether the gateway's network name is the Givex gift card network.
+    /// </summary>
+    public static bool IsGivexNetwork(string network)
+    {
+      return string.Equals(network, "Givex", System.StringComparison.OrdinalIgnoreCase);
+    }
   }
 }
