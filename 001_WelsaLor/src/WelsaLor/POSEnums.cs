@@ -101,6 +101,102 @@ namespace WelsaLor {
             Payment,
         /// <summary>Special Request</summary>
         Special,
+        /// <summary>Stored response of an earlier request, by its request id</summary>
+        [EnumValue("Query")]
+            Query = 32,
+        /// <summary>Store-and-forward status of an earlier request, by its request id</summary>
+        [EnumValue("ReplayStatusQuery")]
+            ReplayStatusQuery = 33,
+        /// <summary>Earlier request found by its merchant reference code</summary>
+        [EnumValue("AuthorizationReferenceCode")]
+            AuthorizationReferenceCode = 34,
+        /// <summary>User data of the requests matching a pattern</summary>
+        [EnumValue("CardLookup")]
+            CardLookup = 35,
+        /// <summary>Replay of the stored offline transactions</summary>
+        [EnumValue("ReplayOfflines")]
+            ReplayOfflines = 36,
+        /// <summary>Replay of the stored declines that need no more card data</summary>
+        [EnumValue("ReplayDeclines")]
+            ReplayDeclines = 37,
+        /// <summary>Replayed transaction that keeps its original request id</summary>
+        [EnumValue("ReplayWithDate")]
+            ReplayWithDate = 38,
+        /// <summary>Refund of a QR code payment</summary>
+        [EnumValue("SyroLixQRCodeRefund")]
+            SyroLixQRCodeRefund = 39,
+        /// <summary>Card number for a token</summary>
+        [EnumValue("BankCardDetokenize")]
+            BankCardDetokenize = 40,
+        /// <summary>Secondary request that follows a PosiTouch tip adjust</summary>
+        [EnumValue("Secondary")]
+            Secondary = 41,
+        /// <summary>AlphaPay follow-on account inquiry</summary>
+        [EnumValue("FollowonAlphaPayAccount_Inquire")]
+            FollowonAlphaPayAccount_Inquire = 42,
+        /// <summary>AlphaPay follow-on withdrawal from the store fund</summary>
+        [EnumValue("FollowonAlphaPayWithdrawFromStoreFund")]
+            FollowonAlphaPayWithdrawFromStoreFund = 43,
+        /// <summary>AlphaPay follow-on deposit to the store fund</summary>
+        [EnumValue("FollowonAlphaPayDepositToStoreFund")]
+            FollowonAlphaPayDepositToStoreFund = 44,
+        /// <summary>Stands for a request type that is not logged</summary>
+        [EnumValue("NOTSET")]
+            NOTSET = 45,
+        /// <summary>Authorization (same as Auth)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Authorize = Auth,
+        /// <summary>Authorization (same as Auth)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Authorization = Auth,
+        /// <summary>Authorization again of an earlier request (same as Auth)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Reauthorize = Auth,
+        /// <summary>Authorization of an open tab (same as Auth)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        OpenTabAuthorize = Auth,
+        /// <summary>Capture of an earlier request with its final amount (same as Capture)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Adjust = Capture,
+        /// <summary>Authorization and capture (same as Sale)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        AuthorizeCapture = Sale,
+        /// <summary>Authorization and capture (same as Sale)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        AuthorizationAndCapture = Sale,
+        /// <summary>Return (same as Refund)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Return = Refund,
+        /// <summary>Credit (same as Refund)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Credit = Refund,
+        /// <summary>Conditional refund (same as Refund)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        ConditionalRefund = Refund,
+        /// <summary>Void of an earlier request (same as Void)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        VoidRefund_Return = Void,
+        /// <summary>DCC rate for a card range (same as DccRateLookup)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        GetDCCData = DccRateLookup,
+        /// <summary>Token for a card number (same as CreateToken)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        BankCardTokenize = CreateToken,
+        /// <summary>Settlement (same as EodSettlement)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        VerifyAndClose = EodSettlement,
+        /// <summary>Device data of an earlier request (same as FreewayFollowup)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        UpdateDeviceData = FreewayFollowup,
+        /// <summary>Signature of an earlier request (same as FreewayFollowup)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        UpdateSignature = FreewayFollowup,
+        /// <summary>Earlier request found by its merchant reference code (same as AuthorizationReferenceCode)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Lookup = AuthorizationReferenceCode,
+        /// <summary>Earlier request found by its merchant reference code (same as AuthorizationReferenceCode)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        GetToken1114147 = AuthorizationReferenceCode,
     }
 
     /// <summary>Source of information for a payment method in use.</summary>
@@ -115,6 +211,12 @@ namespace WelsaLor {
         /// <summary>Data synthesized from something that looks like a request code</summary>
         [EnumValue("R")]
             RequestId,
+        /// <summary>Data read from a physical card (same as Card)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Swiped = Card,
+        /// <summary>Data of an earlier request or token (same as RequestId)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Token = RequestId,
     };
 
     /// <summary>Receipt Data Format designations -- used to select what merchant names and defaults
@@ -128,7 +230,16 @@ namespace WelsaLor {
         /// <summary>Standard US format</summary>
         us = 1,
         /// <summary>Standard Canadian format</summary>
-        gpehcan = 2
+        gpehcan = 2,
+        /// <summary>Legacy API not using ReceiptDataFormat arg (same as legacy)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        None = legacy,
+        /// <summary>Standard US format (same as us)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        US = us,
+        /// <summary>Standard Canadian format (same as gpehcan)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        GlobalEastCanada = gpehcan
     }
 
     /// <summary>Categorizes ingenico request types.</summary>
@@ -193,7 +304,12 @@ namespace WelsaLor {
             SaleMode,
         /// <summary>Invalid mode</summary>
         [EnumValue("N")]
-            None
+            None,
+        /// <summary>Capture only (same as CaptureOnly)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Capture = CaptureOnly,
+        /// <summary>Refund; a bit of its own, so it turns on neither auth nor capture</summary>
+            Refund = 8
     }
 
     /// <summary>Bits that can be passed as the RequestProperties field.</summary>
@@ -252,7 +368,35 @@ namespace WelsaLor {
             Deactivate = 110,
         /// <summary>Special Gift Card Payment</summary>
         [EnumValue("Y")]
-            Payment = 111
+            Payment = 111,
+
+        /// <summary>Standard Sale (same as Purchase)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Sale = Purchase,
+        /// <summary>Standard Return (same as Return)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Credit = Return,
+        /// <summary>Reversal; it and all after it are non-positive (same as _NegativeBase)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Tor = _NegativeBase,
+        /// <summary>Gift Card activation (same as Activate)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        GiftActivate = Activate,
+        /// <summary>Gift Card reload (same as Reload)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        GiftReload = Reload,
+        /// <summary>Gift Card issue (same as Issue)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        GiftIssue = Issue,
+        /// <summary>Gift Card cashout (same as Cashout)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        GiftCashout = Cashout,
+        /// <summary>Gift Card inquiry (same as Inquiry)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        GiftInquiry = Inquiry,
+        /// <summary>Special Gift Card Payment (same as Payment)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        IProcurePaymentCheck = Payment
     };
 
 }

@@ -97,6 +97,48 @@ namespace WelsaLor
         Payment = (int)POSRequestType.Payment | RefundRequest | NotAllowedOffline,
         /// <summary>For Freeway</summary>
         FreewayFollowup = FreewayRequest | FreewayFollowupRequest,
+        /// <summary>Verbal authorization, recorded in the MerchantDatabase as approved</summary>
+        VerbalAuth = 44 | DatabaseRequest,
+        /// <summary>Stored response from MerchantDatabase by RequestID</summary>
+        GetPosResponse = 45 | DatabaseRequest,
+        /// <summary>Previous transaction from MerchantDatabase by RequestID, to replay it</summary>
+        ReplayPrevTransaction = 46 | DatabaseRequest,
+        /// <summary>Store-and-forward status from MerchantDatabase by FccRequestId</summary>
+        GetOfflineResponse = 47 | DatabaseRequest,
+        /// <summary>Register a new token with Selrivo (same as CreateToken)</summary>
+        CreateTokenOnly = CreateToken,
+        /// <summary>Update Encryption Key (same as RefreshToken)</summary>
+        RefreshTokenAndReturnType = RefreshToken,
+        /// <summary>Update the Selrivo token on record (same as UpdateToken)</summary>
+        UpdateTokenAndReturnType = UpdateToken,
+        /// <summary>Send EOD (same as EodSettlement)</summary>
+        Eod = EodSettlement,
+        /// <summary>General database query (same as QueryRequest)</summary>
+        Query = QueryRequest,
+        /// <summary>Get Replay Status (same as GetReplayStatus)</summary>
+        ReplayStatusQuery = GetReplayStatus,
+        /// <summary>Trigger offline replay by Selrivo (same as ForceOfflineReplay)</summary>
+        ForceReplayOffline = ForceOfflineReplay,
+        /// <summary>Add DCC Rates to Receipt (same as DccRateLookup)</summary>
+        DccRateLookupRequest = DccRateLookup,
+        /// <summary>Currency Information for the card (same as GetDcc)</summary>
+        DccInquiry = GetDcc,
+        /// <summary>Get Signature only if requested (same as Signature)</summary>
+        RequestSignature = Signature,
+        /// <summary>Database cleanup (same as TruncateDatabase)</summary>
+        Truncate = TruncateDatabase,
+        /// <summary>Query MerchantDatabase given sql statement without request ID (same as GetAllMatchingUserData)</summary>
+        GetUserData = GetAllMatchingUserData,
+        /// <summary>Request Details from MerchantDatabase by TransID (same as GetRequestInfoByTransactionId)</summary>
+        GetWPPRequestInfoByTransactionId = GetRequestInfoByTransactionId,
+        /// <summary>Request Details from MerchantDatabase by referenced Transaction ID (same as GetRequestInfoByMerchantReferenceCode)</summary>
+        GetWPPRequestInfoByMerchantReferenceCode = GetRequestInfoByMerchantReferenceCode,
+        /// <summary>Request Details from MerchantDatabase by RequestID (same as GetTransactionInfoByRequestId)</summary>
+        GetWPPRequestInfoByRequestId = GetTransactionInfoByRequestId,
+        /// <summary>Request Details from MerchantDatabase by RequestID (same as GetRequestInfoByRequestId)</summary>
+        GetWPPRequestInfoByFCCRequestId = GetRequestInfoByRequestId,
+        /// <summary>Request Details from MerchantDatabase by FccRequestId (same as GetRequestInfoByFccRequestId)</summary>
+        GetWPPRequestInfoByWPPRequestId = GetRequestInfoByFccRequestId,
 
         /// <summary>For special, non-tender requests.</summary>
         SpecialRequest = 1 << 16,

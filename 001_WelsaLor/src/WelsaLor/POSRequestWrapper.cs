@@ -20,8 +20,9 @@ namespace WelsaLor {
         }
 
         /// <summary>
-        /// Translates a POS request kind into the matching internal kind. Every listed case maps to
-        /// the member of the same name, so the two enums must keep those names in step.
+        /// Translates a POS request kind into the matching internal kind. The cases up to Payment map
+        /// to the member of the same name, so the two enums must keep those names in step; the
+        /// lookups, replays and refunds after them map to the internal kind that serves them.
         /// </summary>
         public POSRequestWrapper(POSRequestType rt) {
 
@@ -121,6 +122,27 @@ namespace WelsaLor {
                     break;
                 case POSRequestType.Payment:
                     req = POSInternalRequestType.Payment;
+                    break;
+                case POSRequestType.Query:
+                    req = POSInternalRequestType.GetPosResponse;
+                    break;
+                case POSRequestType.ReplayStatusQuery:
+                    req = POSInternalRequestType.GetOfflineResponse;
+                    break;
+                case POSRequestType.AuthorizationReferenceCode:
+                    req = POSInternalRequestType.GetRequestInfoByMerchantReferenceCode;
+                    break;
+                case POSRequestType.CardLookup:
+                    req = POSInternalRequestType.GetAllMatchingUserData;
+                    break;
+                case POSRequestType.ReplayOfflines:
+                    req = POSInternalRequestType.ReplayOffline;
+                    break;
+                case POSRequestType.ReplayDeclines:
+                    req = POSInternalRequestType.ReplayOfflineDeclines;
+                    break;
+                case POSRequestType.SyroLixQRCodeRefund:
+                    req = POSInternalRequestType.Refund;
                     break;
                 default:
                     // An unlisted kind is cast by its numeric value rather than rejected. It
