@@ -8,7 +8,7 @@ namespace Tests
     {
         // A device that reads a card during the payment and asks for authorization the way the
         // drivers do: a card-read event with CardReadEventCallbacks, then an Authorize event.
-        class SwipeDevice : MsrDeviceDriverBase
+        internal class SwipeDevice : MsrDeviceDriverBase
         {
             public string ForcedCardType;
             public HostResponseData HostResponse;

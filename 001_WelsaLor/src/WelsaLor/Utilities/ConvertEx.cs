@@ -64,5 +64,13 @@ namespace WelsaLor.Utilities
         {
             return null;
         }
+
+        /// <summary>
+        /// The POS reply a result object holds; null when it is none.
+        /// </summary>
+        public static POSResponse ConvertToPosResponse(object response)
+        {
+            return response as POSResponse;
+        }
     }
 }

@@ -23,5 +23,14 @@ namespace WelsaLor.Utilities
         {
             return node == null ? DateTime.MaxValue : StringToDate(node.InnerText);
         }
+
+        /// <summary>
+        /// A date in any form DateTime understands; DateTime.MaxValue when it cannot be read.
+        /// </summary>
+        public static DateTime ParseAnyDate(string s)
+        {
+            DateTime date;
+            return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out date) ? date : DateTime.MaxValue;
+        }
     }
 }

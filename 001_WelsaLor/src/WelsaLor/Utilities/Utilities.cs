@@ -17,7 +17,11 @@ namespace WelsaLor.Utilities
 	{
 		None,
 		HtmlEncode,
-		Square
+		Square,
+		/// <summary>Control characters named in square brackets, nothing else escaped (same as Square)</summary>
+		ESCAPE_NONE = Square,
+		/// <summary>An ISL data block with its control characters named in square brackets</summary>
+		ISLISODecode
 	}
 
 	internal enum Error

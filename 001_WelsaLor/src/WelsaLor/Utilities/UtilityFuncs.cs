@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
 namespace WelsaLor.Utilities
@@ -26,6 +27,28 @@ namespace WelsaLor.Utilities
     public static string MakeExpiryDate(string year, string month)
     {
       return month == null ? null : month.PadLeft(2, '0') + year;
+    }
+
+    /// <summary>
+    /// The folder this library was loaded from (the program's folder).
+    /// </summary>
+    public static string GetAssemblyDirectory()
+    {
+      return System.IO.Path.GetDirectoryName(typeof(UtilityFuncs).Assembly.Location);
+    }
+
+    /// <summary>
+    /// The MAC address of the first working network card that is not loopback, as "AA-BB-CC-DD-EE-FF"
+    /// when formatted, else as plain hex digits; "" when there is none.
+    /// </summary>
+    public static string GetMacAddress(bool formatted)
+    {
+      NetworkInterface nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
+        n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
+      if (nic == null)
+        return "";
+      byte[] mac = nic.GetPhysicalAddress().GetAddressBytes();
+      return string.Join(formatted ? "-" : "", mac.Select(b => b.ToString("X2")));
     }
 
     /// <summary>

@@ -47,5 +47,22 @@ namespace WelsaLor.Utilities
       element.InnerText = text;
       return element.InnerXml;
     }
+
+    public static string FileToString(string path)
+    {
+      return File.ReadAllText(path);
+    }
+
+    /// <summary>
+    /// The XML with every node the XPath selects taken out.
+    /// </summary>
+    public static string RemoveNode(string xml, string xpath)
+    {
+      XmlDocument doc = new XmlDocument();
+      doc.LoadXml(xml);
+      foreach (XmlNode node in doc.SelectNodes(xpath))
+        node.ParentNode.RemoveChild(node);
+      return doc.OuterXml;
+    }
   }
 }

@@ -1,0 +1,25 @@
+using System;
+using System.Globalization;
+
+namespace WelsaLor.Utilities
+{
+  public static class ParseUtil
+  {
+    /// <summary>
+    /// A time of day from "14:30", "14:30:00", "2:30 PM" or "2 AM".
+    /// </summary>
+    public static bool TrySmartParseTime(string s, out TimeSpan time)
+    {
+      DateTime dt;
+      if (TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out time) && time < TimeSpan.FromDays(1))
+        return true;
+      if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.NoCurrentDateDefault, out dt))
+      {
+        time = dt.TimeOfDay;
+        return true;
+      }
+      time = TimeSpan.Zero;
+      return false;
+    }
+  }
+}
