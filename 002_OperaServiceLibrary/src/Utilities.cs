@@ -569,9 +569,10 @@ namespace OperaServiceLibrary.ReceiptData
     }
 }
 
-namespace OperaServiceLibrary
+namespace OperaServiceLibrary.ReceiptData
 {
     using MsrLib;
+    using OperaServiceLibrary.SyroLix;
 
     public class ReceiptData
     {

@@ -8,6 +8,8 @@ namespace WelsaLor
         public SignatureFormatType Format { get; set; }
         public string Data { get; set; }
 
+        public static readonly SerializedSignatureData NoSignatureData = new SerializedSignatureData(SignatureFormatType.None, null);
+
         public SerializedSignatureData(SignatureFormatType format, string data)
         {
             Format = format;

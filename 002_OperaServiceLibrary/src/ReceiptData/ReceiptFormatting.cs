@@ -7,6 +7,7 @@ using WelsaLor.Utilities;
 using WelsaLor.Hosts.Fcc;
 
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 
 namespace OperaServiceLibrary.ReceiptData
 {

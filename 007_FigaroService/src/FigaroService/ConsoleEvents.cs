@@ -65,6 +65,12 @@ namespace FigaroService
           if (_handlerDelegate == null && _eventHandlers != null)
           {
             _handlerDelegate = CtrlHandlerMethod;
+            // No kernel32 under Mono on Unix: Ctrl+C arrives as Console.CancelKeyPress instead.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+              Console.CancelKeyPress += (sender, e) => e.Cancel = _handlerDelegate(ConsoleEventType.ControlC);
+              return;
+            }
             IntPtr ptr = Marshal.GetFunctionPointerForDelegate(_handlerDelegate);
             if (!SetConsoleCtrlHandler(ptr, true))
             {

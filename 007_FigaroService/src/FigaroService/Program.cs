@@ -38,7 +38,7 @@ namespace FigaroService
       sb.AppendFormat("/LogToConsole=false \"{0}\"", typeof(Program).Assembly.Location);
       info.Arguments = sb.ToString();
 
-      logger.LogMessage(MsrLib.Logging.MsrLogLevel.INFO, "Performing install function: {0} {1}",
+      Console.WriteLine("Performing install function: {0} {1}",
         info.FileName, info.Arguments);
 
       info.UseShellExecute = false;
@@ -73,6 +73,9 @@ namespace FigaroService
       PerformKeyFunctions(cs);
       PerformPerfRegFunctions(cs);
 
+      // Mono keeps no counter categories between runs; they must exist before GetInstance resets them.
+      if (Type.GetType("Mono.Runtime") != null)
+        FigaroPerfCounterInstallHelper.EnsureCountersRegistered();
       ILoggerEventListener le = FigaroServicePerfCounterHelper.GetInstance();
       logger = new Logger(le, (bool)cs["debug"], "default", ConfigurationManagerEx.GetStringSetting("logFileName", ""));
 

@@ -1,0 +1,60 @@
+// Until the PosiTouch, OPI and HTTPS JSON parts join the build (later issues bring the PosiTouch
+// listener and message, OpiAdapter/OpiMessage.cs, and Atlas/Http/FCCSslServer.cs with its host
+// configuration), this file holds only the names OperaService calls there, each refusing its work.
+// Each class here goes when its part joins.
+using System;
+using MsrLib.Logging;
+using WelsaLor.Utilities;
+
+namespace OperaServiceLibrary.PosiTouch
+{
+    /// <summary>
+    /// A listener without the PosiTouch protocol yet: TcpListenerService closes what it accepts.
+    /// </summary>
+    class TCPPositouchListener : TcpListenerService
+    {
+    }
+
+    class PosiTouchFCCMessage
+    {
+        internal PosiTouchFCCMessage(HttpRequestContext context) { }
+
+        internal object DoIt(object message)
+        {
+            throw new NotSupportedException("PosiTouch requests are not handled in this build");
+        }
+    }
+}
+
+namespace OperaServiceLibrary.OpiAdapter
+{
+    class OpiMessage
+    {
+        internal OpiMessage(HttpRequestContext context) { }
+
+        internal object DoIt(object message)
+        {
+            throw new NotSupportedException("OPI requests are not handled in this build");
+        }
+    }
+}
+
+namespace Atlas.Http
+{
+    static class ConfigUtilities
+    {
+        internal static object GetConfigurationFromAppConfig()
+        {
+            throw new NotSupportedException("The HTTPS JSON server (SSLPort) is not in this build");
+        }
+    }
+
+    class FCCSslServer
+    {
+        internal FCCSslServer(object config, IMsrLogger logger, HttpRequestContext context) { }
+
+        internal void Start() { }
+
+        internal void Stop() { }
+    }
+}
