@@ -29,7 +29,7 @@ namespace WelsaLor
 			catch { }
 		}
 
-		public static SingleEventOperationResult RunSingleEventOperation(IMsrOperation op, CancellationToken cancelToken, int timeout)
+		public static SingleEventOperationResult RunSingleEventOperation(this IMsrOperation op, CancellationToken cancelToken, int timeout)
 		{
 			// Disposing the registration when the method returns stops a later cancel from
 			// aborting an operation that has already finished.
@@ -41,7 +41,7 @@ namespace WelsaLor
 					// we dont' want to stomp a transaction with an incomplete result, but typically the server sends back a 
 					// PassThruIncompleteResult and also a PassThruError. The later (error) is typically what we want to show clients
 					// in the UI, so we only set this once. (But not only for success, because UI needs to know the real error too.)
-					if (result.Event == null || e.EventType != eMsrEventType.PassThruIncompleteResult) result.Event = e;
+					if (result.Event == null || e.EventType != MsrEventType.PassThruIncompleteResult) result.Event = e;
 				};
 				// The handler is attached before Begin so that early events are not missed.
 				op.Begin();

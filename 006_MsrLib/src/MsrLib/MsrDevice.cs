@@ -88,15 +88,16 @@ namespace MsrLib
         FormButton = 1282,            // 0x502
         KeyExchangeFailed = 1538,
 
-        PaymentCardRead = 1026,
-        ProcessChip = 1027,
-        RequestKeyExchange = 1028,
-        SigCap = 1029,
+        PaymentCardRead = CardRead,
+        ProcessChip = Authorize,
+        RequestKeyExchange = KeyExchange,
+        SigCap = SignatureData,
         UserInterfaceMenuInput = 1283,
         UserInterfaceUserCancelled = 1284,
         PaymentEnded = 1539,
         FinalSWCA = 1540,
         FinalSWCD = 1541,
+        PassThruIncompleteResult = 1542,
     }
 
     /// <summary>
