@@ -19,7 +19,7 @@ namespace OperaServiceLibrary
             return Error.IsSystemException(errorCode);
         }
 
-        internal void ToPosResponse(POSResponse prsp, string decision)
+        internal void ToPosResponse(POSResponse prsp, string decision = "E")
         {
             prsp.ErrorCode = Error.ErrorNo(errorCode);
             // ToString includes the exception type and stack trace, not just the message.

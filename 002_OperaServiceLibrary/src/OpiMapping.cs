@@ -45,6 +45,8 @@ namespace OperaServiceLibrary
         Reauthorized = 0x02,
         Voided = 0x04,
         Batched = 0x09,
+        Authonly = 0x10,
+        Success = 0x20,
     }
 
     public enum ErrorCode
@@ -101,7 +103,9 @@ namespace OperaServiceLibrary
         Authorize = 0x0001,
         Capture = 0x0002,
         Sale = 0x0003,
+        AuthorizeCapture = Sale,
         RegisterAuth = 0x0004,
+        OpenTabAuthorize = RegisterAuth,
         /// <summary>
         /// RequestMode (0x0107) spans the Authorize, Capture and RegisterAuth bits plus ISLRefund,
         /// so it reads as a mask over several options rather than a single option.

@@ -5,6 +5,7 @@ using System.Text;
 using Freeway.Clients.SoapWebReference;
 using WelsaLor;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using WelsaLor.Utilities;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -572,7 +573,6 @@ namespace OperaServiceLibrary.ReceiptData
 namespace OperaServiceLibrary.ReceiptData
 {
     using MsrLib;
-    using OperaServiceLibrary.SyroLix;
 
     public class ReceiptData
     {

@@ -32,6 +32,11 @@ namespace WelsaLor.Utilities
       catch { return default(T); }
     }
 
+    public static T Deserialize<T>(string s)
+    {
+      return Deserialize<T>(s, false);
+    }
+
     public static T Deserialize<T>(string s, bool isFile)
     {
       if (s == null)
