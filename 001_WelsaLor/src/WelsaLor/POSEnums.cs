@@ -101,6 +101,33 @@ namespace WelsaLor {
             Payment,
         /// <summary>Special Request</summary>
         Special,
+        /// <summary>Names the ISL and store-and-forward callers use</summary>
+        Authorize = Auth,
+        AuthorizeCapture = Sale,
+        Credit = Refund,
+        Return = Refund,
+        Query = QueryRequest,
+        ReplayStatusQuery = GetReplayStatus,
+        GetDCCData = DccRateLookup,
+        UpdateDeviceData = FreewayFollowup,
+        NOTSET = -1,
+        Adjust = 32,
+        AuthorizationReferenceCode,
+        CardLookup,
+        ConditionalRefund,
+        FollowonAlphaPayAccount_Inquire,
+        FollowonAlphaPayWithdrawFromStoreFund,
+        FollowonAlphaPayDepositToStoreFund,
+        GetToken1114147,
+        Lookup,
+        OpenTabAuthorize,
+        Reauthorize,
+        ReplayOfflines,
+        ReplayDeclines,
+        ReplayWithDate,
+        SyroLixQRCodeRefund,
+        UpdateSignature,
+        VoidRefund_Return,
     }
 
     /// <summary>Source of information for a payment method in use.</summary>
@@ -115,6 +142,10 @@ namespace WelsaLor {
         /// <summary>Data synthesized from something that looks like a request code</summary>
         [EnumValue("R")]
             RequestId,
+        /// <summary>Data from a token issued by the gateway</summary>
+        [EnumValue("T")]
+            Token,
+        Swiped = Card,
     };
 
     /// <summary>Receipt Data Format designations -- used to select what merchant names and defaults
@@ -128,7 +159,10 @@ namespace WelsaLor {
         /// <summary>Standard US format</summary>
         us = 1,
         /// <summary>Standard Canadian format</summary>
-        gpehcan = 2
+        gpehcan = 2,
+        None = unspecified,
+        US = us,
+        GlobalEastCanada = gpehcan
     }
 
     /// <summary>Categorizes ingenico request types.</summary>
@@ -176,6 +210,11 @@ namespace WelsaLor {
         Unknown = unspecified,
         /// <summary>Signature kept as the captured points object, not serialized</summary>
         RawSignatureData = 6,
+        /// <summary>The SigCap (sde308200) encoding</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        SigCap = sde308200,
+        /// <summary>Only the proof of signature goes to the gateway</summary>
+        Gateway = 7,
     }
 
 
@@ -193,7 +232,11 @@ namespace WelsaLor {
             SaleMode,
         /// <summary>Invalid mode</summary>
         [EnumValue("N")]
-            None
+            None,
+        /// <summary>Refund</summary>
+        [EnumValue("R")]
+            Refund,
+        Capture = CaptureOnly
     }
 
     /// <summary>Bits that can be passed as the RequestProperties field.</summary>
@@ -217,9 +260,20 @@ namespace WelsaLor {
         /// <summary>Standard Sale or Credit</summary>
         [EnumValue("P", "S")]
             Purchase = 1,
+        Sale = Purchase,
+        /// <summary>Purchasing-card payment check</summary>
+        IProcurePaymentCheck = 2,
 
         /* 100-199 are non-positive */
         _NegativeBase = 100,
+        /// <summary>Timeout reversal; it and every type after it are reversals or returns</summary>
+        Tor = _NegativeBase,
+        Credit = Return,
+        GiftActivate = Activate,
+        GiftReload = Reload,
+        GiftIssue = Issue,
+        GiftCashout = Cashout,
+        GiftInquiry = Inquiry,
         /// <summary>Standard Return, Refund, or Void.</summary>
         [EnumValue("R")]
             Return = 101,

@@ -97,6 +97,28 @@ namespace WelsaLor
         Payment = (int)POSRequestType.Payment | RefundRequest | NotAllowedOffline,
         /// <summary>For Freeway</summary>
         FreewayFollowup = FreewayRequest | FreewayFollowupRequest,
+        // The names the 002 request processor and database use.
+        CreateTokenOnly = CreateToken,
+        RefreshTokenAndReturnType = RefreshToken,
+        UpdateTokenAndReturnType = UpdateToken,
+        Eod = EodSettlement,
+        Query = QueryRequest,
+        ReplayStatusQuery = GetReplayStatus,
+        ForceReplayOffline = ForceOfflineReplay,
+        DccRateLookupRequest = DccRateLookup,
+        RequestSignature = Signature,
+        DccInquiry = GetDcc,
+        Truncate = TruncateDatabase,
+        GetUserData = GetAllMatchingUserData,
+        GetWPPRequestInfoByTransactionId = GetRequestInfoByTransactionId,
+        GetWPPRequestInfoByRequestId = GetRequestInfoByRequestId,
+        GetWPPRequestInfoByMerchantReferenceCode = GetRequestInfoByMerchantReferenceCode,
+        GetWPPRequestInfoByFCCRequestId = GetRequestInfoByFccRequestId,
+        GetWPPRequestInfoByWPPRequestId = 44 | DatabaseRequest,
+        GetPosResponse = 45 | DatabaseRequest,
+        ReplayPrevTransaction = 46 | DatabaseRequest,
+        GetOfflineResponse = 47 | DatabaseRequest,
+        VerbalAuth = 48 | DatabaseRequest,
 
         /// <summary>For special, non-tender requests.</summary>
         SpecialRequest = 1 << 16,

@@ -122,6 +122,12 @@ namespace WelsaLor {
                 case POSRequestType.Payment:
                     req = POSInternalRequestType.Payment;
                     break;
+                case POSRequestType.ReplayOfflines:
+                    req = POSInternalRequestType.ReplayOffline;
+                    break;
+                case POSRequestType.ReplayDeclines:
+                    req = POSInternalRequestType.ReplayOfflineDeclines;
+                    break;
                 default:
                     // An unlisted kind is cast by its numeric value rather than rejected. It
                     // therefore lands on whichever internal member shares that number, or on a
