@@ -23,5 +23,17 @@ namespace WelsaLor.Utilities
         {
             return node == null ? DateTime.MaxValue : StringToDate(node.InnerText);
         }
+
+        /// <summary>
+        /// A date in any common form (also yyyyMMdd and yyMMdd); DateTime.MaxValue when it is none.
+        /// </summary>
+        public static DateTime ParseAnyDate(string s)
+        {
+            DateTime d;
+            if (DateTime.TryParseExact(s, new[] { "yyyyMMdd", "yyMMdd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)
+                || DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
+                return d;
+            return DateTime.MaxValue;
+        }
     }
 }

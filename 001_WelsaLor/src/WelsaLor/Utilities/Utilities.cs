@@ -17,7 +17,9 @@ namespace WelsaLor.Utilities
 	{
 		None,
 		HtmlEncode,
-		Square
+		Square,
+		ESCAPE_NONE = None,
+		ISLISODecode
 	}
 
 	internal enum Error

@@ -1,0 +1,37 @@
+using System;
+using System.Globalization;
+using System.Reflection;
+
+namespace WelsaLor.Utilities
+{
+    public static class ParseUtil
+    {
+        /// <summary>
+        /// A time of day as "H:mm", "H:mm:ss" or with AM/PM ("2:30 PM").
+        /// </summary>
+        public static bool TrySmartParseTime(string s, out TimeSpan time)
+        {
+            DateTime d;
+            if (TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out time) && time >= TimeSpan.Zero && time < TimeSpan.FromDays(1))
+                return true;
+            if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.NoCurrentDateDefault, out d))
+            {
+                time = d.TimeOfDay;
+                return true;
+            }
+            time = TimeSpan.Zero;
+            return false;
+        }
+    }
+
+    public static class AssemblyInfo
+    {
+        /// <summary>
+        /// The version of the program that runs (of this library when there is none).
+        /// </summary>
+        public static Version Version
+        {
+            get { return (Assembly.GetEntryAssembly() ?? typeof(AssemblyInfo).Assembly).GetName().Version; }
+        }
+    }
+}
