@@ -493,7 +493,7 @@ namespace WelsaLor
          return r;
       }
 
-      public FigaroAuthorizeResponseData AuthorizePayment(TransactionRequest treq, PaymentStateData psd, CardSwipeEvents e, TokenData td)
+      public FigaroAuthorizeResponseData AuthorizePayment(TransactionRequest treq, PaymentStateData psd, CardSwipeEvents e, TokenData td = null)
       {
          // A stored card number or token goes through the keyed path. Anything else is treated as
          // a swipe.

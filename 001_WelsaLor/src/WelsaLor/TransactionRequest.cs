@@ -205,6 +205,9 @@ namespace WelsaLor
         [FieldName("createTokenOnly")]
         public bool CreateTokenOnly { get; set; }
 
+        [FieldName("keepOriginalAuth")]
+        public bool KeepOriginalAuth { get; set; }
+
         [FieldName("tokenType")]
         public string TokenType { get; set; }
 
