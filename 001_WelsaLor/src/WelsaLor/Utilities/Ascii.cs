@@ -1,39 +1,49 @@
-using System;
+using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace WelsaLor.Utilities
 {
-    /// <summary>
-    /// Control characters written as their names: "[GS]" or "&lt;GS&gt;" in text, the character on the wire.
-    /// </summary>
-    public static class Ascii
-    {
-        /// <summary>
-        /// Each "[NAME]" or "&lt;NAME&gt;" of an AsciiChar becomes that control character.
-        /// </summary>
-        public static string ToBinary(string s)
-        {
-            if (s == null)
-                return null;
-            return Regex.Replace(s, @"[\[<]([A-Z][A-Z0-9]{1,2})[\]>]", m =>
-            {
-                AsciiChar c;
-                return Enum.TryParse(m.Groups[1].Value, out c) && c != AsciiChar.Length ? ((char)c).ToString() : m.Value;
-            });
-        }
+  /// <summary>
+  /// ISL messages carry control characters (STX, FS, GS, RS, ETX, EOT...); the code writes them by
+  /// name as "[FS]" or "&lt;FS&gt;". ToBinary turns the names into the characters, FromBinary the
+  /// characters into "[NAME]".
+  /// </summary>
+  public static class Ascii
+  {
+    private static readonly string[] Names = {
+      "NUL", "SOH", "STX", "ETX", "EOT", "ENQ", "ACK", "BEL", "BS", "HT", "LF", "VT", "FF", "CR", "SO", "SI",
+      "DLE", "DC1", "DC2", "DC3", "DC4", "NAK", "SYN", "ETB", "CAN", "EM", "SUB", "ESC", "FS", "GS", "RS", "US" };
 
-        /// <summary>
-        /// Each control character becomes "[NAME]"; the rest stays as it is.
-        /// </summary>
-        public static string FromBinary(string s, EncodeMode mode)
-        {
-            if (s == null)
-                return null;
-            StringBuilder sb = new StringBuilder();
-            foreach (char c in s)
-                sb.Append(c < (char)AsciiChar.Length ? "[" + (AsciiChar)c + "]" : c.ToString());
-            return sb.ToString();
-        }
+    public static string ToBinary(string text)
+    {
+      if (text == null)
+        return null;
+      StringBuilder sb = new StringBuilder(text);
+      for (int c = 0; c < Names.Length; c++)
+      {
+        sb.Replace("[" + Names[c] + "]", ((char)c).ToString());
+        sb.Replace("<" + Names[c] + ">", ((char)c).ToString());
+      }
+      return sb.ToString();
     }
+
+    /// <summary>
+    /// None gives the text as it is; the other modes name the control characters in square
+    /// brackets, and HtmlEncode then HTML-encodes the result.
+    /// </summary>
+    public static string FromBinary(string binary, EncodeMode mode)
+    {
+      if (binary == null || mode == EncodeMode.None)
+        return binary;
+      StringBuilder sb = new StringBuilder();
+      foreach (char c in binary)
+      {
+        if (c < Names.Length)
+          sb.Append('[').Append(Names[c]).Append(']');
+        else
+          sb.Append(c);
+      }
+      return mode == EncodeMode.HtmlEncode ? WebUtility.HtmlEncode(sb.ToString()) : sb.ToString();
+    }
+  }
 }

@@ -25,15 +25,12 @@ namespace WelsaLor.Utilities
         }
 
         /// <summary>
-        /// A date in any common form (also yyyyMMdd and yyMMdd); DateTime.MaxValue when it is none.
+        /// A date in any form DateTime understands; DateTime.MaxValue when it cannot be read.
         /// </summary>
         public static DateTime ParseAnyDate(string s)
         {
-            DateTime d;
-            if (DateTime.TryParseExact(s, new[] { "yyyyMMdd", "yyMMdd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)
-                || DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
-                return d;
-            return DateTime.MaxValue;
+            DateTime date;
+            return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out date) ? date : DateTime.MaxValue;
         }
     }
 }

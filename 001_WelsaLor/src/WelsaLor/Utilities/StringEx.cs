@@ -10,15 +10,63 @@ namespace WelsaLor.Utilities
 
         public StringEx(string s)
         {
-            _s = s ?? "";
+            _s = s;
         }
 
         /// <summary>
-        /// The last length characters, padded on the left with pad to that length.
+        /// The last length characters, padded on the left to length, e.g. "12" with (4, '0') gives "0012".
         /// </summary>
         public string ClipString(int length, char pad)
         {
-            return (_s.Length > length ? _s.Substring(_s.Length - length) : _s).PadLeft(length, pad);
+            string s = _s ?? "";
+            return (s.Length > length ? s.Substring(s.Length - length) : s).PadLeft(length, pad);
+        }
+
+        /// <summary>
+        /// true/false, Y/N, yes/no or 1/0 in any case; the default for anything else.
+        /// </summary>
+        public static bool ToBool(string s, bool defaultValue)
+        {
+            switch ((s ?? "").Trim().ToUpperInvariant())
+            {
+                case "TRUE": case "Y": case "YES": case "1":
+                    return true;
+                case "FALSE": case "N": case "NO": case "0":
+                    return false;
+                default:
+                    return defaultValue;
+            }
+        }
+
+        public static bool IsAlpha(char c)
+        {
+            return char.IsLetter(c);
+        }
+
+        public static bool IsDigit(char c)
+        {
+            return char.IsDigit(c);
+        }
+
+        public static bool AnyNullOrEmpty(params string[] values)
+        {
+            foreach (string value in values)
+                if (string.IsNullOrEmpty(value))
+                    return true;
+            return false;
+        }
+
+        /// <summary>
+        /// The text between the first start marker and the end marker after it, markers included
+        /// when asked; null when either is missing.
+        /// </summary>
+        public static string SubstringBetween(string s, string start, string end, bool includeMarkers)
+        {
+            int from = s.IndexOf(start);
+            int to = from < 0 ? -1 : s.IndexOf(end, from + start.Length);
+            if (to < 0)
+                return null;
+            return includeMarkers ? s.Substring(from, to + end.Length - from) : s.Substring(from + start.Length, to - from - start.Length);
         }
 
         /// <summary>
@@ -27,47 +75,6 @@ namespace WelsaLor.Utilities
         public static string SubstringFrom(string s, char c)
         {
             return s.Substring(s.IndexOf(c) + 1);
-        }
-
-        /// <summary>
-        /// The text between the first start and the following end, with them when inclusive; null
-        /// when either is missing.
-        /// </summary>
-        public static string SubstringBetween(string s, string start, string end, bool inclusive)
-        {
-            int from = s.IndexOf(start);
-            int to = from < 0 ? -1 : s.IndexOf(end, from + start.Length);
-            if (to < 0)
-                return null;
-            return inclusive ? s.Substring(from, to + end.Length - from) : s.Substring(from + start.Length, to - from - start.Length);
-        }
-
-        public static bool IsDigit(char c)
-        {
-            return c >= '0' && c <= '9';
-        }
-
-        public static bool IsAlpha(char c)
-        {
-            return (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z');
-        }
-
-        public static bool AnyNullOrEmpty(params string[] values)
-        {
-            return Array.Exists(values, string.IsNullOrEmpty);
-        }
-
-        /// <summary>
-        /// "true"/"false" in any case, "Y"/"N" or "1"/"0"; anything else gives the default.
-        /// </summary>
-        public static bool ToBool(string s, bool defaultValue)
-        {
-            switch ((s ?? "").Trim().ToUpperInvariant())
-            {
-                case "TRUE": case "Y": case "1": return true;
-                case "FALSE": case "N": case "0": return false;
-                default: return defaultValue;
-            }
         }
 
         // One byte per character both ways, so a string's length is its length on the wire.

@@ -18,7 +18,9 @@ namespace WelsaLor.Utilities
 		None,
 		HtmlEncode,
 		Square,
-		ESCAPE_NONE = None,
+		/// <summary>Control characters named in square brackets, nothing else escaped (same as Square)</summary>
+		ESCAPE_NONE = Square,
+		/// <summary>An ISL data block with its control characters named in square brackets</summary>
 		ISLISODecode
 	}
 
