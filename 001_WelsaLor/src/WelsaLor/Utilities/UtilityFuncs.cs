@@ -22,27 +22,6 @@ namespace WelsaLor.Utilities
     }
 
     /// <summary>
-    /// The folder the program was started from.
-    /// </summary>
-    public static string GetAssemblyDirectory()
-    {
-      return System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
-    }
-
-    /// <summary>
-    /// The MAC address of the first network interface that is up (not the loopback), as hex digits,
-    /// separated by '-' when withSeparators.
-    /// </summary>
-    public static string GetMacAddress(bool withSeparators)
-    {
-      var nic = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
-        n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
-        n.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback);
-      byte[] mac = nic == null ? new byte[0] : nic.GetPhysicalAddress().GetAddressBytes();
-      return string.Join(withSeparators ? "-" : "", mac.Select(b => b.ToString("X2")));
-    }
-
-    /// <summary>
     /// Expiry date as MMYY from the gateway's year and month, e.g. year "27" and month "9" give "0927".
     /// </summary>
     public static string MakeExpiryDate(string year, string month)

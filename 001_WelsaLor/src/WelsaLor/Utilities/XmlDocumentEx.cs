@@ -38,23 +38,6 @@ namespace WelsaLor.Utilities
       return node == null ? "" : node.InnerXml;
     }
 
-    public static string FileToString(string path)
-    {
-      return File.ReadAllText(path);
-    }
-
-    /// <summary>
-    /// The XML with every node the XPath selects taken out.
-    /// </summary>
-    public static string RemoveNode(string xml, string xpath)
-    {
-      XmlDocument doc = new XmlDocument();
-      doc.LoadXml(xml);
-      foreach (XmlNode node in doc.SelectNodes(xpath))
-        node.ParentNode.RemoveChild(node);
-      return doc.OuterXml;
-    }
-
     /// <summary>
     /// Plain text as it stands inside an element, with the XML special characters escaped.
     /// </summary>
