@@ -285,8 +285,9 @@ namespace WelsaLor {
         /// <summary>Not Specified (same as unspecified)</summary>
         [System.Xml.Serialization.XmlIgnore]
         Unknown = unspecified,
-        /// <summary>Signature kept as the captured points object, not serialized</summary>
-        RawSignatureData = 6,
+        /// <summary>Signature kept as the captured points object, not serialized (same as unspecified)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        RawSignatureData = unspecified,
         /// <summary>The SigCap (sde308200) encoding</summary>
         [System.Xml.Serialization.XmlIgnore]
         SigCap = sde308200,

@@ -106,8 +106,9 @@ namespace WelsaLor
         [FieldName("requestId")]
         public string RequestId { get; set; }
 
+        /// <summary>None until the request is made: TransactionMode has no 0, which the serializers refuse.</summary>
         [FieldName("transMode")]
-        public TransactionMode TransactionMode { get; set; }
+        public TransactionMode TransactionMode { get; set; } = TransactionMode.None;
 
         [FieldName("industryDataType")]
         public string IndustryDataType { get; set; }
@@ -283,6 +284,9 @@ namespace WelsaLor
 
         [FieldName("signatureFormat")]
         public SignatureFormatType SignatureFormat { get; set; }
+
+        /// <summary>Unknown counts as not set, so it is never written (as in POSRequest).</summary>
+        public bool ShouldSerializeSignatureFormat() { return SignatureFormat != SignatureFormatType.Unknown; }
 
         [FieldName("template")]
         public RequestMessage FreewayRequestTemplate { get; set; }
