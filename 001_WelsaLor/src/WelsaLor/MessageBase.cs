@@ -8,6 +8,7 @@ namespace WelsaLor
     public abstract class MessageBase
     {
         [XmlIgnore]
+        [NonSerialized]     // runtime codec state; copies (ObjectCopier) go without it
         private object _codecCookie;
 
         [XmlIgnore]
