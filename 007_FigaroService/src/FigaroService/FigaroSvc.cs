@@ -48,7 +48,8 @@ namespace FigaroService {
     
     protected override void OnStart(string[] args) {
       // RequestAdditionalTime is called only when this is set; a console run never sets it.
-      _runningAsService = true;
+      // Mono's ServiceBase throws NotImplementedException from it (mono-service waits for OnStop).
+      _runningAsService = System.Type.GetType("Mono.Runtime") == null;
       StartService(args);
     }
 
