@@ -45,7 +45,7 @@ namespace Tests
             return service;
         }
 
-        static TcpClient Connect(int port)
+        internal static TcpClient Connect(int port)
         {
             for (int i = 0; ; i++)
             {

@@ -49,7 +49,7 @@ namespace OperaServiceLibrary
             this.logger = logger;
             // The config file is logged with connectionStrings stripped, so database credentials
             // stay out of the log.
-            string configFile = UtilityFuncs.GetAssemblyDirectory() + "\\" + AppDomain.CurrentDomain.FriendlyName + ".config";
+            string configFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
             string docConfig = XmlDocumentEx.FileToString(configFile);
             docConfig = XmlDocumentEx.RemoveNode(docConfig, "/configuration/connectionStrings");
 
@@ -80,7 +80,7 @@ namespace OperaServiceLibrary
             if (ConfigurationManagerEx.GetBooleanSetting("logToDatabase", false)) logger.AddSink(LogSinkType.Database, null);
 
             LogSinks.Start();
-            string version = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
+            string version = AssemblyInfo.Version.ToString();
             logger.LogMessage(MsrLib.Logging.MsrLogLevel.Info, "FCC Server Service v{0} starting.  Arguments: \"{1}\"", version, String.Join(" ", args));
 
 

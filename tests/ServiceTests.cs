@@ -1,0 +1,96 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using Atlas.Utilities;
+using OperaServiceLibrary;
+using WelsaLor.Utilities;
+using ZENLEVIO.SiO.Common.Database;
+using Xunit;
+
+namespace Tests
+{
+    // OperaService started as FigaroSvc starts it, on the loopback ports tests/app.config gives it
+    // (xmlPort, islPort), with the FCC database and the stand-in gateway behind it.
+    public class ServiceTests
+    {
+        static string Exchange(int port, byte[] request, Func<string, bool> complete)
+        {
+            using (TcpClient client = ListenerTests.Connect(port))
+            {
+                NetworkStream s = client.GetStream();
+                s.Write(request, 0, request.Length);
+                var reply = new MemoryStream();
+                var buf = new byte[4096];
+                int n;
+                while (!complete(Encoding.GetEncoding(28591).GetString(reply.ToArray())) && (n = s.Read(buf, 0, buf.Length)) > 0)
+                    reply.Write(buf, 0, n);
+                return Encoding.GetEncoding(28591).GetString(reply.ToArray());
+            }
+        }
+
+        static string Post(string body)
+        {
+            return Exchange(ConfigurationManagerEx.GetIntSetting("xmlPort", 0),
+                Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body), r => false);
+        }
+
+        static void WithService(Action run)
+        {
+            var stopLock = new ServiceStopLock();
+            var service = new OperaService(new Logger(null, false, "default", ""), stopLock, new string[0]);
+            service.Start();
+            try { run(); }
+            finally
+            {
+                stopLock.InitiateShutdown();
+                service.Stop();
+            }
+        }
+
+        // An XML sale: RequestProcessor adds the transaction to FCC, the gateway approves it and the
+        // POSResponse carries its decision and auth code. An empty body gets the listener's 400.
+        [Fact]
+        public void XmlSaleIsApprovedAndEmptyRequestRefused()
+        {
+            WithService(() =>
+            {
+                string reply = Post("<POSRequest><RequestType>Sale</RequestType><CardNumber>4111111111111111</CardNumber>" +
+                    "<ExpiryDate>1230</ExpiryDate><ChargeAmount>10.00</ChargeAmount><StoreId>S1</StoreId><TerminalId>T1</TerminalId>" +
+                    "<ClientEnvironment>POS</ClientEnvironment><MerchantReferenceCode>MRC-T1</MerchantReferenceCode>" +
+                    "<InvoiceNumber>501</InvoiceNumber></POSRequest>");
+                Assert.StartsWith("HTTP/1.1 200", reply);
+                Assert.Contains("<Decision>A</Decision>", reply);
+                Assert.Matches("<TransactionId>0+[1-9][0-9]*</TransactionId>", reply);
+                Assert.Matches("<ApprovalCode>[0-9A-F]{6}</ApprovalCode>", reply);
+
+                Assert.StartsWith("HTTP/1.1 400", Post(""));
+            });
+        }
+
+        // With DupChecker SQL, a Simphony payment (a credit: the check is skipped only for a plain
+        // online authorize) sent twice is answered the second time from the saved result.
+        [Fact]
+        public void RepeatedIslPaymentIsCaughtAsDuplicate()
+        {
+            string store = "D" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string emsr = string.Join("\x1d", Array.ConvertAll(new[] { "EK", "E2", "EM", "ET", "MT", "FM", "PS", "PB", "ED" }, k => k + "\x1e"));
+            string[] fields = { store + "+T1", "1", "4111111111111111=3012101", "", "411111XXXXXX1111", "1230", "", "0.00", "20.00",
+                "256", "REF1", "20261213", "101500", "1", "", "EMP1", "5", "0.00", "0.00", "0042", "", "", emsr, "", "", "1015", "4111110000001111J" };
+            byte[] frame = Encoding.GetEncoding(28591).GetBytes("\x01" + "        3" + new string(' ', 16) + "\x02" + "01 ISLPAY2\x1c" +
+                string.Join("\x1c", fields) + "\x03" + "0000" + "\x04");
+            WithService(() =>
+            {
+                int port = ConfigurationManagerEx.GetIntSetting("islPort", 0);
+                string first = Exchange(port, frame, r => r.EndsWith("\x04"));
+                Assert.Equal(first, Exchange(port, frame, r => r.EndsWith("\x04")));
+            });
+            // The first answer was saved once; the second was not sent on nor saved again.
+            using (var fcc = new DataAccessBase("FCC"))
+                Assert.Single(fcc.ExecuteDataTable(CommandType.Text, "SELECT id FROM TransactionResultTracking WHERE storeID = @storeID",
+                    new SqlParameter("@storeID", store)).Rows);
+        }
+    }
+}
