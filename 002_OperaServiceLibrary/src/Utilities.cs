@@ -5,6 +5,7 @@ using System.Text;
 using Freeway.Clients.SoapWebReference;
 using WelsaLor;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using WelsaLor.Utilities;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -569,7 +570,7 @@ namespace OperaServiceLibrary.ReceiptData
     }
 }
 
-namespace OperaServiceLibrary
+namespace OperaServiceLibrary.ReceiptData
 {
     using MsrLib;
 

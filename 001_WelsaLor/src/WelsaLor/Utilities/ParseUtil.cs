@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 
 namespace WelsaLor.Utilities
 {
@@ -20,6 +21,17 @@ namespace WelsaLor.Utilities
       }
       time = TimeSpan.Zero;
       return false;
+    }
+  }
+
+  public static class AssemblyInfo
+  {
+    /// <summary>
+    /// The version of the program that runs (of this library when there is none).
+    /// </summary>
+    public static Version Version
+    {
+      get { return (Assembly.GetEntryAssembly() ?? typeof(AssemblyInfo).Assembly).GetName().Version; }
     }
   }
 }
