@@ -26,19 +26,6 @@ namespace OperaServiceLibrary.PosiTouch
     }
 }
 
-namespace OperaServiceLibrary.OpiAdapter
-{
-    class OpiMessage
-    {
-        internal OpiMessage(HttpRequestContext context) { }
-
-        internal object DoIt(object message)
-        {
-            throw new NotSupportedException("OPI requests are not handled in this build");
-        }
-    }
-}
-
 namespace Atlas.Http
 {
     static class ConfigUtilities

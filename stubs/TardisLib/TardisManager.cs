@@ -1,5 +1,6 @@
 // Stand-in for TardisLib, the outside key store library of the token service: keeps this machine's
 // RSA key pair in a named machine key container (real RSA), as FigaroService's TardisKeys calls it.
+// Token decryption is the token service's work (ServiceUrl); no such host is reachable here.
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -13,6 +14,29 @@ namespace TardisLib
     {
         public string KeyContainerName { get; set; }
         public string ValidationPassword { get; set; }
+        public string ServiceUrl { get; set; }
+    }
+
+    /// <summary>
+    /// A token the token service is asked to turn back into its card.
+    /// </summary>
+    public class TardisDecryptRequest
+    {
+        public string ClientId { get; set; }
+        public string StoreId { get; set; }
+        public string TerminalId { get; set; }
+        public string Token { get; set; }
+        public string ReferenceId { get; set; }
+    }
+
+    /// <summary>
+    /// The card the token service returns for a token.
+    /// </summary>
+    public class TardisResponseData
+    {
+        public string accountNumber;
+        public int expYear;
+        public int expMonth;
     }
 
     /// <summary>
@@ -99,6 +123,15 @@ namespace TardisLib
                 return;
             rsa.PersistKeyInCsp = false;
             rsa.Clear();
+        }
+
+        /// <summary>
+        /// Asks the token service at ServiceUrl for the card behind a token; the service is a host
+        /// outside this machine, so the request fails.
+        /// </summary>
+        public object DecryptToken(TardisDecryptRequest request)
+        {
+            throw new InvalidOperationException("The token service at '" + _parameters.ServiceUrl + "' cannot be reached");
         }
     }
 }

@@ -107,6 +107,12 @@ namespace OperaServiceLibrary.OpiAdapter
         [XmlEnum("22")] ECChip,
         [XmlEnum("23")] GiroCard,
         [XmlEnum("24")] MasterCardDebit,
+        // Credit/debit names the adapter uses for the codes above.
+        MasterCardCredit = MasterCard,
+        VisaCredit = VISA,
+        VisaDebit = VISADebit,
+        ChinaUnionPayCredit = CUP,
+        ChinaUnionPayDebit = CUPDebit,
     }
 
     [Serializable]

@@ -69,6 +69,11 @@ namespace OperaServiceLibrary.ReceiptData
 			_lineBuffer = new char[_effectiveWidth];
 		}
 
+		public void SetPrintWidth(int printWidth, int marginLeft)
+		{
+			SetPrintWidth(printWidth, marginLeft, 0);
+		}
+
 		public void SetCol2Offset(int col2Offset)
 		{
 			_col2Offset = col2Offset;
@@ -224,6 +229,16 @@ namespace OperaServiceLibrary.ReceiptData
 			}
 			sb.Append(EOL);
 			this.WriteLeftMargin().Append(sb.ToString());
+		}
+
+		public void WriteLine(string left, string mid)
+		{
+			WriteLine(left, mid, null);
+		}
+
+		public void WriteLine(string text)
+		{
+			WriteLine(text, null, null);
 		}
 
 		public void WriteBlankLine()
