@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using Atlas.Http;
+using MsrLib.Logging;
 using OperaServiceLibrary.OpiAdapter;
 using WelsaLor;
 using WelsaLor.Utilities;
@@ -37,12 +40,26 @@ namespace Tests
             Assert.True(int.Parse((string)rsp.Element("RRN")) > id);
         }
 
+        // The JSON server's /opi path hands the POST body to the OPI message; other paths are not found.
         [Fact]
-        public void UnknownDocumentGetsFormatError()
+        public void ServerRoutesOpiPathToTheOpiMessage()
         {
-            XElement rsp = Run("<Nothing/>");
-            Assert.Equal("TransResponse", rsp.Name.LocalName);
-            Assert.Equal("30", (string)rsp.Element("RespCode"));
+            var config = new HostConfig { JsonListenAddress = IPAddress.Loopback, FCCListenPort = ListenerTests.FreePort(), AllowedOrigins = new string[0] };
+            var context = new HttpRequestContext("FCCServer", "FCCServer") { Logger = new Logger(null, false, "default", "") };
+            var server = new FCCServer(config, NullMsrLogger.NullLogger, context);
+            server.Start();
+            try
+            {
+                using (var client = new WebClient())
+                {
+                    XElement rsp = XElement.Parse(client.UploadString("http://127.0.0.1:" + config.FCCListenPort + "/opi", "<Nothing/>"));
+                    Assert.Equal("TransResponse", rsp.Name.LocalName);
+                    Assert.Equal("30", (string)rsp.Element("RespCode"));
+                    var e = Assert.Throws<WebException>(() => client.UploadString("http://127.0.0.1:" + config.FCCListenPort + "/other", "<Nothing/>"));
+                    Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)e.Response).StatusCode);
+                }
+            }
+            finally { server.Stop(); }
         }
     }
 }

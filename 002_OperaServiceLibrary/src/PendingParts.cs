@@ -25,23 +25,3 @@ namespace OperaServiceLibrary.PosiTouch
         }
     }
 }
-
-namespace Atlas.Http
-{
-    static class ConfigUtilities
-    {
-        internal static object GetConfigurationFromAppConfig()
-        {
-            throw new NotSupportedException("The HTTPS JSON server (SSLPort) is not in this build");
-        }
-    }
-
-    class FCCSslServer
-    {
-        internal FCCSslServer(object config, IMsrLogger logger, HttpRequestContext context) { }
-
-        internal void Start() { }
-
-        internal void Stop() { }
-    }
-}
