@@ -281,6 +281,105 @@ namespace OperaServiceLibrary
             }
             return track2;
         }
+
+        /// <summary>
+        /// Hides a hand-keyed card number but its last four digits: "4111111111111111" becomes
+        /// "XXXXXXXXXXXX1111".
+        /// </summary>
+        public static string SanitizeCardNumber(string cardNumber)
+        {
+            if (cardNumber.Length <= 4)
+                return cardNumber;
+            return new string('X', cardNumber.Length - 4) + cardNumber.Substring(cardNumber.Length - 4);
+        }
+
+        /// <summary>
+        /// The PosiTouch command as the request type that serves it; the commands the service does
+        /// not handle throw.
+        /// </summary>
+        public static POSRequestType ConvertPosiTouchRequestType(NordaRex.PositouchTransType transType)
+        {
+            switch (transType)
+            {
+                case NordaRex.PositouchTransType.Authorize:
+                    return POSRequestType.Authorization;
+                case NordaRex.PositouchTransType.Gratuity:
+                case NordaRex.PositouchTransType.TipAdjust:
+                    return POSRequestType.Capture;
+                case NordaRex.PositouchTransType.PostAuth:
+                case NordaRex.PositouchTransType.DebitRequest:
+                    return POSRequestType.Sale;
+                case NordaRex.PositouchTransType.Credit:
+                    return POSRequestType.Refund;
+                case NordaRex.PositouchTransType.Void:
+                case NordaRex.PositouchTransType.VoidCredit:
+                    return POSRequestType.Void;
+                default:
+                    throw new NotSupportedException("PosiTouch command " + transType + " is not supported");
+            }
+        }
+
+        /// <summary>
+        /// The PosiTouch media type of a card number by its prefix; Unknown (99) for a masked or
+        /// empty number.
+        /// </summary>
+        public static string GetMediaType(string cardNumber)
+        {
+            NordaRex.PositouchMediaType mediaType = NordaRex.PositouchMediaType.Unknown;
+            int prefix;
+            if (cardNumber != null && cardNumber.Length >= 6 && int.TryParse(cardNumber.Substring(0, 6), out prefix))
+            {
+                int p2 = prefix / 10000, p3 = prefix / 1000, p4 = prefix / 100;
+                if (p2 == 34 || p2 == 37)
+                    mediaType = NordaRex.PositouchMediaType.Amex;
+                else if (prefix / 100000 == 4)
+                    mediaType = NordaRex.PositouchMediaType.Visa;
+                else if ((p2 >= 51 && p2 <= 55) || (p4 >= 2221 && p4 <= 2720))
+                    mediaType = NordaRex.PositouchMediaType.Mastercard;
+                else if (p4 == 6011 || p2 == 65 || (p3 >= 644 && p3 <= 649))
+                    mediaType = NordaRex.PositouchMediaType.Discover;
+                else if (p2 == 36 || p2 == 38 || (p3 >= 300 && p3 <= 305))
+                    mediaType = NordaRex.PositouchMediaType.DinersClub;
+                else if (p2 == 35)
+                    mediaType = NordaRex.PositouchMediaType.JCB;
+                else
+                    mediaType = NordaRex.PositouchMediaType.Other;
+            }
+            return ((int)mediaType).ToString();
+        }
+
+        /// <summary>
+        /// Debit for a debit card, else the media type of the reply's card number (or the
+        /// request's, when the reply has none).
+        /// </summary>
+        public static string GetMediaType(POSResponse response, POSRequest request)
+        {
+            if (response.CardType == "debit")
+                return ((int)NordaRex.PositouchMediaType.Debit).ToString();
+            return GetMediaType(string.IsNullOrEmpty(response.MaskedCardNumber) ? request?.CardNumber : response.MaskedCardNumber);
+        }
+
+        /// <summary>
+        /// The chip details PosiTouch prints for an approved EMV card.
+        /// </summary>
+        public static string GenerateApprovedEMVReciept(POSResponse response)
+        {
+            return GetEmvReceiptText("APPROVED", response);
+        }
+
+        /// <summary>
+        /// The chip details PosiTouch prints when the card declined the transaction.
+        /// </summary>
+        public static string GenerateChipDeclineMessage(POSResponse response)
+        {
+            return GetEmvReceiptText("DECLINED BY CARD", response);
+        }
+
+        private static string GetEmvReceiptText(string result, POSResponse response)
+        {
+            string[] parts = { result, response.Tag50, "AID:" + response.emvAID, "TVR:" + response.emvTVR, "TSI:" + response.emvTSI, response.CVMMethod };
+            return string.Join(" ", Array.FindAll(parts, p => !string.IsNullOrEmpty(p) && !p.EndsWith(":")));
+        }
     }
 }
 

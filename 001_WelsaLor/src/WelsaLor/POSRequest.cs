@@ -16,6 +16,7 @@ namespace WelsaLor
 	/// </summary>
 	[Serializable]
 	[MessageStructure("POS_REQ")]
+	[System.Runtime.Serialization.KnownType(typeof(OperaServiceLibrary.NordaRex.PosiTouchPOSRequest))]
 	public class POSRequest : MessageBase
 	{
 		[FieldName("requestGuid")]

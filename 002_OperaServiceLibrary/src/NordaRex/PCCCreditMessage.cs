@@ -34,7 +34,7 @@ namespace OperaServiceLibrary.NordaRex
                 else
                 {
                     //entry mode is swipe/rfid - partially hide the account number
-                    sanitized.Fields[5] = Utilities.SanitizeTrackData(sanitized.Fields[5]);
+                    sanitized.Fields[5] = Utilities.ScrubCardNumberFromTrack2(sanitized.Fields[5]);
                 }
                 sanitized.IsSanitized = true;
                 m.SanitizedVersion = sanitized;
