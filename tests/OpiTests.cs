@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+using Atlas.Http;
+using MsrLib.Logging;
+using OperaServiceLibrary.OpiAdapter;
+using WelsaLor;
+using WelsaLor.Utilities;
+using Xunit;
+
+namespace Tests
+{
+    public class OpiTests
+    {
+        static XElement Run(string xml)
+        {
+            var context = new HttpRequestContext("OPITransaction", "OPITransaction") { Logger = new Logger(null, false, "default", "") };
+            return XElement.Parse(new OpiMessage(context).DoIt(xml));
+        }
+
+        // A transaction inquiry answers from the Opi row of its sequence number: the stored reply
+        // is read back and the answer gets the RRN of the row it adds.
+        [Fact]
+        public void TransInqAnswersFromTheStoredReply()
+        {
+            int seq = (int)(DateTime.UtcNow.Ticks % 1000000000);
+            var stored = new StringWriter();
+            new XmlSerializer(typeof(POSResponse)).Serialize(stored, new POSResponse { Decision = "A", ErrorCode = "100", ApprovedAmount = 15.00m, ApprovalCode = "123456", RequestId = "R" + seq, Token = "T1111" });
+            int id = OpiDatabase.Add(new OpiDataRow { sequenceNo = seq, dateUtc = DateTime.UtcNow, freewayRequestId = "R" + seq, amount = 15.00m, authorizedAmount = 15.00m,
+                opiTransType = "Purchase", token = "T1111", folioNumber = "", opiCheckInDate = "", posResponse = stored.ToString() });
+
+            XElement rsp = Run("<TransRequest><SequenceNo>" + seq + "</SequenceNo><TransType>20</TransType><TransAmount>000000001500</TransAmount><TransDateTime>20240105101600</TransDateTime>" +
+                "<SiteId>S1</SiteId><WSNo>7</WSNo><POSInfo>OPI</POSInfo></TransRequest>");
+            Assert.Equal("TransResponse", rsp.Name.LocalName);
+            Assert.Equal("00", (string)rsp.Element("RespCode"));
+            Assert.Equal("123456", (string)rsp.Element("AuthCode"));
+            Assert.Equal("1500", (string)rsp.Element("TransAmount"));
+            Assert.True(int.Parse((string)rsp.Element("RRN")) > id);
+        }
+
+        // The JSON server's /opi path hands the POST body to the OPI message; other paths are not found.
+        [Fact]
+        public void ServerRoutesOpiPathToTheOpiMessage()
+        {
+            var config = new HostConfig { JsonListenAddress = IPAddress.Loopback, FCCListenPort = ListenerTests.FreePort(), AllowedOrigins = new string[0] };
+            var context = new HttpRequestContext("FCCServer", "FCCServer") { Logger = new Logger(null, false, "default", "") };
+            var server = new FCCServer(config, NullMsrLogger.NullLogger, context);
+            server.Start();
+            try
+            {
+                using (var client = new WebClient())
+                {
+                    XElement rsp = XElement.Parse(client.UploadString("http://127.0.0.1:" + config.FCCListenPort + "/opi", "<Nothing/>"));
+                    Assert.Equal("TransResponse", rsp.Name.LocalName);
+                    Assert.Equal("30", (string)rsp.Element("RespCode"));
+                    var e = Assert.Throws<WebException>(() => client.UploadString("http://127.0.0.1:" + config.FCCListenPort + "/other", "<Nothing/>"));
+                    Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)e.Response).StatusCode);
+                }
+            }
+            finally { server.Stop(); }
+        }
+    }
+}
