@@ -1,5 +1,8 @@
+using System;
 using System.Data;
-using System.Data.SqlClient;
+using System.Linq;
+using OperaServiceLibrary;
+using WelsaLor;
 using ZENLEVIO.SiO.Common.Database;
 using Xunit;
 
@@ -7,34 +10,60 @@ namespace Tests
 {
     public class DatabaseTests
     {
-        // As SqlServer.AccessDatabaseBefore adds a transaction: the new ids come back in the output
-        // parameters, and the transaction reads back by its id.
-        [Fact]
-        public void TransactionAddReturnsNewIds()
+        static RequestStateInfo NewSale()
         {
-            using (DataAccessBase fcc = new DataAccessBase("FCC"))
-            {
-                SqlParameter transPM = DataAccessBase.MakeOutputParameter("@transactionId", SqlDbType.BigInt);
-                SqlParameter reqPM = DataAccessBase.MakeOutputParameter("@requestId", SqlDbType.BigInt);
-                fcc.ExecuteNonQuery(CommandType.StoredProcedure, "Transaction_Add",
-                    new SqlParameter("@folioNumber", "F100"),
-                    new SqlParameter("@merchantReferenceCode", "MRC-1"),
-                    new SqlParameter("@storeId", "S1"),
-                    new SqlParameter("@terminalId", "T1"),
-                    new SqlParameter("@clientEnvironment", null),
-                    new SqlParameter("@useDcc", true),
-                    new SqlParameter("@approvalCode", null),
-                    new SqlParameter("@userData", "guest"),
-                    new SqlParameter("@originalChipData", null),
-                    new SqlParameter("@isInitialRequest", 1),
-                    transPM,
-                    reqPM);
+            var rsi = new RequestStateInfo { isInitialRequest = true };
+            rsi.preq.RequestType = POSRequestType.Sale;
+            rsi.preq.StoreId = "S1";
+            rsi.preq.TerminalId = "T1";
+            rsi.preq.MerchantReferenceCode = "MRC-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            rsi.preq.Hotel_FolioNumber = "F100";
+            return rsi;
+        }
 
-                DataRow row = fcc.ExecuteDataRow(CommandType.StoredProcedure, "Transaction_GetById",
-                    new SqlParameter("@id", (long)transPM.Value));
-                Assert.True((long)reqPM.Value > 0);
-                Assert.Equal("F100", row["folioNumber"]);
-                Assert.True((bool)row["useDcc"]);
+        // SqlServer.AccessDatabaseBefore adds the transaction and its first request and hands
+        // their new ids back on the POS response.
+        [Fact]
+        public void NewTransactionGetsItsIds()
+        {
+            RequestStateInfo rsi = new SqlServer().AccessDatabaseBefore(NewSale());
+            Assert.Null(rsi.ex);
+            Assert.True(SqlServer.ToId(rsi.prsp.TransactionId) > 0);
+            Assert.True(SqlServer.ToId(rsi.prsp.RequestId) > 0);
+        }
+
+        // The SQL duplicate check finds a request it tracked, with the answer then given, and not
+        // a request with other contents.
+        [Fact]
+        public void SqlDupCheckerFindsTrackedRequest()
+        {
+            IDupChecker dup = new SQLDupChecker();
+            string store = "S" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            dup.TrackDups(store, "5", "1230", "20261213", new[] { "check 42", "10.00" }, new POSResponse { Decision = "A", ApprovalCode = "123456" });
+
+            POSResponse again = dup.CheckDup(store, "5", "1230", "20261213", new[] { "check 42", "10.00" });
+            Assert.Equal("123456", again.ApprovalCode);
+            Assert.Null(dup.CheckDup(store, "5", "1230", "20261213", new[] { "check 43", "10.00" }));
+        }
+
+        // An offline approval is stored by SqlServer.OfflineAdd and is among the rows the offline
+        // replay reads (Offline_Process).
+        [Fact]
+        public void OfflineApprovalIsStoredForReplay()
+        {
+            var db = new SqlServer();
+            RequestStateInfo rsi = db.AccessDatabaseBefore(NewSale());
+            rsi.treq.TransactionMode = TransactionMode.SaleMode;
+            rsi.treq.SignatureFormat = SignatureFormatType.none;
+            rsi.prsp.Decision = "A";
+            rsi.prsp.ErrorCode = "0";
+            rsi = db.OfflineAdd(rsi);
+            Assert.Null(rsi.ex);
+
+            using (var da = new DataAccessBase("FCC"))
+            {
+                DataTable table = da.ExecuteDataTable(CommandType.StoredProcedure, "Offline_Process");
+                Assert.Contains(table.Rows.Cast<DataRow>(), r => (long)r["transactionId"] == SqlServer.ToId(rsi.prsp.TransactionId));
             }
         }
     }
