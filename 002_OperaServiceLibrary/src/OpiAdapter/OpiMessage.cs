@@ -7,6 +7,7 @@ using System.Text;
 using System.Xml.Serialization;
 using MsrLib.Logging;
 using MsrLib.Utility;
+using WelsaLor.Hosts.Fcc;
 using WelsaLor;
 using WelsaLor.Utilities;
 

@@ -10,19 +10,16 @@ namespace WelsaLor.Utilities
   /// </summary>
   public static class Ascii
   {
-    private static readonly string[] Names = {
-      "NUL", "SOH", "STX", "ETX", "EOT", "ENQ", "ACK", "BEL", "BS", "HT", "LF", "VT", "FF", "CR", "SO", "SI",
-      "DLE", "DC1", "DC2", "DC3", "DC4", "NAK", "SYN", "ETB", "CAN", "EM", "SUB", "ESC", "FS", "GS", "RS", "US" };
 
     public static string ToBinary(string text)
     {
       if (text == null)
         return null;
       StringBuilder sb = new StringBuilder(text);
-      for (int c = 0; c < Names.Length; c++)
+      for (AsciiChar c = AsciiChar.NUL; c < AsciiChar.Length; c++)
       {
-        sb.Replace("[" + Names[c] + "]", ((char)c).ToString());
-        sb.Replace("<" + Names[c] + ">", ((char)c).ToString());
+        sb.Replace("[" + c + "]", ((char)c).ToString());
+        sb.Replace("<" + c + ">", ((char)c).ToString());
       }
       return sb.ToString();
     }
@@ -38,8 +35,8 @@ namespace WelsaLor.Utilities
       StringBuilder sb = new StringBuilder();
       foreach (char c in binary)
       {
-        if (c < Names.Length)
-          sb.Append('[').Append(Names[c]).Append(']');
+        if (c < (char)AsciiChar.Length)
+          sb.Append('[').Append((AsciiChar)c).Append(']');
         else
           sb.Append(c);
       }

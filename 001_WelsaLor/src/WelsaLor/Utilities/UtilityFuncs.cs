@@ -30,14 +30,6 @@ namespace WelsaLor.Utilities
     }
 
     /// <summary>
-    /// The folder this library was loaded from (the program's folder).
-    /// </summary>
-    public static string GetAssemblyDirectory()
-    {
-      return System.IO.Path.GetDirectoryName(typeof(UtilityFuncs).Assembly.Location);
-    }
-
-    /// <summary>
     /// The MAC address of the first working network card that is not loopback, as "AA-BB-CC-DD-EE-FF"
     /// when formatted, else as plain hex digits; "" when there is none.
     /// </summary>
