@@ -13,14 +13,10 @@ namespace Tests
         const string Card = "4111111111111111";
 
         // A lane set up the way SynolixDaemon does it (lanes opened when created, a tcp entry
-        // registered as a NetworkDeviceEnumerator) attaches the stand-in terminal through the
-        // registered RBA factory; a card read, a swiped payment and a signature then run through
-        // the driver.
-        [Fact]
-        public void LaneAttachesTerminalThenReadsCardTakesPaymentAndSignature()
+        // registered as a NetworkDeviceEnumerator) attaches the terminal through the registered
+        // RBA factory. The caller uninitializes the kernel.
+        internal static MsrDeviceLane AttachLane(RbaTerminal.Terminal terminal, int laneId)
         {
-            var terminal = new RbaTerminal.Terminal(0, Card);
-            terminal.Start();
             var attached = new ManualResetEvent(false);
             MsrDeviceLane lane = null;
             EventHandler onCreated = (s, e) =>
@@ -33,8 +29,26 @@ namespace Tests
             try
             {
                 MsrLibKernel.Initialize();
-                MsrLibKernel.RegisterMsrDeviceEnumerator(new NetworkDeviceEnumerator("127.0.0.1", terminal.Port, "rba"), 3);
+                MsrLibKernel.RegisterMsrDeviceEnumerator(new NetworkDeviceEnumerator("127.0.0.1", terminal.Port, "rba"), laneId);
                 Assert.True(attached.WaitOne(30000), "terminal not attached");
+                return lane;
+            }
+            finally
+            {
+                MsrLibKernel.LaneCreated -= onCreated;
+            }
+        }
+
+        // The stand-in terminal attaches to a lane; a card read, a swiped payment and a signature
+        // then run through the driver.
+        [Fact]
+        public void LaneAttachesTerminalThenReadsCardTakesPaymentAndSignature()
+        {
+            var terminal = new RbaTerminal.Terminal(0, Card);
+            terminal.Start();
+            try
+            {
+                MsrDeviceLane lane = AttachLane(terminal, 3);
                 Assert.Equal(3, lane.LaneId);
 
                 var read = new List<MsrOperationEventArgs>();
@@ -79,7 +93,6 @@ namespace Tests
             }
             finally
             {
-                MsrLibKernel.LaneCreated -= onCreated;
                 MsrLibKernel.Uninitialize();
                 terminal.Stop();
             }

@@ -10,6 +10,7 @@
 //  - 13. amount: the same swipe as a 50. authorization request for that amount; the host's 50.
 //    approval or decline is kept in LastAuthorizationReply;
 //  - 20. signature: "20.0", with a short stroke in the signature variables 000712/000700;
+//  - software update: 62. file writes, 00. offline and 97. reboot are kept (AnswerSoftwareUpdate);
 //  - every other message is only ACKed.
 // It serves one connection at a time and keeps no state between runs.
 using System;
@@ -279,6 +280,54 @@ namespace RbaTerminal
 					Swipe();
 					Send("23.0M" + _variables["000406"] + FS + _variables["000407"]);
 					break;
+				case "00":
+				case "62":
+				case "97":
+					AnswerSoftwareUpdate(id, body);
+					break;
+			}
+		}
+
+		// Software update (the host's PAL engine): files written by 62. records, cycles offline
+		// (00.) and reboots (97.) received, kept for a run to see.
+		public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
+		public int OfflineCount, RebootCount;
+		string _fileName;
+		List<byte> _fileData;
+
+		/// <summary>
+		/// 62.: record type ('0' whole file, '1' first, '2' next, '3' last, '9' abort), '8', the
+		/// segment number in 2, "0000", the unpack and UIB flags, the file name and FS in the first
+		/// record, then the data, where 255 starts a pair (255 255 is 255, 255 x is x - 32). The
+		/// last record is answered "62.0" and the file's size. 97. drops the connection as the
+		/// terminal restarts.
+		/// </summary>
+		void AnswerSoftwareUpdate(string id, string body)
+		{
+			if (id == "00")
+				Interlocked.Increment(ref OfflineCount);
+			else if (id == "97")
+			{
+				Interlocked.Increment(ref RebootCount);
+				_stream.Close();
+			}
+			else if (body.Length >= 10 && body[0] != '9')
+			{
+				string data = body.Substring(10);
+				if (body[0] == '0' || body[0] == '1')
+				{
+					int fs = data.IndexOf(FS);
+					_fileName = data.Substring(0, fs);
+					data = data.Substring(fs + 1);
+					_fileData = new List<byte>();
+				}
+				for (int i = 0; i < data.Length; i++)
+					_fileData.Add(data[i] != '\xFF' ? (byte)data[i] : data[++i] == '\xFF' ? (byte)255 : (byte)(data[i] - 32));
+				if (body[0] == '0' || body[0] == '3')
+				{
+					Files[_fileName] = _fileData.ToArray();
+					Send("62.0" + _fileData.Count);
+				}
 			}
 		}
 

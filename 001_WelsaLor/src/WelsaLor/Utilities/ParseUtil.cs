@@ -22,6 +22,17 @@ namespace WelsaLor.Utilities
       time = TimeSpan.Zero;
       return false;
     }
+
+    /// <summary>
+    /// As TrySmartParseTime; a string that is no time of day throws a FormatException.
+    /// </summary>
+    public static TimeSpan SmartParseTime(string s)
+    {
+      TimeSpan time;
+      if (!TrySmartParseTime(s, out time))
+        throw new FormatException("Not a time of day: " + s);
+      return time;
+    }
   }
 
   public static class AssemblyInfo
