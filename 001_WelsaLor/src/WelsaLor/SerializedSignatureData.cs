@@ -15,5 +15,16 @@ namespace WelsaLor
             Format = format;
             Data = data;
         }
+
+        /// <summary>
+        /// The signature serialized in the given format; an unset format gives the SigCap
+        /// (sde308200) encoding.
+        /// </summary>
+        public static SerializedSignatureData Create(MsrLib.ISigCapData signature, SignatureFormatType format)
+        {
+            if (format == SignatureFormatType.None)
+                format = SignatureFormatType.SigCap;
+            return new SerializedSignatureData(format, SignatureUtil.SerializeSignature(signature, format));
+        }
     }
 }

@@ -9,7 +9,7 @@ namespace WelsaLor
     public static class SignatureUtil
     {
         /// <summary>
-        /// The signature in the given format, base64: the SigCap (308200) encoding or a PNG image.
+        /// The signature in the given format, base64: the SigCap (308200) encoding, SCD1 points or a PNG image.
         /// Other formats throw NotSupportedException.
         /// </summary>
         public static string SerializeSignature(ISigCapData signature, SignatureFormatType format)
@@ -18,6 +18,8 @@ namespace WelsaLor
             {
                 case SignatureFormatType.sde308200:
                     return Convert.ToBase64String(new MsrLib.SigCap.SigCapDataEncoding308200().Encode(signature));
+                case SignatureFormatType.scd1:
+                    return SigDataFormatter.SerializeSigCapData(signature);
                 case SignatureFormatType.png:
                     using (var bitmap = new Bitmap(Math.Max(1, signature.Size.Width), Math.Max(1, signature.Size.Height)))
                     using (var graphics = Graphics.FromImage(bitmap))

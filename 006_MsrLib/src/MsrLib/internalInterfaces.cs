@@ -190,7 +190,7 @@ namespace MsrLib
 
         AlphaKeyboard = 7,
 
-        SigCapGraph = 8,
+        SigCapGraph = SigCap,
     }
 
     /// <summary>
