@@ -10,6 +10,9 @@
 //  - 13. amount: the same swipe as a 50. authorization request for that amount; the host's 50.
 //    approval or decline is kept in LastAuthorizationReply;
 //  - 20. signature: "20.0", with a short stroke in the signature variables 000712/000700;
+//  - 24. form: "24.0" and the first character of KeyedInput as the button pressed; 21./27. data
+//    entry and 25. terms: status '0' and KeyedInput as the entry; the form or prompt is kept in
+//    LastDisplay;
 //  - every other message is only ACKed.
 // It serves one connection at a time and keeps no state between runs.
 using System;
@@ -78,6 +81,16 @@ namespace RbaTerminal
 		/// The host's last 50. message: "50." serial, '0', transaction number, "AP" or "ER", ...
 		/// </summary>
 		public string LastAuthorizationReply { get; private set; }
+
+		/// <summary>
+		/// What the "user" keys in on a form or a data entry prompt; "1" by default.
+		/// </summary>
+		public string KeyedInput { get; set; } = "1";
+
+		/// <summary>
+		/// The last 21./24./25./27. message: the form or prompt shown.
+		/// </summary>
+		public string LastDisplay { get; private set; }
 
 		public void Start()
 		{
@@ -252,6 +265,13 @@ namespace RbaTerminal
 					break;
 				case "22":
 					Send("22.RBA_SIM" + FS + "1800");
+					break;
+				case "21":
+				case "24":
+				case "25":
+				case "27":
+					LastDisplay = message;
+					Send(id + ".0" + (id == "24" ? KeyedInput.Substring(0, 1) : KeyedInput));
 					break;
 				case "28":
 					// 28.[9|1]0<6-digit id><value>

@@ -331,7 +331,7 @@ namespace MsrLib
         SingleKey = 4,
         TermsAndConditions = 5,
         Immediate = 6,
-        Keypad = 7,
+        Keypad = Numeric,
     }
 
     public enum UserInputFormat
