@@ -7,12 +7,12 @@
 //    '2' = success, '3' = unknown id), from the small tables below;
 //  - 10. hard reset is answered with a 10. reset message when config 0007/0009 is "1";
 //  - 87. card read: a swipe, "23.0M<track 1>FS<track 2>", with tracks built from the card number;
-//  - 13. amount: the same swipe as a 50. authorization request for that amount; the host's 50.
-//    approval or decline is kept in LastAuthorizationReply;
-//  - 20. signature: "20.0", with a short stroke in the signature variables 000712/000700;
 //  - 24. form: "24.0" and the first character of KeyedInput as the button pressed; 21./27. data
 //    entry and 25. terms: status '0' and KeyedInput as the entry; the form or prompt is kept in
 //    LastDisplay;
+//  - 13. amount: the same swipe as a 50. authorization request for that amount; the host's 50.
+//    approval or decline is kept in LastAuthorizationReply;
+//  - 20. signature: "20.0", with a short stroke in the signature variables 000712/000700;
 //  - every other message is only ACKed.
 // It serves one connection at a time and keeps no state between runs.
 using System;
