@@ -1965,6 +1965,7 @@ namespace OperaServiceLibrary {
 		internal ReplyMessage RunRequest(RequestMessage req, LogEntry entry) {
 			Utilities.LogRequest(entry, req);
 			rsi = new RequestStateInfo { entry = entry };
+			freewayDispatcher = new FigaroFreewayDispatcher(new ConfigHelper(freewayConfigProvider), logger, entry);
 			RequestMessageToPosRequest(req, rsi);
 			database.AccessDatabaseBefore(rsi);
 			ReplyMessage rsp = freewayDispatcher.RunFreewayRequest(req, false);
