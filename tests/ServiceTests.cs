@@ -70,6 +70,44 @@ namespace Tests
             });
         }
 
+        static string[] Isl(string type, params string[] fields)
+        {
+            byte[] frame = Encoding.GetEncoding(28591).GetBytes("\x01" + "        3" + new string(' ', 16) + "\x02" + "01 " + type + "\x1c" +
+                string.Join("\x1c", fields) + "\x03" + "0000" + "\x04");
+            return Exchange(ConfigurationManagerEx.GetIntSetting("islPort", 0), frame, r => r.EndsWith("\x04")).Split('\x1c');
+        }
+
+        static string[] IslPay(string store, int options, string check, string requestId, string time)
+        {
+            string emsr = "EK\u001eFFFF9876543210E00001\u001dE2\u001eA1B2C3D4\u001dEM\u001eswiped\u001dET\u001eTDES\u001dMT\u001eIDT\u001dFM\u001e\u001dPS\u001e\u001dPB\u001e\u001dED\u001e";
+            return Isl("ISLPAY2", store + "+T1", "1", "", "", "411111XXXXXX1111", "1230", "", "0.00", "20.00", options.ToString(), "REF1", "20261213",
+                time, "1", "", "EMP1", "5", "0.00", "0.00", check, "", "", emsr, "", requestId, "1015", "4111110000001111J");
+        }
+
+        // A Simphony sale on a zero-padded check, then a void (the void bit and the sale's RequestID)
+        // that the gateway accepts only for the sale it names, and a capture (BX_REQ) that finds
+        // the authorization by its check number, stored in the form BX_REQ looks it up by.
+        [Fact]
+        public void IslVoidAndCaptureFindTheirSale()
+        {
+            string store = "V" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            WithService(() =>
+            {
+                string[] sale = IslPay(store, 0x03, "0055", "", "101500");
+                Assert.Equal("1", sale[1]);
+                string requestId = sale[sale.Length - 3];
+                Assert.Equal(32, requestId.Length);
+                Assert.Equal("1", IslPay(store, 0x40, "0055", requestId, "101600")[1]);
+                Assert.Equal("2", IslPay(store, 0x40, "0055", "", "101700")[1]);
+
+                string auth = IslPay(store, 0x01, "0077", "", "101800")[sale.Length - 3];
+                string[] capture = Isl("BX_REQ", store + "+T1", "01", "1", "1", "", "", "", "0838", "", "", "20.00", "0.00", "1213", "1020",
+                    "1", "1", "", "20.00", auth, "", "", "", "", "0077", "1", "5", "0");
+                Assert.Equal("1", capture[1]);
+                Assert.Equal("P100 APPROVED", capture[2]);
+            });
+        }
+
         // With DupChecker SQL, a Simphony payment (a credit: the check is skipped only for a plain
         // online authorize) sent twice is answered the second time from the saved result.
         [Fact]

@@ -105,7 +105,7 @@ namespace OperaServiceLibrary
                 TipAmount = Convert.ToDecimal(TipAmount),
                 Offline = (Options & 0x2000) != 0,
                 CardType = ToCardType,
-                MaskedCardNumber = Track2Data.Split(new char[] { '=' })[0],
+                MaskedCardNumber = MaskedCardNumber,
                 InvoiceNumber = CheckNumber.TrimStart( new char[] {'0'} ),
                 RegisterNumber = GetRegisterNumber()
             };
@@ -189,6 +189,7 @@ namespace OperaServiceLibrary
                     case CAPTURE: return POSRequestType.Capture;
                     case 3: return POSRequestType.AuthorizeCapture;
                     case 4: return POSRequestType.OpenTabAuthorize;
+                    case 0x44:
                     case 0x40: return POSRequestType.Void;
                     case 0x100: return POSRequestType.Credit;
                     default: throw new ArgumentOutOfRangeException();
@@ -248,8 +249,8 @@ namespace OperaServiceLibrary
         {
             get
             {
-                //If duplicate, provide requestId
-                if ( (Options & 0x04) == 0x04 )
+                //If duplicate or void, provide requestId
+                if ( (Options & 0x44) != 0 )
                     return _requestID;
                 return posResponse_member == null ? null : posResponse_member.RequestId;
             }

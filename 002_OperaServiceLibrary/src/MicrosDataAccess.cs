@@ -18,7 +18,8 @@ namespace OperaServiceLibrary
                 SqlParameter parmRvc = new SqlParameter( "@rvc", fields.RevenueCenterNumber );
                 SqlParameter parmAuthCode = new SqlParameter( "@authcode", fields.AuthCode );
                 SqlParameter parmAuthAmount = new SqlParameter( "@authamount", fields.Authamount );
-                SqlParameter parmCheckNum = new SqlParameter( "@checknum", fields.CheckNumber );
+                // Stored without leading zeros, the form BX_REQ and CA_REQ look it up by.
+                SqlParameter parmCheckNum = new SqlParameter( "@checknum", fields.CheckNumber?.TrimStart( '0' ) );
                 SqlParameter parmJsToken = new SqlParameter( "@jsToken", fields.MicrosTokenCardNumber );
                 SqlParameter parmExpDate = new SqlParameter( "@expDate", fields.ExpDate );
                 SqlParameter parmLast4 = new SqlParameter( "@Last4", fields.Last4);

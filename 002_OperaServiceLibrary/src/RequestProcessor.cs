@@ -1341,6 +1341,7 @@ namespace OperaServiceLibrary {
 				rsi.prsp.Decision = "A";
 				rsi.prsp.ErrorCode = Error.ErrorNo(ErrorCode.OfflineAccept);
 				rsi.prsp.Message = "ACCEPTED";
+				rsi.prsp.ApprovalCode = rsi.preq.VerbalAuthCode;
 				rsi.prsp.SerializedSignatureData = ConvertSignature(rsi.trsp);
 				if (rsi.preq.ChargeAmount.HasValue)
 					rsi.prsp.ApprovedAmount = rsi.preq.ChargeAmount.Value;
