@@ -1341,6 +1341,7 @@ namespace OperaServiceLibrary {
 				rsi.prsp.Decision = "A";
 				rsi.prsp.ErrorCode = Error.ErrorNo(ErrorCode.OfflineAccept);
 				rsi.prsp.Message = "ACCEPTED";
+				rsi.prsp.ApprovalCode = rsi.preq.VerbalAuthCode;
 				rsi.prsp.SerializedSignatureData = ConvertSignature(rsi.trsp);
 				if (rsi.preq.ChargeAmount.HasValue)
 					rsi.prsp.ApprovedAmount = rsi.preq.ChargeAmount.Value;
@@ -1965,6 +1966,7 @@ namespace OperaServiceLibrary {
 		internal ReplyMessage RunRequest(RequestMessage req, LogEntry entry) {
 			Utilities.LogRequest(entry, req);
 			rsi = new RequestStateInfo { entry = entry };
+			freewayDispatcher = new FigaroFreewayDispatcher(new ConfigHelper(freewayConfigProvider), logger, entry);
 			RequestMessageToPosRequest(req, rsi);
 			database.AccessDatabaseBefore(rsi);
 			ReplyMessage rsp = freewayDispatcher.RunFreewayRequest(req, false);
