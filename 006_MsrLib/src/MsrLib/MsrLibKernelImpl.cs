@@ -1034,6 +1034,7 @@ namespace MsrLib
     public void Initialize()
     {
       RegisterMsrDeviceFactory(new RbaMsrDeviceFactory(this));
+      RegisterMsrDeviceFactory(new CpxMsrDeviceFactory(this));
     }
 
     /// <summary>

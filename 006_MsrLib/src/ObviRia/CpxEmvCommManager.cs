@@ -533,7 +533,7 @@ namespace ObviRia
 							return false;
 						}
 
-						rv = emvAcked.WaitOne(this.EmvCommandTimeout, false);
+						rv = emvAcked.WaitOne(CpxCommManager.EmvCommandTimeout, false);
 						if(!rv)
 						{
 							if(Logger != null)
@@ -666,7 +666,7 @@ namespace ObviRia
 		/// <returns></returns>
 		public CpxEmvAsyncMessage SendEmvAsyncCommandAndWait(VegaEmvService service, VegaEmvReason reason, byte[] data, out CpxEmvCommandStatus status)
 		{
-			return this.SendEmvAsyncCommandAndWait(service, reason, data, out status, this.EmvCommandTimeout);
+			return this.SendEmvAsyncCommandAndWait(service, reason, data, out status, CpxCommManager.EmvCommandTimeout);
 		}
 
 		public CpxEmvAsyncMessage SendEmvAsyncCommandAndWait(VegaEmvService service, VegaEmvReason reason, byte[] data, out CpxEmvCommandStatus status, int timeoutMs)
@@ -744,7 +744,7 @@ namespace ObviRia
 					{
 						this.WriteRawMessage(framedMessage);
 
-						bool acked = _emvAsyncAckEvent.WaitOne(this.EmvAckTimeout, false);
+						bool acked = _emvAsyncAckEvent.WaitOne(CpxCommManager.EmvAckTimeout, false);
 
 						if(acked)
 						{

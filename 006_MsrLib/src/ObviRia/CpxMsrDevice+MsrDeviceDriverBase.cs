@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using MsrLib.Logging;
 using static ObviRia.RbaUtil;
 using ZalroNo;
@@ -652,13 +653,18 @@ namespace ObviRia
         /// E2EE mode prompts through 6I. Otherwise the reader is first armed with an F0 MSR
         /// message, and the 58 screen is sent only if that write succeeds.
         /// </summary>
-        private bool RunReadIs()
+        private bool RunReadIst()
+        {
+            return RunReadIs(PINPadMessageID.INSERT_TAP_OR);
+        }
+
+        private bool RunReadIs(PINPadMessageID insertPrompt = PINPadMessageID.INSERT_OR)
         {
             if (_e2eeMode)
             {
                 return Run6ICommand(false, new string[] {
                         GetCpxTransactionDesc(), this._origPaymentAmount.ToString("C"),
-                        GetCpxText(PINPadMessageID.INSERT_OR), GetCpxText(PINPadMessageID.SWIPE_CARD)
+                        GetCpxText(insertPrompt), GetCpxText(PINPadMessageID.SWIPE_CARD)
                     });
             }
             else
@@ -669,7 +675,7 @@ namespace ObviRia
                 }
                 var msg = BuildCpx58Mode01(
                     GetCpxTransactionDesc(), this._origPaymentAmount.ToString("C"),
-                    GetCpxText(PINPadMessageID.INSERT_OR), GetCpxText(PINPadMessageID.SWIPE_CARD),
+                    GetCpxText(insertPrompt), GetCpxText(PINPadMessageID.SWIPE_CARD),
                     true);
 
                 return dev.WriteMessage(msg);
@@ -827,7 +833,7 @@ namespace ObviRia
             ms.WriteByte(0xFF);
             CpxTlvParser.EncodeTlvDataTo(ms, elems);
             var bytes = ms.ToArray();
-            return SendEmvAsyncReply(VegaEmvService.EMV_START_TRANSACTION, (VegaEmvReason)0xFF, bytes, true);
+            return SendEmvAsyncReply(VegaEmvService.EMV_START, (VegaEmvReason)0xFF, bytes, true);
         }
 
         /// <summary>

@@ -9,6 +9,8 @@ using System.Windows.Forms;
 using System.Security.Cryptography;
 
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
+using ChipTags = MsrLib.ChipTags;
 using Logging = MsrLib.Logging;
 
 namespace ObviRia
@@ -1038,7 +1040,7 @@ namespace ObviRia
 
 			try
 			{
-				DeviceConfiguration dc = this.GetBlankConfiguration();
+				DeviceConfiguration dc = CpxMsrDevice.GetBlankConfiguration();
 
 				string[] errors = ParseV2ConfigFile(txr, dc);
 
@@ -1157,7 +1159,7 @@ namespace ObviRia
 				{
 					// Shows a failure screen on a best-effort basis. Errors while showing it are
 					// ignored, so the original exception is rethrown.
-					Cpx58Mode0(CpxBlankLine, this.PadTo("Initialization", 16, 'C'), this.PadTo("Failed", 16, 'C'), CpxBlankLine);
+					Cpx58Mode0(CpxBlankLine, CpxMsrDevice.PadTo("Initialization", 16, 'C'), CpxMsrDevice.PadTo("Failed", 16, 'C'), CpxBlankLine);
 				}
 				catch
 				{

@@ -579,7 +579,7 @@ namespace ObviRia
                 } else {
                     // A card with no chip mode in the BIN map cannot fall back, so the mode is
                     // pinned here.
-                    if (entry.ChipMode == BinMapChipMode.None) {
+                    if (entry.ChipMode == ChipMode.NonChip) {
                         SetFallbackMode(FallbackMode.NoFallback);
                     }
                 }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
+using ChipTags = MsrLib.ChipTags;
 using System.Threading;
 using System.IO;
 using MsrLib.Logging;

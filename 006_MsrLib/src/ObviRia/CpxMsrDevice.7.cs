@@ -262,7 +262,7 @@ namespace ObviRia
               {
                 sb.Append("Reason=").Append(AsyncMessage.Reason.ToString());
               }
-              if (AsyncMessage.Status != VegaEmvService.EMV_OK)
+              if (AsyncMessage.Status != CpxEmvAsyncMessageStatus.Success)
               {
                 sb.Append(" [Status=").Append(AsyncMessage.Status.ToString()).Append(']');
               }

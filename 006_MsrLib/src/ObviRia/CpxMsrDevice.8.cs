@@ -108,6 +108,7 @@ namespace ObviRia
             CorrectKey = 14,
             /// <summary> Enter key</summary>
             EnterKey = 15,
+            OblivionKey = 16,
 
             FirstOption = 100,
         }
@@ -123,6 +124,8 @@ namespace ObviRia
 
         private enum DeviceInformationType
         {
+            /// <summary>No type digit: the request is "5D." alone</summary>
+            Unknown = -1,
             CpxInfo = 0,
             SerialOptions = 1,
             DeviceType = 3,
@@ -169,6 +172,7 @@ namespace ObviRia
         private enum SendMessageWaitReplyStatus
         {
             InProgress = 0,
+            Unknown = InProgress,
             Success = 1,
             SendFailed = 2,
             Canceled = 3,
@@ -281,9 +285,9 @@ namespace ObviRia
                 // card type already in place.
                 api.Owner.SetCardType(cfg.CardType, cfg);
                 return api.Owner.SendEmvAsyncReply(
-                    VegaEmvService.Emv,
-                    VegaEmvReason.AppSelectConfirm,
-                    _entry.RawDescriptor, true);
+                    VegaEmvService.EMV_SELECT_APPLICATION,
+                    VegaEmvReason.EMV_OK,
+                    Encoding.GetBytes(_entry.RawDescriptor), true);
             }
         }
 
@@ -461,8 +465,8 @@ namespace ObviRia
             /// lose each other's changes.
             /// </summary>
             public event AmountInputResultCallback InputResult {
-                [MethodImpl(MethodImplOptions.Synchronized)] add { jx = (AmountInputResultCallback)Delegate.Combine(jx, value); }
-                [MethodImpl(MethodImplOptions.Synchronized)] remove { jx = (AmountInputResultCallback)Delegate.Remove(jx, value); }
+                [MethodImpl(MethodImplOptions.Synchronized)] add { _callback = (AmountInputResultCallback)Delegate.Combine(_callback, value); }
+                [MethodImpl(MethodImplOptions.Synchronized)] remove { _callback = (AmountInputResultCallback)Delegate.Remove(_callback, value); }
             }
 
             /// <summary>
@@ -471,7 +475,7 @@ namespace ObviRia
             /// </summary>
             private void OnInputResult(IMessageHandlerApi engine, ref CpxMessageResult result, CpxInputType inputType, decimal amount)
             {
-                AmountInputResultCallback callback = jx;
+                AmountInputResultCallback callback = _callback;
                 if (callback != null)
                     callback(engine, ref result, inputType, amount);
             }

@@ -3,6 +3,11 @@ using MsrLib.Logging;
 
 namespace ObviRia
 {
+	internal enum CpxScriptCommandType
+	{
+		SendCommandExpectOK
+	}
+
 	//--------------------------------------------------
 	internal class CpxScriptCommand
 	{
@@ -16,6 +21,7 @@ namespace ObviRia
 		public CpxScriptCommand(string command) : this(0, command) { }
 		public CpxScriptCommand(string command, int duration) { Duration = duration; Command = command; }
 		public CpxScriptCommand(int duration, string command) { Duration = duration; Command = command; }
+		public CpxScriptCommand(CpxScriptCommandType type, string command) : this(0, command) { }
 
 		/// <summary>
 		/// Subclasses override both members together; the base never runs itself, so SelfExecute

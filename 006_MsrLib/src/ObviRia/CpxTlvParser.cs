@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 using System.IO;
 
 namespace ObviRia
