@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using MsrLib;
 using MsrLib.Logging;
+using OperaServiceLibrary.SyroLix;
 
 
 namespace FpeLib
@@ -223,7 +224,7 @@ namespace FpeLib
         /// Each call replaces any earlier results. E2EE mode must be set before the loop, because
         /// ParseChipDataElement reads it.
         /// </summary>
-        void ParseTags(RallaTixMessageData tagData)
+        void ParseTags(PosPortalMessageData tagData)
         {
             string e2eEncType = tagData.Items[FpeVar_e2eEncType];
             e2ee_mode = (e2eEncType != null && e2eEncType != e2eEncType_none);
@@ -269,7 +270,7 @@ namespace FpeLib
         #endregion
         #region Static Entry Points
 
-        public bool ParseTagDataMessage(RallaTixMessageData ppmd)
+        public bool ParseTagDataMessage(PosPortalMessageData ppmd)
         {
             ParseTags(ppmd);
             return cdeList != null && cdeList.Count > 0;
@@ -278,7 +279,7 @@ namespace FpeLib
         /// <summary>
         /// Returns null when the message yields no elements.
         /// </summary>
-        public static FpeChipDataParser ParseChipData(IMsrLogger logger, RallaTixMessageData ppmd)
+        public static FpeChipDataParser ParseChipData(IMsrLogger logger, PosPortalMessageData ppmd)
         {
             FpeChipDataParser cdp = new FpeChipDataParser(logger);
             if (cdp.ParseTagDataMessage(ppmd))

@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading;
 using MsrLib.Logging;
+using Atlas.Utilities;
 
 using MessageThunk = System.Threading.WaitCallback;
 
@@ -56,7 +57,7 @@ namespace FpeLib {
 
         private void LogReceivedMessage(byte[] message) {
             var message_to_log = P2PEScrub(message);
-            LogMessage(MsrLogLevel.Debug4, "Rx: {0}", ObviRia.RbaUtil.PrintableString2.CreatePrintableString(message_to_log, 0, message_to_log.Length, noQuote: true));
+            LogMessage(MsrLogLevel.Debug4, "Rx: {0}", ObviRia.RbaUtil.PrintableString2.CreatePrintableString(message_to_log, 0, message_to_log.Length, true));
         }
 
         /// <summary>
@@ -396,7 +397,7 @@ namespace FpeLib {
                 // Try to send the packet up to three times.
                 for (int l = 3; l > 0; --l) {
                     if ((opts & ObviRia.SendMessageOptions.NoTrace) == 0)
-                        LogMessage(MsrLogLevel.Debug4, "Tx: {0}", ObviRia.RbaUtil.PrintableString2.CreatePrintableString(fullMessage, 1, fullMessage.Length-3, noQuote: true));
+                        LogMessage(MsrLogLevel.Debug4, "Tx: {0}", ObviRia.RbaUtil.PrintableString2.CreatePrintableString(fullMessage, 1, fullMessage.Length-3, true));
                     // Cleared before each write, so that an ACK left over from an earlier exchange
                     // is not counted. A NAK sets the event without setting this flag.
                     _acked = false;

@@ -10,6 +10,8 @@ using MsrLib;
 using MsrLib.Fpe;
 using MsrLib.Rba;
 using MsrLib.Logging;
+using OperaServiceLibrary.SyroLix;
+using ChipTags = MsrLib.ChipTags;
 
 #pragma warning disable 420 // using volatile with interlocked functions
 

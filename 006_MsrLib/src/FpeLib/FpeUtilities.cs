@@ -12,6 +12,7 @@ using Object = System.Object;
 using InvalidOperationException = System.InvalidOperationException;
 
 using MsrLib;
+using OperaServiceLibrary.SyroLix;
 
 namespace FpeLib {
     internal static class FpeData {
@@ -159,7 +160,7 @@ namespace FpeLib {
 
             var sink = new List<FormData>();
 
-            FormDataBuilder fd = new FormDataBuilder();
+            FormDataBuilder fd = new FormDataBuilder { Type = FormDataType.Unknown };
 
             while (!mr.EOF) {
                 var cmd = mr.ReadString(2);
@@ -258,6 +259,8 @@ namespace FpeLib {
                         break;
                 }
             }
+            if (!Array.Exists(rawData, f => f.Type == FormDataType.FireEvent))
+                EventClass = PosPortalEventClass.VReply;
         }
 
         /// <summary>

@@ -11,5 +11,9 @@ namespace FpeLib {
     None = 0,
     NormalEvent = 1,
     EmvEvent = 2,
+    /// <summary>
+    /// A reply to a 'v' request: no FE record.
+    /// </summary>
+    VReply = 3,
   }
 }

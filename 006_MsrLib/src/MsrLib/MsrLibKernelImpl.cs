@@ -1034,6 +1034,8 @@ namespace MsrLib
     public void Initialize()
     {
       RegisterMsrDeviceFactory(new RbaMsrDeviceFactory(this));
+      RegisterMsrDeviceFactory(new FpeLib.FpeMsrDeviceFactory(this));
+      RegisterMsrDeviceFactory(new SimpleMsrLib.SimpleMsrDeviceFactory());
     }
 
     /// <summary>

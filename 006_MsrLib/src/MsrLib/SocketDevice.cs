@@ -8,7 +8,7 @@ namespace MsrLib {
     //-----------------------------------------------------------------------
     // Special class used because TCP/IP sockets need special treatment
     //-----------------------------------------------------------------------
-    internal class SocketDevice : IDisposable {
+    internal class SocketDevice : IGenericStreamDevice, IStreamPump {
         /// <summary>
         /// Set once and never cleared, so Disconnected is raised at most once per instance.
         /// </summary>
@@ -131,6 +131,17 @@ namespace MsrLib {
                 }
                 nBytes += nSent;
             }
+        }
+
+        public int PreferredReceiveBufferLength {
+            get { return 0x240; }
+        }
+
+        /// <summary>
+        /// The socket's read loop, for drivers that take the device as its own pump.
+        /// </summary>
+        public void Pump(LogShim logger, StreamDataProcessor processor) {
+            StreamPump.Start(this, logger, processor);
         }
 
         public override string ToString() {

@@ -861,7 +861,7 @@ namespace MsrLib
         /// Compares byte by byte. The same reference or two nulls count as equal, and exactly one
         /// null counts as unequal.
         /// </summary>
-        public static bool ArraysEqual(byte[] a, byte[] b)
+        public static bool ArraysEqual(this byte[] a, byte[] b)
         {
             if (a == b)
             {
@@ -888,14 +888,14 @@ namespace MsrLib
         /// <summary>
         /// Array.Copy throws if offset plus count runs past the end of buffer.
         /// </summary>
-        public static byte[] GetSlice(byte[] buffer, int offset, int count)
+        public static byte[] GetSlice(this byte[] buffer, int offset, int count)
         {
             byte[] slice = new byte[count];
             System.Array.Copy(buffer, offset, slice, 0, count);
             return slice;
         }
 
-        public static string NullIfBlank(string s)
+        public static string NullIfBlank(this string s)
         {
             return string.IsNullOrEmpty(s) ? null : s;
         }

@@ -3,10 +3,7 @@ using System.IO;
 using MsrLib;
 using MsrLib.SigCap;
 using MsrLib.Logging;
-using MsrLib.Decoding;
-using MsrLib.Parsing;
 using MsrLib.Magtek;
-using MsrLib.IDTech;
 
 namespace SimpleMsrLib
 {

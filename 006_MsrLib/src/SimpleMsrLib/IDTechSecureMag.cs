@@ -493,7 +493,7 @@ namespace SimpleMsrLib
 			// Skips the device write when the bytes equal the last value this instance wrote
 			// successfully. The cache keeps the caller's array itself, so changing that array
 			// later also changes the cached value.
-			if (ArraysEqual(bytes, FieldCache[(int)field]))
+			if (MsrLibUtil.ArraysEqual(bytes, FieldCache[(int)field]))
 			{
 				Console.WriteLine("ID Tech MSR: Ignoring redundant write to field {0}", field);
 				return;
@@ -637,7 +637,7 @@ namespace SimpleMsrLib
 						{
 							sb.AppendFormat("\tError 0x{0:x2}", echo.StatusCode);
 						}
-						else if (ArraysEqual(echo.Data, value))
+						else if (MsrLibUtil.ArraysEqual(echo.Data, value))
 						{
 							sb.Append("\tOK");
 						}
