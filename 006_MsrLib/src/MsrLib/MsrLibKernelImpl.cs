@@ -1035,6 +1035,8 @@ namespace MsrLib
     {
       RegisterMsrDeviceFactory(new RbaMsrDeviceFactory(this));
       RegisterMsrDeviceFactory(new CpxMsrDeviceFactory(this));
+      RegisterMsrDeviceFactory(new FpeLib.FpeMsrDeviceFactory(this));
+      RegisterMsrDeviceFactory(new SimpleMsrLib.SimpleMsrDeviceFactory());
     }
 
     /// <summary>
