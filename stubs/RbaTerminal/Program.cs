@@ -8,6 +8,7 @@ namespace RbaTerminal
 	{
 		public static int Main(string[] args)
 		{
+			if (args.Length > 0 && args[0] == "cpx") return CpxTerminal.Run(args);
 			if (args.Length != 2)
 			{
 				Console.Error.WriteLine("usage: RbaTerminal <port> <card number>");

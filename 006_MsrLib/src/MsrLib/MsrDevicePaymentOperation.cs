@@ -91,6 +91,18 @@ namespace MsrLib
             }
         }
 
+        /// <summary>
+        /// A device goes idle after loading the keys of the key exchange too; the payment then
+        /// begins, so only an idle device after BeginPayment ends the operation.
+        /// </summary>
+        public override void PostDeviceIdle()
+        {
+            if (_paymentState != null)
+            {
+                base.PostDeviceIdle();
+            }
+        }
+
         public virtual void CancelSignaturePrompt()
         {
             throw new NotSupportedException("This device cannot cancel the signature prompt");

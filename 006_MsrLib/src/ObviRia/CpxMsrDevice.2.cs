@@ -1112,7 +1112,7 @@ namespace ObviRia
 					foreach (CpxScriptCommand cmd in _configuration.Init.InitScript)
 					{
                         i++;
-						string.Format("Running init script step #{0}: {1}", i, cmd.Command);
+						log.LogMessage(Logging.MsrLogLevel.Verbose, "Running init script step #{0}: {1}", i, cmd.Command);
 						if (!ExecuteScriptCommand(cmd))
 							throw new Exception("ExecuteScriptCommand failed");
 

@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using MsrLib;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("MsrLibKernel")]
+    public class CpxTests
+    {
+        const string Card = "4111111111111111";
+
+        // A lane with a "cpx" tcp entry attaches the stand-in CPX terminal through the registered
+        // CPX factory (identity, init script with the Vega EMV_INIT); a swiped payment then reads
+        // the card, raises the authorize event and completes with the host's answer, while a
+        // reply with a bad LRC is NAKed and sent again.
+        [Fact]
+        public void LaneAttachesCpxTerminalThenReadsSwipeAndTakesPayment()
+        {
+            var terminal = new RbaTerminal.CpxTerminal(0, Card);
+            terminal.Start();
+            var attached = new ManualResetEvent(false);
+            MsrDeviceLane lane = null;
+            EventHandler onCreated = (s, e) =>
+            {
+                lane = (MsrDeviceLane)s;
+                lane.SetLaneOpen(true);
+                lane.DeviceAttached += (s2, e2) => attached.Set();
+            };
+            MsrLibKernel.LaneCreated += onCreated;
+            try
+            {
+                MsrLibKernel.Initialize();
+                MsrLibKernel.RegisterMsrDeviceEnumerator(new NetworkDeviceEnumerator("127.0.0.1", terminal.Port, "cpx"), 4);
+                Assert.True(attached.WaitOne(30000), "terminal not attached");
+                Assert.Equal("cpx", lane.Device.Properties.Driver);
+                Assert.Equal("STANDIN", lane.Device.Properties.AppManufacturer);
+
+                // the idle screen: the device has settled after the attach
+                Assert.True(SpinWait.SpinUntil(() => (terminal.LastScreen ?? "").Contains("nice day"), 10000));
+                terminal.CorruptNextFrame = true;
+                var paid = new List<MsrOperationEventArgs>();
+                using (var op = lane.Device.OpenPaymentOperation(new PaymentOptions { TenderAmount = 12.34m }))
+                {
+                    op.Event += (s, e) =>
+                    {
+                        paid.Add(e);
+                        if (e.EventType == MsrEventType.RequestKeyExchange)
+                            ((IKeyExchangeEventCallbacks)e.GetEventCallbacks()).LoadKeys(
+                                new HostResponseData { Mac = "00000000", MacKey = "0123456789ABCDEF", PinKey = "FEDCBA9876543210", FieldKey = "0011223344556677" });
+                        else if (e.EventType == MsrEventType.Authorize)
+                            ((IAuthorizeEventCallbacks)e.GetEventCallbacks()).ProcessAuthResponse(
+                                new HostResponseData { Decision = "ACCEPT", ApprovalCode = "A1B2C3", ApprovedAmount = 12.34m });
+                    };
+                    op.Begin();
+                    Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 20000, true));
+                }
+                Assert.Equal(1, terminal.NaksReceived);
+                var auth = paid.Find(e => e.EventType == MsrEventType.Authorize);
+                Assert.Equal(12.34m, auth.TransactionAmount);
+                Assert.StartsWith(Card + "=", auth.Track2.ToNativeString());
+                Assert.Contains(paid, e => e.EventType == MsrEventType.PaymentComplete);
+                Assert.Contains("APPROVED", terminal.LastScreen);
+            }
+            finally
+            {
+                MsrLibKernel.LaneCreated -= onCreated;
+                MsrLibKernel.Uninitialize();
+                terminal.Stop();
+            }
+        }
+    }
+}
