@@ -43,6 +43,7 @@ namespace ObviRia
         {
             CpxEmvSyncMessage reply = null;
             var replied = new ManualResetEvent(false);
+            CpxEmvSyncResponseCallback previous = dev.EmvSyncResponseReceived;
             CpxEmvSyncResponseCallback listener = delegate(CpxEmvCommManager sender, CpxEmvSyncMessage msg)
             {
                 if (msg.Function == function)
@@ -50,8 +51,11 @@ namespace ObviRia
                     reply = msg;
                     replied.Set();
                 }
+                else if (previous != null)
+                {
+                    previous(sender, msg);
+                }
             };
-            CpxEmvSyncResponseCallback previous = dev.EmvSyncResponseReceived;
             dev.EmvSyncResponseReceived = listener;
             try
             {
@@ -65,7 +69,6 @@ namespace ObviRia
             finally
             {
                 dev.EmvSyncResponseReceived = previous;
-                replied.Close();
             }
 
             CpxEmvCommandStatus status = CpxEmvCommManager.GetEmvSyncCommandStatus(reply);
