@@ -10,8 +10,7 @@
 //  - F1. EMV sync open/close session with its sync reply (status 0); an F1. EMV async command
 //    (the Vega EMV_INIT chunks) with the EMV-level ACK, then an EMV_INIT reply with reason EMV_OK;
 //  - F0. MSR read (type 4): once the 58. prompt that waits for the swipe arrives, an F0. MSR reply
-//    with tracks 2 and 1 built from the card number, which both a card read and a swipe payment
-//    take;
+//    with tracks 2 and 1 built from the card number: the card read of a swipe payment;
 //  - every other message (display, smart card, beeps) is only ACKed.
 // It does not emulate the Vega EMV transaction flow (no chip card is ever inserted). It serves
 // one connection at a time and keeps no state between runs.

@@ -653,11 +653,6 @@ namespace ObviRia
         /// E2EE mode prompts through 6I. Otherwise the reader is first armed with an F0 MSR
         /// message, and the 58 screen is sent only if that write succeeds.
         /// </summary>
-        private bool RunReadIst()
-        {
-            return RunReadIs(PINPadMessageID.INSERT_TAP_OR);
-        }
-
         private bool RunReadIs(PINPadMessageID insertPrompt = PINPadMessageID.INSERT_OR)
         {
             if (_e2eeMode)
@@ -680,6 +675,14 @@ namespace ObviRia
 
                 return dev.WriteMessage(msg);
             }
+        }
+
+        /// <summary>
+        /// As READ.IS, with a prompt that offers the tap too.
+        /// </summary>
+        private bool RunReadIst()
+        {
+            return RunReadIs(PINPadMessageID.INSERT_TAP_OR);
         }
 
         private bool RunReadI()
