@@ -65,10 +65,11 @@ namespace OperaServiceLibrary {
         /// Queries the transaction log for an existing transaction with the giving ID
         /// Returns the response if any. 
         /// </summary>
-        public static WelsaLor.POSResponse GetExstingTransaction(InputBase ib, string ID){
+        public static WelsaLor.POSResponse GetExstingTransaction(InputBase ib, string ID, Request isl){
             WelsaLor.POSResponse response = null;
             try {
-                var request = new WelsaLor.POSRequest{RequestType = WelsaLor.POSRequestType.Sale, RequestId = ID};
+                var request = new WelsaLor.POSRequest{RequestType = WelsaLor.POSRequestType.Sale, RequestId = ID,
+                    StoreId = isl.StoreId, TerminalId = isl.TerminalId, ClientEnvironment = isl.ClientEnvironment, MerchantReferenceCode = " ", ChargeAmount = 0, InvoiceNumber = "0"};
                 response = ib.RunRequest(request);
             }
             catch {

@@ -93,7 +93,7 @@ namespace OperaServiceLibrary
 				// Device data is only resent for an approved transaction. Chip and signature data
 				// the terminal leaves empty are filled from the stored transaction, or an empty
 				// string if none is stored.
-				POSResponse prs = CAPMSUtilities.GetExstingTransaction(ib, this._FCCID);
+				POSResponse prs = CAPMSUtilities.GetExstingTransaction(ib, this._FCCID, this);
 				if (prs!=null)
 				{
 					if (prs.Decision == "A")
@@ -102,6 +102,9 @@ namespace OperaServiceLibrary
 						{
 							RequestType = POSRequestType.UpdateDeviceData,
 							RequestId = this._FCCID,
+							MerchantReferenceCode = " ",
+							ChargeAmount = 0,
+							InvoiceNumber = "0",
 							StoreId = this.StoreId,
 							TerminalId = this.TerminalId,
 							ClientEnvironment = ClientEnvironment

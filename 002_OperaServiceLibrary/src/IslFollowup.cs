@@ -31,6 +31,9 @@ namespace OperaServiceLibrary
 			{
 				RequestType = POSRequestType.UpdateDeviceData,
 				RequestId = RequestId,
+				MerchantReferenceCode = " ",
+				ChargeAmount = 0,
+				InvoiceNumber = "0",
 				Pos_chipData = emsr["ED"],
 				SigData = SigData,
 				StoreId = this.StoreId,
