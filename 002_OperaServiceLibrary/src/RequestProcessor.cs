@@ -402,7 +402,7 @@ namespace OperaServiceLibrary {
 					offlineState.userOffline = true;
 					return AcceptResponse("GoOffline");
 
-				case POSInternalRequestType.FreewayFollowupRequest:
+				case POSInternalRequestType.Followup:
 					return RunFollowupRequest();
 
                 case POSInternalRequestType.DccRateLookupRequest:
