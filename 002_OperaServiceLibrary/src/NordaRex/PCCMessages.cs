@@ -235,7 +235,7 @@ namespace OperaServiceLibrary.NordaRex
                     esrr.ExpiryDate = CAPMSUtilities.ExtractExpirationExpMMYY(m.Fields[Track2Idx]);
                 }
             }
-            else if (!string.IsNullOrEmpty(esrr.ExpiryDate))
+            else if (!string.IsNullOrEmpty(m.Fields[ExpDateIdx]))
             {
                 esrr.ExpiryDate = m.Fields[ExpDateIdx];
             }

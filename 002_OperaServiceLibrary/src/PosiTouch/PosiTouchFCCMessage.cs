@@ -25,7 +25,13 @@ namespace OperaServiceLibrary.PosiTouch
             PCCCreditReply reply = new PCCCreditReply(request);
             try
             {
-                POSRequest preq = request.CreateFCCRequest();
+                PosiTouchPOSRequest preq = (PosiTouchPOSRequest)request.CreateFCCRequest();
+                // The original keeps its PosiTouch reference as user data; a void or gratuity
+                // finds the original's request id by it.
+                if (preq.RequestType == POSRequestType.Void || preq.RequestType == POSRequestType.Capture)
+                    preq.RequestId = new IslDatabaseAccess().GetRequestIDFromUserData(preq.PosiTouchOriginalRequestID);
+                else
+                    preq.UserData = preq.PosiTouchOriginalRequestID;
                 reply.ApplyPosResults(RunRequest(preq), preq);
             }
             catch (Exception e)
