@@ -4,6 +4,8 @@ using System.Net;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Atlas.Http;
+using Freeway.Clients;
+using Freeway.Clients.SoapWebReference;
 using MsrLib.Logging;
 using OperaServiceLibrary.OpiAdapter;
 using WelsaLor;
@@ -38,6 +40,36 @@ namespace Tests
             Assert.Equal("123456", (string)rsp.Element("AuthCode"));
             Assert.Equal("1500", (string)rsp.Element("TransAmount"));
             Assert.True(int.Parse((string)rsp.Element("RRN")) > id);
+        }
+
+        static string Token(string pan)
+        {
+            var rsp = new SoapClient().RunTransaction(new FreewayConfiguration(), new RequestMessage
+            {
+                card = new Card { accountNumber = pan, expirationMonth = "12", expirationYear = "30" },
+                purchaseTotals = new PurchaseTotals { chargeAmount = "1.00" }, ccAuthService = new CCAuthService { run = "true" }
+            });
+            return rsp.tokenInformation.token;
+        }
+
+        static XElement Trans(string type, string amount, string more)
+        {
+            return Run("<TransRequest><SequenceNo>" + (DateTime.UtcNow.Ticks % 1000000000) + "</SequenceNo><TransType>" + type + "</TransType><TransAmount>" + amount +
+                "</TransAmount><TransDateTime>20240105101600</TransDateTime><SiteId>S1</SiteId><WSNo>7</WSNo><POSInfo>OPI</POSInfo>" + more + "</TransRequest>");
+        }
+
+        // A void names its purchase by the RRN the purchase was answered with (its Opi row's id):
+        // the purchase's gateway request is found and voided. An RRN that names no row is refused.
+        [Fact]
+        public void VoidByOriginalRrnVoidsThePurchase()
+        {
+            XElement sale = Trans("01", "000000001500", "<GuestNo>G" + DateTime.UtcNow.Ticks + "</GuestNo><TransToken>" + Token("4111111111111111") + "</TransToken><ExpiryDate>3012</ExpiryDate>");
+            Assert.Equal("00", (string)sale.Element("RespCode"));
+            string rrn = (string)sale.Element("RRN");
+
+            XElement voided = Trans("08", "000000001500", "<OriginalRRN>" + rrn + "</OriginalRRN>");
+            Assert.Equal("00", (string)voided.Element("RespCode"));
+            Assert.NotEqual("00", (string)Trans("08", "000000001500", "<OriginalRRN>999999999</OriginalRRN>").Element("RespCode"));
         }
 
         // The JSON server's /opi path hands the POST body to the OPI message; other paths are not found.

@@ -406,9 +406,10 @@ BEGIN
     SET id = LAST_INSERT_ID();
 END$$
 
+-- The RRN the POS holds is the original row's Id; its follow-ups carry it as OriginalId.
 CREATE OR REPLACE PROCEDURE Opi_GetLastByOriginalId(IN OriginalId INT)
 BEGIN
-    SELECT o.* FROM Opi o WHERE o.OriginalId = OriginalId ORDER BY o.Id DESC LIMIT 1;
+    SELECT o.* FROM Opi o WHERE o.Id = OriginalId OR o.OriginalId = OriginalId ORDER BY o.Id DESC LIMIT 1;
 END$$
 
 CREATE OR REPLACE PROCEDURE Opi_GetLastBySequenceNo(IN SequenceNo INT)
@@ -429,7 +430,7 @@ END$$
 -- A capture is a SaleCompletion.
 CREATE OR REPLACE PROCEDURE Opi_GetLastNonCaptureByOriginalId(IN OriginalId INT)
 BEGIN
-    SELECT o.* FROM Opi o WHERE o.OriginalId = OriginalId AND o.opiTransType <> 'SaleCompletion'
+    SELECT o.* FROM Opi o WHERE (o.Id = OriginalId OR o.OriginalId = OriginalId) AND o.opiTransType <> 'SaleCompletion'
     ORDER BY o.Id DESC LIMIT 1;
 END$$
 
