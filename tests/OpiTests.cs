@@ -72,6 +72,22 @@ namespace Tests
             Assert.NotEqual("00", (string)Trans("08", "000000001500", "<OriginalRRN>999999999</OriginalRRN>").Element("RespCode"));
         }
 
+        // GetPAN gives back the card number and expiry of a token the gateway issued; an unknown
+        // token gets no card.
+        [Fact]
+        public void GetPanReturnsTheCardOfAnIssuedToken()
+        {
+            string token = Token("5555555555554444");
+            XElement rsp = Run("<TokenRequest><SequenceNo>1</SequenceNo><TransType>26</TransType><SiteId>S1</SiteId><POSInfo>OPI</POSInfo>" +
+                "<CardInfo><Record>1</Record><TransToken>" + token + "</TransToken></CardInfo></TokenRequest>");
+            Assert.Equal("5555555555554444", (string)rsp.Element("CardInfo").Element("PAN"));
+            Assert.Equal("3012", (string)rsp.Element("CardInfo").Element("ExpiryDate"));
+
+            rsp = Run("<TokenRequest><SequenceNo>2</SequenceNo><TransType>26</TransType><SiteId>S1</SiteId><POSInfo>OPI</POSInfo>" +
+                "<CardInfo><Record>1</Record><TransToken>9999999999994444</TransToken></CardInfo></TokenRequest>");
+            Assert.Null(rsp.Element("CardInfo"));
+        }
+
         // The JSON server's /opi path hands the POST body to the OPI message; other paths are not found.
         [Fact]
         public void ServerRoutesOpiPathToTheOpiMessage()

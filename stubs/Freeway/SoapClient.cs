@@ -5,7 +5,8 @@
 //  - orderRequestID names an earlier accepted request (capture, void, credit, follow-up, reauth); an id it
 //    does not know is declined, and so is a void, a follow-up or a lone capture without one.
 //  - A card number (card.accountNumber or a clear track 2) gives a token derived from it; a card of type
-//    "token" must carry a token issued here. Accepted requests and issued tokens stay in memory.
+//    "token" must carry a token issued here. Accepted requests and issued tokens (with their card
+//    numbers, which the TardisLib token service gives back) stay in memory.
 //  - Each service set to run gets its reply block, with the amount echoed on approval; a DCC quote is at
 //    a fixed 0.9 EUR (978) per unit, and a key change (adminService) gets keys derived from the request id.
 //  - A reversal (torService) gets only the decision.
@@ -41,6 +42,8 @@ namespace Freeway.Clients
 
         private static readonly Dictionary<string, Tuple<TokenInformation, string>> Requests = new Dictionary<string, Tuple<TokenInformation, string>>();
         internal static readonly Dictionary<string, TokenInformation> Tokens = new Dictionary<string, TokenInformation>();
+        // The card number behind each issued token, for the token service (TardisLib) to give back.
+        internal static readonly Dictionary<string, string> Accounts = new Dictionary<string, string>();
 
         public ReplyMessage RunTransaction(FreewayConfiguration cfg, RequestMessage req)
         {
@@ -128,6 +131,7 @@ namespace Freeway.Clients
                     cardExpirationYear = m.Groups[2].Success ? m.Groups[2].Value : card?.expirationYear
                 };
                 Tokens[ti.token] = ti;
+                Accounts[ti.token] = pan;
                 return ti;
             }
         }

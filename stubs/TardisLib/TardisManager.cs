@@ -1,9 +1,12 @@
 // Stand-in for TardisLib, the outside key store library of the token service: keeps this machine's
 // RSA key pair in a named machine key container (real RSA), as FigaroService's TardisKeys calls it.
-// Token decryption is the token service's work (ServiceUrl); no such host is reachable here.
+// Token decryption is the token service's work (ServiceUrl); its stand-in answers from the tokens the
+// gateway stand-in (stubs/Freeway) issued and refuses any other.
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using Freeway.Clients;
+using Freeway.Clients.SoapWebReference;
 
 namespace TardisLib
 {
@@ -126,12 +129,16 @@ namespace TardisLib
         }
 
         /// <summary>
-        /// Asks the token service at ServiceUrl for the card behind a token; the service is a host
-        /// outside this machine, so the request fails.
+        /// The card number and expiry behind a token the gateway issued; an unknown token is refused.
         /// </summary>
         public object DecryptToken(TardisDecryptRequest request)
         {
-            throw new InvalidOperationException("The token service at '" + _parameters.ServiceUrl + "' cannot be reached");
+            TokenInformation ti;
+            string pan;
+            lock (SoapClient.Tokens)
+                if (!SoapClient.Tokens.TryGetValue(request.Token ?? "", out ti) || !SoapClient.Accounts.TryGetValue(request.Token, out pan))
+                    throw new InvalidOperationException("Token " + request.Token + " is unknown to the token service");
+            return new TardisResponseData { accountNumber = pan, expYear = int.Parse(ti.cardExpirationYear), expMonth = int.Parse(ti.cardExpirationMonth) };
         }
     }
 }
