@@ -34,8 +34,16 @@ namespace FigaroService
       // If both switches are given, "/u" is added and the run uninstalls.
       if ((bool)cs["uninstall"])
         sb.Append("/u ");
+      // Mono's installutil knows no /LogToConsole, takes the assembly right after "/u" and reads a
+      // path that starts with '/' as a switch, so it gets the file name in the current directory
+      // (the exe's folder, set in Main).
+      string assembly = typeof(Program).Assembly.Location;
+      if (Type.GetType("Mono.Runtime") == null)
+        sb.Append("/LogToConsole=false ");
+      else
+        assembly = System.IO.Path.GetFileName(assembly);
       // The assembly path is quoted so that spaces in it survive.
-      sb.AppendFormat("/LogToConsole=false \"{0}\"", typeof(Program).Assembly.Location);
+      sb.AppendFormat("\"{0}\"", assembly);
       info.Arguments = sb.ToString();
 
       Console.WriteLine("Performing install function: {0} {1}",
