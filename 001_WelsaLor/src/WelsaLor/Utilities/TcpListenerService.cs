@@ -183,11 +183,12 @@ namespace WelsaLor.Utilities
                 }
                 catch (Exception ex)
                 {
-                    if (ex.Message.StartsWith("Only one usage of each socket address"))
+                    if ((ex as SocketException)?.SocketErrorCode == SocketError.AddressAlreadyInUse)
                     {
                         NetstatPorts netstat = new NetstatPorts();
                         NetstatPort np = netstat.FindPort(port);
                         logger.LogMessage(MsrLib.Logging.MsrLogLevel.Warn, "Port {0} is already in use by {1}; cannot start service", (object)port, (object)np.ProcessName);
+                        return;
                     }
                 }
 
