@@ -343,7 +343,7 @@ namespace OperaServiceLibrary
                             DataRow reqRow = fcc.ExecuteDataRow(CommandType.StoredProcedure, "GetTransactionInfoByRequestId",
                                 new SqlParameter("@requestId", rsi.preq.RequestId));
                             if (reqRow == null) throw new FigaroException(ErrorCode.TransactionIdNotFound,
-                                string.Format("Request ID {0} not found in the Request DB", rsi.prsp.RequestId));
+                                string.Format("Request ID {0} not found in the Request DB", rsi.preq.RequestId));
                             GetRequestInfo(reqRow, rsi);
                             break;
 

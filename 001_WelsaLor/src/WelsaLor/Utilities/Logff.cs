@@ -447,9 +447,8 @@ namespace WelsaLor.Utilities
                         long resvNameId = ConvertEx.XmlNodeToInt64(attrs.GetNamedItem("ResvNameID"));
                         string merchantReferenceCode = null, requestType = null;
 
-                        // Non-Info entries must carry PosRequest and PosResponse, and each named
-                        // element must be present. Item(0) returns null for a missing one, which
-                        // throws and drops the whole row.
+                        // Non-Info entries must carry PosRequest and PosResponse; an element the
+                        // response lacks (a refused request has no RequestId) is written as NULL.
                         using (XmlTextReader r = new XmlTextReader(new StringReader(log.InnerXml("PosRequest"))))
                         {
                             //Don't want to deal with XML namespaces
@@ -469,11 +468,12 @@ namespace WelsaLor.Utilities
                             XmlDocument responseDoc = new XmlDocument();
                             responseDoc.Load(r);
 
-                            requestId = responseDoc.GetElementsByTagName("RequestId").Item(0).InnerText;
-                            message = responseDoc.GetElementsByTagName("Message").Item(0).InnerText;
-                            responseCode = responseDoc.GetElementsByTagName("ErrorCode").Item(0).InnerText;
-                            tranId = Convert.ToInt64(responseDoc.GetElementsByTagName("TransactionId").Item(0).InnerText);
-                            merchantReferenceCode = responseDoc.GetElementsByTagName("MerchantReferenceCode").Item(0).InnerText;
+                            requestId = responseDoc.GetElementsByTagName("RequestId").Item(0)?.InnerText;
+                            message = responseDoc.GetElementsByTagName("Message").Item(0)?.InnerText;
+                            responseCode = responseDoc.GetElementsByTagName("ErrorCode").Item(0)?.InnerText;
+                            string tid = responseDoc.GetElementsByTagName("TransactionId").Item(0)?.InnerText;
+                            tranId = tid == null ? (long?)null : Convert.ToInt64(tid);
+                            merchantReferenceCode = responseDoc.GetElementsByTagName("MerchantReferenceCode").Item(0)?.InnerText;
                         }
                         db.ExecuteNonQuery(CommandType.StoredProcedure, "Log_Add",
                             new SqlParameter("@startDate", startTime),
