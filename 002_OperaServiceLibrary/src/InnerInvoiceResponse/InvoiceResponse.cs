@@ -10,18 +10,9 @@ namespace InnerInvoiceResponse {
     [System.Xml.Serialization.XmlRootAttribute(Namespace="", IsNullable=false)]
     public partial class InvoiceResponse {
         
-        private InvoiceResponseInvoice[] invoiceField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute("Invoice", Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
-        public InvoiceResponseInvoice[] Invoice {
-            get {
-                return this.invoiceField;
-            }
-            set {
-                this.invoiceField = value;
-            }
-        }
+        public InvoiceResponseInvoice[] Invoice { get; set; }
     }
 
     /// <remarks/>
