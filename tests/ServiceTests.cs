@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using Atlas.Utilities;
@@ -86,7 +87,8 @@ namespace Tests
 
         // A Simphony sale on a zero-padded check, then a void (the void bit and the sale's RequestID)
         // that the gateway accepts only for the sale it names, and a capture (BX_REQ) that finds
-        // the authorization by its check number, stored in the form BX_REQ looks it up by.
+        // the authorization by its check number, stored in the form BX_REQ looks it up by. The
+        // voided sale is marked voided for batching.
         [Fact]
         public void IslVoidAndCaptureFindTheirSale()
         {
@@ -99,6 +101,9 @@ namespace Tests
                 Assert.Equal(32, requestId.Length);
                 Assert.Equal("1", IslPay(store, 0x40, "0055", requestId, "101600")[1]);
                 Assert.Equal("2", IslPay(store, 0x40, "0055", "", "101700")[1]);
+                using (var sytato = new DataAccessBase("SYTATO"))
+                    Assert.All(sytato.ExecuteDataTable(CommandType.Text, "SELECT BatchedStatus FROM MicrosTransaction WHERE requestID = @requestID",
+                        new SqlParameter("@requestID", requestId)).Rows.Cast<DataRow>(), r => Assert.Equal(4, Convert.ToInt32(r[0])));
 
                 string auth = IslPay(store, 0x01, "0077", "", "101800")[sale.Length - 3];
                 string[] capture = Isl("BX_REQ", store + "+T1", "01", "1", "1", "", "", "", "0838", "", "", "20.00", "0.00", "1213", "1020",

@@ -264,6 +264,9 @@ namespace OperaServiceLibrary
         {
             get
             {
+                // A void marks the sale it names (its RequestID) voided.
+                if ( (Options & 0x40) == 0x40 )
+                    return BatchedStatus.Voided;
                 // Both the authorize and capture bits mean already batched. This is tested before
                 // the reauthorize bit (0x1000), so it wins when both are set.
                 if ( (Options & 0X03) == 0X03 )
