@@ -24,7 +24,7 @@ using System.Threading;
 
 namespace RbaTerminal
 {
-	public sealed class Terminal
+	public class Terminal
 	{
 		const byte STX = 0x02, ETX = 0x03, ACK = 0x06, NAK = 0x15;
 		const char FS = '\x1C', GS = '\x1D';
@@ -38,7 +38,7 @@ namespace RbaTerminal
 		readonly Dictionary<string, string> _variables = new Dictionary<string, string>();
 		readonly AutoResetEvent _ackOrNak = new AutoResetEvent(false);
 		Thread _acceptThread;
-		NetworkStream _stream;
+		protected NetworkStream _stream;
 		bool _acked;
 		int _transactionNumber;
 
@@ -188,7 +188,7 @@ namespace RbaTerminal
 		/// Sends one frame and waits for its ACK; a NAK or no answer in 2 s sends it again, three
 		/// tries in all.
 		/// </summary>
-		void Send(string message)
+		protected void Send(string message)
 		{
 			byte[] payload = Latin1.GetBytes(message);
 			byte[] frame = new byte[payload.Length + 3];
@@ -215,7 +215,7 @@ namespace RbaTerminal
 			}
 		}
 
-		void Answer(string message)
+		protected virtual void Answer(string message)
 		{
 			int dot = message.IndexOf('.');
 			string id = dot < 0 ? message : message.Substring(0, dot);
