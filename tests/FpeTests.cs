@@ -66,10 +66,10 @@ namespace Tests
                 Assert.Equal(new[] { "PenUp", "0,0", "31,10", "40,10" }, sig.GetDataPoints().Select(p => p.IsPenUp ? "PenUp" : p.X + "," + p.Y));
 
                 lane.Device.Ioctl(FpeLib.FpeMsrDevice.IOCTL_FPE_WRITE_FILE, FileRequest("forms.dat", new string('x', 2000)));
-                Assert.Equal(new string('x', 2000), terminal.Files["forms.dat"]);
                 // The package: the packing list, then each file the terminal asks for, then it restarts.
                 lane.Device.Ioctl(FpeLib.FpeMsrDevice.IOCTL_FPE_WRITE_PACKAGE, new PackingList());
                 Assert.True(detached.WaitOne(10000), "terminal did not restart");
+                Assert.Equal(new string('x', 2000), terminal.Files["forms.dat"]);
                 Assert.Equal("one", terminal.Files["a.dat"]);
                 Assert.Equal("two", terminal.Files["b.dat"]);
             }
