@@ -1,4 +1,5 @@
-// Starts the stand-in RBA terminal (RbaTerminal.cs): RbaTerminal <port> <card number>.
+// Starts the stand-in RBA terminal (RbaTerminal.cs): RbaTerminal <port> <card number>; "cpx" or "fpe"
+// first starts the stand-in CPX (CpxTerminal.cs) or FPE terminal (FpeTerminal.cs).
 using System;
 using System.Threading;
 
@@ -9,14 +10,16 @@ namespace RbaTerminal
 		public static int Main(string[] args)
 		{
 			if (args.Length > 0 && args[0] == "cpx") return CpxTerminal.Run(args);
+			bool fpe = args.Length == 3 && args[0] == "fpe";
+			if (fpe) args = new[] { args[1], args[2] };
 			if (args.Length != 2)
 			{
-				Console.Error.WriteLine("usage: RbaTerminal <port> <card number>");
+				Console.Error.WriteLine("usage: RbaTerminal [cpx|fpe] <port> <card number>");
 				return 2;
 			}
-			Terminal terminal = new Terminal(int.Parse(args[0]), args[1]);
+			Terminal terminal = fpe ? new FpeTerminal(int.Parse(args[0]), args[1]) : new Terminal(int.Parse(args[0]), args[1]);
 			terminal.Start();
-			Console.WriteLine("RBA stand-in terminal listening on 127.0.0.1:{0}; Enter stops it", terminal.Port);
+			Console.WriteLine("{0} stand-in terminal listening on 127.0.0.1:{1}; Enter stops it", terminal is FpeTerminal ? "FPE" : "RBA", terminal.Port);
 			// With no console input (started in the background) it runs until killed.
 			if (Console.ReadLine() == null)
 				Thread.Sleep(Timeout.Infinite);
