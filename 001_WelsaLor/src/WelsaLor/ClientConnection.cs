@@ -202,7 +202,7 @@ namespace WelsaLor
             if (!int.TryParse (messagelength, out messagesize) || messagesize < 0 || messagesize > MaxMessageSize) {
                 KillConnection ();
                 _logger.LogMessage (MsrLogLevel.Warning, "Invalid length specification from {0}: '{1}'", _clientAddress,
-                    Synolix.Util.PrintableString2.CreatePrintableString (_lengthBuffer, 0, 8, false));
+                    ObviRia.RbaUtil.PrintableString2.CreatePrintableString (_lengthBuffer, 0, 8, false));
             }
             else {
                 byte[] buff = new byte[messagesize];
@@ -251,7 +251,7 @@ namespace WelsaLor
             try {
                 byte[] rawreq = fm.Request;
                 _logger.LogMessage (MsrLogLevel.Information, "Q: [{0}]",
-                        Synolix.Util.PrintableString2.CreatePrintableString (rawreq, 0, rawreq.Length, true));
+                        ObviRia.RbaUtil.PrintableString2.CreatePrintableString (rawreq, 0, rawreq.Length, true));
                 
                 // Every request gets the connection's drop token, so work in progress can notice
                 // when the client has gone.
@@ -295,7 +295,7 @@ namespace WelsaLor
                 fm.Codec.Encode (latrd, resp);
                 byte[] allscrubresp = latrd.ToArray ();
                 _logger.LogMessage (MsrLogLevel.Information, "A: [{0}]", 
-                        Synolix.Util.PrintableString2.CreatePrintableString (allscrubresp, 0, allscrubresp.Length, true));
+                        ObviRia.RbaUtil.PrintableString2.CreatePrintableString (allscrubresp, 0, allscrubresp.Length, true));
             } catch (Exception fubar) {
                 _logger.LogMessage (MsrLogLevel.Error, "Unhandle-able exception processing request: " + fubar.ToString ());
             } finally {

@@ -4,6 +4,7 @@ using WelsaLor.Util;
 using System;
 using System.ServiceModel;
 using System.Security.Cryptography.X509Certificates;
+using Freeway.Clients.SoapWebReference;
 
 
 namespace WelsaLor

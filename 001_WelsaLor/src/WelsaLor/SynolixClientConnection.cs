@@ -2,6 +2,7 @@ using System;
 using System.Net.Sockets;
 using WelsaLor.Logging;
 using MsrLib;
+using MsrLib.Logging;
 using WelsaLor.Util;
 
 namespace WelsaLor

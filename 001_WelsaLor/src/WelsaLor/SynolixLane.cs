@@ -26,6 +26,7 @@ using WelsaLor.PoiDrivers;
 using WelsaLor.SynolixPal;
 using WelsaLor.Util;
 using WelsaLor.Utilities;
+using OperaServiceLibrary.SyroLix;
 
 namespace WelsaLor
 {
@@ -524,7 +525,7 @@ namespace WelsaLor
                         _transres.EntryMode = e.EntryMode;
                         // Fallback from chip to swipe overrides the device's entry mode with
                         // "fswipe" whatever it reported.
-                        if( e.FallbackReason != MsrLib.FallbackReason.None )
+                        if( e.FallbackReason != MsrLib.FallbackMode.NoFallback )
                             _transres.EntryMode = "fswipe";
                         // Compared case-insensitively. A null card type counts as not debit. This
                         // decides the debit-specific decline and offline rules in

@@ -47,6 +47,14 @@ namespace MsrLib
 			return _logger;
 		}
 
+		/// <summary>
+		/// A driver-specific command to the attached device.
+		/// </summary>
+		public object Ioctl(int code, object arg)
+		{
+			return Device.Ioctl(code, arg);
+		}
+
 		protected bool WillLog(MsrLogLevel level)
 		{
 			IMsrLogger logger = _logger;

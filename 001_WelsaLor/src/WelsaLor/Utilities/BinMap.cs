@@ -62,7 +62,7 @@ namespace WelsaLor.Utilities
         /// <summary>
         /// All ranges; null (logged) when the file cannot be read.
         /// </summary>
-        public static BinMap GetBinMap(Logger logger)
+        public static BinMap GetBinMap(MsrLib.Logging.IMsrLogger logger)
         {
             try
             {

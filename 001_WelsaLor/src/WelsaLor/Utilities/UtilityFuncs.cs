@@ -50,5 +50,14 @@ namespace WelsaLor.Utilities
     {
       return string.Equals(network, "Givex", System.StringComparison.OrdinalIgnoreCase);
     }
+
+    /// <summary>
+    /// Whether the card read is a Givex gift card (its number starts with a Givex issuer number).
+    /// </summary>
+    public static bool IsGivex(MsrLib.MsrOperationEventArgs e)
+    {
+      string track = e.Track2Masked;
+      return track != null && GivexIsoIin.Any(track.StartsWith);
+    }
   }
 }
