@@ -1690,11 +1690,11 @@ namespace OperaServiceLibrary {
         /// </summary>
         private TransactionRequest MakeRequest(POSRequestWrapper rw) {
 			if (rw.req == POSInternalRequestType.RequestSignature)
-				return new TransactionRequest { GetSignature = true };
+				return new TransactionRequest { GetSignature = true, LaneId = rsi.preq.LaneId };
 			else if (rw.req == POSInternalRequestType.ForceDeviceUpdate)
-				return new TransactionRequest { ForceDeviceUpdate = true };
+				return new TransactionRequest { ForceDeviceUpdate = true, LaneId = rsi.preq.LaneId };
 			else if (rw.req == POSInternalRequestType.Abort)
-				return new TransactionRequest { Abort = true };
+				return new TransactionRequest { Abort = true, LaneId = rsi.preq.LaneId };
 			else if (rw.IsFreewayFollowupRequest) {
 				var f = ObjectCopier.Clone(rsi.treq);
 				f.SigData = rsi.preq.SigData;

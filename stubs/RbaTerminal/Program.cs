@@ -8,12 +8,13 @@ namespace RbaTerminal
 	{
 		public static int Main(string[] args)
 		{
-			if (args.Length != 2)
+			if (args.Length != 2 && (args.Length != 3 || args[2] != "p2pe"))
 			{
-				Console.Error.WriteLine("usage: RbaTerminal <port> <card number>");
+				Console.Error.WriteLine("usage: RbaTerminal <port> <card number> [p2pe]");
 				return 2;
 			}
 			Terminal terminal = new Terminal(int.Parse(args[0]), args[1]);
+			terminal.P2pe = args.Length == 3;
 			terminal.Start();
 			Console.WriteLine("RBA stand-in terminal listening on 127.0.0.1:{0}; Enter stops it", terminal.Port);
 			// With no console input (started in the background) it runs until killed.

@@ -6,7 +6,9 @@
 //  - 28. sets and 29. reads a variable, 60. writes and 61. reads a config setting (reply status
 //    '2' = success, '3' = unknown id), from the small tables below;
 //  - 10. hard reset is answered with a 10. reset message when config 0007/0009 is "1";
-//  - 87. card read: a swipe, "23.0M<track 1>FS<track 2>", with tracks built from the card number;
+//  - 87. card read: a swipe, "23.0M<track 1>FS<track 2>", with tracks built from the card number
+//    (a P2PE terminal, "p2pe" on the command line: masked tracks, FS and the encrypted ones);
+//  - an empty message (the card-inserted query): "33.01.0000" with no card inserted;
 //  - 24. form: "24.0" and the first character of KeyedInput as the button pressed; 21./27. data
 //    entry and 25. terms: status '0' and KeyedInput as the entry; the form or prompt is kept in
 //    LastDisplay;
@@ -21,8 +23,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -45,6 +49,16 @@ namespace RbaTerminal
 		NetworkStream _stream;
 		bool _acked;
 		int _transactionNumber;
+
+		/// <summary>
+		/// A P2PE terminal: card reads report encryption mode 11, masked tracks and the encrypted
+		/// ones (variable 000411) instead of clear tracks.
+		/// </summary>
+		public bool P2pe
+		{
+			get { return _variables["000414"] == "11"; }
+			set { _variables["000395"] = _variables["000414"] = value ? "11" : "0"; }
+		}
 
 		public Terminal(int port, string cardNumber)
 		{
@@ -236,6 +250,10 @@ namespace RbaTerminal
 			string body = dot < 0 ? "" : message.Substring(dot + 1);
 			switch (id)
 			{
+				case "":
+					// The driver's card-inserted query: no chip card in the reader.
+					Send("33.01.0000" + FS + "000");
+					break;
 				case "01":
 				case "04":
 					Send(message);
@@ -298,7 +316,7 @@ namespace RbaTerminal
 					break;
 				case "87":
 					Swipe();
-					Send("23.0M" + _variables["000406"] + FS + _variables["000407"]);
+					Send("23.0M" + _variables["000406"] + FS + _variables["000407"] + (P2pe ? FS + _variables["000411"] : ""));
 					break;
 				case "00":
 				case "62":
@@ -377,8 +395,27 @@ namespace RbaTerminal
 		void Swipe()
 		{
 			string expiry = ((DateTime.Now.Year + 3) % 100).ToString("00") + "12";
-			_variables["000406"] = "B" + _cardNumber + "^STANDIN/TEST CARD^" + expiry + "101" + "0000000000";
-			_variables["000407"] = _cardNumber + "=" + expiry + "101" + "0000000000";
+			string track1 = "B" + _cardNumber + "^STANDIN/TEST CARD^" + expiry + "101" + "0000000000";
+			string track2 = _cardNumber + "=" + expiry + "101" + "0000000000";
+			if (!P2pe)
+			{
+				_variables["000406"] = track1;
+				_variables["000407"] = track2;
+				return;
+			}
+			// Masked tracks (first 6 and last 4 digits) and, in variable 000411, the key serial
+			// number and both tracks triple-DES encrypted under a key made from it, in hex.
+			string pan = _cardNumber.Substring(0, 6) + new string('*', _cardNumber.Length - 10) + _cardNumber.Substring(_cardNumber.Length - 4);
+			_variables["000406"] = track1.Replace(_cardNumber, pan);
+			_variables["000407"] = track2.Replace(_cardNumber, pan);
+			string ksn = "FFFF" + SerialNumber + _transactionNumber.ToString("00000000");
+			using (var des = TripleDES.Create())
+			{
+				des.Key = MD5.Create().ComputeHash(Latin1.GetBytes(ksn));
+				byte[] clear = Latin1.GetBytes(track1 + FS + track2);
+				byte[] encrypted = des.CreateEncryptor().TransformFinalBlock(clear, 0, clear.Length);
+				_variables["000411"] = ksn + ":" + clear.Length + ":" + des.IV.Length + ":" + BitConverter.ToString(des.IV.Concat(encrypted).ToArray()).Replace("-", "");
+			}
 		}
 
 		/// <summary>

@@ -94,9 +94,9 @@ namespace MsrLib
         SigCap = SignatureData,
         UserInterfaceMenuInput = 1283,
         UserInterfaceUserCancelled = 1284,
-        PaymentEnded = 1539,
-        FinalSWCA = 1540,
-        FinalSWCD = 1541,
+        PaymentEnded = DeviceIdle,
+        FinalSWCA = PaymentComplete,
+        FinalSWCD = OperationFailed,
         PassThruIncompleteResult = 1542,
     }
 
