@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
-using System.Text;
-using Atlas.PalEngine;
+using System.Threading;
 using MsrLib;
+using MsrLib.Logging;
+using WelsaLor;
 using WelsaLor.SynolixPal;
+using WelsaLor.Util;
 using Xunit;
 
 namespace Tests
@@ -12,30 +15,43 @@ namespace Tests
     [Collection("MsrLibKernel")]
     public class PalTests
     {
-        class ListLogger : IPalLogger
+        class ListLogger : IMsrLogger
         {
-            public readonly List<string> Lines = new List<string>();
+            readonly List<string> _lines = new List<string>();
 
-            public void LogMessage(string component, string message)
+            public bool WillLog(MsrLogLevel level)
             {
-                lock (Lines)
-                    Lines.Add(component + ": " + message);
+                return true;
             }
 
-            public void LogMessage(string component, string format, params object[] args)
+            public void LogMessage(MsrLogLevel level, string message)
             {
-                LogMessage(component, string.Format(format, args));
+                lock (_lines)
+                    _lines.Add(message);
+            }
+
+            public void LogMessage(MsrLogLevel level, string format, params object[] args)
+            {
+                LogMessage(level, string.Format(format, args));
+            }
+
+            public bool Has(string text)
+            {
+                lock (_lines)
+                    return _lines.Exists(l => l.Contains(text));
             }
         }
 
-        // A profile names one package folder whose manifest writes one file (a second line is
-        // for another driver). A check, as the lane's PAL manager runs it, writes that file to
-        // the stand-in terminal through the RBA adapter and the driver's write-file IOCTL and
-        // records the version; the next check finds it installed and writes nothing. Before,
-        // a manifest line the parser rejects stops its package: logged, nothing written.
+        // The agent's PAL manager, started as SynolixDaemon starts it (before the kernel, whose
+        // lanes are SynolixLanes), checks a profile naming one package folder when the stand-in
+        // terminal attaches: a manifest line the parser rejects is logged and nothing is written.
+        // With the line mended, a check writes the package's file through the RBA adapter and the
+        // driver's write-file IOCTL (the line for another driver is skipped) and records the
+        // version; the next check finds it installed and writes nothing.
         [Fact]
         public void ProfileCheckWritesPackageFileOnceThenFindsItInstalled()
         {
+            const string DeviceId = "80000001"; // the stand-in terminal's serial number
             var terminal = new RbaTerminal.Terminal(0, "4111111111111111");
             terminal.Start();
             string dir = Path.Combine(Path.GetTempPath(), "pal" + Guid.NewGuid().ToString("N"));
@@ -46,41 +62,42 @@ namespace Tests
             File.WriteAllText(profile, "# one package\nhello\n");
             string manifest = Path.Combine(dir, "hello", "manifest.dat");
             File.WriteAllText(manifest, "NAME=hello\nVERSION=1.0.0.1\nENDHEADER\nifile\n");
+            var db = new RegistryPalAgentDb();
+            db.OnDeviceWiped(DeviceId);
 
+            var log = new ListLogger();
+            var settings = new NameValueCollection { { "deviceProfileLocation", profile }, { "palCheckInterval", "0" }, { "palVerboseLogging", "true" } };
+            var pal = new SynolixPalManager(new ConfigHelper(new NameValueCollectionConfigProvider(settings)));
+            IMsrLogger kernelLogger = MsrLibKernel.Logger;
+            MsrLibKernel.Logger = log;
+            MsrLibKernel.LaneFactory = cp => new SynolixLane(cp);
             try
             {
-                MsrDeviceLane lane = RbaTests.AttachLane(terminal, 1);
-                var log = new ListLogger();
-                var db = new RegistryPalAgentDb();
-                IPalDeviceAdapterFactory factory = MsrLibPalDeviceAdapterFactory.Create(lane, null, log);
-                db.OnDeviceWiped(factory.DeviceId);
-                Func<bool?> check = () =>
-                {
-                    Uri uri = new Uri(profile);
-                    var reader = new StreamReader(new MemoryStream(PalEngineUtil.GetFileContents(ref uri)), Encoding.UTF8);
-                    PalProfileManifest profileManifest = PalProfileManifestParser.ParseManifest(uri, reader, log);
-                    IPalProfileExecutor exec = new PalProfileEngine(db, factory, log).PrepareExecute(profileManifest, false, true);
-                    return exec == null ? (bool?)null : exec.Execute();
-                };
-
-                Assert.Null(check());
-                Assert.Contains("PalPackageManifestParser: *** ERROR *** Line 4: invalid command", log.Lines);
+                Assert.True(pal.Initialize(log));
+                RbaTests.AttachLane(terminal, 1);
+                for (int i = 0; i < 200 && !log.Has("Error processing package"); i++)
+                    Thread.Sleep(100);
+                Assert.True(log.Has("PalPackageManifestParser: *** ERROR *** Line 4: invalid command"));
                 Assert.Empty(terminal.Files);
 
                 File.WriteAllText(manifest, "NAME=hello\nVERSION=1.0.0.1\nENDHEADER\n" +
                     "ifile HELLO.TXT --driver=rba\nifile OTHER.TXT --driver=fpe\n");
-                Assert.True(check());
+                SynolixLanePalManager lanePal = Assert.Single(pal.GetLaneManagers());
+                Assert.True(lanePal.TryCheckForUpdates("test", true, true, "a test"));
                 Assert.Equal(contents, terminal.Files["HELLO.TXT"]);
                 Assert.Single(terminal.Files);
-                Assert.Equal("1.0.0.1", db.GetInstalledVersion(factory.DeviceId, "hello").Version.ToString());
+                Assert.Equal("1.0.0.1", db.GetInstalledVersion(DeviceId, "hello").Version.ToString());
 
                 terminal.Files.Clear();
-                Assert.Null(check());
-                Assert.Contains(log.Lines, l => l.Contains("Package hello is already up-to-date"));
+                Assert.True(lanePal.TryCheckForUpdates("test", true, true, "a test"));
+                Assert.True(log.Has("Package hello is already up-to-date for device " + DeviceId));
                 Assert.Empty(terminal.Files);
             }
             finally
             {
+                MsrLibKernel.LaneCreated -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), pal, "MsrLibKernel_LaneCreated");
+                MsrLibKernel.LaneFactory = null;
+                MsrLibKernel.Logger = kernelLogger;
                 MsrLibKernel.Uninitialize();
                 terminal.Stop();
                 Directory.Delete(dir, true);
