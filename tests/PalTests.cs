@@ -100,6 +100,7 @@ namespace Tests
                 MsrLibKernel.Logger = kernelLogger;
                 MsrLibKernel.Uninitialize();
                 terminal.Stop();
+                db.OnDeviceWiped(DeviceId);
                 Directory.Delete(dir, true);
             }
         }
