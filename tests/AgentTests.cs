@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Net;
+using System.Threading;
+using MsrLib;
+using MsrLib.Logging;
+using WelsaLor;
+using WelsaLor.Logging;
+using WelsaLor.SynolixConn;
+using WelsaLor.Utilities;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("MsrLibKernel")]
+    public class AgentTests
+    {
+        class NoHandler : IHttpRequestHandler
+        {
+            public void RequestStarting(HttpRequestContext ctx) { }
+            public object Post(HttpRequestContext ctx, object request) { return null; }
+            public void RequestEnding(HttpRequestContext ctx) { }
+        }
+
+        // As FCCClient and FigaroService run it: the daemon attaches the stand-in terminal on the
+        // lane of LaneConfig.xml and connects to the server's clientPort; a sale the server sends
+        // over that connection runs on the lane (card read, authorization at the gateway stand-in)
+        // and comes back approved with the masked card number; a declined amount ends declined.
+        [Fact]
+        public void LaneSaleThroughTheAgentConnection()
+        {
+            var terminal = new RbaTerminal.Terminal(0, "4111111111111111") { P2pe = true };
+            terminal.Start();
+            Logger logger = new Logger(null, false, "default", "");
+            var manager = new SynolixConnectionManager(0, logger);
+            int port = ListenerTests.FreePort();
+            var service = new TcpListenerService
+            {
+                logger = logger, ListenAddress = IPAddress.Loopback, port = port, entryTitle = "ClientConnection",
+                RequestHandler = new NoHandler(), protocol = Protocol.SynolixConn
+            };
+            service.Start(manager);
+            string laneConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LaneConfig.xml");
+            File.WriteAllText(laneConfig, "<laneConfigMap><lanes><lane id=\"1\" type=\"tcp\" ipAddress=\"127.0.0.1\" port=\""
+                + terminal.Port + "\" deviceType=\"rba\" /></lanes></laneConfigMap>");
+            SynolixDaemon daemon = null;
+            try
+            {
+                daemon = new SynolixDaemon(new WelsaLorLogger("main", MsrLogLevel.Information, true), new NameValueCollection
+                {
+                    { "serverAddress", "127.0.0.1" }, { "serverPort", port.ToString() }, { "workstationID", "WS1" },
+                    { "multiLaneMode", "true" },
+                });
+                SynolixConnection conn = null;
+                for (int i = 0; i < 300 && (conn == null || MsrLibKernel.GetLane(1, false)?.Device == null); i++, Thread.Sleep(100))
+                    conn = manager.GetConnection("WS1", 1);
+                Assert.NotNull(conn);
+
+                TransactionResponse sale = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.00m,
+                    TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
+                }, 30);
+                Assert.Equal("A", sale.Decision);
+                Assert.Equal("411111XXXXXX1111", sale.MaskedCardNumber);
+                Assert.False(string.IsNullOrEmpty(sale.ApprovalCode));
+
+                TransactionResponse declined = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.13m,
+                    TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
+                }, 30);
+                Assert.Equal("R", declined.Decision);
+            }
+            finally
+            {
+                if (daemon != null)
+                    daemon.Stop();
+                else
+                    MsrLibKernel.Uninitialize();
+                File.Delete(laneConfig);
+                service.Close();
+                terminal.Stop();
+            }
+        }
+    }
+}
