@@ -2,12 +2,14 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
+using System.ServiceModel;
 using System.Threading;
 using MsrLib;
 using MsrLib.Logging;
 using WelsaLor;
 using WelsaLor.Logging;
 using WelsaLor.SynolixConn;
+using WelsaLor.Util;
 using WelsaLor.Utilities;
 using Xunit;
 
@@ -82,6 +84,47 @@ namespace Tests
                 File.Delete(laneConfig);
                 service.Close();
                 terminal.Stop();
+            }
+        }
+
+        [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+        class UiCallbacks : ISynolixCallBacks
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<DeviceState> States = new System.Collections.Concurrent.ConcurrentQueue<DeviceState>();
+            public void UpdateDeviceState(DeviceState state) { States.Enqueue(state); }
+            public void WriteLogEntry(WelsaLor.LogLevel level, string log) { }
+            public void UpdateSignature(object blob) { }
+            public void DisplayDCC(string[] whatever) { }
+            public void DisplayFileWriteProgress(int total, int written) { }
+        }
+
+        // As SynolixUI uses it: over the NetTcp duplex channel the UI leaves its callback with
+        // InitiateConnection; a test token then comes back from the gateway stand-in's CardStor
+        // while the agent tells the UI's callback the reader's state.
+        [Fact]
+        public void AgentServiceAnswersTheUiAndCallsItBack()
+        {
+            var settings = System.Configuration.ConfigurationManager.AppSettings;
+            var host = new SynolixAgentServiceManager(new WelsaLorLogger("wcf", MsrLogLevel.Information, false),
+                new ConfigHelper(new NameValueCollectionConfigProvider(settings)));
+            host.Open();
+            var ui = new UiCallbacks();
+            var factory = new DuplexChannelFactory<ISynolixAgent>(new InstanceContext(ui), new NetTcpBinding("SynolixAgentBinding"),
+                new EndpointAddress(settings["serviceBaseAddress"] + "SynolixAgent"));
+            ISynolixAgent agent = factory.CreateChannel();
+            try
+            {
+                agent.InitiateConnection(true);
+                string token = agent.GetTestTokenFromSynolix();
+                Assert.False(string.IsNullOrEmpty(token));
+                Assert.NotEqual("ERROR", token);
+                Assert.Contains(DeviceState.Closed, ui.States);
+            }
+            finally
+            {
+                ((ICommunicationObject)agent).Abort();
+                factory.Abort();
+                host.Close();
             }
         }
     }
