@@ -37,6 +37,7 @@ namespace WelsaLor.Logging
         private const byte CompressionMode_Deflate = 8;
 
         private bool _ownsStream;
+        private bool _finished;
         private Stream _baseStream;
         private int _overhead = 0;
         private Crc32 crc32;
@@ -184,11 +185,14 @@ namespace WelsaLor.Logging
         public long TotalOut { get { return DataOut + _overhead; } }
 
         /// <summary>
-        /// The trailer holds the CRC and the input size modulo 2^32, both little-endian. Calling
-        /// this twice would write the trailer twice.
+        /// The trailer holds the CRC and the input size modulo 2^32, both little-endian. It is
+        /// written once, though the base stream's Close calls this again.
         /// </summary>
         public override void Finish()
         {
+            if (_finished)
+                return;
+            _finished = true;
             base.Finish();
 
             var dataSize = (int)deflater_.TotalIn;
