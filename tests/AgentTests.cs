@@ -25,18 +25,16 @@ namespace Tests
             public void RequestEnding(HttpRequestContext ctx) { }
         }
 
-        // As FCCClient and FigaroService run it: the daemon attaches the stand-in terminal on the
-        // lane of LaneConfig.xml and connects to the server's clientPort; a sale the server sends
-        // over that connection runs on the lane (card read, authorization at the gateway stand-in)
-        // and comes back approved with the masked card number; a declined amount ends declined.
-        [Fact]
-        public void LaneSaleThroughTheAgentConnection()
+        // Runs the agent as FCCClient does, against the server's clientPort as FigaroService runs
+        // it: the daemon attaches the stand-in terminal on lane 1 of LaneConfig.xml, connects to
+        // the server as WS1 and serves direct POI commands on the HTTP port it is handed.
+        static void RunAgent(Action<SynolixConnection, int> job)
         {
             var terminal = new RbaTerminal.Terminal(0, "4111111111111111") { P2pe = true };
             terminal.Start();
             Logger logger = new Logger(null, false, "default", "");
             var manager = new SynolixConnectionManager(0, logger);
-            int port = ListenerTests.FreePort();
+            int port = ListenerTests.FreePort(), httpPort = ListenerTests.FreePort();
             var service = new TcpListenerService
             {
                 logger = logger, ListenAddress = IPAddress.Loopback, port = port, entryTitle = "ClientConnection",
@@ -52,13 +50,34 @@ namespace Tests
                 daemon = new SynolixDaemon(new WelsaLorLogger("main", MsrLogLevel.Information, true), new NameValueCollection
                 {
                     { "serverAddress", "127.0.0.1" }, { "serverPort", port.ToString() }, { "workstationID", "WS1" },
-                    { "multiLaneMode", "true" },
+                    { "multiLaneMode", "true" }, { "listenAddress", "127.0.0.1" }, { "listenPort", httpPort.ToString() },
                 });
                 SynolixConnection conn = null;
                 for (int i = 0; i < 300 && (conn == null || MsrLibKernel.GetLane(1, false)?.Device == null); i++, Thread.Sleep(100))
                     conn = manager.GetConnection("WS1", 1);
                 Assert.NotNull(conn);
+                job(conn, httpPort);
+            }
+            finally
+            {
+                if (daemon != null)
+                    daemon.Stop();
+                else
+                    MsrLibKernel.Uninitialize();
+                File.Delete(laneConfig);
+                service.Close();
+                terminal.Stop();
+            }
+        }
 
+        // A sale the server sends over the agent connection runs on the lane (card read,
+        // authorization at the gateway stand-in) and comes back approved with the masked card
+        // number; a declined amount ends declined.
+        [Fact]
+        public void LaneSaleThroughTheAgentConnection()
+        {
+            RunAgent((conn, httpPort) =>
+            {
                 TransactionResponse sale = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
                 {
                     LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.00m,
@@ -74,17 +93,39 @@ namespace Tests
                     TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
                 }, 30);
                 Assert.Equal("R", declined.Decision);
-            }
-            finally
+            });
+        }
+
+        static HttpStatusCode Post(string url, string body, out string reply)
+        {
+            var client = new WebClient();
+            client.Headers["Content-Type"] = "application/xml";
+            try
             {
-                if (daemon != null)
-                    daemon.Stop();
-                else
-                    MsrLibKernel.Uninitialize();
-                File.Delete(laneConfig);
-                service.Close();
-                terminal.Stop();
+                reply = client.UploadString(url, body);
+                return HttpStatusCode.OK;
             }
+            catch (WebException ex) when (ex.Response is HttpWebResponse)
+            {
+                reply = null;
+                return ((HttpWebResponse)ex.Response).StatusCode;
+            }
+        }
+
+        // A direct POI command POSTed to /poi/<verb> gets the lane device's answer in XML; an
+        // unknown verb and a body that does not decode get HTTP errors.
+        [Fact]
+        public void DirectPoiCommandOverHttp()
+        {
+            RunAgent((conn, httpPort) =>
+            {
+                string url = "http://127.0.0.1:" + httpPort + "/poi/", reply;
+                Assert.Equal(HttpStatusCode.OK, Post(url + "devInfo", "<devInfoRequest><laneId>1</laneId></devInfoRequest>", out reply));
+                Assert.Contains("<devInfoResponse", reply);
+                Assert.Contains("<value>rba</value>", reply);
+                Assert.Equal(HttpStatusCode.NotFound, Post(url + "reboot", "<x/>", out reply));
+                Assert.Equal(HttpStatusCode.BadRequest, Post(url + "devInfo", "<devInfoRequest><laneId>", out reply));
+            });
         }
 
         [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
