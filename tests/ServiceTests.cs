@@ -37,7 +37,7 @@ namespace Tests
                 Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body), r => false);
         }
 
-        static void WithService(Action run)
+        internal static void WithService(Action run)
         {
             var stopLock = new ServiceStopLock();
             var service = new OperaService(new Logger(null, false, "default", ""), stopLock, new string[0]);

@@ -1,6 +1,7 @@
 using Synolix.Codec.Standard;
 using WelsaLor;
 using FenbeVan.Formatters;
+using WelsaLor.SynolixConn;
 using System;
 using System.IO;
 using System.Linq;

@@ -26,6 +26,7 @@ using OperaServiceLibrary.ReceiptData;
 using WelsaLor;
 using Synolix.Codec.Standard;
 using FenbeVan.Formatters;
+using WelsaLor.SynolixConn;
 
 namespace FenbeVan
 {
@@ -1221,10 +1222,10 @@ namespace FenbeVan
 			{
 				switch (otherFormat)
 				{
-				// default(SignatureFormatType) is the enum's zero value. C# rejects duplicate case
-				// labels, so None is a different value and both are skipped.
+				// default(SignatureFormatType) is the enum's zero value (None); none, "no OEM
+				// format", is a different value and both are skipped.
 				case default(SignatureFormatType):
-				case SignatureFormatType.None:
+				case SignatureFormatType.none:
 					continue;
 				}
 				// The original format is skipped because its size was already reported.

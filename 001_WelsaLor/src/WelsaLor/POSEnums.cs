@@ -293,6 +293,17 @@ namespace WelsaLor {
         SigCap = sde308200,
         /// <summary>Only the proof of signature goes to the gateway</summary>
         Gateway = 7,
+        /// <summary>Standard image data (same as png)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        Png = png,
+        /// <summary>The device's encoding of the points (same as sde308200)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        DeviceEncodedPoints = sde308200,
+        /// <summary>SCD1 points, base64 (same as scd1)</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        ScdPoints = scd1,
+        /// <summary>SCD1 points as plain text</summary>
+        ScdPointsNewLineDelimited = 6,
     }
 
 

@@ -21,19 +21,30 @@ namespace WelsaLor
                 case SignatureFormatType.scd1:
                     return SigDataFormatter.SerializeSigCapData(signature);
                 case SignatureFormatType.png:
-                    using (var bitmap = new Bitmap(Math.Max(1, signature.Size.Width), Math.Max(1, signature.Size.Height)))
-                    using (var graphics = Graphics.FromImage(bitmap))
-                    using (var pen = new Pen(Color.Black))
+                    using (var bitmap = RenderSignature(signature))
                     using (var png = new MemoryStream())
                     {
-                        graphics.Clear(Color.White);
-                        signature.Render(new GraphicsSigCapRenderer(graphics, pen));
                         bitmap.Save(png, ImageFormat.Png);
                         return Convert.ToBase64String(png.ToArray());
                     }
                 default:
                     throw new NotSupportedException("Cannot write a signature as " + format);
             }
+        }
+
+        /// <summary>
+        /// The signature drawn in black on white, at its own size.
+        /// </summary>
+        public static Image RenderSignature(ISigCapData signature)
+        {
+            var bitmap = new Bitmap(Math.Max(1, signature.Size.Width), Math.Max(1, signature.Size.Height));
+            using (var graphics = Graphics.FromImage(bitmap))
+            using (var pen = new Pen(Color.Black))
+            {
+                graphics.Clear(Color.White);
+                signature.Render(new GraphicsSigCapRenderer(graphics, pen));
+            }
+            return bitmap;
         }
     }
 }
