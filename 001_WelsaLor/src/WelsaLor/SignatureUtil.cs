@@ -9,8 +9,8 @@ namespace WelsaLor
     public static class SignatureUtil
     {
         /// <summary>
-        /// The signature in the given format, base64: the SigCap (308200) encoding, SCD1 points or a PNG image.
-        /// Other formats throw NotSupportedException.
+        /// The signature in the given format: the SigCap (308200) encoding, SCD1 points (plain text, or base64 as the
+        /// old points format) or a PNG image, base64; none for the gateway. Other formats throw NotSupportedException.
         /// </summary>
         public static string SerializeSignature(ISigCapData signature, SignatureFormatType format)
         {
@@ -19,7 +19,12 @@ namespace WelsaLor
                 case SignatureFormatType.sde308200:
                     return Convert.ToBase64String(new MsrLib.SigCap.SigCapDataEncoding308200().Encode(signature));
                 case SignatureFormatType.scd1:
+                case SignatureFormatType.ScdPointsNewLineDelimited:
                     return SigDataFormatter.SerializeSigCapData(signature);
+                case SignatureFormatType.oldpoints:
+                    return Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(SigDataFormatter.SerializeSigCapData(signature)));
+                case SignatureFormatType.Gateway:
+                    return ""; // only the proof of signature goes to the gateway, not the signature
                 case SignatureFormatType.png:
                     using (var bitmap = RenderSignature(signature))
                     using (var png = new MemoryStream())
