@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Xml;
 using System.Xml.Serialization;
 
 namespace FenbeVan.Formatters
@@ -39,11 +40,15 @@ namespace FenbeVan.Formatters
 			return FromText(s, o);
 		}
 
+		/// <summary>
+		/// The document is written in UTF-8, as it is sent.
+		/// </summary>
 		public SerializedTestMessage SerializeMessage(object o, TestMessageCodecMeta meta)
 		{
-			var sw = new StringWriter();
-			new XmlSerializer(_requestType).Serialize(sw, o);
-			return FromText(sw.ToString(), o);
+			var ms = new MemoryStream();
+			using (var xw = XmlWriter.Create(ms, new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true }))
+				new XmlSerializer(_requestType).Serialize(xw, o);
+			return FromText(Encoding.UTF8.GetString(ms.ToArray()), o);
 		}
 
 		/// <summary>
