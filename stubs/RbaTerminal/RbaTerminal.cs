@@ -6,13 +6,16 @@
 //  - 28. sets and 29. reads a variable, 60. writes and 61. reads a config setting (reply status
 //    '2' = success, '3' = unknown id), from the small tables below;
 //  - 10. hard reset is answered with a 10. reset message when config 0007/0009 is "1";
-//  - 87. card read: a swipe, "23.0M<track 1>FS<track 2>", with tracks built from the card number;
-//  - 13. amount: the same swipe as a 50. authorization request for that amount; the host's 50.
-//    approval or decline is kept in LastAuthorizationReply;
-//  - 20. signature: "20.0", with a short stroke in the signature variables 000712/000700;
+//  - 87. card read: a swipe, "23.0M<track 1>FS<track 2>", with tracks built from the card number
+//    (a P2PE terminal, "p2pe" on the command line: masked tracks, FS and the encrypted ones);
+//  - an empty message (the card-inserted query): "33.01.0000" with no card inserted;
 //  - 24. form: "24.0" and the first character of KeyedInput as the button pressed; 21./27. data
 //    entry and 25. terms: status '0' and KeyedInput as the entry; the form or prompt is kept in
 //    LastDisplay;
+//  - 13. amount: the same swipe as a 50. authorization request for that amount; the host's 50.
+//    approval or decline is kept in LastAuthorizationReply;
+//  - 20. signature: "20.0", with a short stroke in the signature variables 000712/000700;
+//  - software update: 62. file writes, 00. offline and 97. reboot are kept (AnswerSoftwareUpdate);
 //  - every other message is only ACKed.
 // It serves one connection at a time and keeps no state between runs.
 using System;
@@ -20,8 +23,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -44,6 +49,16 @@ namespace RbaTerminal
 		NetworkStream _stream;
 		bool _acked;
 		int _transactionNumber;
+
+		/// <summary>
+		/// A P2PE terminal: card reads report encryption mode 11, masked tracks and the encrypted
+		/// ones (variable 000411) instead of clear tracks.
+		/// </summary>
+		public bool P2pe
+		{
+			get { return _variables["000414"] == "11"; }
+			set { _variables["000395"] = _variables["000414"] = value ? "11" : "0"; }
+		}
 
 		public Terminal(int port, string cardNumber)
 		{
@@ -235,6 +250,10 @@ namespace RbaTerminal
 			string body = dot < 0 ? "" : message.Substring(dot + 1);
 			switch (id)
 			{
+				case "":
+					// The driver's card-inserted query: no chip card in the reader.
+					Send("33.01.0000" + FS + "000");
+					break;
 				case "01":
 				case "04":
 					Send(message);
@@ -297,8 +316,56 @@ namespace RbaTerminal
 					break;
 				case "87":
 					Swipe();
-					Send("23.0M" + _variables["000406"] + FS + _variables["000407"]);
+					Send("23.0M" + _variables["000406"] + FS + _variables["000407"] + (P2pe ? FS + _variables["000411"] : ""));
 					break;
+				case "00":
+				case "62":
+				case "97":
+					AnswerSoftwareUpdate(id, body);
+					break;
+			}
+		}
+
+		// Software update (the host's PAL engine): files written by 62. records, cycles offline
+		// (00.) and reboots (97.) received, kept for a run to see.
+		public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
+		public int OfflineCount, RebootCount;
+		string _fileName;
+		List<byte> _fileData;
+
+		/// <summary>
+		/// 62.: record type ('0' whole file, '1' first, '2' next, '3' last, '9' abort), '8', the
+		/// segment number in 2, "0000", the unpack and UIB flags, the file name and FS in the first
+		/// record, then the data, where 255 starts a pair (255 255 is 255, 255 x is x - 32). The
+		/// last record is answered "62.0" and the file's size. 97. drops the connection as the
+		/// terminal restarts.
+		/// </summary>
+		void AnswerSoftwareUpdate(string id, string body)
+		{
+			if (id == "00")
+				Interlocked.Increment(ref OfflineCount);
+			else if (id == "97")
+			{
+				Interlocked.Increment(ref RebootCount);
+				_stream.Close();
+			}
+			else if (body.Length >= 10 && body[0] != '9')
+			{
+				string data = body.Substring(10);
+				if (body[0] == '0' || body[0] == '1')
+				{
+					int fs = data.IndexOf(FS);
+					_fileName = data.Substring(0, fs);
+					data = data.Substring(fs + 1);
+					_fileData = new List<byte>();
+				}
+				for (int i = 0; i < data.Length; i++)
+					_fileData.Add(data[i] != '\xFF' ? (byte)data[i] : data[++i] == '\xFF' ? (byte)255 : (byte)(data[i] - 32));
+				if (body[0] == '0' || body[0] == '3')
+				{
+					Files[_fileName] = _fileData.ToArray();
+					Send("62.0" + _fileData.Count);
+				}
 			}
 		}
 
@@ -328,8 +395,27 @@ namespace RbaTerminal
 		void Swipe()
 		{
 			string expiry = ((DateTime.Now.Year + 3) % 100).ToString("00") + "12";
-			_variables["000406"] = "B" + _cardNumber + "^STANDIN/TEST CARD^" + expiry + "101" + "0000000000";
-			_variables["000407"] = _cardNumber + "=" + expiry + "101" + "0000000000";
+			string track1 = "B" + _cardNumber + "^STANDIN/TEST CARD^" + expiry + "101" + "0000000000";
+			string track2 = _cardNumber + "=" + expiry + "101" + "0000000000";
+			if (!P2pe)
+			{
+				_variables["000406"] = track1;
+				_variables["000407"] = track2;
+				return;
+			}
+			// Masked tracks (first 6 and last 4 digits) and, in variable 000411, the key serial
+			// number and both tracks triple-DES encrypted under a key made from it, in hex.
+			string pan = _cardNumber.Substring(0, 6) + new string('*', _cardNumber.Length - 10) + _cardNumber.Substring(_cardNumber.Length - 4);
+			_variables["000406"] = track1.Replace(_cardNumber, pan);
+			_variables["000407"] = track2.Replace(_cardNumber, pan);
+			string ksn = "FFFF" + SerialNumber + _transactionNumber.ToString("00000000");
+			using (var des = TripleDES.Create())
+			{
+				des.Key = MD5.Create().ComputeHash(Latin1.GetBytes(ksn));
+				byte[] clear = Latin1.GetBytes(track1 + FS + track2);
+				byte[] encrypted = des.CreateEncryptor().TransformFinalBlock(clear, 0, clear.Length);
+				_variables["000411"] = ksn + ":" + clear.Length + ":" + des.IV.Length + ":" + BitConverter.ToString(des.IV.Concat(encrypted).ToArray()).Replace("-", "");
+			}
 		}
 
 		/// <summary>
