@@ -251,11 +251,11 @@ namespace SynolixUI {
         
         /// <remarks/>
         [global::System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateDeviceState", ReplyAction="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateDeviceStateResponse")]
-        void UpdateDeviceState(SynolixUI.DeviceState state);
+        void UpdateDeviceState(global::SynolixUI.DeviceState state);
         
         /// <remarks/>
         [global::System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/synolix/1.0/ISynolixAgent/WriteLogEntry", ReplyAction="http://pellaren.com/synolix/1.0/ISynolixAgent/WriteLogEntryResponse")]
-        void WriteLogEntry(SynolixUI.LogLevel level, string log);
+        void WriteLogEntry(global::SynolixUI.LogLevel level, string log);
         
         /// <remarks/>
         [global::System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateSignature", ReplyAction="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateSignatureResponse")]

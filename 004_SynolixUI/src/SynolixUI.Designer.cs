@@ -79,7 +79,7 @@ namespace SynolixUI
             // 
             // tabProxy
             // 
-            this.tabProxy.BackgroundImage = global::SynolixUI.Properties.Resources.OBVITEC_backdrop3;
+            this.tabProxy.BackgroundImage = global::SynolixUI.Properties.Resources.WPP_backdrop3;
             this.tabProxy.BackgroundImageLayout = System.Windows.Forms.ImageLayout.None;
             this.tabProxy.Controls.Add(this.pbWrite);
             this.tabProxy.Controls.Add(this.btnForeign);

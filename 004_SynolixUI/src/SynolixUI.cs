@@ -581,7 +581,7 @@ namespace SynolixUI
             notifyIcon.BalloonTipText = winTitle;
             notifyIcon.BalloonTipTitle = winTitle;
             notifyIcon.Text = winTitle;
-            notifyIcon.Icon = Properties.Resources.OBVITECIcon;
+            notifyIcon.Icon = Properties.Resources.WPPIcon;
             notifyIcon.Visible = true;
             notifyIcon.Click += new EventHandler(PopFromTray);
         }
