@@ -245,28 +245,30 @@ namespace SynolixUI {
         void ForceRBAFileWrite();
     }
     
+    // The callbacks are one-way, as in the agent's ISynolixCallBacks: under Mono the agent's service
+    // loop takes the reply to a callback made outside a call from this window for a new request.
     /// <remarks/>
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     public interface ISynolixAgentCallback {
         
         /// <remarks/>
-        [global::System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateDeviceState", ReplyAction="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateDeviceStateResponse")]
+        [global::System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateDeviceState")]
         void UpdateDeviceState(global::SynolixUI.DeviceState state);
         
         /// <remarks/>
-        [global::System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/synolix/1.0/ISynolixAgent/WriteLogEntry", ReplyAction="http://pellaren.com/synolix/1.0/ISynolixAgent/WriteLogEntryResponse")]
+        [global::System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/synolix/1.0/ISynolixAgent/WriteLogEntry")]
         void WriteLogEntry(global::SynolixUI.LogLevel level, string log);
         
         /// <remarks/>
-        [global::System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateSignature", ReplyAction="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateSignatureResponse")]
+        [global::System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/synolix/1.0/ISynolixAgent/UpdateSignature")]
         void UpdateSignature(object blob);
         
         /// <remarks/>
-        [global::System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/synolix/1.0/ISynolixAgent/DisplayDCC", ReplyAction="http://pellaren.com/synolix/1.0/ISynolixAgent/DisplayDCCResponse")]
+        [global::System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/synolix/1.0/ISynolixAgent/DisplayDCC")]
         void DisplayDCC(string[] whatever);
         
         /// <remarks/>
-        [global::System.ServiceModel.OperationContractAttribute(Action="http://pellaren.com/synolix/1.0/ISynolixAgent/DisplayFileWriteProgress", ReplyAction="http://pellaren.com/synolix/1.0/ISynolixAgent/DisplayFileWriteProgressResponse")]
+        [global::System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://pellaren.com/synolix/1.0/ISynolixAgent/DisplayFileWriteProgress")]
         void DisplayFileWriteProgress(int total, int written);
     }
 }

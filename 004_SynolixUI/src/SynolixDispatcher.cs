@@ -13,7 +13,7 @@ namespace SynolixUI
     /// config). Requests from the form go to the agent; the agent's callbacks come back here on
     /// WCF threads and update the form's controls or raise the events the form handles.
     /// </summary>
-    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Single)]
     public class SynolixDispatcher : ISynolixAgentCallback
     {
         private const int PingInterval = 5000;
@@ -118,6 +118,9 @@ namespace SynolixUI
 
         public void UpdateDeviceState(DeviceState state)
         {
+            // A new sale takes the last signature off the status area.
+            if (state == DeviceState.AwaitingSwipe)
+                _signature.Invoke(p => p.Visible = false);
             StateUpdated?.Invoke(state);
         }
 
@@ -153,7 +156,7 @@ namespace SynolixUI
                     last = p;
                 }
             }
-            _signature.Invoke(p => p.Image = bmp);
+            _signature.Invoke(p => { p.Image = bmp; p.Visible = true; });
         }
 
         /// <summary>
