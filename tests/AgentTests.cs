@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Net;
+using System.ServiceModel;
+using System.Threading;
+using MsrLib;
+using MsrLib.Logging;
+using WelsaLor;
+using WelsaLor.Logging;
+using WelsaLor.SynolixConn;
+using WelsaLor.Util;
+using WelsaLor.Utilities;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("MsrLibKernel")]
+    public class AgentTests
+    {
+        class NoHandler : IHttpRequestHandler
+        {
+            public void RequestStarting(HttpRequestContext ctx) { }
+            public object Post(HttpRequestContext ctx, object request) { return null; }
+            public void RequestEnding(HttpRequestContext ctx) { }
+        }
+
+        // Runs the agent as FCCClient does, against the server's clientPort as FigaroService runs
+        // it: the daemon attaches the stand-in terminal on lane 1 of LaneConfig.xml, connects to
+        // the server as WS1 and serves direct POI commands on the HTTP port it is handed.
+        static void RunAgent(Action<SynolixConnection, int> job)
+        {
+            var terminal = new RbaTerminal.Terminal(0, "4111111111111111") { P2pe = true };
+            terminal.Start();
+            Logger logger = new Logger(null, false, "default", "");
+            var manager = new SynolixConnectionManager(0, logger);
+            int port = ListenerTests.FreePort(), httpPort = ListenerTests.FreePort();
+            var service = new TcpListenerService
+            {
+                logger = logger, ListenAddress = IPAddress.Loopback, port = port, entryTitle = "ClientConnection",
+                RequestHandler = new NoHandler(), protocol = Protocol.SynolixConn
+            };
+            service.Start(manager);
+            string laneConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LaneConfig.xml");
+            File.WriteAllText(laneConfig, "<laneConfigMap><lanes><lane id=\"1\" type=\"tcp\" ipAddress=\"127.0.0.1\" port=\""
+                + terminal.Port + "\" deviceType=\"rba\" /></lanes></laneConfigMap>");
+            SynolixDaemon daemon = null;
+            try
+            {
+                daemon = new SynolixDaemon(new WelsaLorLogger("main", MsrLogLevel.Information, true), new NameValueCollection
+                {
+                    { "serverAddress", "127.0.0.1" }, { "serverPort", port.ToString() }, { "workstationID", "WS1" },
+                    { "multiLaneMode", "true" }, { "listenAddress", "127.0.0.1" }, { "listenPort", httpPort.ToString() },
+                });
+                SynolixConnection conn = null;
+                for (int i = 0; i < 300 && (conn == null || MsrLibKernel.GetLane(1, false)?.Device == null); i++, Thread.Sleep(100))
+                    conn = manager.GetConnection("WS1", 1);
+                Assert.NotNull(conn);
+                job(conn, httpPort);
+            }
+            finally
+            {
+                if (daemon != null)
+                    daemon.Stop();
+                else
+                    MsrLibKernel.Uninitialize();
+                File.Delete(laneConfig);
+                service.Close();
+                terminal.Stop();
+            }
+        }
+
+        // A sale the server sends over the agent connection runs on the lane (card read,
+        // authorization at the gateway stand-in) and comes back approved with the masked card
+        // number; a declined amount ends declined.
+        [Fact]
+        public void LaneSaleThroughTheAgentConnection()
+        {
+            RunAgent((conn, httpPort) =>
+            {
+                TransactionResponse sale = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.00m,
+                    TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
+                }, 30);
+                Assert.Equal("A", sale.Decision);
+                Assert.Equal("411111XXXXXX1111", sale.MaskedCardNumber);
+                Assert.False(string.IsNullOrEmpty(sale.ApprovalCode));
+
+                TransactionResponse declined = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.13m,
+                    TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
+                }, 30);
+                Assert.Equal("R", declined.Decision);
+            });
+        }
+
+        static HttpStatusCode Post(string url, string body, out string reply)
+        {
+            var client = new WebClient();
+            client.Headers["Content-Type"] = "application/xml";
+            try
+            {
+                reply = client.UploadString(url, body);
+                return HttpStatusCode.OK;
+            }
+            catch (WebException ex) when (ex.Response is HttpWebResponse)
+            {
+                reply = null;
+                return ((HttpWebResponse)ex.Response).StatusCode;
+            }
+        }
+
+        // A direct POI command POSTed to /poi/<verb> gets the lane device's answer in XML; an
+        // unknown verb and a body that does not decode get HTTP errors.
+        [Fact]
+        public void DirectPoiCommandOverHttp()
+        {
+            RunAgent((conn, httpPort) =>
+            {
+                string url = "http://127.0.0.1:" + httpPort + "/poi/", reply;
+                Assert.Equal(HttpStatusCode.OK, Post(url + "devInfo", "<devInfoRequest><laneId>1</laneId></devInfoRequest>", out reply));
+                Assert.Contains("<devInfoResponse", reply);
+                Assert.Contains("<value>rba</value>", reply);
+                Assert.Equal(HttpStatusCode.NotFound, Post(url + "reboot", "<x/>", out reply));
+                Assert.Equal(HttpStatusCode.BadRequest, Post(url + "devInfo", "<devInfoRequest><laneId>", out reply));
+            });
+        }
+
+        [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+        class UiCallbacks : ISynolixCallBacks
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<DeviceState> States = new System.Collections.Concurrent.ConcurrentQueue<DeviceState>();
+            public void UpdateDeviceState(DeviceState state) { States.Enqueue(state); }
+            public void WriteLogEntry(WelsaLor.LogLevel level, string log) { }
+            public void UpdateSignature(object blob) { }
+            public void DisplayDCC(string[] whatever) { }
+            public void DisplayFileWriteProgress(int total, int written) { }
+        }
+
+        // As SynolixUI uses it: over the NetTcp duplex channel the UI leaves its callback with
+        // InitiateConnection; a test token then comes back from the gateway stand-in's CardStor
+        // while the agent tells the UI's callback the reader's state.
+        [Fact]
+        public void AgentServiceAnswersTheUiAndCallsItBack()
+        {
+            var settings = System.Configuration.ConfigurationManager.AppSettings;
+            var host = new SynolixAgentServiceManager(new WelsaLorLogger("wcf", MsrLogLevel.Information, false),
+                new ConfigHelper(new NameValueCollectionConfigProvider(settings)));
+            host.Open();
+            var ui = new UiCallbacks();
+            var factory = new DuplexChannelFactory<ISynolixAgent>(new InstanceContext(ui), new NetTcpBinding("SynolixAgentBinding"),
+                new EndpointAddress(settings["serviceBaseAddress"] + "SynolixAgent"));
+            ISynolixAgent agent = factory.CreateChannel();
+            try
+            {
+                agent.InitiateConnection(true);
+                string token = agent.GetTestTokenFromSynolix();
+                Assert.False(string.IsNullOrEmpty(token));
+                Assert.NotEqual("ERROR", token);
+                Assert.Contains(DeviceState.Closed, ui.States);
+            }
+            finally
+            {
+                ((ICommunicationObject)agent).Abort();
+                factory.Abort();
+                host.Close();
+            }
+        }
+    }
+}
