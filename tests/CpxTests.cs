@@ -20,20 +20,9 @@ namespace Tests
         {
             var terminal = new RbaTerminal.CpxTerminal(0, Card);
             terminal.Start();
-            var attached = new ManualResetEvent(false);
-            MsrDeviceLane lane = null;
-            EventHandler onCreated = (s, e) =>
-            {
-                lane = (MsrDeviceLane)s;
-                lane.SetLaneOpen(true);
-                lane.DeviceAttached += (s2, e2) => attached.Set();
-            };
-            MsrLibKernel.LaneCreated += onCreated;
             try
             {
-                MsrLibKernel.Initialize();
-                MsrLibKernel.RegisterMsrDeviceEnumerator(new NetworkDeviceEnumerator("127.0.0.1", terminal.Port, "cpx"), 4);
-                Assert.True(attached.WaitOne(30000), "terminal not attached");
+                MsrDeviceLane lane = RbaTests.AttachLane(terminal, 4, "cpx");
                 Assert.Equal("cpx", lane.Device.Properties.Driver);
                 Assert.Equal("STANDIN", lane.Device.Properties.AppManufacturer);
 
@@ -65,7 +54,6 @@ namespace Tests
             }
             finally
             {
-                MsrLibKernel.LaneCreated -= onCreated;
                 MsrLibKernel.Uninitialize();
                 terminal.Stop();
             }

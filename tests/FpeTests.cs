@@ -23,22 +23,11 @@ namespace Tests
         {
             var terminal = new RbaTerminal.FpeTerminal(0, Card);
             terminal.Start();
-            var attached = new ManualResetEvent(false);
             var detached = new ManualResetEvent(false);
-            MsrDeviceLane lane = null;
-            EventHandler onCreated = (s, e) =>
-            {
-                lane = (MsrDeviceLane)s;
-                lane.SetLaneOpen(true);
-                lane.DeviceAttached += (s2, e2) => attached.Set();
-                lane.DeviceRemoved += (s2, e2) => detached.Set();
-            };
-            MsrLibKernel.LaneCreated += onCreated;
             try
             {
-                MsrLibKernel.Initialize();
-                MsrLibKernel.RegisterMsrDeviceEnumerator(new NetworkDeviceEnumerator("127.0.0.1", terminal.Port, "fpe"), 4);
-                Assert.True(attached.WaitOne(30000), "terminal not attached");
+                MsrDeviceLane lane = RbaTests.AttachLane(terminal, 4, "fpe");
+                lane.DeviceRemoved += (s, e) => detached.Set();
                 Assert.Equal("fpe", lane.Device.Properties.Driver);
                 Assert.Equal("80000001", lane.Device.Properties.AppSerialNumber);
                 // the idle screen that opening the lane asked for reports itself before anything starts
@@ -75,7 +64,6 @@ namespace Tests
             }
             finally
             {
-                MsrLibKernel.LaneCreated -= onCreated;
                 MsrLibKernel.Uninitialize();
                 terminal.Stop();
             }

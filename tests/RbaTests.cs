@@ -14,8 +14,8 @@ namespace Tests
 
         // A lane set up the way SynolixDaemon does it (lanes opened when created, a tcp entry
         // registered as a NetworkDeviceEnumerator) attaches the terminal through the registered
-        // RBA factory. The caller uninitializes the kernel.
-        internal static MsrDeviceLane AttachLane(RbaTerminal.Terminal terminal, int laneId)
+        // factory for its device type ("rba" unless named). The caller uninitializes the kernel.
+        internal static MsrDeviceLane AttachLane(RbaTerminal.LoopbackTerminal terminal, int laneId, string deviceType = "rba")
         {
             var attached = new ManualResetEvent(false);
             MsrDeviceLane lane = null;
@@ -29,7 +29,7 @@ namespace Tests
             try
             {
                 MsrLibKernel.Initialize();
-                MsrLibKernel.RegisterMsrDeviceEnumerator(new NetworkDeviceEnumerator("127.0.0.1", terminal.Port, "rba"), laneId);
+                MsrLibKernel.RegisterMsrDeviceEnumerator(new NetworkDeviceEnumerator("127.0.0.1", terminal.Port, deviceType), laneId);
                 Assert.True(attached.WaitOne(30000), "terminal not attached");
                 return lane;
             }

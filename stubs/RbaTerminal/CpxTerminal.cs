@@ -25,7 +25,7 @@ using System.Threading;
 
 namespace RbaTerminal
 {
-	public sealed class CpxTerminal
+	public sealed class CpxTerminal : LoopbackTerminal
 	{
 		const byte STX = 0x02, ETX = 0x03, ENQ = 0x05, ACK = 0x06, NAK = 0x15, CAN = 0x18;
 		const string SerialNumber = "80000002";
@@ -33,18 +33,15 @@ namespace RbaTerminal
 		static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
 		readonly string _cardNumber;
-		readonly TcpListener _listener;
 		readonly AutoResetEvent _ackOrNak = new AutoResetEvent(false);
-		Thread _acceptThread;
-		NetworkStream _stream;
 		bool _acked;
 		bool _msrArmed;
 		byte _emvSequence;
 
 		public CpxTerminal(int port, string cardNumber)
+			: base(port)
 		{
 			_cardNumber = cardNumber;
-			_listener = new TcpListener(IPAddress.Loopback, port);
 		}
 
 		/// <summary>
@@ -66,11 +63,6 @@ namespace RbaTerminal
 			return 0;
 		}
 
-		public int Port
-		{
-			get { return ((IPEndPoint)_listener.LocalEndpoint).Port; }
-		}
-
 		/// <summary>
 		/// The four lines of the last 58. screen, e.g. the host's "APPROVED" after a payment.
 		/// </summary>
@@ -86,52 +78,12 @@ namespace RbaTerminal
 		/// </summary>
 		public int NaksReceived { get; private set; }
 
-		public void Start()
-		{
-			_listener.Start();
-			_acceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "CpxTerminal" };
-			_acceptThread.Start();
-		}
-
-		public void Stop()
-		{
-			_listener.Stop();
-			NetworkStream stream = _stream;
-			if (stream != null)
-				stream.Close();
-		}
-
-		void AcceptLoop()
-		{
-			try
-			{
-				while (true)
-				{
-					using (TcpClient client = _listener.AcceptTcpClient())
-					{
-						_stream = client.GetStream();
-						Serve(_stream);
-						_stream = null;
-					}
-				}
-			}
-			catch (SocketException)
-			{
-			}
-			catch (ObjectDisposedException)
-			{
-			}
-			catch (InvalidOperationException)
-			{
-			}
-		}
-
 		/// <summary>
 		/// Reads frames and control bytes; each good frame is ACKed (EMV async frames are
 		/// acknowledged at the EMV level instead) and answered on a worker, so the reader stays
 		/// free to see the host's ACKs of the answers.
 		/// </summary>
-		void Serve(NetworkStream stream)
+		protected override void Serve(NetworkStream stream)
 		{
 			BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
 			Thread worker = new Thread(() =>

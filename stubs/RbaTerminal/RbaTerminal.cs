@@ -32,7 +32,7 @@ using System.Threading;
 
 namespace RbaTerminal
 {
-	public class Terminal
+	public class Terminal : LoopbackTerminal
 	{
 		const byte STX = 0x02, ETX = 0x03, ACK = 0x06, NAK = 0x15;
 		const char FS = '\x1C', GS = '\x1D';
@@ -41,12 +41,9 @@ namespace RbaTerminal
 		static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
 		readonly string _cardNumber;
-		readonly TcpListener _listener;
 		readonly Dictionary<string, string> _config = new Dictionary<string, string>();
 		readonly Dictionary<string, string> _variables = new Dictionary<string, string>();
 		readonly AutoResetEvent _ackOrNak = new AutoResetEvent(false);
-		Thread _acceptThread;
-		protected NetworkStream _stream;
 		bool _acked;
 		int _transactionNumber;
 
@@ -61,9 +58,9 @@ namespace RbaTerminal
 		}
 
 		public Terminal(int port, string cardNumber)
+			: base(port)
 		{
 			_cardNumber = cardNumber;
-			_listener = new TcpListener(IPAddress.Loopback, port);
 
 			// Config group/index: save state on 20.x, auth complete timer, on-demand mode,
 			// post-transaction behavior (1: back to idle by itself), spin the BIN, kludges,
@@ -87,11 +84,6 @@ namespace RbaTerminal
 			_variables["000305"] = "0";
 		}
 
-		public int Port
-		{
-			get { return ((IPEndPoint)_listener.LocalEndpoint).Port; }
-		}
-
 		/// <summary>
 		/// The host's last 50. message: "50." serial, '0', transaction number, "AP" or "ER", ...
 		/// </summary>
@@ -107,52 +99,11 @@ namespace RbaTerminal
 		/// </summary>
 		public string LastDisplay { get; private set; }
 
-		public void Start()
-		{
-			_listener.Start();
-			_acceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "RbaTerminal" };
-			_acceptThread.Start();
-		}
-
-		public void Stop()
-		{
-			_listener.Stop();
-			NetworkStream stream = _stream;
-			if (stream != null)
-				stream.Close();
-		}
-
-		void AcceptLoop()
-		{
-			try
-			{
-				while (true)
-				{
-					using (TcpClient client = _listener.AcceptTcpClient())
-					{
-						_stream = client.GetStream();
-						Serve(_stream);
-						_stream = null;
-					}
-				}
-			}
-			catch (SocketException)
-			{
-				// the listener was stopped (Mono throws InvalidOperationException for it)
-			}
-			catch (ObjectDisposedException)
-			{
-			}
-			catch (InvalidOperationException)
-			{
-			}
-		}
-
 		/// <summary>
 		/// Reads frames and ACK/NAK bytes; each good frame is ACKed and answered on a worker, so
 		/// the reader stays free to see the host's ACKs of the answers.
 		/// </summary>
-		void Serve(NetworkStream stream)
+		protected override void Serve(NetworkStream stream)
 		{
 			BlockingCollection<string> received = new BlockingCollection<string>();
 			Thread worker = new Thread(() =>
