@@ -96,8 +96,9 @@ namespace Tests
                 + "<timeout>20000</timeout><prompt>1</prompt></sigCapRequest>");
             Assert.Null(rsp.Decision);
             Assert.Equal(SignatureFormatType.scd1, rsp.sigFormat);
-            Assert.StartsWith("SCD1:", rsp.signature);
-            Assert.EndsWith(":0,20;30,0;70,10;-1,-1", rsp.signature);
+            string points = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(rsp.signature));
+            Assert.StartsWith("SCD1:", points);
+            Assert.EndsWith(":0,20;30,0;70,10;-1,-1", points);
         }
 
         // As a lane asks for a tip before a sale: "Other" on the preset form (button 4) leads to

@@ -9,8 +9,8 @@ namespace WelsaLor
     public static class SignatureUtil
     {
         /// <summary>
-        /// The signature in the given format: the SigCap (308200) encoding, SCD1 points (plain text, or base64 as the
-        /// old points format) or a PNG image, base64; none for the gateway. Other formats throw NotSupportedException.
+        /// The signature in the given format: the SigCap (308200) encoding, SCD1 points (plain text, or base64 as
+        /// scd1 and the old points format) or a PNG image, base64; none for the gateway. Other formats throw NotSupportedException.
         /// </summary>
         public static string SerializeSignature(ISigCapData signature, SignatureFormatType format)
         {
@@ -18,9 +18,9 @@ namespace WelsaLor
             {
                 case SignatureFormatType.sde308200:
                     return Convert.ToBase64String(new MsrLib.SigCap.SigCapDataEncoding308200().Encode(signature));
-                case SignatureFormatType.scd1:
                 case SignatureFormatType.ScdPointsNewLineDelimited:
                     return SigDataFormatter.SerializeSigCapData(signature);
+                case SignatureFormatType.scd1:
                 case SignatureFormatType.oldpoints:
                     return Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(SigDataFormatter.SerializeSigCapData(signature)));
                 case SignatureFormatType.Gateway:
