@@ -159,6 +159,8 @@ namespace Tests
                 string token = agent.GetTestTokenFromSynolix();
                 Assert.False(string.IsNullOrEmpty(token));
                 Assert.NotEqual("ERROR", token);
+                // the callbacks are one-way: the last may come after the call returns
+                SpinWait.SpinUntil(() => System.Linq.Enumerable.Contains(ui.States, DeviceState.Closed), 5000);
                 Assert.Contains(DeviceState.Closed, ui.States);
             }
             finally

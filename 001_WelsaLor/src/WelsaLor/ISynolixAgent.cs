@@ -47,19 +47,19 @@ namespace WelsaLor
     /// </summary>
     public interface ISynolixCallBacks
     {
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void UpdateDeviceState(DeviceState state);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void WriteLogEntry(LogLevel level, string log);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void UpdateSignature(object blob);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void DisplayDCC(string[] whatever);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void DisplayFileWriteProgress(int total, int written);
     }
 }
