@@ -72,7 +72,8 @@ namespace Tests
 
         // A sale the server sends over the agent connection runs on the lane (card read,
         // authorization at the gateway stand-in) and comes back approved with the masked card
-        // number; a declined amount ends declined.
+        // number; a declined amount ends declined; a token request on the P2PE terminal gets
+        // the card's token from CardStor.
         [Fact]
         public void LaneSaleThroughTheAgentConnection()
         {
@@ -93,6 +94,13 @@ namespace Tests
                     TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
                 }, 30);
                 Assert.Equal("R", declined.Decision);
+
+                TransactionResponse token = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", CreateTokenOnly = true, TokenType = "7"
+                }, 30);
+                Assert.Equal("411111XXXXXX1111", token.MaskedCardNumber);
+                Assert.EndsWith("1111", token.Token);
             });
         }
 

@@ -4,7 +4,8 @@
 //    declined. A decline is decision "REJECT", reasonCode "203"; an approval is "ACCEPT", "100".
 //  - orderRequestID names an earlier accepted request (capture, void, credit, follow-up, reauth); an id it
 //    does not know is declined, and so is a void, a follow-up or a lone capture without one.
-//  - A card number (card.accountNumber or a clear track 2) gives a token derived from it; a card of type
+//  - A card number (card.accountNumber, a clear track 2 or the tracks of a P2PE read, decrypted under the
+//    stand-in RBA terminal's key) gives a token derived from it; a card of type
 //    "token" must carry a token issued here. Accepted requests and issued tokens (with their card
 //    numbers, which the TardisLib token service gives back) stay in memory.
 //  - Each service set to run gets its reply block, with the amount echoed on approval; a DCC quote is at
@@ -120,6 +121,8 @@ namespace Freeway.Clients
                 Match m = Regex.Match(card == null ? "" : card.accountNumber ?? "", @"^(\d{12,19})$");
                 if (!m.Success)
                     m = Regex.Match(pos == null ? "" : pos.track2 ?? "", @"^;?(\d{12,19})=(\d\d)(\d\d)");
+                if (!m.Success && pos != null && pos.tracke != null)
+                    m = Regex.Match(Decrypted(pos.tracke, pos.trackKsn), @"\x1c;?(\d{12,19})=(\d\d)(\d\d)");
                 if (!m.Success)
                     return null;
                 string pan = m.Groups[1].Value, last4 = pan.Substring(pan.Length - 4);
@@ -133,6 +136,25 @@ namespace Freeway.Clients
                 Tokens[ti.token] = ti;
                 Accounts[ti.token] = pan;
                 return ti;
+            }
+        }
+
+        /// <summary>
+        /// The tracks of a P2PE read (track 1, FS, track 2) from the IV and cipher text in hex, triple-DES
+        /// under the key the stand-in terminal makes from the key serial number.
+        /// </summary>
+        private static string Decrypted(string hex, string ksn)
+        {
+            byte[] data = new byte[hex.Length / 2], iv = new byte[8];
+            for (int i = 0; i < data.Length; i++)
+                data[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+            Array.Copy(data, iv, 8);
+            using (var des = TripleDES.Create())
+            using (var md5 = MD5.Create())
+            {
+                des.Key = md5.ComputeHash(Encoding.GetEncoding("ISO-8859-1").GetBytes(ksn ?? ""));
+                des.IV = iv;
+                return Encoding.GetEncoding("ISO-8859-1").GetString(des.CreateDecryptor().TransformFinalBlock(data, 8, data.Length - 8));
             }
         }
 

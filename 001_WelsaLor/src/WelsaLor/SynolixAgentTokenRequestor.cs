@@ -356,6 +356,7 @@ namespace WelsaLor
                     csreq.pos.track2 = e.GetTrack2String();
                     csreq.pos.track2e = e.Track2Encrypted;
                     csreq.pos.track2len = e.GetTrack2PlaintextLengthString();
+                    csreq.pos.tracke = e.TrackBothEncrypted;
                     csreq.pos.entryMode = e.GetEntryModeString();
                     csreq.pos.encMode = e.GetEncryptionModeString();
                     csreq.pos.chipData = e.GetChipDataString();
