@@ -141,7 +141,8 @@ namespace Tests
         {
             public readonly System.Collections.Concurrent.ConcurrentQueue<DeviceState> States = new System.Collections.Concurrent.ConcurrentQueue<DeviceState>();
             public void UpdateDeviceState(DeviceState state) { States.Enqueue(state); }
-            public void WriteLogEntry(WelsaLor.LogLevel level, string log) { }
+            public readonly System.Collections.Concurrent.ConcurrentQueue<string> Logs = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            public void WriteLogEntry(WelsaLor.LogLevel level, string log) { Logs.Enqueue(log); }
             public void UpdateSignature(object blob) { }
             public void DisplayDCC(string[] whatever) { }
             public void DisplayFileWriteProgress(int total, int written) { }
@@ -149,7 +150,7 @@ namespace Tests
 
         // As SynolixUI uses it: over the NetTcp duplex channel the UI leaves its callback with
         // InitiateConnection; a test token then comes back from the gateway stand-in's CardStor
-        // while the agent tells the UI's callback the reader's state.
+        // while the agent tells the UI's callback the reader's state and its log entries.
         [Fact]
         public void AgentServiceAnswersTheUiAndCallsItBack()
         {
@@ -170,6 +171,7 @@ namespace Tests
                 // the callbacks are one-way: the last may come after the call returns
                 SpinWait.SpinUntil(() => System.Linq.Enumerable.Contains(ui.States, DeviceState.Closed), 5000);
                 Assert.Contains(DeviceState.Closed, ui.States);
+                Assert.Contains("UI connected", ui.Logs);
             }
             finally
             {

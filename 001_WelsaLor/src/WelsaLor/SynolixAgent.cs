@@ -13,10 +13,11 @@ namespace WelsaLor
 {
     /// <summary>
     /// The agent's WCF service for the UI. One instance serves every session; the callback channel of
-    /// the last UI that called InitiateConnection is the one the lanes report to.
+    /// the last UI that called InitiateConnection is the one the lanes report to. It is its logger's
+    /// console, so the log entries go to that UI as well.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public class SynolixAgent : ISynolixAgent
+    public class SynolixAgent : ISynolixAgent, IConsoleLogger
     {
         /// <summary>
         /// The card number GetTestTokenFromSynolix sends to CardStor.
@@ -34,6 +35,29 @@ namespace WelsaLor
         {
             _logger = logger;
             _cfg = cfg;
+            _logger.ConsoleLogger = this;
+        }
+
+        public void LogMessage(string subname, string message)
+        {
+            ISynolixCallBacks cb = getDispatcher();
+            if (cb == null)
+                return;
+            try
+            {
+                cb.WriteLogEntry(LogLevel.Information, message);
+            }
+            catch (CommunicationException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        public void LogMessage(string format, params object[] args)
+        {
+            LogMessage(null, string.Format(format, args));
         }
 
         /// <summary>
