@@ -28,7 +28,7 @@ namespace Tests
         // Runs the agent as FCCClient does, against the server's clientPort as FigaroService runs
         // it: the daemon attaches the stand-in terminal on lane 1 of LaneConfig.xml, connects to
         // the server as WS1 and serves direct POI commands on the HTTP port it is handed.
-        static void RunAgent(Action<SynolixConnection, int> job)
+        static void RunAgent(Action<SynolixConnection, int, RbaTerminal.Terminal> job)
         {
             var terminal = new RbaTerminal.Terminal(0, "4111111111111111") { P2pe = true };
             terminal.Start();
@@ -56,7 +56,7 @@ namespace Tests
                 for (int i = 0; i < 300 && (conn == null || MsrLibKernel.GetLane(1, false)?.Device == null); i++, Thread.Sleep(100))
                     conn = manager.GetConnection("WS1", 1);
                 Assert.NotNull(conn);
-                job(conn, httpPort);
+                job(conn, httpPort, terminal);
             }
             finally
             {
@@ -77,7 +77,7 @@ namespace Tests
         [Fact]
         public void LaneSaleThroughTheAgentConnection()
         {
-            RunAgent((conn, httpPort) =>
+            RunAgent((conn, httpPort, terminal) =>
             {
                 TransactionResponse sale = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
                 {
@@ -125,7 +125,7 @@ namespace Tests
         [Fact]
         public void DirectPoiCommandOverHttp()
         {
-            RunAgent((conn, httpPort) =>
+            RunAgent((conn, httpPort, terminal) =>
             {
                 string url = "http://127.0.0.1:" + httpPort + "/poi/", reply;
                 Assert.Equal(HttpStatusCode.OK, Post(url + "devInfo", "<devInfoRequest><laneId>1</laneId></devInfoRequest>", out reply));
@@ -145,7 +145,31 @@ namespace Tests
             public void WriteLogEntry(WelsaLor.LogLevel level, string log) { Logs.Enqueue(log); }
             public void UpdateSignature(object blob) { }
             public void DisplayDCC(string[] whatever) { }
-            public void DisplayFileWriteProgress(int total, int written) { }
+            public readonly System.Collections.Concurrent.ConcurrentQueue<int> Written = new System.Collections.Concurrent.ConcurrentQueue<int>();
+            public void DisplayFileWriteProgress(int total, int written) { Written.Enqueue(total - written); }
+        }
+
+        // The agent's WCF service as SynolixUI reaches it, with the UI's callbacks.
+        static void UseAgentService(UiCallbacks ui, Action<ISynolixAgent> job)
+        {
+            var settings = System.Configuration.ConfigurationManager.AppSettings;
+            var host = new SynolixAgentServiceManager(new WelsaLorLogger("wcf", MsrLogLevel.Information, false),
+                new ConfigHelper(new NameValueCollectionConfigProvider(settings)));
+            host.Open();
+            var factory = new DuplexChannelFactory<ISynolixAgent>(new InstanceContext(ui), new NetTcpBinding("SynolixAgentBinding"),
+                new EndpointAddress(settings["serviceBaseAddress"] + "SynolixAgent"));
+            ISynolixAgent agent = factory.CreateChannel();
+            try
+            {
+                agent.InitiateConnection(true);
+                job(agent);
+            }
+            finally
+            {
+                ((ICommunicationObject)agent).Abort();
+                factory.Abort();
+                host.Close();
+            }
         }
 
         // As SynolixUI uses it: over the NetTcp duplex channel the UI leaves its callback with
@@ -154,17 +178,9 @@ namespace Tests
         [Fact]
         public void AgentServiceAnswersTheUiAndCallsItBack()
         {
-            var settings = System.Configuration.ConfigurationManager.AppSettings;
-            var host = new SynolixAgentServiceManager(new WelsaLorLogger("wcf", MsrLogLevel.Information, false),
-                new ConfigHelper(new NameValueCollectionConfigProvider(settings)));
-            host.Open();
             var ui = new UiCallbacks();
-            var factory = new DuplexChannelFactory<ISynolixAgent>(new InstanceContext(ui), new NetTcpBinding("SynolixAgentBinding"),
-                new EndpointAddress(settings["serviceBaseAddress"] + "SynolixAgent"));
-            ISynolixAgent agent = factory.CreateChannel();
-            try
+            UseAgentService(ui, agent =>
             {
-                agent.InitiateConnection(true);
                 string token = agent.GetTestTokenFromSynolix();
                 Assert.False(string.IsNullOrEmpty(token));
                 Assert.NotEqual("ERROR", token);
@@ -172,12 +188,41 @@ namespace Tests
                 SpinWait.SpinUntil(() => System.Linq.Enumerable.Contains(ui.States, DeviceState.Closed), 5000);
                 Assert.Contains(DeviceState.Closed, ui.States);
                 Assert.Contains("UI connected", ui.Logs);
+            });
+        }
+
+        // Write Device as SynolixUI presses it: each lane writes the files of the FileWrite.xml in
+        // remoteUpdateFiles that its device lacks, with the progress sent to the UI; a file the
+        // device holds with the same size and CRC is not written again.
+        [Fact]
+        public void WriteDeviceWritesTheManifestFilesToTheLane()
+        {
+            string remote = System.Configuration.ConfigurationManager.AppSettings["remoteUpdateFiles"];
+            Directory.CreateDirectory(remote);
+            File.WriteAllText(Path.Combine(remote, "FileWrite.xml"), "<FileWrite><File deviceName=\"rba-SIM100\" maxVersion=\"FFFF\" fileName=\"HELLO.TXT\" /></FileWrite>");
+            File.WriteAllText(Path.Combine(remote, "HELLO.TXT"), "Hello");
+            var ui = new UiCallbacks();
+            // The lanes of earlier agents in this process stay subscribed to the static write event.
+            typeof(SynolixLane).GetField("ForceRbaWrite", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            try
+            {
+                RunAgent((conn, httpPort, terminal) => UseAgentService(ui, agent =>
+                {
+                    agent.ForceRBAFileWrite();
+                    for (int i = 0; i < 100 && !terminal.Files.ContainsKey("HELLO.TXT"); i++)
+                        Thread.Sleep(100);
+                    Assert.Equal("Hello", System.Text.Encoding.ASCII.GetString(terminal.Files["HELLO.TXT"]));
+
+                    byte[] held = terminal.Files["HELLO.TXT"];
+                    SynolixLane.TriggerRbaWrite(null);
+                    Assert.Same(held, terminal.Files["HELLO.TXT"]);
+                    SpinWait.SpinUntil(() => System.Linq.Enumerable.Contains(ui.Written, 0), 5000);
+                    Assert.Contains(0, ui.Written);
+                }));
             }
             finally
             {
-                ((ICommunicationObject)agent).Abort();
-                factory.Abort();
-                host.Close();
+                Directory.Delete(remote, true);
             }
         }
     }

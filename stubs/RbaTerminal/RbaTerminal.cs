@@ -16,6 +16,7 @@
 //    approval or decline is kept in LastAuthorizationReply;
 //  - 20. signature: "20.0", with a short stroke in the signature variables 000712/000700;
 //  - software update: 62. file writes, 00. offline and 97. reboot are kept (AnswerSoftwareUpdate);
+//    63. find file answers a written file's size and CRC-32, or '1' for a file it does not hold;
 //  - every other message is only ACKed.
 // It serves one connection at a time and keeps no state between runs.
 using System;
@@ -322,6 +323,19 @@ namespace RbaTerminal
 				case "62":
 				case "97":
 					AnswerSoftwareUpdate(id, body);
+					break;
+				case "63":
+					// 63.<path> FS <hash code>: the file is looked up by its name without the directory.
+					string path = body.Split(FS)[0];
+					byte[] file;
+					if (!Files.TryGetValue(path.Substring(path.LastIndexOf('/') + 1), out file))
+						Send("63.1");
+					else
+					{
+						var crc = new ICSharpCode.SharpZipLib.Checksum.Crc32();
+						crc.Update(file);
+						Send("63.0" + file.Length + FS + crc.Value.ToString("x8"));
+					}
 					break;
 			}
 		}

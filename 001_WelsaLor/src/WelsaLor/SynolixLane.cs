@@ -2385,7 +2385,7 @@ namespace WelsaLor
                 }
                 // The file is looked up in upper case. On a case-insensitive file system this
                 // finds the same file as the name given.
-                currentFileInfo = new FileInfo(remoteDir + "\\" + actualFileName.ToUpper());
+                currentFileInfo = new FileInfo(Path.Combine(remoteDir, actualFileName.ToUpper()));
                 // Determine if the version needs to be updated or is wrong.
                 try
                 {
@@ -2496,9 +2496,8 @@ namespace WelsaLor
             // Update the states of the lane
             UpdateUIDeviceState(DeviceState.DeviceBusy);
             IMsrDeviceInstance myDevice = null;
-            // Always uses lane 0, not this lane. If that lane or its device is missing, nothing is
-            // written and no error is logged.
-            MsrDeviceLane lane = MsrLibKernel.GetLane(0, false);
+            // If this lane or its device is missing, nothing is written and no error is logged.
+            MsrDeviceLane lane = MsrLibKernel.GetLane(LaneId, false);
             Hashtable info2 = new Hashtable();
             info2["filename"] = filename.ToUpper();
             info2["unpack"] = true;
