@@ -144,7 +144,8 @@ namespace Tests
             public readonly System.Collections.Concurrent.ConcurrentQueue<string> Logs = new System.Collections.Concurrent.ConcurrentQueue<string>();
             public void WriteLogEntry(WelsaLor.LogLevel level, string log) { Logs.Enqueue(log); }
             public void UpdateSignature(object blob) { }
-            public void DisplayDCC(string[] whatever) { }
+            public string[] Dcc;
+            public void DisplayDCC(string[] whatever) { Dcc = whatever; }
             public readonly System.Collections.Concurrent.ConcurrentQueue<int> Written = new System.Collections.Concurrent.ConcurrentQueue<int>();
             public void DisplayFileWriteProgress(int total, int written) { Written.Enqueue(total - written); }
         }
@@ -189,6 +190,29 @@ namespace Tests
                 Assert.Contains(DeviceState.Closed, ui.States);
                 Assert.Contains("UI connected", ui.Logs);
             });
+        }
+
+        // A DCC inquiry the server sends for a card it holds shows the offer with its two currency
+        // buttons on the UI and waits for the choice, which goes back to the server.
+        [Fact]
+        public void DccOfferTakesTheUiChoice()
+        {
+            var ui = new UiCallbacks();
+            RunAgent((conn, httpPort, terminal) => UseAgentService(ui, agent =>
+            {
+                SpinWait.SpinUntil(() => System.Linq.Enumerable.Contains(ui.Logs, "UI connected"), 5000);
+                var inquiry = System.Threading.Tasks.Task.Run(() => conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.00m, DCCInquiryOnly = true,
+                    UseDcc = true, MaskedCardNumber = "411111XXXXXX1111"
+                }, 30));
+                SpinWait.SpinUntil(() => ui.Dcc != null, 10000);
+                Assert.Equal(new[] { "USD", "EUR" }, System.Linq.Enumerable.Skip(ui.Dcc, 4));
+                Assert.False(inquiry.IsCompleted);
+                agent.UseDCC(true);
+                Assert.True(inquiry.Result.DccElected);
+                Assert.Equal("9.00", inquiry.Result.ForeignAmount);
+            }));
         }
 
         // Write Device as SynolixUI presses it: each lane writes the files of the FileWrite.xml in
