@@ -28,7 +28,7 @@ namespace Tests
         // Runs the agent as FCCClient does, against the server's clientPort as FigaroService runs
         // it: the daemon attaches the stand-in terminal on lane 1 of LaneConfig.xml, connects to
         // the server as WS1 and serves direct POI commands on the HTTP port it is handed.
-        static void RunAgent(Action<SynolixConnection, int> job)
+        static void RunAgent(Action<SynolixConnection, int, RbaTerminal.Terminal> job)
         {
             var terminal = new RbaTerminal.Terminal(0, "4111111111111111") { P2pe = true };
             terminal.Start();
@@ -56,7 +56,7 @@ namespace Tests
                 for (int i = 0; i < 300 && (conn == null || MsrLibKernel.GetLane(1, false)?.Device == null); i++, Thread.Sleep(100))
                     conn = manager.GetConnection("WS1", 1);
                 Assert.NotNull(conn);
-                job(conn, httpPort);
+                job(conn, httpPort, terminal);
             }
             finally
             {
@@ -72,11 +72,12 @@ namespace Tests
 
         // A sale the server sends over the agent connection runs on the lane (card read,
         // authorization at the gateway stand-in) and comes back approved with the masked card
-        // number; a declined amount ends declined.
+        // number; a declined amount ends declined; a token request on the P2PE terminal gets
+        // the card's token from CardStor.
         [Fact]
         public void LaneSaleThroughTheAgentConnection()
         {
-            RunAgent((conn, httpPort) =>
+            RunAgent((conn, httpPort, terminal) =>
             {
                 TransactionResponse sale = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
                 {
@@ -93,6 +94,13 @@ namespace Tests
                     TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
                 }, 30);
                 Assert.Equal("R", declined.Decision);
+
+                TransactionResponse token = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", CreateTokenOnly = true, TokenType = "7"
+                }, 30);
+                Assert.Equal("411111XXXXXX1111", token.MaskedCardNumber);
+                Assert.EndsWith("1111", token.Token);
             });
         }
 
@@ -117,7 +125,7 @@ namespace Tests
         [Fact]
         public void DirectPoiCommandOverHttp()
         {
-            RunAgent((conn, httpPort) =>
+            RunAgent((conn, httpPort, terminal) =>
             {
                 string url = "http://127.0.0.1:" + httpPort + "/poi/", reply;
                 Assert.Equal(HttpStatusCode.OK, Post(url + "devInfo", "<devInfoRequest><laneId>1</laneId></devInfoRequest>", out reply));
@@ -133,39 +141,112 @@ namespace Tests
         {
             public readonly System.Collections.Concurrent.ConcurrentQueue<DeviceState> States = new System.Collections.Concurrent.ConcurrentQueue<DeviceState>();
             public void UpdateDeviceState(DeviceState state) { States.Enqueue(state); }
-            public void WriteLogEntry(WelsaLor.LogLevel level, string log) { }
+            public readonly System.Collections.Concurrent.ConcurrentQueue<string> Logs = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            public void WriteLogEntry(WelsaLor.LogLevel level, string log) { Logs.Enqueue(log); }
             public void UpdateSignature(object blob) { }
-            public void DisplayDCC(string[] whatever) { }
-            public void DisplayFileWriteProgress(int total, int written) { }
+            public string[] Dcc;
+            public void DisplayDCC(string[] whatever) { Dcc = whatever; }
+            public readonly System.Collections.Concurrent.ConcurrentQueue<int> Written = new System.Collections.Concurrent.ConcurrentQueue<int>();
+            public void DisplayFileWriteProgress(int total, int written) { Written.Enqueue(total - written); }
         }
 
-        // As SynolixUI uses it: over the NetTcp duplex channel the UI leaves its callback with
-        // InitiateConnection; a test token then comes back from the gateway stand-in's CardStor
-        // while the agent tells the UI's callback the reader's state.
-        [Fact]
-        public void AgentServiceAnswersTheUiAndCallsItBack()
+        // The agent's WCF service as SynolixUI reaches it, with the UI's callbacks.
+        static void UseAgentService(UiCallbacks ui, Action<ISynolixAgent> job)
         {
             var settings = System.Configuration.ConfigurationManager.AppSettings;
             var host = new SynolixAgentServiceManager(new WelsaLorLogger("wcf", MsrLogLevel.Information, false),
                 new ConfigHelper(new NameValueCollectionConfigProvider(settings)));
             host.Open();
-            var ui = new UiCallbacks();
             var factory = new DuplexChannelFactory<ISynolixAgent>(new InstanceContext(ui), new NetTcpBinding("SynolixAgentBinding"),
                 new EndpointAddress(settings["serviceBaseAddress"] + "SynolixAgent"));
             ISynolixAgent agent = factory.CreateChannel();
             try
             {
                 agent.InitiateConnection(true);
-                string token = agent.GetTestTokenFromSynolix();
-                Assert.False(string.IsNullOrEmpty(token));
-                Assert.NotEqual("ERROR", token);
-                Assert.Contains(DeviceState.Closed, ui.States);
+                job(agent);
             }
             finally
             {
                 ((ICommunicationObject)agent).Abort();
                 factory.Abort();
                 host.Close();
+            }
+        }
+
+        // As SynolixUI uses it: over the NetTcp duplex channel the UI leaves its callback with
+        // InitiateConnection; a test token then comes back from the gateway stand-in's CardStor
+        // while the agent tells the UI's callback the reader's state and its log entries.
+        [Fact]
+        public void AgentServiceAnswersTheUiAndCallsItBack()
+        {
+            var ui = new UiCallbacks();
+            UseAgentService(ui, agent =>
+            {
+                string token = agent.GetTestTokenFromSynolix();
+                Assert.False(string.IsNullOrEmpty(token));
+                Assert.NotEqual("ERROR", token);
+                // the callbacks are one-way: the last may come after the call returns
+                SpinWait.SpinUntil(() => System.Linq.Enumerable.Contains(ui.States, DeviceState.Closed), 5000);
+                Assert.Contains(DeviceState.Closed, ui.States);
+                Assert.Contains("UI connected", ui.Logs);
+            });
+        }
+
+        // A DCC inquiry the server sends for a card it holds shows the offer with its two currency
+        // buttons on the UI and waits for the choice, which goes back to the server.
+        [Fact]
+        public void DccOfferTakesTheUiChoice()
+        {
+            var ui = new UiCallbacks();
+            RunAgent((conn, httpPort, terminal) => UseAgentService(ui, agent =>
+            {
+                SpinWait.SpinUntil(() => System.Linq.Enumerable.Contains(ui.Logs, "UI connected"), 5000);
+                var inquiry = System.Threading.Tasks.Task.Run(() => conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.00m, DCCInquiryOnly = true,
+                    UseDcc = true, MaskedCardNumber = "411111XXXXXX1111"
+                }, 30));
+                SpinWait.SpinUntil(() => ui.Dcc != null, 10000);
+                Assert.Equal(new[] { "USD", "EUR" }, System.Linq.Enumerable.Skip(ui.Dcc, 4));
+                Assert.False(inquiry.IsCompleted);
+                agent.UseDCC(true);
+                Assert.True(inquiry.Result.DccElected);
+                Assert.Equal("9.00", inquiry.Result.ForeignAmount);
+            }));
+        }
+
+        // Write Device as SynolixUI presses it: each lane writes the files of the FileWrite.xml in
+        // remoteUpdateFiles that its device lacks, with the progress sent to the UI; a file the
+        // device holds with the same size and CRC is not written again.
+        [Fact]
+        public void WriteDeviceWritesTheManifestFilesToTheLane()
+        {
+            string remote = System.Configuration.ConfigurationManager.AppSettings["remoteUpdateFiles"];
+            Directory.CreateDirectory(remote);
+            File.WriteAllText(Path.Combine(remote, "FileWrite.xml"), "<FileWrite><File deviceName=\"rba-SIM100\" maxVersion=\"FFFF\" fileName=\"HELLO.TXT\" /></FileWrite>");
+            File.WriteAllText(Path.Combine(remote, "HELLO.TXT"), "Hello");
+            var ui = new UiCallbacks();
+            // The lanes of earlier agents in this process stay subscribed to the static write event.
+            typeof(SynolixLane).GetField("ForceRbaWrite", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            try
+            {
+                RunAgent((conn, httpPort, terminal) => UseAgentService(ui, agent =>
+                {
+                    agent.ForceRBAFileWrite();
+                    for (int i = 0; i < 100 && !terminal.Files.ContainsKey("HELLO.TXT"); i++)
+                        Thread.Sleep(100);
+                    Assert.Equal("Hello", System.Text.Encoding.ASCII.GetString(terminal.Files["HELLO.TXT"]));
+
+                    byte[] held = terminal.Files["HELLO.TXT"];
+                    SynolixLane.TriggerRbaWrite(null);
+                    Assert.Same(held, terminal.Files["HELLO.TXT"]);
+                    SpinWait.SpinUntil(() => System.Linq.Enumerable.Contains(ui.Written, 0), 5000);
+                    Assert.Contains(0, ui.Written);
+                }));
+            }
+            finally
+            {
+                Directory.Delete(remote, true);
             }
         }
     }
