@@ -1922,8 +1922,8 @@ namespace WelsaLor
         }
 
         /// <summary>
-        /// Stores the signature, encoded and in Base64, only in the response passed in. All other
-        /// events are ignored.
+        /// Stores the signature, encoded and in Base64, in the response passed in and shows it in the
+        /// UI. All other events are ignored.
         /// </summary>
         private void Sigop_Event(object sender, MsrOperationEventArgs e, TransactionResponse t) {
             switch (e.EventType) {
@@ -1942,7 +1942,7 @@ namespace WelsaLor
                     t.Signature = Convert.ToBase64String(data2);
                     t.SignatureFormat = SignatureFormatType.sde308200;
                     t.SigCapDataObject = sigdata;
-                    string sigInfo = SigDataFormatter.SerializeSigCapData( sigdata );
+                    UpdateUISignature( sigdata );
                     break;
             }
         }
