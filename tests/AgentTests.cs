@@ -30,8 +30,7 @@ namespace Tests
         // the server as WS1 and serves direct POI commands on the HTTP port it is handed.
         static void RunAgent(Action<SynolixConnection, int, RbaTerminal.Terminal> job)
         {
-            var terminal = new RbaTerminal.Terminal(0, "4111111111111111") { P2pe = true };
-            terminal.Start();
+            var terminal = StartTerminalOnLane1();
             Logger logger = new Logger(null, false, "default", "");
             var manager = new SynolixConnectionManager(0, logger);
             int port = ListenerTests.FreePort(), httpPort = ListenerTests.FreePort();
@@ -41,9 +40,6 @@ namespace Tests
                 RequestHandler = new NoHandler(), protocol = Protocol.SynolixConn
             };
             service.Start(manager);
-            string laneConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LaneConfig.xml");
-            File.WriteAllText(laneConfig, "<laneConfigMap><lanes><lane id=\"1\" type=\"tcp\" ipAddress=\"127.0.0.1\" port=\""
-                + terminal.Port + "\" deviceType=\"rba\" /></lanes></laneConfigMap>");
             SynolixDaemon daemon = null;
             try
             {
@@ -64,10 +60,80 @@ namespace Tests
                     daemon.Stop();
                 else
                     MsrLibKernel.Uninitialize();
-                File.Delete(laneConfig);
+                File.Delete(LaneConfig);
                 service.Close();
                 terminal.Stop();
             }
+        }
+
+        static readonly string LaneConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LaneConfig.xml");
+
+        // The stand-in P2PE terminal, started, on lane 1 of LaneConfig.xml.
+        static RbaTerminal.Terminal StartTerminalOnLane1()
+        {
+            var terminal = new RbaTerminal.Terminal(0, "4111111111111111") { P2pe = true };
+            terminal.Start();
+            File.WriteAllText(LaneConfig, "<laneConfigMap><lanes><lane id=\"1\" type=\"tcp\" ipAddress=\"127.0.0.1\" port=\""
+                + terminal.Port + "\" deviceType=\"rba\" /></lanes></laneConfigMap>");
+            return terminal;
+        }
+
+        static RbaTerminal.Terminal domainTerminal;
+        static SynolixDaemon domainAgent;
+
+        // The agent as FCCClient runs it, connected to the service's clientPort, in this domain (its
+        // statics apart, as in a process of its own) until StopAgentInThisDomain.
+        static void StartAgentInThisDomain()
+        {
+            domainTerminal = StartTerminalOnLane1();
+            domainAgent = new SynolixDaemon(new WelsaLorLogger("main", MsrLogLevel.Information, true), new NameValueCollection
+            {
+                { "serverAddress", "127.0.0.1" }, { "serverPort", System.Configuration.ConfigurationManager.AppSettings["clientPort"] },
+                { "workstationID", "WS1" }, { "multiLaneMode", "true" },
+            });
+            SpinWait.SpinUntil(() => MsrLibKernel.GetLane(1, false)?.Device != null, 30000);
+        }
+
+        static void StopAgentInThisDomain()
+        {
+            domainAgent.Stop();
+            File.Delete(LaneConfig);
+            domainTerminal.Stop();
+        }
+
+        // Lane sales sent to the service's xmlPort are authorized in the agent's process; a Refund
+        // and a Void naming them, run by the service, reach the gateway stand-in from another
+        // process and find them.
+        [Fact]
+        public void ServiceFollowUpsFindTheAgentsLaneSales()
+        {
+            AppDomain agent = AppDomain.CreateDomain("agent", null, AppDomain.CurrentDomain.SetupInformation);
+            ServiceTests.WithService(() =>
+            {
+                agent.DoCallBack(StartAgentInThisDomain);
+                try
+                {
+                    SpinWait.SpinUntil(() => OperaServiceLibrary.RequestProcessor.connMgr.GetConnection("WS1", 1) != null, 30000);
+                    foreach (string followUp in new[] { "Refund", "Void" })
+                    {
+                        string sale = ServiceTests.Post(LaneRequest("<RequestType>Sale</RequestType><ChargeAmount>10.00</ChargeAmount>"));
+                        Assert.Contains("<Decision>A</Decision>", sale);
+                        string id = System.Text.RegularExpressions.Regex.Match(sale, "<RequestId>(\\w+)<").Groups[1].Value;
+                        Assert.Contains("<Decision>A</Decision>", ServiceTests.Post(LaneRequest("<RequestType>" + followUp + "</RequestType><RequestId>" + id + "</RequestId>")));
+                    }
+                }
+                finally
+                {
+                    agent.DoCallBack(StopAgentInThisDomain);
+                    AppDomain.Unload(agent);
+                }
+            });
+        }
+
+        static string LaneRequest(string fields)
+        {
+            return "<POSRequest>" + fields + "<StoreId>S1</StoreId><TerminalId>T1</TerminalId><ClientEnvironment>POS</ClientEnvironment>" +
+                "<MerchantReferenceCode>MRC1</MerchantReferenceCode><InvoiceNumber>1001</InvoiceNumber><WorkstationId>WS1</WorkstationId><laneId>1</laneId></POSRequest>";
         }
 
         // A sale the server sends over the agent connection runs on the lane (card read,

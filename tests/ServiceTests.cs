@@ -32,7 +32,7 @@ namespace Tests
             }
         }
 
-        static string Post(string body)
+        internal static string Post(string body)
         {
             return Exchange(ConfigurationManagerEx.GetIntSetting("xmlPort", 0),
                 Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body), r => false);
@@ -110,6 +110,20 @@ namespace Tests
                     "1", "1", "", "20.00", auth, "", "", "", "", "0077", "1", "5", "0");
                 Assert.Equal("1", capture[1]);
                 Assert.Equal("P100 APPROVED", capture[2]);
+            });
+        }
+
+        // A Simphony card authorization (CA_REQ, VER5, capture expiry) on a check with no earlier
+        // authorization takes the new-authorization branch and gets its CA_RSP.
+        [Fact]
+        public void IslCaRequestOnANewCheckIsAnswered()
+        {
+            WithService(() =>
+            {
+                string[] reply = Isl("CA_REQ", "VER5", "C" + Guid.NewGuid().ToString("N").Substring(0, 8) + "+T1", "1", "", "GUEST",
+                    "4111111111111111", "0838", "", "", "25.00", "1", "0099", "1213", "1020", "0", "0", "0.00", "0");
+                Assert.EndsWith("CA_RSP", reply[0]);
+                Assert.Equal("VER5", reply[1]);
             });
         }
 

@@ -150,7 +150,7 @@ namespace OperaServiceLibrary
 			IMicrosTransactionData [] TransactionsSoFar = da.GetAllExistingTransactionByJSToken_MerchantID_CheckNumber(this);
 			// Only the first stored transaction is treated as the previous approval; its order
 			// comes from the data access call.
-			if (TransactionsSoFar.Length != 0)
+			if (TransactionsSoFar != null && TransactionsSoFar.Length != 0)
 			{
 				this.prevousAuth = TransactionsSoFar[0];
 			}

@@ -13,15 +13,16 @@ namespace Freeway.Clients.SoapWebReference
         public CardStorResponse Submit(CardStorRequest request)
         {
             TokenInformation ti = null;
+            string pan = null;
             if (request.operation == "create")
                 ti = SoapClient.TokenInformationOf(request.card, request.pos);
             else
-                lock (SoapClient.Tokens)
-                    SoapClient.Tokens.TryGetValue(request.token ?? "", out ti);
+                ti = SoapClient.Token(request.token, out pan);
             if (ti != null && request.operation == "update" && request.card != null)
             {
                 ti.cardExpirationMonth = request.card.expirationMonth ?? ti.cardExpirationMonth;
                 ti.cardExpirationYear = request.card.expirationYear ?? ti.cardExpirationYear;
+                SoapClient.Keep(ti, pan);
             }
             return new CardStorResponse
             {

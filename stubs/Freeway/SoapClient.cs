@@ -7,13 +7,15 @@
 //  - A card number (card.accountNumber, a clear track 2 or the tracks of a P2PE read, decrypted under the
 //    stand-in RBA terminal's key) gives a token derived from it; a card of type
 //    "token" must carry a token issued here. Accepted requests and issued tokens (with their card
-//    numbers, which the TardisLib token service gives back) stay in memory.
+//    numbers, which the TardisLib token service gives back) are kept as plain files in one folder
+//    under the system's temp folder, where every program on the machine finds them.
 //  - Each service set to run gets its reply block, with the amount echoed on approval; a DCC quote is at
 //    a fixed 0.9 EUR (978) per unit, and a key change (adminService) gets keys derived from the request id.
 //  - A reversal (torService) gets only the decision.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -41,25 +43,21 @@ namespace Freeway.Clients
     {
         internal const string Approved = "100", Declined = "203";
 
-        private static readonly Dictionary<string, Tuple<TokenInformation, string>> Requests = new Dictionary<string, Tuple<TokenInformation, string>>();
-        internal static readonly Dictionary<string, TokenInformation> Tokens = new Dictionary<string, TokenInformation>();
-        // The card number behind each issued token, for the token service (TardisLib) to give back.
-        internal static readonly Dictionary<string, string> Accounts = new Dictionary<string, string>();
+        private static readonly string Store = Path.Combine(Path.GetTempPath(), "FreewayStandIn");
 
         public ReplyMessage RunTransaction(FreewayConfiguration cfg, RequestMessage req)
         {
             var rsp = new ReplyMessage { requestID = NewRequestId(), merchantReferenceCode = req.merchantReferenceCode };
             string amount = req.purchaseTotals == null ? null : req.purchaseTotals.chargeAmount;
             TokenInformation ti = TokenInformationOf(req.card, req.pos);
-            Tuple<TokenInformation, string> prior = null;
             bool needsPrior = Run(req.voidService?.run) || Run(req.ccFollowupService?.run) || (Run(req.ccCaptureService?.run) && !Run(req.ccAuthService?.run));
-            bool known;
-            lock (Requests)
-                known = string.IsNullOrEmpty(req.orderRequestID) ? !needsPrior : Requests.TryGetValue(req.orderRequestID, out prior);
+            string[] prior = string.IsNullOrEmpty(req.orderRequestID) ? null : Kept("request." + req.orderRequestID);
+            bool known = string.IsNullOrEmpty(req.orderRequestID) ? !needsPrior : prior != null;
             if (prior != null)
             {
-                ti = ti ?? prior.Item1;
-                amount = amount ?? prior.Item2;
+                string pan;
+                ti = ti ?? Token(prior[0], out pan);
+                amount = amount ?? prior[1];
             }
             decimal value;
             bool approved = known && !(req.card != null && req.card.cardType == "token" && ti == null)
@@ -91,8 +89,7 @@ namespace Freeway.Clients
             if (approved)
             {
                 rsp.tokenInformation = ti;
-                lock (Requests)
-                    Requests[rsp.requestID] = Tuple.Create(ti, amount);
+                Keep("request." + rsp.requestID, ti?.token, amount);
             }
             return rsp;
         }
@@ -113,30 +110,62 @@ namespace Freeway.Clients
         /// </summary>
         internal static TokenInformation TokenInformationOf(Card card, Pos pos)
         {
-            TokenInformation ti;
-            lock (Tokens)
+            string pan;
+            if (card != null && card.cardType == "token")
+                return Token(card.accountNumber, out pan);
+            Match m = Regex.Match(card == null ? "" : card.accountNumber ?? "", @"^(\d{12,19})$");
+            if (!m.Success)
+                m = Regex.Match(pos == null ? "" : pos.track2 ?? "", @"^;?(\d{12,19})=(\d\d)(\d\d)");
+            if (!m.Success && pos != null && pos.tracke != null)
+                m = Regex.Match(Decrypted(pos.tracke, pos.trackKsn), @"\x1c;?(\d{12,19})=(\d\d)(\d\d)");
+            if (!m.Success)
+                return null;
+            pan = m.Groups[1].Value;
+            string last4 = pan.Substring(pan.Length - 4);
+            var ti = new TokenInformation
             {
-                if (card != null && card.cardType == "token")
-                    return Tokens.TryGetValue(card.accountNumber ?? "", out ti) ? ti : null;
-                Match m = Regex.Match(card == null ? "" : card.accountNumber ?? "", @"^(\d{12,19})$");
-                if (!m.Success)
-                    m = Regex.Match(pos == null ? "" : pos.track2 ?? "", @"^;?(\d{12,19})=(\d\d)(\d\d)");
-                if (!m.Success && pos != null && pos.tracke != null)
-                    m = Regex.Match(Decrypted(pos.tracke, pos.trackKsn), @"\x1c;?(\d{12,19})=(\d\d)(\d\d)");
-                if (!m.Success)
-                    return null;
-                string pan = m.Groups[1].Value, last4 = pan.Substring(pan.Length - 4);
-                ti = new TokenInformation
-                {
-                    token = DigitsOf(pan, pan.Length - 4) + last4,
-                    accountNumberMasked = pan.Substring(0, 6) + new string('X', pan.Length - 10) + last4,
-                    cardExpirationMonth = m.Groups[2].Success ? m.Groups[3].Value : card?.expirationMonth,
-                    cardExpirationYear = m.Groups[2].Success ? m.Groups[2].Value : card?.expirationYear
-                };
-                Tokens[ti.token] = ti;
-                Accounts[ti.token] = pan;
-                return ti;
+                token = DigitsOf(pan, pan.Length - 4) + last4,
+                accountNumberMasked = pan.Substring(0, 6) + new string('X', pan.Length - 10) + last4,
+                cardExpirationMonth = m.Groups[2].Success ? m.Groups[3].Value : card?.expirationMonth,
+                cardExpirationYear = m.Groups[2].Success ? m.Groups[2].Value : card?.expirationYear
+            };
+            Keep(ti, pan);
+            return ti;
+        }
+
+        /// <summary>
+        /// A token issued here, with its card number (for the token service, TardisLib, to give back);
+        /// null for any other.
+        /// </summary>
+        internal static TokenInformation Token(string token, out string pan)
+        {
+            string[] t = Kept("token." + token);
+            pan = t?[4];
+            return t == null ? null : new TokenInformation { token = t[0], accountNumberMasked = t[1], cardExpirationMonth = t[2], cardExpirationYear = t[3] };
+        }
+
+        internal static void Keep(TokenInformation ti, string pan)
+        {
+            Keep("token." + ti.token, ti.token, ti.accountNumberMasked, ti.cardExpirationMonth, ti.cardExpirationYear, pan);
+        }
+
+        private static void Keep(string name, params string[] lines)
+        {
+            lock (Store)
+            {
+                Directory.CreateDirectory(Store);
+                File.WriteAllLines(Path.Combine(Store, name), lines);
             }
+        }
+
+        /// <summary>
+        /// The lines kept under name (an empty line is null); null when nothing is kept under it.
+        /// </summary>
+        private static string[] Kept(string name)
+        {
+            string path = Path.Combine(Store, name);
+            lock (Store)
+                return Regex.IsMatch(name, @"^\w+\.\w+$") && File.Exists(path) ? Array.ConvertAll(File.ReadAllLines(path), l => l.Length == 0 ? null : l) : null;
         }
 
         /// <summary>

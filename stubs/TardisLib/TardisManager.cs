@@ -133,11 +133,10 @@ namespace TardisLib
         /// </summary>
         public object DecryptToken(TardisDecryptRequest request)
         {
-            TokenInformation ti;
             string pan;
-            lock (SoapClient.Tokens)
-                if (!SoapClient.Tokens.TryGetValue(request.Token ?? "", out ti) || !SoapClient.Accounts.TryGetValue(request.Token, out pan))
-                    throw new InvalidOperationException("Token " + request.Token + " is unknown to the token service");
+            TokenInformation ti = SoapClient.Token(request.Token, out pan);
+            if (ti == null)
+                throw new InvalidOperationException("Token " + request.Token + " is unknown to the token service");
             return new TardisResponseData { accountNumber = pan, expYear = int.Parse(ti.cardExpirationYear), expMonth = int.Parse(ti.cardExpirationMonth) };
         }
     }
