@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Threading;
 using MsrLib;
+using MsrLib.Logging;
+using WelsaLor;
+using WelsaLor.Util;
 using Xunit;
 
 namespace Tests
@@ -12,8 +16,8 @@ namespace Tests
         const string Card = "4111111111111111";
 
         // A lane with a "cpx" tcp entry attaches the stand-in CPX terminal through the registered
-        // CPX factory (identity, init script with the Vega EMV_INIT); a swiped payment then reads
-        // the card, raises the authorize event and completes with the host's answer, while a
+        // CPX factory (identity, init script with the Vega EMV_INIT); a swiped payment then loads
+        // the keys of the gateway's key change (the terminal checks their MAC), reads the card, raises the authorize event and completes with the host's answer, while a
         // reply with a bad LRC is NAKed and sent again.
         [Fact]
         public void LaneAttachesCpxTerminalThenReadsSwipeAndTakesPayment()
@@ -36,8 +40,8 @@ namespace Tests
                     {
                         paid.Add(e);
                         if (e.EventType == MsrEventType.RequestKeyExchange)
-                            ((IKeyExchangeEventCallbacks)e.GetEventCallbacks()).LoadKeys(
-                                new HostResponseData { Mac = "00000000", MacKey = "0123456789ABCDEF", PinKey = "FEDCBA9876543210", FieldKey = "0011223344556677" });
+                            ((IKeyExchangeEventCallbacks)e.GetEventCallbacks()).LoadKeys(new FreewayAuthorizeProcessor(new ConfigHelper(
+                                new NameValueCollectionConfigProvider(new NameValueCollection())), NullMsrLogger.NullLogger).RequestKeyExchange(new TransactionRequest { StoreId = "S1", TerminalId = "T1" }, e));
                         else if (e.EventType == MsrEventType.Authorize)
                             ((IAuthorizeEventCallbacks)e.GetEventCallbacks()).ProcessAuthResponse(
                                 new HostResponseData { Decision = "ACCEPT", ApprovalCode = "A1B2C3", ApprovedAmount = 12.34m });

@@ -10,7 +10,8 @@
 //    numbers, which the TardisLib token service gives back) are kept as plain files in one folder
 //    under the system's temp folder, where every program on the machine finds them.
 //  - Each service set to run gets its reply block, with the amount echoed on approval; a DCC quote is at
-//    a fixed 0.9 EUR (978) per unit, and a key change (adminService) gets keys derived from the request id.
+//    a fixed 0.9 EUR (978) per unit, and a key change (adminService) gets 16-digit keys derived from the
+//    request id with their MAC (see Mac).
 //  - A reversal (torService) gets only the decision.
 using System;
 using System.Collections.Generic;
@@ -82,7 +83,8 @@ namespace Freeway.Clients
             if (Run(req.adminService?.run) && approved)
             {
                 rsp.adminReply = new AdminReply();
-                rsp.networkData = new NetworkData { macKey = DigitsOf(rsp.requestID + "mac", 32), pinKey = DigitsOf(rsp.requestID + "pin", 32), fieldKey = DigitsOf(rsp.requestID + "field", 32) };
+                rsp.networkData = new NetworkData { macKey = DigitsOf(rsp.requestID + "mac", 16), pinKey = DigitsOf(rsp.requestID + "pin", 16), fieldKey = DigitsOf(rsp.requestID + "field", 16) };
+                rsp.networkData.mac = Mac(rsp.networkData.macKey, rsp.networkData.macKey + rsp.networkData.fieldKey + rsp.networkData.pinKey);
             }
             if (Run(req.tokenCreateService?.run))
                 rsp.tokenCreateReply = new TokenCreateReply { reasonCode = ti == null ? Declined : Approved };
@@ -185,6 +187,17 @@ namespace Freeway.Clients
                 des.IV = iv;
                 return Encoding.GetEncoding("ISO-8859-1").GetString(des.CreateDecryptor().TransformFinalBlock(data, 8, data.Length - 8));
             }
+        }
+
+        /// <summary>
+        /// The MAC of a key change as the stand-in CPX terminal checks it: the first 4 bytes, in hex, of
+        /// an HMAC-SHA256 under the new MAC key over the MAC, field and PIN keys, which end the driver's
+        /// key-load block.
+        /// </summary>
+        private static string Mac(string key, string keys)
+        {
+            using (var hmac = new HMACSHA256(Encoding.ASCII.GetBytes(key)))
+                return BitConverter.ToString(hmac.ComputeHash(Encoding.ASCII.GetBytes(keys)), 0, 4).Replace("-", "");
         }
 
         /// <summary>

@@ -4,8 +4,8 @@
 // carry a 2-byte big-endian length before a payload that may hold ETX. It answers:
 //  - attach: 50. cancel with "50.", 5D.x identity ("5D.x/" fields split on '/'), 6T. clock with
 //    "6T.0";
-//  - the key exchange: a 40. working key load with "40.0", a 66. MAC verify with "66.00" (it holds
-//    no keys, so it takes the host's MAC as matching);
+//  - the key exchange: a 40. working key load with "40.0", keeping the MAC key (type 1); a 66. MAC
+//    verify with "66.00" when the MAC matches the one the stand-in gateway makes (see Mac), else "66.01";
 //  - a 58. screen that waits for no key with "58.0"; the text of each screen is kept in LastScreen;
 //  - F1. EMV sync open/close session with its sync reply (status 0); an F1. EMV async command
 //    (the Vega EMV_INIT chunks) with the EMV-level ACK, then an EMV_INIT reply with reason EMV_OK;
@@ -20,6 +20,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -36,6 +37,7 @@ namespace RbaTerminal
 		readonly AutoResetEvent _ackOrNak = new AutoResetEvent(false);
 		bool _acked;
 		bool _msrArmed;
+		string _macKey;
 		byte _emvSequence;
 
 		public CpxTerminal(int port, string cardNumber)
@@ -243,9 +245,15 @@ namespace RbaTerminal
 			else if (text.StartsWith("6T."))
 				Send("6T.0");
 			else if (text.StartsWith("40."))
+			{
+				// 40., key type, '4', the 16-character key
+				if (text[3] == '1')
+					_macKey = text.Substring(5, 16);
 				Send("40.0");
+			}
 			else if (text.StartsWith("66."))
-				Send("66.00");
+				// 66.1, '1', sixteen '0', the 8-character MAC, the data
+				Send(text.Length >= 77 && _macKey != null && text.Substring(21, 8) == Mac(_macKey, text.Substring(text.Length - 48)) ? "66.00" : "66.01");
 			else if (text.StartsWith("58.") && text.Length > 7)
 			{
 				// 58. key flag, "041", four 16-character lines
@@ -273,6 +281,16 @@ namespace RbaTerminal
 				case '6': return "5D.6/0";
 				default: return "5D." + type + "/" + SerialNumber;
 			}
+		}
+
+		/// <summary>
+		/// The MAC the stand-in gateway gives a key change: the first 4 bytes, in hex, of an
+		/// HMAC-SHA256 under the MAC key over the MAC, field and PIN keys that end the key-load block.
+		/// </summary>
+		static string Mac(string key, string keys)
+		{
+			using (var hmac = new HMACSHA256(Latin1.GetBytes(key)))
+				return BitConverter.ToString(hmac.ComputeHash(Latin1.GetBytes(keys)), 0, 4).Replace("-", "");
 		}
 
 		/// <summary>
