@@ -138,8 +138,8 @@ namespace Tests
 
         // A sale the server sends over the agent connection runs on the lane (card read,
         // authorization at the gateway stand-in) and comes back approved with the masked card
-        // number; a declined amount ends declined; a token request on the P2PE terminal gets
-        // the card's token from CardStor.
+        // number; a declined amount ends declined and a stand-alone refund is approved; a token
+        // request on the P2PE terminal gets the card's token from CardStor.
         [Fact]
         public void LaneSaleThroughTheAgentConnection()
         {
@@ -160,6 +160,13 @@ namespace Tests
                     TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
                 }, 30);
                 Assert.Equal("R", declined.Decision);
+
+                TransactionResponse refund = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 5.00m,
+                    TransactionType = TransactionType.Return, TransactionMode = TransactionMode.Refund
+                }, 30);
+                Assert.Equal("A", refund.Decision);
 
                 TransactionResponse token = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
                 {

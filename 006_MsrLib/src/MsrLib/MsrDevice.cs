@@ -293,13 +293,15 @@ namespace MsrLib
         Return,
         None,
         Unknown,
-        Credit,
-        Debit,
-        CreditOnly,
-        CreditOrDebit,
         TestCard,
         Refund,
         Sale,
+        // The lane's and the authorize processor's names for the drivers' two directions: money
+        // goes to the card (Return) or leaves it (Purchase).
+        CreditOnly = Return,
+        CreditOrDebit = Purchase,
+        Credit = Return,
+        Debit = Purchase,
     }
     
     /// <summary>

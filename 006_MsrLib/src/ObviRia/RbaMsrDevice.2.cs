@@ -747,7 +747,6 @@ namespace ObviRia
             {
                 case PaymentMode.Unspecified:
                 case PaymentMode.Purchase:
-                case PaymentMode.CreditOrDebit:
                     if ((_compatFlags & CompatFlags.Suppress1401) != 0)
                     {
                         return true;
