@@ -18,11 +18,14 @@ namespace Tests
         // A lane with a "cpx" tcp entry attaches the stand-in CPX terminal through the registered
         // CPX factory (identity, init script with the Vega EMV_INIT); a swiped payment then loads
         // the keys of the gateway's key change (the terminal checks their MAC), reads the card, raises the authorize event and completes with the host's answer, while a
-        // reply with a bad LRC is NAKed and sent again.
-        [Fact]
-        public void LaneAttachesCpxTerminalThenReadsSwipeAndTakesPayment()
+        // reply with a bad LRC is NAKed and sent again. A P2PE terminal's read (6I.) carries no clear
+        // track 2 but the masked card number and track 2 encrypted.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LaneAttachesCpxTerminalThenReadsSwipeAndTakesPayment(bool p2pe)
         {
-            var terminal = new RbaTerminal.CpxTerminal(0, Card);
+            var terminal = new RbaTerminal.CpxTerminal(0, Card) { P2pe = p2pe };
             terminal.Start();
             try
             {
@@ -52,7 +55,14 @@ namespace Tests
                 Assert.Equal(1, terminal.NaksReceived);
                 var auth = paid.Find(e => e.EventType == MsrEventType.Authorize);
                 Assert.Equal(12.34m, auth.TransactionAmount);
-                Assert.StartsWith(Card + "=", auth.Track2.ToNativeString());
+                if (p2pe)
+                {
+                    Assert.Null(auth.Track2);
+                    Assert.Equal("411111XXXXXX1111", auth.GetMaskedPan(6, 4, 'X'));
+                    Assert.NotEmpty(auth.Track2Encrypted);
+                }
+                else
+                    Assert.StartsWith(Card + "=", auth.Track2.ToNativeString());
                 Assert.Contains(paid, e => e.EventType == MsrEventType.PaymentComplete);
                 Assert.Contains("APPROVED", terminal.LastScreen);
             }

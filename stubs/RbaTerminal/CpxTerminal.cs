@@ -2,8 +2,8 @@
 // loopback TCP listener (the host connects out to it) that speaks the CPX framing, STX payload ETX
 // LRC with ACK/NAK (ENQ is answered with ACK, CAN counts as an ACK), where "F0." and "F1." frames
 // carry a 2-byte big-endian length before a payload that may hold ETX. It answers:
-//  - attach: 50. cancel with "50.", 5D.x identity ("5D.x/" fields split on '/'), 6T. clock with
-//    "6T.0";
+//  - attach: 50. cancel with "50.", 5D.x identity ("5D.x/" fields split on '/'; 5D.6 reports E2EE
+//    on for a P2PE terminal, "p2pe" on the command line), 6T. clock with "6T.0";
 //  - the key exchange: a 40. working key load with "40.0", keeping the MAC key (type 1); a 66. MAC
 //    verify with "66.00" when the MAC matches the one the stand-in gateway makes (see Mac), else "66.01";
 //  - a 58. screen that waits for no key with "58.0"; the text of each screen is kept in LastScreen;
@@ -11,6 +11,8 @@
 //    (the Vega EMV_INIT chunks) with the EMV-level ACK, then an EMV_INIT reply with reason EMV_OK;
 //  - F0. MSR read (type 4): once the 58. prompt that waits for the swipe arrives, an F0. MSR reply
 //    with tracks 2 and 1 built from the card number: the card read of a swipe payment;
+//  - 6I. E2EE prompt and read (a P2PE terminal's swipe payment): a 6I. reply with the SRED record
+//    of a swipe, the card data masked and track 2 encrypted;
 //  - every other message (display, smart card, beeps) is only ACKed.
 // It does not emulate the Vega EMV transaction flow (no chip card is ever inserted). It serves
 // one connection at a time and keeps no state between runs.
@@ -18,6 +20,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -39,6 +42,7 @@ namespace RbaTerminal
 		bool _msrArmed;
 		string _macKey;
 		byte _emvSequence;
+		int _reads;
 
 		public CpxTerminal(int port, string cardNumber)
 			: base(port)
@@ -47,16 +51,16 @@ namespace RbaTerminal
 		}
 
 		/// <summary>
-		/// RbaTerminal cpx &lt;port&gt; &lt;card number&gt;
+		/// RbaTerminal cpx &lt;port&gt; &lt;card number&gt; [p2pe]
 		/// </summary>
 		public static int Run(string[] args)
 		{
-			if (args.Length != 3)
+			if (args.Length != 3 && (args.Length != 4 || args[3] != "p2pe"))
 			{
-				Console.Error.WriteLine("usage: RbaTerminal cpx <port> <card number>");
+				Console.Error.WriteLine("usage: RbaTerminal cpx <port> <card number> [p2pe]");
 				return 2;
 			}
-			CpxTerminal terminal = new CpxTerminal(int.Parse(args[1]), args[2]);
+			CpxTerminal terminal = new CpxTerminal(int.Parse(args[1]), args[2]) { P2pe = args.Length == 4 };
 			terminal.Start();
 			Console.WriteLine("CPX stand-in terminal listening on 127.0.0.1:{0}; Enter stops it", terminal.Port);
 			if (Console.ReadLine() == null)
@@ -64,6 +68,12 @@ namespace RbaTerminal
 			terminal.Stop();
 			return 0;
 		}
+
+		/// <summary>
+		/// A P2PE terminal: 5D.6 reports E2EE on, so the driver reads cards with 6I. and gets the
+		/// card data masked and track 2 encrypted instead of clear tracks.
+		/// </summary>
+		public bool P2pe { get; set; }
 
 		/// <summary>
 		/// The four lines of the last 58. screen, e.g. the host's "APPROVED" after a payment.
@@ -254,6 +264,9 @@ namespace RbaTerminal
 			else if (text.StartsWith("66."))
 				// 66.1, '1', sixteen '0', the 8-character MAC, the data
 				Send(text.Length >= 77 && _macKey != null && text.Substring(21, 8) == Mac(_macKey, text.Substring(text.Length - 48)) ? "66.00" : "66.01");
+			else if (text.StartsWith("6I."))
+				// 6I. prompt lines of an E2EE read: the swipe
+				Send(Swipe());
 			else if (text.StartsWith("58.") && text.Length > 7)
 			{
 				// 58. key flag, "041", four 16-character lines
@@ -270,15 +283,16 @@ namespace RbaTerminal
 
 		/// <summary>
 		/// The fields the driver reads from each 5D. reply: 0 make at 2, application version and
-		/// date at 4-6; 3 model at 1; 8 and 1 serial numbers at 1; 6 E2EE flag at 1 (0: clear tracks).
+		/// date at 4-6; 3 model at 1; 8 and 1 serial numbers at 1; 6 E2EE flag at 1 (0: clear tracks,
+		/// 1: a P2PE terminal).
 		/// </summary>
-		static string Identity(char type)
+		string Identity(char type)
 		{
 			switch (type)
 			{
 				case '0': return "5D.0/CPX/STANDIN/0/0100/20260101/0";
 				case '3': return "5D.3/CPX-SIM";
-				case '6': return "5D.6/0";
+				case '6': return "5D.6/" + (P2pe ? "1" : "0");
 				default: return "5D." + type + "/" + SerialNumber;
 			}
 		}
@@ -346,13 +360,16 @@ namespace RbaTerminal
 		/// <summary>
 		/// The F0. MSR reply (type 4): track 2 status 0, its length and its characters as digits
 		/// (low 4 bits, '=' as 0x0D), then track 1 the same way, its characters less 32. Expiry
-		/// December three years on, service code 101.
+		/// December three years on, service code 101. A P2PE terminal gives the 6I. reply instead
+		/// (see Sred).
 		/// </summary>
 		byte[] Swipe()
 		{
 			string expiry = ((DateTime.Now.Year + 3) % 100).ToString("00") + "12";
 			string track2 = _cardNumber + "=" + expiry + "101" + "0000000000";
 			string track1 = "B" + _cardNumber + "^STANDIN/TEST CARD^" + expiry + "101" + "0000000000";
+			if (P2pe)
+				return Latin1.GetBytes(Sred(expiry, track1.Split('^')[1], track2));
 			List<byte> data = new List<byte> { 4, 0, (byte)track2.Length };
 			foreach (char c in track2)
 				data.Add((byte)(c & 0x0F));
@@ -361,6 +378,28 @@ namespace RbaTerminal
 			foreach (char c in track1)
 				data.Add((byte)(c - 32));
 			return LengthFrame('0', data.ToArray());
+		}
+
+		/// <summary>
+		/// The 6I. reply of a swipe: status 0, "002" tracks, then the SRED record the driver reads
+		/// (TeliumUtil.ParseTeliumSredData): first 6 and last 4 digits, the PAN length in 2, the Luhn
+		/// check ('1' passed), expiry, service code, a language character, the name with its length
+		/// in 2, '1' encrypted and type 'B', the 24-character key serial number, track 2 encrypted
+		/// with its length in 2 (IV and cipher text in hex, triple-DES under a key made from the key
+		/// serial number as the RBA stand-in makes it), no AES PAN, no MAC data, a language character.
+		/// </summary>
+		string Sred(string expiry, string name, string track2)
+		{
+			bool luhn = _cardNumber.Reverse().Select((c, i) => i % 2 == 0 ? c - '0' : (c - '0') * 2 % 10 + (c - '0') / 5).Sum() % 10 == 0;
+			string ksn = "FFFF" + SerialNumber + (++_reads).ToString("000000000000");
+			using (var des = TripleDES.Create())
+			{
+				des.Key = MD5.Create().ComputeHash(Latin1.GetBytes(ksn));
+				byte[] clear = Latin1.GetBytes(track2);
+				string encrypted = BitConverter.ToString(des.IV.Concat(des.CreateEncryptor().TransformFinalBlock(clear, 0, clear.Length)).ToArray()).Replace("-", "");
+				return "6I.0002" + _cardNumber.Substring(0, 6) + _cardNumber.Substring(_cardNumber.Length - 4) + _cardNumber.Length.ToString("00")
+					+ (luhn ? '1' : '0') + expiry + "101" + "0" + name.Length.ToString("00") + name + "1B" + ksn + encrypted.Length.ToString("00") + encrypted + "00" + "00" + "0";
+			}
 		}
 	}
 }
