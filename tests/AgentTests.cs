@@ -28,9 +28,9 @@ namespace Tests
         // Runs the agent as FCCClient does, against the server's clientPort as FigaroService runs
         // it: the daemon attaches the stand-in terminal on lane 1 of LaneConfig.xml, connects to
         // the server as WS1 and serves direct POI commands on the HTTP port it is handed.
-        static void RunAgent(Action<SynolixConnection, int, RbaTerminal.Terminal> job)
+        static void RunAgent(Action<SynolixConnection, int, RbaTerminal.Terminal> job, RbaTerminal.Terminal fpeTerminal = null)
         {
-            var terminal = StartTerminalOnLane1();
+            var terminal = StartTerminalOnLane1(fpeTerminal);
             Logger logger = new Logger(null, false, "default", "");
             var manager = new SynolixConnectionManager(0, logger);
             int port = ListenerTests.FreePort(), httpPort = ListenerTests.FreePort();
@@ -68,13 +68,13 @@ namespace Tests
 
         static readonly string LaneConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LaneConfig.xml");
 
-        // The stand-in P2PE terminal, started, on lane 1 of LaneConfig.xml.
-        static RbaTerminal.Terminal StartTerminalOnLane1()
+        // The stand-in P2PE terminal (or the FPE one given), started, on lane 1 of LaneConfig.xml.
+        static RbaTerminal.Terminal StartTerminalOnLane1(RbaTerminal.Terminal fpeTerminal = null)
         {
-            var terminal = new RbaTerminal.Terminal(0, "4111111111111111") { P2pe = true };
+            var terminal = fpeTerminal ?? new RbaTerminal.Terminal(0, "4111111111111111") { P2pe = true };
             terminal.Start();
             File.WriteAllText(LaneConfig, "<laneConfigMap><lanes><lane id=\"1\" type=\"tcp\" ipAddress=\"127.0.0.1\" port=\""
-                + terminal.Port + "\" deviceType=\"rba\" /></lanes></laneConfigMap>");
+                + terminal.Port + "\" deviceType=\"" + (fpeTerminal == null ? "rba" : "fpe") + "\" /></lanes></laneConfigMap>");
             return terminal;
         }
 
@@ -175,6 +175,44 @@ namespace Tests
                 Assert.Equal("411111XXXXXX1111", token.MaskedCardNumber);
                 Assert.EndsWith("1111", token.Token);
             });
+        }
+
+        static TransactionResponse LaneSale(SynolixConnection conn, decimal amount)
+        {
+            return conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+            {
+                LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = amount,
+                TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
+            }, 30);
+        }
+
+        // A token of type 100 on an FPE lane: the FPE driver posts its card read with no result,
+        // and the read still gets the tokenizer's token.
+        [Fact]
+        public void FpeLaneTokenOfType100()
+        {
+            RunAgent((conn, httpPort, terminal) =>
+            {
+                TransactionResponse token = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", CreateTokenOnly = true, TokenType = "100"
+                }, 30);
+                Assert.Equal("A", token.Decision);
+                Assert.False(string.IsNullOrEmpty(token.Token));
+            }, new RbaTerminal.FpeTerminal(0, "4111111111111111"));
+        }
+
+        // On an FPE lane a sale sent at once after a declined one is approved (the decline's end
+        // form gives way to it), and the signature asked for next is the sale's (3028).
+        [Fact]
+        public void FpeLaneSaleAtOnceAfterADecline()
+        {
+            RunAgent((conn, httpPort, terminal) =>
+            {
+                Assert.Equal("R", LaneSale(conn, 10.13m).Decision);
+                Assert.Equal("A", LaneSale(conn, 11.00m).Decision);
+                Assert.Equal("3028", conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest { LaneId = 1, GetSignature = true }, 30).ErrorCode);
+            }, new RbaTerminal.FpeTerminal(0, "4111111111111111"));
         }
 
         static HttpStatusCode Post(string url, string body, out string reply)

@@ -17,8 +17,9 @@ namespace Tests
 
         // A lane with a "cpx" tcp entry attaches the stand-in CPX terminal through the registered
         // CPX factory (identity, init script with the Vega EMV_INIT); a swiped payment then loads
-        // the keys of the gateway's key change (the terminal checks their MAC), reads the card, raises the authorize event and completes with the host's answer, while a
-        // reply with a bad LRC is NAKed and sent again. A P2PE terminal's read (6I.) carries no clear
+        // the keys of the gateway's key change (the terminal checks their MAC), reads the card,
+        // raises the authorize event and completes with the host's answer, while a reply with a
+        // bad LRC is NAKed and sent again. A P2PE terminal's read (6I.) carries no clear
         // track 2 but the masked card number and track 2 encrypted.
         [Theory]
         [InlineData(false)]

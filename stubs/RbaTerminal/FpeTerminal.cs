@@ -6,7 +6,8 @@
 //    value, or '1' for a variable it does not have); SV fields set variables;
 //  - "v" with an FN field shows that form: "idle" fires the idle event; "cardread" fires a swipe
 //    (rswipe) and goes idle; "EMV_InsertCard" (a payment) fires tswipe; "authorize" fires authorize;
-//    "payendsig" and "tcsig" fire a signature (tsig with sig), "payendnosig" none, and each then goes idle;
+//    "payendsig" and "tcsig" fire a signature (tsig with sig), "payendnosig" none, and each then goes idle
+//    after showing its message for a second, unless the host sends a message (the next form) meanwhile;
 //  - "P" file records: collected until the last one ('N'); after a PACKINGLIST file (one file name
 //    a line) it asks for each file in turn with "R<name>" and then restarts ("@" does that too): it
 //    closes the connection, as a terminal does when it reboots.
@@ -16,6 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 
 namespace RbaTerminal
 {
@@ -146,12 +148,24 @@ namespace RbaTerminal
 				case "payendsig":
 				case "tcsig":
 					Fire("tsig", "sig", Signature());
-					Fire("idle");
+					GoIdleAfterMessage();
 					break;
 				case "payendnosig":
-					Fire("idle");
+					GoIdleAfterMessage();
 					break;
 			}
+		}
+
+		/// <summary>
+		/// An end form shows its message for a moment, then goes idle; a message from the host in
+		/// that moment (the next form) takes its place and no idle event comes.
+		/// </summary>
+		void GoIdleAfterMessage()
+		{
+			int received = Received;
+			Thread.Sleep(1000);
+			if (Received == received)
+				Fire("idle");
 		}
 
 		/// <summary>

@@ -46,6 +46,10 @@ namespace RbaTerminal
 		readonly Dictionary<string, string> _variables = new Dictionary<string, string>();
 		readonly AutoResetEvent _ackOrNak = new AutoResetEvent(false);
 		bool _acked;
+		/// <summary>
+		/// The good frames read so far, counted as they arrive (before they are answered).
+		/// </summary>
+		protected int Received;
 		int _transactionNumber;
 
 		/// <summary>
@@ -128,7 +132,10 @@ namespace RbaTerminal
 						bool good = (byte)(lrc ^ b) == 0;
 						stream.WriteByte(good ? ACK : NAK);
 						if (good)
+						{
+							Interlocked.Increment(ref Received);
 							received.Add(Latin1.GetString(frame.ToArray()));
+						}
 						frame = null;
 					}
 					else if (frame == null)

@@ -55,12 +55,13 @@ namespace WelsaLor
         }
 
         /// <summary>
-        /// "A" for a card read, "E" for a cancelled or failed one.
+        /// "A" for a card read (the FPE driver posts its card read with no result), "E" for a
+        /// cancelled or failed one.
         /// </summary>
         internal static TransactionResponse ReadResponse(MsrOperationResult? result)
         {
             var rsp = new TransactionResponse();
-            if (result == MsrOperationResult.Success)
+            if (result == MsrOperationResult.Success || result == null)
             {
                 rsp.Decision = "A";
                 return rsp;
