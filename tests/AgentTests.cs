@@ -136,6 +136,15 @@ namespace Tests
                 "<MerchantReferenceCode>MRC1</MerchantReferenceCode><InvoiceNumber>1001</InvoiceNumber><WorkstationId>WS1</WorkstationId><laneId>1</laneId></POSRequest>";
         }
 
+        static TransactionResponse LaneSale(SynolixConnection conn, decimal amount)
+        {
+            return conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+            {
+                LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = amount,
+                TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
+            }, 30);
+        }
+
         // A sale the server sends over the agent connection runs on the lane (card read,
         // authorization at the gateway stand-in) and comes back approved with the masked card
         // number; a declined amount ends declined and a stand-alone refund is approved; a token
@@ -145,21 +154,12 @@ namespace Tests
         {
             RunAgent((conn, httpPort, terminal) =>
             {
-                TransactionResponse sale = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
-                {
-                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.00m,
-                    TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
-                }, 30);
+                TransactionResponse sale = LaneSale(conn, 10.00m);
                 Assert.Equal("A", sale.Decision);
                 Assert.Equal("411111XXXXXX1111", sale.MaskedCardNumber);
                 Assert.False(string.IsNullOrEmpty(sale.ApprovalCode));
 
-                TransactionResponse declined = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
-                {
-                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.13m,
-                    TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
-                }, 30);
-                Assert.Equal("R", declined.Decision);
+                Assert.Equal("R", LaneSale(conn, 10.13m).Decision);
 
                 TransactionResponse refund = conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
                 {
@@ -175,15 +175,6 @@ namespace Tests
                 Assert.Equal("411111XXXXXX1111", token.MaskedCardNumber);
                 Assert.EndsWith("1111", token.Token);
             });
-        }
-
-        static TransactionResponse LaneSale(SynolixConnection conn, decimal amount)
-        {
-            return conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
-            {
-                LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = amount,
-                TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode
-            }, 30);
         }
 
         // A token of type 100 on an FPE lane: the FPE driver posts its card read with no result,

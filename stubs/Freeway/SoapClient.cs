@@ -14,7 +14,6 @@
 //    request id with their MAC (see Mac).
 //  - A reversal (torService) gets only the decision.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
