@@ -32,10 +32,21 @@ namespace Tests
             return port;
         }
 
+        // Runs each request as a pool thread that ran one before does: on a thread that already has a name.
+        class NamedThreadListener : TcpListenerService
+        {
+            protected override void ProcessWorkItem(HttpRequestContext context)
+            {
+                var worker = new Thread(() => base.ProcessWorkItem(context)) { Name = "earlier request" };
+                worker.Start();
+                worker.Join();
+            }
+        }
+
         static TcpListenerService Start(Protocol protocol, Handler handler, out int port)
         {
             port = FreePort();
-            var service = new TcpListenerService
+            var service = new NamedThreadListener
             {
                 logger = new Logger(null, false, "default", ""), ListenAddress = IPAddress.Loopback, port = port,
                 Post = handler.Post, RequestHandler = handler, entryTitle = "Test", protocol = protocol,

@@ -30,11 +30,18 @@ namespace Tests
             public override HostResponseStatus ProcessHostResponse(HostResponseData r)
             {
                 HostResponse = r;
-                OnOperationEvent(new MsrOperationEventFields { EventType = MsrEventType.PaymentComplete, NotificationType = MsrEventNotificationType.OneWay, Result = MsrOperationResult.Success });
-                SetStateIdle();
+                // The device's answer comes back on its own thread.
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    OnOperationEvent(new MsrOperationEventFields { EventType = MsrEventType.PaymentComplete, NotificationType = MsrEventNotificationType.OneWay, Result = MsrOperationResult.Success });
+                    SetStateIdle();
+                });
                 return HostResponseStatus.Success;
             }
             public override void CancelPayment() { SetStateIdle(); }
+            // What the driver does when its operation is over takes a moment (RBA stops its watchdog).
+            public bool Released;
+            protected override void AfterCurrentOperationCompleted(IMsrOperation operation) { Thread.Sleep(100); Released = true; }
             public override string DevicePath => "test";
             public override void PreInitialize() { }
             public override void GetIdentity(MsrDeviceProperties identity) { }
@@ -64,7 +71,9 @@ namespace Tests
             Assert.Equal(MsrOperationRunResult.Complete, op.Run(null, 5000, true));
             Assert.Equal("gc", dev.ForcedCardType);
             Assert.Same(auth, dev.HostResponse);
+            // The device is free for the next operation once the caller sees the end.
             Assert.Null(dev.CurrentOperation);
+            Assert.True(dev.Released);
         }
 
         [Fact]

@@ -130,11 +130,15 @@ namespace RbaTerminal
 					{
 						waitLrc = false;
 						bool good = (byte)(lrc ^ b) == 0;
+						string message = Latin1.GetString(frame.ToArray());
+						// The host goes on at the ACK, so the 50. it only tells the terminal is kept first.
+						if (good && message.StartsWith("50."))
+							LastAuthorizationReply = message;
 						stream.WriteByte(good ? ACK : NAK);
 						if (good)
 						{
 							Interlocked.Increment(ref Received);
-							received.Add(Latin1.GetString(frame.ToArray()));
+							received.Add(message);
 						}
 						frame = null;
 					}
@@ -258,9 +262,6 @@ namespace RbaTerminal
 					break;
 				case "29":
 					ReadVariable(body.Length >= 8 ? body.Substring(2, 6) : body);
-					break;
-				case "50":
-					LastAuthorizationReply = message;
 					break;
 				case "60":
 					string[] write = body.Split(new char[] { GS }, 3);

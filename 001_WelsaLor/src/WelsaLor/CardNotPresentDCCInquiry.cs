@@ -101,13 +101,13 @@ namespace WelsaLor
                     UpdateUIDeviceState(DeviceState.DCCNotify);
                     Thread.Sleep(1000); //need to stagger the updates for UI until vendor adds a pause
 
+                    // The button flag is cleared before the offer is shown so an earlier press
+                    // cannot end this wait and a press answering the offer is not lost. There is
+                    // no timeout: the thread blocks every half second until a button is pressed.
+                    SynolixAgent.setUiButtonPressed(false);
                     UpdateUIDCC(DCCinformation);
                     useraccepted = false;
 
-                    // The button flag is cleared before polling so an earlier press cannot end
-                    // this wait. There is no timeout: the thread blocks every half second until a
-                    // button is pressed.
-                    SynolixAgent.setUiButtonPressed(false);
                     while (SynolixAgent.getUiButtonPressed() == false)
                     {
                         Thread.Sleep(500);

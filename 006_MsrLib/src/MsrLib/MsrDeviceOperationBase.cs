@@ -25,6 +25,7 @@ namespace MsrLib
         private bool _completed;
         private bool _aborted;
         private bool _dispatching;
+        private int _deviceReleased;
 
         public event EventHandler<MsrOperationEventArgs> AsyncEvent;
         public event EventHandler<MsrOperationEventArgs> Event;
@@ -268,23 +269,33 @@ namespace MsrLib
         {
         }
 
+        /// <summary>
+        /// The device is given free before the caller can see the end, so that the caller's next
+        /// operation is not refused as busy.
+        /// </summary>
         private void SetAsyncCompleted()
         {
-            lock (_syncRoot)
+            if (Interlocked.Exchange(ref _deviceReleased, 1) != 0)
             {
-                if (_asyncCompleted)
-                {
-                    return;
-                }
-                _asyncCompleted = true;
-                _asyncCompleteSignal.Set();
-                CheckCompleted();
+                return;
             }
-            OnAsyncOperationCompleted();
-            EventHandler h = AsyncOperationCompleted;
-            if (h != null)
+            try
             {
-                h(this, EventArgs.Empty);
+                OnAsyncOperationCompleted();
+                EventHandler h = AsyncOperationCompleted;
+                if (h != null)
+                {
+                    h(this, EventArgs.Empty);
+                }
+            }
+            finally
+            {
+                lock (_syncRoot)
+                {
+                    _asyncCompleted = true;
+                    _asyncCompleteSignal.Set();
+                    CheckCompleted();
+                }
             }
         }
 

@@ -58,7 +58,14 @@ namespace WelsaLor.Utilities
         {
             try
             {
-                Thread.CurrentThread.Name = context.socket.Handle.ToString();
+                try
+                {
+                    Thread.CurrentThread.Name = context.socket.Handle.ToString();
+                }
+                catch (InvalidOperationException)
+                {
+                    // A name is set once; a pool thread that runs a second request keeps its first.
+                }
                 context.Title = entryTitle;
                 context.Logger = logger;
                 context.entry = new LogEntry(entryTitle, "LogEntry");
