@@ -64,7 +64,7 @@ namespace WelsaLor.Utilities
                 }
                 catch (InvalidOperationException)
                 {
-                    // A name is set once; a pool thread that runs a second request keeps its first.
+                    // A name is set once; a pool thread that runs a second request keeps the name it has.
                 }
                 context.Title = entryTitle;
                 context.Logger = logger;
