@@ -193,8 +193,9 @@ namespace Tests
             }, new RbaTerminal.FpeTerminal(0, "4111111111111111"));
         }
 
-        // On an FPE lane a sale sent at once after a declined one is approved (the decline's end
-        // form gives way to it), and the signature asked for next is the sale's (3028).
+        // On an FPE lane a sale sent at once after a declined one, as the decline's end form goes
+        // idle, is approved (that idle ends the decline, not the sale), and the signature asked for
+        // next is the sale's (3028).
         [Fact]
         public void FpeLaneSaleAtOnceAfterADecline()
         {
@@ -203,7 +204,7 @@ namespace Tests
                 Assert.Equal("R", LaneSale(conn, 10.13m).Decision);
                 Assert.Equal("A", LaneSale(conn, 11.00m).Decision);
                 Assert.Equal("3028", conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest { LaneId = 1, GetSignature = true }, 30).ErrorCode);
-            }, new RbaTerminal.FpeTerminal(0, "4111111111111111"));
+            }, new RbaTerminal.FpeTerminal(0, "4111111111111111") { MessageTime = 5 });
         }
 
         static HttpStatusCode Post(string url, string body, out string reply)

@@ -7,7 +7,8 @@
 //  - "v" with an FN field shows that form: "idle" fires the idle event; "cardread" fires a swipe
 //    (rswipe) and goes idle; "EMV_InsertCard" (a payment) fires tswipe; "authorize" fires authorize;
 //    "payendsig" and "tcsig" fire a signature (tsig with sig), "payendnosig" none, and each then goes idle
-//    after showing its message for a second, unless the host sends a message (the next form) meanwhile;
+//    after showing its message for MessageTime (a second), unless the host sends a message (the next
+//    form) meanwhile;
 //  - "P" file records: collected until the last one ('N'); after a PACKINGLIST file (one file name
 //    a line) it asks for each file in turn with "R<name>" and then restarts ("@" does that too): it
 //    closes the connection, as a terminal does when it reboots.
@@ -49,6 +50,11 @@ namespace RbaTerminal
 			_variables["OSVersion"] = "1.00";
 			_variables["CurrentForm"] = "laneclosed";
 		}
+
+		/// <summary>
+		/// How long an end form shows its message before it goes idle, in milliseconds.
+		/// </summary>
+		public int MessageTime = 1000;
 
 		/// <summary>
 		/// The files written to it, by name, as the host sent them.
@@ -163,7 +169,7 @@ namespace RbaTerminal
 		void GoIdleAfterMessage()
 		{
 			int received = Received;
-			Thread.Sleep(1000);
+			Thread.Sleep(MessageTime);
 			if (Received == received)
 				Fire("idle");
 		}

@@ -123,6 +123,10 @@ namespace FpeLib
 
         bool _goingToIdleScreen;
 
+        // Reset while a form that ends in the device's idle (the idle screen, a payment) is shown;
+        // a payment begins once it is set, so that idle does not end the new payment.
+        readonly ManualResetEvent _idle = new ManualResetEvent(true);
+
         NameValueCollection _variables;
         FpeChipDataParser _curChipData;
         PosPortalMessageData _vMessage;
@@ -188,6 +192,16 @@ namespace FpeLib
             var rval = new FpeSigCapOperation(this, scrd);
             SetCurrentOperation(rval);
             return rval;
+        }
+
+        /// <summary>
+        /// Waits for the device to go idle first: a decline's end form shows its message for a
+        /// moment, and the idle screen asked for at attach may not have answered yet.
+        /// </summary>
+        protected override MsrDevicePaymentOperation CreatePaymentOperation(PaymentOptions options)
+        {
+            _idle.WaitOne();
+            return base.CreatePaymentOperation(options);
         }
 
         void HandleSigCapData(PosPortalMessageData data)
@@ -1024,6 +1038,7 @@ namespace FpeLib
             LogMessage(MsrLogLevel.Verbose, "Device is now idle");
             _goingToIdleScreen = false;
             SetStateIdle();
+            _idle.Set();
         }
 
         // ======================================================================
@@ -1040,6 +1055,7 @@ namespace FpeLib
         private void GotoIdleScreen()
         {
             _goingToIdleScreen = true;
+            _idle.Reset();
             GotoScreen(FpeForm_Idle);
         }
 
@@ -1246,6 +1262,7 @@ namespace FpeLib
             // The payment is marked as running only after the start message has been sent. An
             // exception in building or sending leaves _inPayment false.
             _inPayment = true;
+            _idle.Reset();
             SetStateBusy();
         }
 
