@@ -124,7 +124,8 @@ namespace FpeLib
         bool _goingToIdleScreen;
 
         // Reset while a form that ends in the device's idle (the idle screen, a payment) is shown;
-        // a payment begins once it is set, so that idle does not end the new payment.
+        // a payment begins once it is set (or the device is removed), so that idle does not end
+        // the new payment.
         readonly ManualResetEvent _idle = new ManualResetEvent(true);
 
         NameValueCollection _variables;
@@ -253,6 +254,7 @@ namespace FpeLib
         protected override void OnDeviceRemoved()
         {
             base.OnDeviceRemoved();
+            _idle.Set();
             lock (_packinglist_SyncRoot)
             {
                 if (_r_triggered != null)
