@@ -140,9 +140,10 @@ namespace OperaServiceLibrary.SyroLix
 
             List<ChipDataElement> elements = new List<ChipDataElement>();
 
-            // Elements are read until the stream is exhausted. Every remaining byte must therefore
-            // belong to a complete element.
-            while (ms.Position < ms.Length)
+            // Elements are read until the declared length or the end of the stream is reached.
+            // Every byte up to that point must therefore belong to a complete element.
+            long end = hasLengthPrefix ? 2L + length : length;
+            while (ms.Position < ms.Length && ms.Position < end)
             {
                 elements.Add(ChipDataElement.DeserializeFrom(ms));
             }
