@@ -273,7 +273,8 @@ namespace OperaServiceLibrary.SyroLix
             int id0 = s.ReadByte();
             // Low five bits all set in the first byte mean a second tag byte follows, as in 9F 02
             // giving 0x9F02.
-            if ((id0 & 0x1F) == 0x1F)
+            // A first byte of 0x10 likewise starts a two-byte Interac tag in the 0x10xx range.
+            if ((id0 & 0x1F) == 0x1F || id0 == 0x10)
                 id0 = id0 << 8 | s.ReadByte();
             // Truncating to ushort keeps the ID in range for ValidateTagId, so end of stream does
             // not pass it as -1.
