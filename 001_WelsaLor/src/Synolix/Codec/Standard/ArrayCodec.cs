@@ -20,9 +20,12 @@ namespace Synolix.Codec.Standard
 		public bool Decode(string s, out TElement[] result)
 		{
 			result = null;
-			// An empty string fails here rather than decoding to a zero-length array.
+			// An empty string decodes to a zero-length array.
 			if (s.Length == 0)
-				return false;
+			{
+				result = new TElement[0];
+				return true;
+			}
 			int start_offset = 0;
 			int end_offset = s.Length-1;
 			bool has_delims = false;	// true => string had start/end delimiters
