@@ -114,7 +114,7 @@ namespace Synolix.Codec.Standard
 			int depth = 0;
 			while (i < end_offset)
 			{
-				i = message.IndexOfAny(GS_SI_SO_array, i);
+				i = message.IndexOfAny(GS_SI_SO_array, i, end_offset - i);
 				if (i < 0)
 					return end_offset;	// end of string, if field isn't terminated
 				switch (message[i])
