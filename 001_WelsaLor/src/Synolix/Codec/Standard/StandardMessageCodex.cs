@@ -184,7 +184,9 @@ namespace Synolix.Codec.Standard
 				return null;
 			}
 			// Reuses the function code of the codec that was planned for the reply. If that codec
-			// is null, as it is for response and POS messages, this line throws.
+			// is null, as it is for response and POS messages, no reply is expected and null is returned.
+			if (cookie.ResponseCodec == null)
+				return null;
 			cookie.ResponseCodec = new ErrorResponseCodec(cookie.ResponseCodec.FunctionCode);
 			var resp = CreateErrorResponse(ex);
 			resp.LaneId = request.LaneId;
