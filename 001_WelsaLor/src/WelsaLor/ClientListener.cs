@@ -24,12 +24,14 @@ namespace WelsaLor
         }
 
         void AcceptHandler (IAsyncResult iar) {
+            bool nextAcceptStarted = false;
             try {
                 Socket client = _listener.EndAccept (iar);
                 _logger.LogMessage (MsrLogLevel.Debug, "Accepted connection from {0}", client.RemoteEndPoint);
                 // The next accept is started before this client is set up, so a slow or failing
                 // setup does not stop new clients from connecting.
                 _listener.BeginAccept (AcceptHandler, null);
+                nextAcceptStarted = true;
                 ClientConnection cc = new ClientConnection (client, _logger, _dispatcher);
                 cc.StartReadingNextMessage ();
             }
@@ -38,6 +40,15 @@ namespace WelsaLor
                 // are expected and not logged.
                 if (_shutdown) return;
                 _logger.LogMessage (MsrLogLevel.Critical, "Unhandled exception in accept() call: {0}", e);
+                if (!nextAcceptStarted) {
+                    try {
+                        _listener.BeginAccept (AcceptHandler, null);
+                    }
+                    catch (Exception e2) {
+                        if (!_shutdown)
+                            _logger.LogMessage (MsrLogLevel.Critical, "Unhandled exception in accept() call: {0}", e2);
+                    }
+                }
             }
         }
 
