@@ -60,10 +60,11 @@ namespace WelsaLor
                     SynolixClientConfigHelper scch = new SynolixClientConfigHelper(cfg, null);
                     servers = scch.getRemoteSettings();
                 }
-                catch
+                catch (Exception ex)
                 {
                     // Any failure while fetching remote settings leaves an empty server list, so
                     // no channels are started.
+                    _logger.LogMessage(MsrLib.Logging.MsrLogLevel.Warning, "Unable to fetch remote settings: " + ex.ToString());
                     servers = new FigaroServers[0];
                 }
                 for (int serverIndex = 0; serverIndex < servers.Length; serverIndex++)
