@@ -97,11 +97,11 @@ namespace WelsaLor
                try
                {
                   // The reversal runs on its own thread so the caller is not held for its 90
-                  // second timeout. It changes the same rm and cfg objects that this call was
-                  // given.
+                  // second timeout. It changes a copy of rm and the cfg object of this call.
+                  var torRequest = ObjectCopier.Clone(rm);
                   var thread = new System.Threading.Thread(() =>
                   {
-                     AsyncTorService(rm, cfg);
+                     AsyncTorService(torRequest, cfg);
                   });
                   thread.Start();
                   // The throw exists only to reach the catch below; its message lacks "3000", so
@@ -165,8 +165,8 @@ namespace WelsaLor
             // This changes the shared cfg instance to 90 seconds for the reversal, whatever
             // freewayTimeout was configured.
             cfg.Timeout = 90;
-            // This sets torService on the caller's own request object, so reusing rm after a
-            // timeout also resends the reversal flag.
+            // This sets torService on the request object passed in, which is a copy made for the
+            // reversal.
             torRequestMessage.torService = new Freeway.Clients.SoapWebReference.TORService() { run = "true" };
 
             var maskedRequest = MaskSensitiveData(torRequestMessage);
@@ -440,14 +440,14 @@ namespace WelsaLor
             r.CvCode = rsp.ccAuthReply.cvCode;
             r.AvsCodeRaw = rsp.ccAuthReply.avsCodeRaw;
             r.CvCodeRaw = rsp.ccAuthReply.cvCodeRaw;
-            // partialAmount must not be null here, or Equals throws.
-            if (rsp.ccAuthReply.partialAmount.Equals("Y", StringComparison.InvariantCultureIgnoreCase)) r.PartialAmount = "Y";
+            // A missing partialAmount leaves PartialAmount unset.
+            if (String.Equals(rsp.ccAuthReply.partialAmount, "Y", StringComparison.InvariantCultureIgnoreCase)) r.PartialAmount = "Y";
          }
          else if (rsp.ccCaptureReply != null)
          {
             if (rsp.ccCaptureReply.amount != null) r.ApprovedAmount = decimal.Parse(rsp.ccCaptureReply.amount);
             message = rsp.ccCaptureReply.processorResponseMessage;
-            if (rsp.ccCaptureReply.partialAmount.Equals("Y", StringComparison.InvariantCultureIgnoreCase)) r.PartialAmount = "Y";
+            if (String.Equals(rsp.ccCaptureReply.partialAmount, "Y", StringComparison.InvariantCultureIgnoreCase)) r.PartialAmount = "Y";
          }
          else if (rsp.ccCreditReply != null)
          {
@@ -522,6 +522,7 @@ namespace WelsaLor
          {
             reqmsg.dccService = new Freeway.Clients.SoapWebReference.DccService() { run = "true", amount = treq.TransactionAmount.ToString("F2"), bin = td.CardNumber.Substring(0, 6) };
             dccResponse = MakeAuthorizeResponseData(reqmsg, treq.ForceOffline);
+            dccResponse.useDCC = td.UseDcc;
             reqmsg.dccService = null; // spring clean dcc
          }
 

@@ -339,9 +339,8 @@ namespace WelsaLor
                 tr.CvCode = rsp.ccAuthReply.cvCode;
                 tr.AvsCodeRaw = rsp.ccAuthReply.avsCodeRaw;
                 tr.CvCodeRaw = rsp.ccAuthReply.cvCodeRaw;
-                // This throws if the auth reply has no partialAmount value. The same applies to
-                // the capture branch.
-                if (rsp.ccAuthReply.partialAmount.Equals("Y", StringComparison.InvariantCultureIgnoreCase))
+                // A missing partialAmount leaves PartialAmount unset, here and in the capture branch.
+                if (String.Equals(rsp.ccAuthReply.partialAmount, "Y", StringComparison.InvariantCultureIgnoreCase))
                     tr.PartialAmount = "Y";
 
             }
@@ -352,7 +351,7 @@ namespace WelsaLor
 
                 message = rsp.ccCaptureReply.processorResponseMessage;
 
-                if (rsp.ccCaptureReply.partialAmount.Equals("Y", StringComparison.InvariantCultureIgnoreCase))
+                if (String.Equals(rsp.ccCaptureReply.partialAmount, "Y", StringComparison.InvariantCultureIgnoreCase))
                     tr.PartialAmount = "Y";
 
             }
