@@ -680,18 +680,18 @@ namespace WelsaLor
         public string Sim2PMSData { get; set; }
 
         /// <summary>
-        /// Hides the first six characters of MaskedCardNumber behind six X characters and keeps
-        /// everything after them. For example, 4111111111111111 becomes XXXXXX1111111111. Despite
-        /// the name, the rest is not cut down to four digits.
+        /// Shows only the last four characters of MaskedCardNumber, with an X for every character
+        /// before them. For example, 4111111111111111 and 411111XXXXXX1111 both become XXXXXXXXXXXX1111.
         /// </summary>
         public string MaskedLastFour
         {
             get
             {
-                // A non-null number shorter than six characters makes Substring throw
-                // ArgumentOutOfRangeException. Only null is guarded.
+                // A non-null number of four characters or fewer is returned as it is.
                 if (MaskedCardNumber != null)
-                    return "XXXXXX" + MaskedCardNumber.Substring(6);
+                    return MaskedCardNumber.Length > 4
+                        ? new string('X', MaskedCardNumber.Length - 4) + MaskedCardNumber.Substring(MaskedCardNumber.Length - 4)
+                        : MaskedCardNumber;
                 // A null card number gives a null result rather than a masked placeholder.
                 return null;
             }
