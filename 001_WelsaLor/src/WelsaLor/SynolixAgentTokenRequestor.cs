@@ -182,6 +182,14 @@ namespace WelsaLor
         }
 
 
+        private static string ExpPart(string track2Masked, int start)
+        {
+            if (track2Masked == null)
+                return null;
+            string s = track2Masked.Substring(track2Masked.IndexOf('=') + 1);
+            return s.Length >= start + 2 ? s.Substring(start, 2) : null;
+        }
+
         private static string DescribeRequest(CardStorRequest req)
         {
             return "operation=" + req.operation + ", type=" + req.type
@@ -265,16 +273,16 @@ namespace WelsaLor
                         this._nameOnCard = e.NameOnCard;
                         // Expiry is read as the four digits after '=' in masked track 2, year
                         // first: "=2606..." gives year "26" and month "06". A track without '='
-                        // reads from its start, and one that is null or too short throws here.
-                        this._cardExpMonth = e.Track2Masked.Substring(e.Track2Masked.IndexOf('=') + 1).Substring(2, 2);
-                        this._cardExpYear = e.Track2Masked.Substring(e.Track2Masked.IndexOf('=') + 1).Substring(0, 2);
+                        // reads from its start, and one that is null or too short leaves null.
+                        this._cardExpMonth = ExpPart(e.Track2Masked, 2);
+                        this._cardExpYear = ExpPart(e.Track2Masked, 0);
 
                         this._logger.LogMessage(MsrLogLevel.Debug, "CardStor Reasponse: " + Utilities.Serialize.SerializeToXml(res));
                     }
                     catch (Exception ex)
                     {
-                        // Any throw, including a failed expiry parse after a good reply, is
-                        // treated as a communication error and the token is discarded.
+                        // Any throw is treated as a communication error and the token is
+                        // discarded.
                         UpdateUIDeviceState(DeviceState.Closed);
                         this.token = "ERROR";
                         this._logger.LogMessage(MsrLogLevel.Debug, "Severe error communicating with Cardstor" + ex.Message);
@@ -313,10 +321,10 @@ namespace WelsaLor
                     cs.Url = _cfg.GetStringSetting("cardStorUrl");
                     CardStorRequest csreq = new CardStorRequest();
                     this._nameOnCard = e.NameOnCard;
-                    // Parsed before the request is sent, so a malformed masked track 2 throws out
-                    // of this handler with no Closed state sent.
-                    this._cardExpMonth = e.Track2Masked.Substring(e.Track2Masked.IndexOf('=') + 1).Substring(2, 2);
-                    this._cardExpYear = e.Track2Masked.Substring(e.Track2Masked.IndexOf('=') + 1).Substring(0, 2);                
+                    // Parsed before the request is sent; a malformed masked track 2 leaves the
+                    // expiry fields null.
+                    this._cardExpMonth = ExpPart(e.Track2Masked, 2);
+                    this._cardExpYear = ExpPart(e.Track2Masked, 0);                
                 
                     if (scCfg != null && this._terminalId == null && this._storeID == null)
                     {
@@ -345,9 +353,8 @@ namespace WelsaLor
                     csreq.card.cardType = e.CardType;
                     csreq.card.pinBlock = e.PinBlock;
                     csreq.card.pinKsn = e.PinKsn;
-                    // Requires a transaction request; the constructor without one leaves _transreq
-                    // null.
-                    csreq.dynExp = _transreq.TokenDynExp == true ? "Y" : "N";
+                    // Without a transaction request (_transreq null) dynExp is sent as "N".
+                    csreq.dynExp = _transreq != null && _transreq.TokenDynExp == true ? "Y" : "N";
                     csreq.pos = new Freeway.Clients.SoapWebReference.Pos();
                     csreq.pos.registerNumber = "0";
                     csreq.pos.track1 = e.GetTrack1String();
