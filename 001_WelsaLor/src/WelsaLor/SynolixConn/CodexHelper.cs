@@ -187,8 +187,7 @@ namespace WelsaLor.SynolixConn
 				// decoded, as the summary describes.
 				int count = s.Read(buf, bytesReceived, buf.Length - bytesReceived);
 				if (count == 0) {
-					s.Dispose();
-					s = null;
+					OnConnectionLost();
 					throw new Exception("Connection lost");
 				}
 				bytesReceived += count;
