@@ -99,9 +99,12 @@ namespace WelsaLor.SynolixConn
             {
                 ch.Send((MessageBase)treq, "POITRANS_REQ");
 
-                trsp = (TransactionResponse)ch.Receive(false);
-                if (trsp != null)
-                    trsp.IsFromSynolix = true;
+                var rsp = (TransactionResponse)ch.Receive(false);
+                if (rsp != null)
+                {
+                    rsp.IsFromSynolix = true;
+                    trsp = rsp;
+                }
             }
             catch (Exception exp)
             {
