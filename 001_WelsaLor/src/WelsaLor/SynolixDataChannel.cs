@@ -354,13 +354,18 @@ namespace WelsaLor
         }
 
         /// <summary>
-        /// Requires a non-null _linkedDataChannel. It is called both with and without
+        /// Does nothing if _linkedDataChannel is already null. It is called both with and without
         /// _linkedDataChannelLock held.
         /// </summary>
         void LinkedChannelDestroyed()
         {
-            _linkedDataChannel.Close();
-            _linkedDataChannel = null;
+            lock (_linkedDataChannelLock)
+            {
+                if (_linkedDataChannel == null)
+                    return;
+                _linkedDataChannel.Close();
+                _linkedDataChannel = null;
+            }
             // Restart connection as a courtesy.
             RestartConnectionWithThrottle();
         }
@@ -464,6 +469,8 @@ namespace WelsaLor
         void RestartConnection(object dummy)
         {
             _restartConnectionTimer = null;
+            if (_closed)
+                return;
             try
             {
                 StartNewConnection();
