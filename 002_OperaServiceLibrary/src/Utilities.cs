@@ -468,7 +468,7 @@ namespace OperaServiceLibrary.ReceiptData
         /// <summary>
         /// The argument must be hex that Convert accepts, such as "0x42". Only the low six bits of
         /// the first CVM byte are decoded, so 0x42 gives 0x02, which is PIN. Codes 01 to 05 mean
-        /// PIN, 00 means failure, and every other code falls back to signature.
+        /// PIN, 00 means failure, 1F means no CVM required, and every other code falls back to signature.
         /// </summary>
         static string decodeCVM(string tag9F34)
         {
@@ -503,6 +503,10 @@ namespace OperaServiceLibrary.ReceiptData
 
                 case 0x1e:
                     valuestr = "Signature";
+                    break;
+
+                case 0x1f:
+                    valuestr = "No CVM Required";
                     break;
                 default:
                     valuestr = "Signature";

@@ -181,8 +181,9 @@ namespace WelsaLor
                     {
                         poiProcessor.VoidFailedTransaction(null, "SynolixDispatcher failsafe",null);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        log.LogMessage(MsrLib.Logging.MsrLogLevel.Error, "Failsafe void of authorized transaction failed: {0}", ex);
                     }
                 }
                 return trsp;
@@ -354,6 +355,7 @@ namespace WelsaLor
                                 case 0x04: result = "Verified by PIN"; break;
                                 case 0x05: result = "Verified by PIN"; break;
                                 case 0x1E: result = "Signature"; break;
+                                case 0x1F: result = "No CVM Required"; break;
                                 default: result = "Signature"; break;
                             }
                             return result;
