@@ -67,7 +67,7 @@ namespace WelsaLor
 			public void ReadXml(System.Xml.XmlReader reader)
 			{
 				reader.MoveToContent();
-				if (reader.IsEmptyElement) return;
+				if (reader.IsEmptyElement) { reader.Read(); return; }
 
 				reader.ReadStartElement();
 				while (reader.NodeType != XmlNodeType.EndElement)
