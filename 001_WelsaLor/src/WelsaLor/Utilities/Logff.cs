@@ -231,6 +231,10 @@ namespace WelsaLor.Utilities
 				message.LogMessage(contents);
 				EndMessage(message);
 			}
+			else
+			{
+				message.LogMessage(contents);
+			}
 		}
 
         public void LogMessage(string type, string[] attributes, string message)
@@ -297,6 +301,7 @@ namespace WelsaLor.Utilities
                 OnExceptionDuringLogging(ev, "logSink invocation", ex);
                 Backup(ev, message, 3012, ex);
             }
+            OnLogEventProcessed(ev, processingCookie);
         }
 
         private TimeSpan archivalLimit = new TimeSpan(ConfigurationManagerEx.GetIntSetting("logArchivalInterval", 7) * 24, 0, 0);
