@@ -135,6 +135,9 @@ namespace WelsaLor.Utilities
 
       string name = parts[1];
       string s = "<" + name;
+      int sp = name.IndexOfAny(new[] { ' ', '\t', '\r', '\n' });
+      if (sp >= 0)
+        name = name.Substring(0, sp) + ">";
       int i = 2;
       while ( i < parts.Length)
       {
