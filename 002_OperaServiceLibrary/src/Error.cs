@@ -131,7 +131,7 @@ namespace OperaServiceLibrary
             // Needs both an offline response and a numeric code below 3000.
             bool good = int.TryParse(trsp.ErrorCode, out ec) && ec < 3000;  // any ec < 3000 is Freeway or Merc
 
-            return IsOfflineResponse(trsp) & good;
+            return good && IsOfflineResponse(trsp);
         }
 
         internal static bool IsSystemException(ErrorCode errorCode)
