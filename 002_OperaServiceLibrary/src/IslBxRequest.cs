@@ -442,7 +442,7 @@ namespace OperaServiceLibrary
                 strBRSP += ReturnResult("2", Amount, "Unsupported Transaction");
             else if (NeedToPreformCapture())
                 strBRSP += CaptureRequest(ib, Access);
-            else if ( Auth2Code.StartsWith("LA") || Auth2Code.StartsWith("FO"))
+            else if (Auth2Code != null && (Auth2Code.StartsWith("LA") || Auth2Code.StartsWith("FO")))
                 strBRSP += ProcessOffline(ib);
             else
                 strBRSP += ReturnResult("1", Amount, "P100 APPROVED");
@@ -452,9 +452,8 @@ namespace OperaServiceLibrary
          private string CaptureRequestOnPMSDiscrestionaryData(InputBase ib, MicrosDataAccess access)
          {
 
-             // Uses RequestIDToCapture and not the PMS data itself; it stays null when no earlier
-             // transaction was found.
-             POSResponse jsResult = CaptureRequestByRequestID(ib, RequestIDToCapture, access);
+             // Uses the request id carried in the PMS data itself.
+             POSResponse jsResult = CaptureRequestByRequestID(ib, PMSData, access);
 
              if (jsResult.Decision == "A")
                  return ReturnResult("1", Amount, "P100 APPROVED");
@@ -471,7 +470,7 @@ namespace OperaServiceLibrary
                 RequestType = Amount == 0 ? POSRequestType.Void : POSRequestType.Adjust,
                 MerchantReferenceCode = " ",
                 RequestId = requestID,
-                InvoiceNumber = CheckNumber.TrimStart('0'),
+                InvoiceNumber = CheckNumber == null ? null : CheckNumber.TrimStart('0'),
                 ChargeAmount = dAmount
             };
 
@@ -515,7 +514,7 @@ namespace OperaServiceLibrary
             POSResponse posResponse = null;
               POSRequest posRequest = new POSRequest
               {
-                  MerchantReferenceCode = LookupReferenceCode(MicrosTokenCardNumber, RevenueCenter, CheckNumber, MerchantId),
+                  MerchantReferenceCode = LookupReferenceCode(MicrosTokenCardNumber, RevenueCenterNumber, CheckNumber, MerchantId),
                   RequestType = POSRequestType.GetToken1114147
               };
               posResponse = ib.RunRequest(posRequest);
