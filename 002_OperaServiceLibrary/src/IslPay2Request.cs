@@ -486,6 +486,7 @@ namespace OperaServiceLibrary
             resp += ExpMonthYear + FS;
             resp += "0<FS>";
             resp += "0000<FS>";
+            resp += FS;
             resp += prsp.NameOnCard + FS;
             resp += MakeApprovalCode(prsp) + FS;
             resp += FS;
@@ -588,15 +589,15 @@ namespace OperaServiceLibrary
             };
             var prsp = ib.RunRequest( pRequest );
 
-            // When the lookup fails, a response is made up with decision "A" and code "100". The
-            // caller then saves it as an approval with no new gateway request.
+            // When the lookup fails, a response is made up carrying the lookup's decision and
+            // code, so the caller saves nothing and the original authorization is kept.
             if ( prsp.Decision != "A" )
             {
                 // Reauth not available for this transaction.
                 return new POSResponse
                            {
-                               Decision = "A",
-                               ErrorCode = "100"
+                               Decision = prsp.Decision,
+                               ErrorCode = prsp.ErrorCode
                            };
             }
             // The merchant reference is rebuilt as the original's first part plus the original
