@@ -34,7 +34,7 @@ namespace OperaServiceLibrary
 
         /// <summary>
         /// Fields are read by fixed position. A short array throws partway through, and the error
-        /// is only logged, so the partly filled request is still returned.
+        /// is logged and passed on to the caller, so no partly filled request is returned.
         /// </summary>
         public static Request Parse (string[] inputInformation, LogEntry log)
         {
@@ -80,6 +80,7 @@ namespace OperaServiceLibrary
             catch (Exception error)
             {
                 log.LogMessage (error);
+                throw;
             }
             return request;
         }
