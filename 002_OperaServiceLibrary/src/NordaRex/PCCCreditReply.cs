@@ -147,9 +147,10 @@ namespace OperaServiceLibrary.NordaRex
             else
             {
                 PCCMessage rawsan = raw.Clone();
-                // Index 4 of the copy takes the request's sanitized field 5, so the copy never
-                // carries the reply's card number.
-                rawsan.Fields[4] = _origMessage.RawMessage.SanitizedVersion.Fields[5];
+                // Index 4 of the copy takes the request's sanitized field 5, or "*" when the request
+                // has no sanitized version, so the copy never carries the reply's card number.
+                rawsan.Fields[4] = _origMessage.RawMessage.SanitizedVersion != null ?
+                    _origMessage.RawMessage.SanitizedVersion.Fields[5] : "*";
                 rawsan.IsSanitized = true;
                 raw.SanitizedVersion = rawsan;
             }
