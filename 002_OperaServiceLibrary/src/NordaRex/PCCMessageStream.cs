@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
@@ -31,9 +32,13 @@ namespace OperaServiceLibrary.NordaRex
         private byte[] msgbuf = new byte[512];
 
         private ISLMessageEventArgs lastRdrEvent = null;
+        private readonly Queue<ISLMessageEventArgs> newMessageEvents = new Queue<ISLMessageEventArgs>();
+        private IAsyncResult pendingRead = null;
         void rdr_EventReceived(object sender, ISLMessageEventArgs e)
         {
             this.lastRdrEvent = e;
+            if (e.EventType == ISLMessageEventType.NewMessage)
+                this.newMessageEvents.Enqueue(e);
         }
 
 		public string RemoteHost
@@ -61,10 +66,17 @@ namespace OperaServiceLibrary.NordaRex
             // Cleared so that an event left from an earlier call is not taken as a new message.
             lastRdrEvent = null;
             IStreamMessage response;
+            if (newMessageEvents.Count > 0)
+            {
+                var queued = newMessageEvents.Dequeue().Message;
+                queued.SourceStream = this;
+                return queued;
+            }
 
 			for (;;)
 			{
-				var asyncReadResult = this._stream.BeginRead(this.msgbuf, 0, this.msgbuf.Length, null, this);
+				var asyncReadResult = this.pendingRead ?? this._stream.BeginRead(this.msgbuf, 0, this.msgbuf.Length, null, this);
+				this.pendingRead = asyncReadResult;
 
                 WaitHandle[] waitobjs;
                 if (abortSignal == null)
@@ -97,6 +109,7 @@ namespace OperaServiceLibrary.NordaRex
                     break;
                 }
 
+                this.pendingRead = null;
                 int cnt = this._stream.EndRead(asyncReadResult);
 				// Zero bytes means the remote side closed the stream.
 				if (cnt == 0)
@@ -107,9 +120,9 @@ namespace OperaServiceLibrary.NordaRex
 
 				this.rdr.PumpData(this, this.msgbuf, 0, cnt);
                 // Only a NewMessage event ends the loop; any other reader event keeps reading.
-                if (lastRdrEvent != null && lastRdrEvent.EventType == ISLMessageEventType.NewMessage)
+                if (newMessageEvents.Count > 0)
                 {
-                    var msg = lastRdrEvent.Message;
+                    var msg = newMessageEvents.Dequeue().Message;
                     msg.SourceStream = this;
                     response = msg;
                     break;
