@@ -153,7 +153,7 @@ namespace OperaServiceLibrary.OpiAdapter
                 }
                 if (string.IsNullOrEmpty(opiRequest.OriginalRRN))
                 {
-                    opiRequest.OriginalRRN = d.originalId.ToString();
+                    opiRequest.OriginalRRN = (d.originalId != 0 ? d.originalId : d.id).ToString();
                 }
                 if (string.IsNullOrEmpty(opiRequest.TransToken))
                 {
@@ -1302,10 +1302,7 @@ namespace OperaServiceLibrary.OpiAdapter
                     }
                 }
 
-                if (!condition)
-                {
-                    posResponse.Decision = "E";
-                }
+                posResponse.Decision = condition ? "A" : "E";
 
                 OpiTokenResponse opiTokenResponse = TranslateToOpiResponse(opiTokenRequest, opiTokenResponseCardInfo, posResponse);
 
