@@ -144,7 +144,7 @@ namespace OperaServiceLibrary
         string Get(string value);
 
         [OperationContract]
-        [WebInvoke(Method = "Post")]
+        [WebInvoke(Method = "POST")]
         string Post(string value);
     }
 
