@@ -154,7 +154,7 @@ namespace OperaServiceLibrary.ReceiptData
 			}
 			_wasApproved = (((ResponseBase)_prsp).Decision == "A");
 
-			CardDataBlock cdb = CardDataBlock.Parse(trsp.CardData);
+			CardDataBlock cdb = CardDataBlock.Parse(trsp.CardData) ?? new CardDataBlock();
 			// Declines that carry a host message, for non-gift cards, get no receipt unless they
 			// are chip declines or error 201, which prints "CALL ISSUER".
 			if ((treq.CardType != "gc") && (cdb[CardDataField.CardEntry] != "gc")
