@@ -556,7 +556,7 @@ namespace OperaServiceLibrary
 			response += SeqNo2 + FS;
 			response += Version + FS;
 			response += ResponseStatus(prsp) + FS;
-			response += "Approved" + FS;
+			response += (prsp.Decision == "A" ? "Approved" : Message(prsp)) + FS;
 
 			response += prsp.Message + FS;
 			response += prsp.RequestId + FS;
