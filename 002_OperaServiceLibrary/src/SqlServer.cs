@@ -344,7 +344,7 @@ namespace OperaServiceLibrary
                                 new SqlParameter("@requestId", rsi.preq.RequestId));
                             if (reqRow == null) throw new FigaroException(ErrorCode.TransactionIdNotFound,
                                 string.Format("Request ID {0} not found in the Request DB", rsi.preq.RequestId));
-                            GetRequestInfo(reqRow, rsi);
+                            GetRequestInfo(reqRow, rsi, rsi.rw.req == POSInternalRequestType.GetPosResponse);
                             break;
 
                         case POSInternalRequestType.GetWPPRequestInfoByWPPRequestId:
@@ -460,8 +460,9 @@ namespace OperaServiceLibrary
         }
 
         /// <summary>
-        /// No caller shown passes getPosResponse, so it stays false. The first branch then always
-        /// runs: it fills the response from the row's columns and keeps only the token fields from
+        /// Only a GetPosResponse request passes getPosResponse as true. When a stored response
+        /// exists it is then returned, with the row's chip and signature data. Otherwise the first
+        /// branch fills the response from the row's columns and keeps only the token fields from
         /// any stored response.
         /// </summary>
         private void GetRequestInfo(DataRow row, RequestStateInfo rsi, bool getPosResponse = false)
@@ -508,6 +509,7 @@ namespace OperaServiceLibrary
             }
             else
             {
+                rsi.prsp = posRsp;
                 rsi.prsp.ChipData = rowEx.ToString("chipData");
                 rsi.prsp.SigData = rowEx.ToString("sigData");
             }
