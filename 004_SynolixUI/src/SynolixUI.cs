@@ -50,7 +50,7 @@ namespace SynolixUI
 
             // Only the exact lowercase text "false" turns the tray icon off; "False", "0" or any
             // other value leaves it on. The button and lane switches below follow the same rule.
-            if (_enableSystemTrayIcon.Equals("false"))
+            if ("false".Equals(_enableSystemTrayIcon))
             {
                 _displaySystemTrayIcon = false;
             }
@@ -69,19 +69,19 @@ namespace SynolixUI
             _startY = ConfigurationManager.AppSettings.Get("StartY");
 
             _showTokenButton = ConfigurationManager.AppSettings.Get("showTokenButton");
-            if (_showTokenButton.Equals("false")) { btnGetToken.Visible = false; }
+            if ("false".Equals(_showTokenButton)) { btnGetToken.Visible = false; }
 
             _showResetButton = ConfigurationManager.AppSettings.Get("showCancelButton");
-            if (_showResetButton.Equals("false")) { btnReset.Visible = false; }
+            if ("false".Equals(_showResetButton)) { btnReset.Visible = false; }
 
             _showLanes = ConfigurationManager.AppSettings.Get("showLanes");
-            if (_showLanes.Equals("false")) { laneSpinner.Visible = false; }
+            if ("false".Equals(_showLanes)) { laneSpinner.Visible = false; }
 
             _showRbaWrite = ConfigurationManager.AppSettings.Get("showFileWriteButton");
-            if (_showRbaWrite.Equals("false")) { btnWrite.Visible = false; }
+            if ("false".Equals(_showRbaWrite)) { btnWrite.Visible = false; }
 
             _showConfigButton = ConfigurationManager.AppSettings.Get("showConfigButton");
-            if (_showConfigButton.Equals("false")) { btnShowConfig.Visible = false; }
+            if ("false".Equals(_showConfigButton)) { btnShowConfig.Visible = false; }
 
             this.Text = winTitle;
             _clearToken = new System.Windows.Forms.Timer();    
