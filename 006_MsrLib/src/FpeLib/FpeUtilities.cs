@@ -246,6 +246,7 @@ namespace FpeLib {
                         // as an error field and stores no value.
                         if (f.Status != 0x30) { ErrorFields.Add(f.Name); continue; }
                         if (f.Name.StartsWith("Emv.Tag.", StringComparison.Ordinal)) HasEmvData = true;
+                        if (f.Value == null) continue;
                         this.AllItems[f.Name] = f.Value;
                         if (f.Value.Length <= 0) continue;
                         this.Items[f.Name] = f.Value;
