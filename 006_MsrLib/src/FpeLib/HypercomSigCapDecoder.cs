@@ -101,9 +101,9 @@ namespace FpeLib
 
 		public bool EOF
 		{
-			// Checked in whole bytes, ignoring the bit position. Example: a 20-byte buffer ends
-			// once offset passes 18.
-			get { return (this.offset > this.buffer.Length - MIN_BYTES_PER_SYMBOL); }
+			// Checked in unread bits, counting the bit position. Ends once fewer than
+			// MIN_BITS_PER_SYMBOL bits remain.
+			get { return ((this.buffer.Length - this.offset) * BITS_PER_BYTE - (BITS_PER_BYTE - this.bitsLeft) < MIN_BITS_PER_SYMBOL); }
 		}
 
 		private bool ReadBit()
