@@ -71,11 +71,13 @@ namespace MsrLib.Bluetooth {
     private WeakReference _currentDeviceRef;
 
     private BluetoothClient OpenConnection(bool quiet) {
+      BluetoothClient bc = null;
       try {
-        BluetoothClient bc = new BluetoothClient();
+        bc = new BluetoothClient();
         bc.Connect(new BluetoothEndPoint(_address, _guid, _port));
         return bc;
       } catch(Exception ex) {
+        if(bc != null) { bc.Dispose(); }
         if(!quiet) {
           LogMessage(MsrLogLevel.Error, "Unable to connect to {0}: {1}", _address, ex);
         }
