@@ -141,8 +141,8 @@ namespace MsrLib
         public ByteArrayBuilder AppendBcd( long value, int num_digits )
         {
             // Packs two decimal digits per byte, most significant first, odd digit counts padding
-            // a leading zero nibble; 1234 with 4 digits gives 0x12 0x34, and with 5 gives 0x01
-            // 0x23 0x40.
+            // a leading zero nibble; 1234 with 4 digits gives 0x12 0x34, and with 5 gives 0x00
+            // 0x12 0x34.
             int len_needed = ( num_digits + 1 ) / 2;
 
             for ( int i = len_needed - 1; i >= 0; --i ) {
@@ -151,11 +151,11 @@ namespace MsrLib
                     tb = 0;
                 }
                 else {
-                    // The low digit lands in the high nibble here and the next digit in the low
+                    // The low digit lands in the low nibble here and the next digit in the high
                     // nibble, in the order the loop fills bytes from the right.
-                    tb = (byte)( ( ( value % 10 ) << 4 ) );
+                    tb = (byte)( value % 10 );
                     value /= 10;
-                    tb |= (byte)( value % 10 );
+                    tb |= (byte)( ( value % 10 ) << 4 );
                     value /= 10;
                 }
                 // Digits beyond num_digits are dropped silently; negative values are not handled
@@ -175,9 +175,9 @@ namespace MsrLib
                     tb = 0;
                 }
                 else {
-                    tb = (byte)( ( ( value % 10 ) << 4 ) );
+                    tb = (byte)( value % 10 );
                     value /= 10;
-                    tb |= (byte)( value % 10 );
+                    tb |= (byte)( ( value % 10 ) << 4 );
                     value /= 10;
                 }
                 char_bytes[ i ] = tb;
