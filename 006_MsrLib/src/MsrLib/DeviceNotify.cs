@@ -28,10 +28,10 @@ namespace MsrLib {
         NotifyService = AllHandleInterfaces | ServiceHandle,
 
         /// <summary>
-        /// The mask clears bits 4 and 1. CreateImpl applies it, so those bits never reach
-        /// RegisterDeviceNotification; for example NotifyForm (4) masks down to 0.
+        /// The mask keeps bits 4 and 1. CreateImpl applies it, so only those bits reach
+        /// RegisterDeviceNotification; for example NotifyForm (4) stays 4.
         /// </summary>
-        OptionsMask = ~(AllHandleInterfaces | ServiceHandle) // This is for usage consistency with the existing AllInterface member.
+        OptionsMask = (AllHandleInterfaces | ServiceHandle) // This is for usage consistency with the existing AllInterface member.
     }
 
 
