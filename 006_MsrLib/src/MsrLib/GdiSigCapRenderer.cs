@@ -272,9 +272,9 @@ namespace MsrLib
 
 			public int biHeight;
 
-			public int biPlanes;
+			public short biPlanes;
 
-			public int biBitCount;
+			public short biBitCount;
 
 			public int biCompression;
 
@@ -341,9 +341,9 @@ namespace MsrLib
 				new RGBQUAD(0, 0, 0)
 			};
 			BITMAPINFO pbmi = bITMAPINFO;
-			// Usage 1 selects the palette-index mode of CreateDIBSection. The pixel pointer is not
+			// Usage 0 selects the RGB colour mode of CreateDIBSection. The pixel pointer is not
 			// needed.
-			dib_section = CreateDIBSection(hdc, ref pbmi, 1, out var _, IntPtr.Zero, 0);
+			dib_section = CreateDIBSection(hdc, ref pbmi, 0, out var _, IntPtr.Zero, 0);
 			if (dib_section == null || dib_section.IsInvalid)
 			{
 				hdc.Close();
