@@ -95,7 +95,7 @@ namespace MsrLib.IoKit
 
 		public int GetReport (IOHIDReportType reportType, byte[] reportBuffer, int offset, ref int length)
 		{
-			if (reportBuffer.Length - (offset + 1) > length)
+			if (reportBuffer.Length - (offset + 1) < length)
 				throw new System.IndexOutOfRangeException ();
 			int reportId = reportBuffer[offset];
 			var pinnedArray = GCHandle.Alloc (reportBuffer, GCHandleType.Pinned);
