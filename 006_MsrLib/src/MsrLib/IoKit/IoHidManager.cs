@@ -43,8 +43,11 @@ namespace MsrLib.IoKit
 			// performs stop, join and handle release.
 			CFRunLoopRef cfRunLoop = Interlocked.Exchange (ref _eventThreadRunLoop, null);
 			if (cfRunLoop != null) {
-				cfRunLoop.Stop ();
-				_eventThread.Join ();
+				// Stop is ignored while the loop is not yet running, so it is repeated until the
+				// event thread has left its run loop and exited.
+				do {
+					cfRunLoop.Stop ();
+				} while (!_eventThread.Join (1));
 				_handle.Dispose ();
 			}
 		}
