@@ -174,8 +174,8 @@ namespace MsrLib
 
       /// <summary>
       /// Runs the optional action and then raises completion. If either throws, the state goes back
-      /// to rollbackState so that Abort sees a valid source state. The library then aborts, and the
-      /// original exception is rethrown.
+      /// to rollbackState so that Abort sees a valid source state. Unless the failure came from an
+      /// abort, the library then aborts; the original exception is rethrown.
       /// </summary>
       protected void TryRaiseEventComplete(Action a, MsrEventState rollbackState)
       {
@@ -195,7 +195,12 @@ namespace MsrLib
                ex);
             // Without this rollback the state would already be Complete or Aborted, and Abort
             // would throw or return early.
+            MsrEventState failedState = _eventState;
             _eventState = rollbackState;
+            if (failedState == MsrEventState.Aborted)
+            {
+               throw;
+            }
             try
             {
                Abort("Internal library error");
