@@ -281,6 +281,7 @@ namespace MsrLib
       if (enumerator == null)
         throw new ArgumentNullException("enumerator");
 
+      lock (syncRoot)
       lock (enumerator_SyncRoot)
       {
         if (IsEnumeratorRegistered(enumerator))
@@ -354,6 +355,10 @@ namespace MsrLib
         // IndexOf matches by Owner, Enumerator and LaneRestriction, not by reference. The stored
         // entry is fetched here because the probe entry built above is a different object.
         reg = enumerator_registrations[foundAtIndex];
+        lock (reg.SyncRoot)
+        {
+          reg.Disposed = true;
+        }
         enumerator_registrations.RemoveAt(foundAtIndex);
 
         LogMessage(MsrLogLevel.Verbose, "Stopping device enumerator: {0}", enumerator);
