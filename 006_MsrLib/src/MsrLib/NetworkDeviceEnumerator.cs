@@ -185,7 +185,7 @@ namespace MsrLib
         _socketDevice = dev;
         // This clears any signal left from an earlier device, so the wait in NDEThreadProcLoop
         // wakes only when this device disconnects.
-        _deviceDisconnected.Reset();
+        if (_deviceDisconnected != null) { _deviceDisconnected.Reset(); }
         return dev;
       }
     }

@@ -113,7 +113,7 @@ namespace MsrLib.Bluetooth {
         _socketDevice = dev;
         // The event starts signalled from Start, so it must be cleared here, or the watcher would
         // see a stale disconnection and drop this new device at once.
-        _deviceDisconnected.Reset(); // need to give THIS device a chance to disconnect before we figure that out
+        if(_deviceDisconnected != null) { _deviceDisconnected.Reset(); } // need to give THIS device a chance to disconnect before we figure that out
         return dev;
       }
     }
