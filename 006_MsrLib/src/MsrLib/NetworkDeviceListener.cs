@@ -144,6 +144,7 @@ namespace MsrLib
 		private void ClientConnected(IAsyncResult iar)
 		{
 			Socket socket = (Socket)iar.AsyncState;
+			bool rearmed = false;
 			try
 			{
 				Socket client = socket.EndAccept(iar);
@@ -151,6 +152,7 @@ namespace MsrLib
 				// listener stops accepting.
 				if (socket == _socket)
 				{
+					rearmed = true;
 					socket.BeginAccept(ClientConnected, socket);
 				}
 				client.NoDelay = true;
@@ -167,6 +169,16 @@ namespace MsrLib
 				if (_socket == socket)
 				{
 					_callbacks.Logger.LogMessage(Logging.MsrLogLevel.Warning, "Unhandled exception in EndAccept(): {0}", ex);
+					if (!rearmed)
+					{
+						try
+						{
+							socket.BeginAccept(ClientConnected, socket);
+						}
+						catch (ObjectDisposedException)
+						{
+						}
+					}
 				}
 			}
 		}
