@@ -267,7 +267,7 @@ namespace ObviRia
       for (; idx < slen; idx++) {
         char ch1 = s[idx];
 
-        if (ch1 == ',') {
+        if (ch1 == ',' && be.FormatStringStartIdx == 0) {
           be.StartAlign(idx);
         }
         else if (ch1 == ':') {
