@@ -297,6 +297,7 @@ namespace ObviRia
                             if (this.wasAcked)
                                 return true;
                             DebugOut("Got NAK, retransmitting");
+                            _ackEvent.Reset();
                         } else {
                             DebugOut("Timeout waiting for ACK, retransmitting");
                         }
@@ -517,6 +518,7 @@ namespace ObviRia
                         case ReadMessageState.WaitETX_Dot:
                             if (curByte == 0x2E) {
                                 _readState = ReadMessageState.WaitFxLength1;
+                                this._fxTimeoutTime = System.Environment.TickCount + MidMessageTimeout;
                                 this._curMessage.Add(curByte);
                                 continue;
                             } else {
