@@ -207,7 +207,7 @@ namespace ObviRia
 
 			CpxEmvCommandStatus scs;
 			VegaEmvService service = (VegaEmvService)original_message[EmvCommand_AsyncServiceIndex];
-			bool result = this.SendEmvAsyncCommand(service, reason, message, out scs);
+			bool result = this.SendEmvAsyncCommandCore(service, reason, new ArraySegment<byte>(message), out scs);
 
 			if(!result && this.Logger != null)
 			{
@@ -650,6 +650,7 @@ namespace ObviRia
 
 		private readonly object EmvAsyncCommandLock = new object();
 		private readonly object EmvAsyncCommandDestructLock = new object();
+		private readonly object EmvAsyncSendLock = new object();
 
 		public EmvAsyncAckHandler EmvAsyncAckHandler;
 
@@ -723,6 +724,14 @@ namespace ObviRia
 		public bool SendEmvAsyncCommand(VegaEmvService service, VegaEmvReason reason, ArraySegment<byte> data, out CpxEmvCommandStatus status)
 		{
 			lock(EmvAsyncCommandLock)
+			{
+				return SendEmvAsyncCommandCore(service, reason, data, out status);
+			}
+		}
+
+		private bool SendEmvAsyncCommandCore(VegaEmvService service, VegaEmvReason reason, ArraySegment<byte> data, out CpxEmvCommandStatus status)
+		{
+			lock(EmvAsyncSendLock)
 			{
 				// The sequence number is set once when the packet is built, so all three retries
 				// resend the same bytes with the same number.
