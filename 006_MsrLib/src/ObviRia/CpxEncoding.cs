@@ -152,6 +152,10 @@ namespace ObviRia
 				if (b == ESC)
 				{
 					i++;
+					if (i >= end)
+					{
+						break;
+					}
 					// The byte after ESC, minus 0x30, indexes decode_chars.
 					b = (byte)(bytes[i] - 0x30);
 					chars[ret++] = decode_chars[b];
