@@ -265,13 +265,14 @@ namespace ObviRia
 			
 			// A failure that arrives while a host reply is pending is saved. DoProcessAuthResponse
 			// raises it once the reply comes back, instead of continuing the payment.
-			if (_authorizing)
+			bool deferFailure = _authorizing;
+			if (deferFailure)
 			{
 				_failureDuringAuthorization = eventFields;
 			}
 			_cancelPayment.Set();
 			
-			if (eventFields != null)
+			if (eventFields != null && !deferFailure)
 			{
 				RaisePaymentInput(eventFields);
 			}
@@ -592,7 +593,7 @@ namespace ObviRia
 			// is reported and the idle script runs.
 			if (_failureDuringAuthorization != null)
 			{
-				this.OnInput(MsrInputEventArgs.Create(_failureDuringAuthorization));
+				RaisePaymentInput(_failureDuringAuthorization);
 				this.RunIdleScript();
 				return true;
 			}
