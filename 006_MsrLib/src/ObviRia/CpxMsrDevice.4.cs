@@ -103,7 +103,7 @@ namespace ObviRia
             {
             if (!CancelCurrentCommand())
                 throw new MsrFailureException("Cancel command failed!");
-            if (SendMessage("ER."))
+            if (!SendMessage("ER."))
                 throw new MsrFailureException("ER command failed!");
             }
             finally
