@@ -126,6 +126,17 @@ namespace ObviRia
             // =================================================================
             // Helpers
 
+            private static string FormatCardTypeFlags(CardTypeFlags flags)
+            {
+                StringBuilder sb = new StringBuilder();
+                if ((flags & CardTypeFlags.Interac) == CardTypeFlags.Interac) sb.Append('I');
+                if ((flags & CardTypeFlags.VisaFallbackMagic) != 0) sb.Append('V');
+                if ((flags & CardTypeFlags.PromptForTip) != 0) sb.Append('T');
+                if ((flags & CardTypeFlags.PromptForCashback) != 0) sb.Append('O');
+                if ((flags & CardTypeFlags.LuhnCheck) != 0) sb.Append('L');
+                return sb.Length == 0 ? " " : sb.ToString();
+            }
+
             void WriteComment(string comment)
             {
                 tw.WriteLine("; " + comment);
@@ -248,6 +259,7 @@ namespace ObviRia
                 WriteEntry("PinEntryTimeout", term.PINEntryTimeout.ToString());
                 WriteComment("Maximum number of attempts to read a magnetic strip before giving up");
                 WriteEntry("MaxReadAttempts", cfg.Read.RetryLimit);
+                WriteEntry("PesterForCardRemoval", cfg.PesterForCardRemoval);
                 EndSection();
 
                 if (cfg.BinMap != null && cfg.BinMap.Entries != null)
@@ -256,14 +268,14 @@ namespace ObviRia
                     foreach (BinMapEntry bme in cfg.BinMap.Entries)
                     {
                         // The line holds six comma-separated fields: start, end, service code, one
-                        // type code, interac flag and chip letter. ParseBinMapEntry reads a
+                        // type code, flag characters and chip letter. ParseBinMapEntry reads a
                         // one-letter type code from this same layout.
                         WriteKeyless(String.Format("{0},{1},{2},{3},{4},{5}",
                             bme.BinStart, bme.BinEnd,
                             bme.ServiceCode,
                             bme.CardType.CardTypeCode,
-                            (bme.InteracCard ? "I" : " "),
-                            (bme.RequireChip ? "C" : "S")
+                            FormatCardTypeFlags(bme.CardType.Flags),
+                            (bme.ChipMode == ChipMode.UnsupportedChipCard ? "U" : (bme.RequireChip ? "C" : "S"))
                             ));
                     }
                     EndSection();
