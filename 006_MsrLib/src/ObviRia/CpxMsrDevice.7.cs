@@ -659,7 +659,15 @@ namespace ObviRia
         foreach (SubroutineState substate in _callStack)
         {
           pos++;
-          substate.HandleMessage(this, message, ref result);
+          try
+          {
+            substate.HandleMessage(this, message, ref result);
+          }
+          catch (Exception ex)
+          {
+            _owner.log.LogMessage(MsrLogLevel.Error, "Unhandled exception processing {0} event: {1}",
+              message.DescribeMessage(), ex);
+          }
           if (result.Action != CpxMessageResultAction.Unhandled)
             return pos;
         }
