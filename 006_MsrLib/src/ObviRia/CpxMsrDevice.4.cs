@@ -59,6 +59,18 @@ namespace ObviRia
             {
                 string resultString = result.ToString();
                 log.LogMessage(MsrLogLevel.Error, "LoadKeys(): MAC Verification failed! " + resultString);
+                _keysNeeded = true;
+                if (_curKeyData != null)
+                {
+                    try
+                    {
+                        LoadWorkingKey(SessionKeyType.MacKey, _curKeyData.MacKey);
+                    }
+                    catch
+                    {
+                        log.LogMessage(MsrLogLevel.Warning, "Unable to restore old MAC key");
+                    }
+                }
                 MsrDeviceOperationBase mb = CurrentOperation;
                 if(mb != null)
                 {

@@ -164,6 +164,15 @@ namespace ObviRia {
 			if ( verifyResult != null && !forceMacKeyDesync ) {
 				// If key load fails, do not update keys!
 				logger.LogMessage(MsrLogLevel.Error, "LoadKeys(): MAC Verification failed! " + verifyResult);
+				_keysNeeded = true;
+				if ( _curKeyData != null ) {
+					try {
+						LoadWorkingKey(SessionKeyType.MacKey, _curKeyData.MacKey);
+					}
+					catch {
+						logger.LogMessage(MsrLogLevel.Warning, "Unable to restore old MAC key");
+					}
+				}
 				if ( currentOperation != null ) {
 					MsrOperationEventFields evtData = new MsrOperationEventFields();
 					evtData.EventType = MsrEventType.KeyExchangeFailed;
