@@ -123,6 +123,8 @@ namespace ObviRia
 				if (tid != cde.TagId)
 				{
 					cdeList[i] = cde.CloneWithNewTagId(tid);
+					cdeMap.Remove(cde.TagId);
+					cdeMap[tid] = cdeList[i];
 				}
 			}
 		}
