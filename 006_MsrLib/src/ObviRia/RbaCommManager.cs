@@ -163,6 +163,7 @@ namespace ObviRia
                             if (wasAcked)
                                 return true;
 
+                            _ackEvent.Reset();
                             DebugOut("Got NAK, retransmitting");
                             continue;
                         }
