@@ -75,6 +75,8 @@ namespace ObviRia{
 
 			bracket2start = bracket2 + 1;
 			fwdslash = IndexOf(T1_NAME_DELIM, bracket2start);
+			if (fwdslash < 0)
+				fwdslash = bracket2start - 8;
 			ScrubRange(fwdslash + 1 + 7, stop);
 		}
 
