@@ -1018,10 +1018,11 @@ namespace ObviRia
                 response = mi.Message;
                 // Only the first caller to clear alive sets the event. If DestroyEvent has already
                 // cleared it, the event may be null or disposed, so it must not be touched here.
+                ManualResetEvent e = this.evt;
                 int prev_alive = System.Threading.Interlocked.Exchange(ref this.alive, 0);
                 if (prev_alive != 0)
                 {
-                    evt.Set();
+                    e.Set();
                 }
                 // Marking the message handled stops it from also going to the regular handlers.
                 mi.Handled = true;

@@ -534,10 +534,11 @@ namespace ObviRia
 
                 // Clearing alive before Set lets DestroyEvent tell whether a signal has been or is
                 // being given.
+                ManualResetEvent e = evt;
                 int prev_alive = Interlocked.Exchange(ref alive, 0);
                 if (prev_alive != 0)
                 {
-                    evt.Set();
+                    e.Set();
                 }
 
                 mi.Handled = true;
@@ -1110,6 +1111,8 @@ namespace ObviRia
             private static string GetEventDesc(MessageInfo evt)
             {
                 string msg_id = evt.Message;
+                if (msg_id == null)
+                    return "callback";
                 // Message "33." replies are logged with their two-digit subtype, for example
                 // "33.02"; others by their first two characters.
                 if (msg_id.StartsWith("33.") && msg_id.Length >= 5)
