@@ -210,11 +210,17 @@ namespace ObviRia
 				this.inputReport = new byte[this.dev.InputReportByteLength];
 			}
 
+			ArraySegment<byte> realBuffer = new ArraySegment<byte>(buffer, offset, count);
+			AsyncCallback dev_callback = null;
+			if(callback != null)
+			{
+				dev_callback = delegate(IAsyncResult ar) { callback(new ReadAsyncResult(ar, realBuffer)); };
+			}
 			IAsyncResult dev_result = this.dev.BeginReadInputReport(this.inputReport, 0, this.inputReport.Length,
-				callback, state
+				dev_callback, state
 			);
 			return new ReadAsyncResult(
-				dev_result, new ArraySegment<byte>(buffer, offset, count)
+				dev_result, realBuffer
 			);
 		}
 
