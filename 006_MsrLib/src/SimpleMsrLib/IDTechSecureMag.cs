@@ -940,8 +940,11 @@ namespace SimpleMsrLib
 		{
 			DebugWriter.WriteLine("Parsing v2.06-format input report");
 
-			// The v2.06 format doesn't include an encryption mode flag; assume TDES.
-			return ParseInputReport_Level3_v206(data, IDTechEncryptMode.TDES);
+			// The v2.06 format doesn't include an encryption mode flag; an encrypted report (read
+			// type 0) uses the reader's configured mode, and a plaintext one needs none.
+			if (data[4] == 0)
+				EnsureSecurityParams();
+			return ParseInputReport_Level3_v206(data, _encryptMode);
 		}
 
 		private void ProcessInputReport(byte[] data)
