@@ -294,7 +294,8 @@ namespace USB.HID {
                                                   inBuffer, inOffset, inCount,
                                                   outBuffer, outOffset, outSize,
                                                   out dummy1, out dummy1,
-                                                  callback, state);
+                                                  callback == null ? null : (AsyncCallback)(ar => callback(new AsyncResultWrapper<IoControlProc>(ioProc, ar))),
+                                                  state);
             return new AsyncResultWrapper<IoControlProc>(ioProc, iar);
         } //- BeginIoControl
 
