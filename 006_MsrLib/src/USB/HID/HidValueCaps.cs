@@ -10,23 +10,23 @@ namespace USB.HID {
         public HidUsagePage UsagePage;
         public byte ReportId;
         /// <summary>
-        /// U4 gives each bool four bytes in the marshalled layout.
+        /// U1 gives each bool one byte in the marshalled layout.
         /// </summary>
-        [MarshalAs(UnmanagedType.U4)]
+        [MarshalAs(UnmanagedType.U1)]
         public bool IsAlias;
         public ushort BitField;
         public ushort LinkCollection;   // A unique internal index pointer
         public ushort LinkUsage;
         public HidUsagePage LinkUsagePage;
-        [MarshalAs(UnmanagedType.U4)]
+        [MarshalAs(UnmanagedType.U1)]
         public bool IsRange;
-        [MarshalAs(UnmanagedType.U4)]
+        [MarshalAs(UnmanagedType.U1)]
         public bool IsStringRange;
-        [MarshalAs(UnmanagedType.U4)]
+        [MarshalAs(UnmanagedType.U1)]
         public bool IsDesignatorRange;
-        [MarshalAs(UnmanagedType.U4)]
+        [MarshalAs(UnmanagedType.U1)]
         public bool IsAbsolute;
-        [MarshalAs(UnmanagedType.U4)]
+        [MarshalAs(UnmanagedType.U1)]
         public bool HasNull;   // Does this channel have a null report union
         
         /// <summary>
