@@ -119,10 +119,10 @@ namespace ZalroNo {
             // The first matching entry in list order wins, so where one configured AID is a prefix
             // of another, the order of entries decides which one is chosen.
             for (int i = 0; i < RIDList[ridIndex].AIDList.Count; i++) {
-                // If a stored AID is longer than the argument, Substring throws instead of
-                // skipping that entry. An empty stored AID matches any argument, so its position
+                // A stored AID that is longer than the argument never matches and is skipped.
+                // An empty stored AID matches any argument, so its position
                 // in the list decides whether later entries are ever reached.
-                if (RIDList[ridIndex].AIDList[i].AID == aid.Substring(0, RIDList[ridIndex].AIDList[i].AID.Length)) {
+                if (aid.StartsWith(RIDList[ridIndex].AIDList[i].AID, StringComparison.Ordinal)) {
                     return i;
                 }
             }
