@@ -73,5 +73,24 @@ namespace Tests
                 terminal.Stop();
             }
         }
+
+        // A reboot the terminal accepts (it ACKs the ER. command) goes through.
+        [Fact]
+        public void RebootTheTerminalAcceptsSucceeds()
+        {
+            var terminal = new RbaTerminal.CpxTerminal(0, Card);
+            terminal.Start();
+            try
+            {
+                MsrDeviceLane lane = RbaTests.AttachLane(terminal, 4, "cpx");
+                Assert.True(SpinWait.SpinUntil(() => (terminal.LastScreen ?? "").Contains("nice day"), 10000));
+                lane.Device.Reboot();
+            }
+            finally
+            {
+                MsrLibKernel.Uninitialize();
+                terminal.Stop();
+            }
+        }
     }
 }

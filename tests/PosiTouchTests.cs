@@ -47,6 +47,13 @@ namespace Tests
                     line = "AT &UM50 3 1 * 1 * * 5.00 * 1235 * 00010005 010524 1016 1 * 556 0\r";
                     client.GetStream().Write(Encoding.ASCII.GetBytes(line), 0, line.Length);
                     Assert.Equal("206 NOT_SUPPORTED", reader.ReadLine());
+
+                    // two lines in one read are both answered, in order
+                    line = "AT &UM4 3 1 * 1 ;4111111111111111=29121010000? * 15.00 * 2234 * 00010005 010524 1015 1 * 655 0\r"
+                        + "AT &UM50 3 1 * 1 * * 5.00 * 2235 * 00010005 010524 1016 1 * 656 0\r";
+                    client.GetStream().Write(Encoding.ASCII.GetBytes(line), 0, line.Length);
+                    Assert.Equal("250", reader.ReadLine().Split(' ')[0]);
+                    Assert.Equal("206 NOT_SUPPORTED", reader.ReadLine());
                 }
             }
             finally { service.Close(); }

@@ -97,6 +97,7 @@ namespace Tests
             {
                 string[] sale = IslPay(store, 0x03, "0055", "", "101500");
                 Assert.Equal("1", sale[1]);
+                Assert.Equal("30", sale[16]); // the account type, after the optional message and the name
                 string requestId = sale[sale.Length - 3];
                 Assert.Equal(32, requestId.Length);
                 Assert.Equal("1", IslPay(store, 0x40, "0055", requestId, "101600")[1]);
@@ -110,6 +111,11 @@ namespace Tests
                     "1", "1", "", "20.00", auth, "", "", "", "", "0077", "1", "5", "0");
                 Assert.Equal("1", capture[1]);
                 Assert.Equal("P100 APPROVED", capture[2]);
+
+                // a return that ends before the second authorization's fields
+                string[] ret = Isl("BX_REQ", store + "+T1", "01", "1", "1", "", "", "", "0938", "", "", "20.00", "0.00", "1213", "1020",
+                    "1", "1", "", "20.00");
+                Assert.Equal("P100 APPROVED", ret[2]);
             });
         }
 

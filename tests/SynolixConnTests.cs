@@ -39,6 +39,17 @@ namespace Tests
         // As 002 OperaService runs it: the clientPort listener hands agent connections to the
         // manager; RequestProcessor then finds the workstation's lane and sends it a transaction.
         // The workstation id is longer than 127 bytes, so its length takes two VLI bytes.
+        // A peer that closes while a packet's body is read ends the connection for its owner.
+        [Fact]
+        public void PeerClosingInsideAPacketLosesTheConnection()
+        {
+            var ch = new CodexHelper(new MemoryStream(new byte[] { 0, 0, 0, 100, 1, 2, 3 }), "peer", null, null);
+            int lost = 0;
+            ch.ConnectionLost += c => lost++;
+            ch.Receive(false);
+            Assert.Equal(1, lost);
+        }
+
         [Fact]
         public void AgentConnectionIsRegisteredAndGetsTransaction()
         {
