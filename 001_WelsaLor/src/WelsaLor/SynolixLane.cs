@@ -191,11 +191,11 @@ namespace WelsaLor
         private const int IOCTL_RBA_GET_CARD_INSERTED = 0x410041;
 
         /// <summary>
-        /// As a result of issue DR-4620, this needs to be run once per attach if
+        /// The configuration check needs to be run once per attach if
         /// the device is an RBA device.  Set this to true initially since the device
         /// should not be attached yet.
         /// </summary>
-        private bool dr_4620_check_needed;
+        private bool _rbaSignatureConfigCheckNeeded;
 
         /// <summary>
         /// Reads all lane settings once. A bad tipPrompts value throws here, so the lane is never
@@ -296,16 +296,16 @@ namespace WelsaLor
             LogMessage(MsrLogLevel.Low, "Device attached");
 
             // Only devices with the "rba" driver get the once-per-attach configuration check done
-            // by DR_4620_Hack. Any other driver clears the flag, so the check is skipped.
+            // by EnsureRbaSignatureConfig. Any other driver clears the flag, so the check is skipped.
             if (base.Device.Properties.Driver == "rba")
             {
                 LogMessage(MsrLogLevel.Verbose, "RBA device, setting dr_4620_check_needed = true");
-                dr_4620_check_needed = true;
+                _rbaSignatureConfigCheckNeeded = true;
             }
             else
             {
                 LogMessage(MsrLogLevel.Verbose, "Non-RBA device, setting dr_4620_check_needed = false");
-                dr_4620_check_needed = false;
+                _rbaSignatureConfigCheckNeeded = false;
             }
         }
 
@@ -1437,7 +1437,7 @@ namespace WelsaLor
                     FillErrorResponse(tres, "R", "3137", e.Result.ToString());
                     break;
                 case MsrOperationResult.UnknownCard:
-                    FillErrorResponse(tres, "R", "3130", "Please try again"); //DR-5167
+                    FillErrorResponse(tres, "R", "3130", "Please try again");
                     break;
                 case MsrOperationResult.EndNotifiedButBadResult:
                     if( AllowOfflineApproval(e) )
@@ -1455,7 +1455,7 @@ namespace WelsaLor
                     {
                         UpdateUIDeviceState(DeviceState.VoiceAuthRequired);
                         // The ?? fallback codes are used only when the host code is null.
-                        FillErrorResponse(tres, "R", _authRsp2.HostErrorCode??"3139", "Declined"); //DR-4218
+                        FillErrorResponse(tres, "R", _authRsp2.HostErrorCode??"3139", "Declined");
                     }
                     else
                     {
@@ -1468,7 +1468,7 @@ namespace WelsaLor
                     if (_isDebit && _transreq.TransactionMode == TransactionMode.SaleMode)
                     {
                         UpdateUIDeviceState(DeviceState.Declined);
-                        FillErrorResponse(tres, "R", "3138", "Transaction not Supported"); //DR-2601               
+                        FillErrorResponse(tres, "R", "3138", "Transaction not Supported");
                     }
                     else
                     {
@@ -1554,16 +1554,16 @@ namespace WelsaLor
         /// device reloads it, and then the value is read back. A failed readback throws, and the
         /// flag stays set so the next signature request tries again.
         /// </summary>
-        private void DR_4620_Hack()
+        private void EnsureRbaSignatureConfig()
         {
-            if (dr_4620_check_needed == false)
+            if (_rbaSignatureConfigCheckNeeded == false)
                 return;
 
             string Verify = (string) Ioctl(IOCTL_RBA_READ_CONFIG, new String[] { "9", "6" });
             if (Verify == "1")
             {
                 LogMessage(MsrLogLevel.Important, "(DR-4620) Device configuration is already correct");
-                dr_4620_check_needed = false;
+                _rbaSignatureConfigCheckNeeded = false;
             }
             else
             {
@@ -1580,7 +1580,7 @@ namespace WelsaLor
                 if (Verify == "1")
                 {
                     LogMessage(MsrLogLevel.Important, "(DR-4620) Successfully corrected device configuration");
-                    dr_4620_check_needed = false;
+                    _rbaSignatureConfigCheckNeeded = false;
                 }
                 else
                 {
@@ -1665,7 +1665,7 @@ namespace WelsaLor
                 UpdateUIDeviceState(DeviceState.AwaitingSignature);
                 // Must run before the signature operation opens, because it may detach and find
                 // the device again.
-                DR_4620_Hack();
+                EnsureRbaSignatureConfig();
 
                 TransactionResponse sigResponse = new TransactionResponse();
                 SigCapOptions scopts = new SigCapOptions();
@@ -1804,7 +1804,7 @@ namespace WelsaLor
                     }
 
                     if( fwTypeCode != null && (fwTypeCode.ToLower().Contains( "iup250" ) || fwTypeCode.ToLower().Contains( "iur250" ) ||fwTypeCode.ToLower().Contains("iuc250") )) {
-                        // UX specified in DR-6437
+                        // The UX specifies a blank display for these devices
                         po.DisplayLines = new String[] { "" };
                     } else {
                         String AmountDue;

@@ -672,7 +672,7 @@ namespace ObviRia
 		/// </summary>
 		HostResponseStatus PaymentComplete(HostResponseData result)
 		{
-			_approvedAmount = result.ApprovedAmount; //  RQB #678
+			_approvedAmount = result.ApprovedAmount;
 
 			// Cashback and tip are removed before comparing with the amount due. For example, an
 			// approval of 55.00 with 5.00 tip against 50.00 due gives 50.00, a full approval. An
@@ -682,7 +682,7 @@ namespace ObviRia
 			// Any decision other than ACCEPT runs the decline script.
 			if (result.Decision == "ACCEPT")
 			{
-                // see if the entire balance has been tendered - RQB #678
+                // see if the entire balance has been tendered
                 if (netTenderAmount == _origAmountDue)
 				{
 					log.LogMessage(Logging.MsrLogLevel.Debug1, "Decision is ACCEPT, net tender amount is equal to amount due, running ApprovalScript");
@@ -721,7 +721,7 @@ namespace ObviRia
             if (!_chipMode)
                 throw new InvalidOperationException("The current transaction is not an online chip transaction.");
 
-            _approvedAmount = result.ApprovedAmount; // RQB #678
+            _approvedAmount = result.ApprovedAmount;
 
             VegaEmvService select;
 			VegaEmvReason reason;
