@@ -35,9 +35,9 @@ namespace MsrLib.SigCap
 		{
 			if (a > b)
 			{
-				int num = a;
+				int tmp = a;
 				a = b;
-				b = num;
+				b = tmp;
 			}
 			if (a != 0)
 			{
@@ -48,10 +48,10 @@ namespace MsrLib.SigCap
 
 		private static int reduce(ref int x, ref int y)
 		{
-			int num = Gcd(x, y);
-			x /= num;
-			y /= num;
-			return num;
+			int gcd = Gcd(x, y);
+			x /= gcd;
+			y /= gcd;
+			return gcd;
 		}
 
 		/// <summary>
@@ -86,55 +86,55 @@ namespace MsrLib.SigCap
 		{
 			List<SigCapPoint> list = new List<SigCapPoint>();
 			list.Capacity = GetCapacityHint(points);
-			int num = 0;
-			int num2 = 0;
-			int num3 = 0;
-			int num4 = 0;
-			bool flag = true;
+			int lastX = 0;
+			int lastY = 0;
+			int lastDx = 0;
+			int lastDy = 0;
+			bool atStrokeStart = true;
 			foreach (SigCapPoint point in points)
 			{
-				if (flag && point.IsPenUp)
+				if (atStrokeStart && point.IsPenUp)
 				{
 					continue;
 				}
-				int num5 = point.X;
-				int num6 = point.Y;
-				int num7 = num5 - num;
-				int num8 = num6 - num2;
+				int x = point.X;
+				int y = point.Y;
+				int dx = x - lastX;
+				int dy = y - lastY;
 				// A repeated point right after a stroke starts drops the start point and clears
 				// the last step, so the next step cannot merge.
-				if (!point.IsPenUp && num7 == 0 && num8 == 0 && list.Count > 0)
+				if (!point.IsPenUp && dx == 0 && dy == 0 && list.Count > 0)
 				{
-					if (flag)
+					if (atStrokeStart)
 					{
 						list.RemoveAt(list.Count - 1);
-						flag = false;
+						atStrokeStart = false;
 					}
-					num3 = (num4 = 0);
+					lastDx = (lastDy = 0);
 					continue;
 				}
 				// A pen-up keeps the previous position and a zero step, so the next stroke's first
 				// segment never merges across it.
 				if (point.IsPenUp)
 				{
-					num5 = num;
-					num6 = num2;
-					num7 = (num8 = 0);
+					x = lastX;
+					y = lastY;
+					dx = (dy = 0);
 				}
-				else if (!flag && list.Count >= 2 && can_merge_lines(num7, num8, num3, num4))
+				else if (!atStrokeStart && list.Count >= 2 && can_merge_lines(dx, dy, lastDx, lastDy))
 				{
 					// Extends the last segment by moving its end point instead of adding a point.
-					list[list.Count - 1] = new SigCapPoint((short)num5, (short)num6);
-					num = num5;
-					num2 = num6;
+					list[list.Count - 1] = new SigCapPoint((short)x, (short)y);
+					lastX = x;
+					lastY = y;
 					continue;
 				}
 				list.Add(point);
-				num = num5;
-				num2 = num6;
-				num3 = num7;
-				num4 = num8;
-				flag = point.IsPenUp;
+				lastX = x;
+				lastY = y;
+				lastDx = dx;
+				lastDy = dy;
+				atStrokeStart = point.IsPenUp;
 			}
 			if (list.Count > 0 && !list[list.Count - 1].IsPenUp)
 			{
