@@ -37,7 +37,7 @@ namespace WelsaLor
     {
         /// <summary>
         /// Guards the lane for callers that use the Lock property; the methods below never take it.
-        /// They serialize on x instead.
+        /// They serialize on _fileWriteLock instead.
         /// </summary>
         private readonly SynolixLaneLock _lock = new SynolixLaneLock();
         /// <summary>
@@ -73,7 +73,7 @@ namespace WelsaLor
         /// writes therefore never overlap on one lane. It is assigned in the constructor before the
         /// update timer is created, so the timer callback always finds it set.
         /// </summary>
-        public Object x;
+        public Object _fileWriteLock;
 
         /// <summary>
         /// Represents the method that handles a WriteFiles method.
@@ -227,11 +227,11 @@ namespace WelsaLor
 
 
             //Get the producted product name and version.
-            ProcessModule procmod = Process.GetCurrentProcess().MainModule;
-            _prodName = Path.GetFileNameWithoutExtension(procmod.ModuleName);
+            ProcessModule mainModule = Process.GetCurrentProcess().MainModule;
+            _prodName = Path.GetFileNameWithoutExtension(mainModule.ModuleName);
             _prodVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-            x = new Object();
+            _fileWriteLock = new Object();
 
             this.DeviceAttached += new EventHandler(VirtualPos_DeviceAttached);
             this.DeviceRemoved += new EventHandler(VirtualPos_DeviceRemoved);
@@ -245,7 +245,7 @@ namespace WelsaLor
             if ((SynolixPalManager.Instance == null) && (cfg.GetBoolSetting("autoDeviceUpdate") == true))
             {
                 AutoResetEvent ev = new AutoResetEvent( false );
-                // The lambda parameter x shadows the field x. What reaches WriteRBAFilesSafe is
+                // What reaches WriteRBAFilesSafe as the lambda parameter x is
                 // the timer state, the AutoResetEvent, which WriteRBAFilesSafe does not use.
                 // Periodic runs pass force as false, so the time window and manifest checks apply.
                 _writerba = new Timer( x => this.WriteRBAFilesSafe( x, false ), ev, 1000*_deviceUpdateTime*60, 1000 * _deviceUpdateTime * 60 );
@@ -704,8 +704,8 @@ namespace WelsaLor
             try {
                 HostResponseData hrd = _proc.RequestKeyExchange(treq, e);
 
-                IKeyExchangeEventCallbacks kecb = (IKeyExchangeEventCallbacks)e.GetEventCallbacks();
-                kecb.LoadKeys(hrd);
+                IKeyExchangeEventCallbacks callbacks = (IKeyExchangeEventCallbacks)e.GetEventCallbacks();
+                callbacks.LoadKeys(hrd);
             }
             catch (MsrFailureException)
             {
@@ -1985,7 +1985,7 @@ namespace WelsaLor
         }
 
         /// <summary>
-        /// Loads the currency-conversion bin ranges under lock x. The in-memory copy is kept while
+        /// Loads the currency-conversion bin ranges under _fileWriteLock. The in-memory copy is kept while
         /// it is younger than binRangeFileAge days, default 7. Otherwise the file is used if young
         /// enough, or the list is fetched from binRangeURL. A fetch failure falls back to the
         /// ".bak" copy and then to an empty range list, which turns the offer off.
@@ -1996,7 +1996,7 @@ namespace WelsaLor
             String BinFilename = cfg.GetStringSetting("binRangeFile");
             String BinURL = cfg.GetStringSetting("binRangeURL");
 
-            lock (x)
+            lock (_fileWriteLock)
             {
 
                 if (dccbins!=null)
@@ -2103,10 +2103,10 @@ namespace WelsaLor
         /// <param name="force">Forces the update</param>
         private void WriteRBAFilesSafe(Object unused, bool force)
         {
-            // Shares lock x with getBinRange, so timer, event and request updates run one at a
+            // Shares _fileWriteLock with getBinRange, so timer, event and request updates run one at a
             // time. Every outcome sends Finished to the UI, and any error is logged instead of
             // thrown.
-            lock (x)
+            lock (_fileWriteLock)
             {
                 try
                 {
@@ -2156,7 +2156,7 @@ namespace WelsaLor
             string maxver = null;
             string actualFileName = null;
             bool correctdevice = false;
-            bool needsupdate = false;
+            bool tgzUpToDate = false;
             FileInfo currentFileInfo = null;
             CultureInfo hexFormat = new CultureInfo("en-US");
             int actrbaversion = 0;
@@ -2416,50 +2416,50 @@ namespace WelsaLor
                             var entries = TgzScanner.ReadTgz(fs);
                             foreach(var e in entries)
                             {
-                                object[] result2 = (object[])Ioctl(RBA_FIND_FILE, new object[] { "/HOST/" + e.Filename, "crc32" });
+                                object[] findResult = (object[])Ioctl(RBA_FIND_FILE, new object[] { "/HOST/" + e.Filename, "crc32" });
 
-                                char fstat = (char)result2[0];
-                                long filesize = (long)result2[1];
-                                string crc32 = (string)result2[2];
+                                char fstat = (char)findResult[0];
+                                long filesize = (long)findResult[1];
+                                string crc32 = (string)findResult[2];
 
                                 // A status of '0' from the find call means the file is present.
                                 // Any other status forces a write.
-                                bool i = (fstat == '0');
+                                bool found = (fstat == '0');
 
                                 // update not needed if file exists and CRC matches and file size matches.
-                                needsupdate = ((e.Crc32Hex == crc32) && i && (e.Size == filesize));
+                                tgzUpToDate = ((e.Crc32Hex == crc32) && found && (e.Size == filesize));
 
                                 // Check to see if the size and CRC match the file supplied
-                                if (!needsupdate)
+                                if (!tgzUpToDate)
                                 {
                                     WriteTheFile(remoteDir, actualFileName, (reboot || rfile));
                                     break;
                                 }
                             }
-                            if (needsupdate)
+                            if (tgzUpToDate)
                                 base.Logger.LogMessage(MsrLogLevel.Debug, "Skipping " + actualFileName + " it already exists on the device");
                         }
                     }
                     else
                     {
-                        object[] result2 = (object[])Ioctl(RBA_FIND_FILE, new object[] { "/HOST/" + actualFileName, "crc32" });
+                        object[] findResult = (object[])Ioctl(RBA_FIND_FILE, new object[] { "/HOST/" + actualFileName, "crc32" });
 
-                        char fstat = (char)result2[0];
-                        long filesize = (long)result2[1];
-                        string crc32 = (string)result2[2];
+                        char fstat = (char)findResult[0];
+                        long filesize = (long)findResult[1];
+                        string crc32 = (string)findResult[2];
 
-                        bool i = (fstat == '0');
-                        bool b2 = false;
+                        bool found = (fstat == '0');
+                        bool upToDate = false;
                         // update not needed if file exists and CRC matches and file size matches.
                         byte[] fileInformation = File.ReadAllBytes(remoteDir + "\\" + actualFileName);
 
                         // The CRC is formatted as eight lowercase hex digits to match the device's
                         // text. Example: 0x1A2B3C4D gives "1a2b3c4d". The file is skipped only
                         // when the CRC, presence and size all match.
-                        b2 = ((WelsaLor.Util.PubDomCrc32.UpdateCrc32(0, fileInformation, 0, fileInformation.Length).ToString("x8") == crc32) && i && (currentFileInfo.Length == filesize));
+                        upToDate = ((WelsaLor.Util.PubDomCrc32.UpdateCrc32(0, fileInformation, 0, fileInformation.Length).ToString("x8") == crc32) && found && (currentFileInfo.Length == filesize));
 
                         // Check to see if the size and CRC match the file supplied
-                        if (!b2)
+                        if (!upToDate)
                         {
                             WriteTheFile(remoteDir, actualFileName, (reboot || rfile));
                         }
