@@ -9,9 +9,9 @@ namespace MsrLib.Bluetooth
 	#region BluetoothClientStreamDevice
 	internal class BluetoothClientStreamDevice : IGenericStreamDevice, IDisposable
 	{
-		private readonly BluetoothClient c;
+		private readonly BluetoothClient _client;
 		private bool _disconnected;
-		private readonly System.IO.Stream ns; // NetworkStream
+		private readonly System.IO.Stream _stream; // NetworkStream
 
 		#region IGenericStreamDevice
 		public int GetMSS ()
@@ -26,20 +26,20 @@ namespace MsrLib.Bluetooth
 			[MethodImpl (MethodImplOptions.Synchronized)]
 			add
 			{
-				this.__disd += value;
+				this._disconnectedHandlers += value;
 			}
 			[MethodImpl (MethodImplOptions.Synchronized)]
 			remove
 			{
-				this.__disd -= value;
+				this._disconnectedHandlers -= value;
 			}
 		}
-		EventHandler __disd;
+		EventHandler _disconnectedHandlers;
 		void OnDisconnected ()
 		{
-			EventHandler disd = __disd;
-			if (disd != null)
-				disd (this, EventArgs.Empty);
+			EventHandler handler = _disconnectedHandlers;
+			if (handler != null)
+				handler (this, EventArgs.Empty);
 		}
 		#endregion
 		#region IGenericDevice Members
@@ -47,15 +47,15 @@ namespace MsrLib.Bluetooth
 		{
 			get
 			{
-				return c.RemoteEndPoint.Address.ToString ();
+				return _client.RemoteEndPoint.Address.ToString ();
 			}
 		}
 
 		public void Dispose ()
 		{
 			try {
-				ns.Close ();
-				c.Dispose ();
+				_stream.Close ();
+				_client.Dispose ();
 			}
 			catch { }
 			SetDisconnected ();
@@ -67,7 +67,7 @@ namespace MsrLib.Bluetooth
 		{
 			if (count == 0)
 				return 0;
-			int rv = ns.Read (buffer, offset, count);
+			int rv = _stream.Read (buffer, offset, count);
 			if (rv == 0) {
 				Dispose ();
 			}
@@ -80,7 +80,7 @@ namespace MsrLib.Bluetooth
 		{
 			int soffset = 0;
 			while (soffset < count) {
-				ns.Write (buffer, offset + soffset, count - soffset);
+				_stream.Write (buffer, offset + soffset, count - soffset);
 				int nwritten = count - soffset;
 				if (nwritten <= 0)
 					throw new Exception ("Write() returned " + nwritten);
@@ -100,15 +100,15 @@ namespace MsrLib.Bluetooth
 
 		public override string ToString ()
 		{
-			return String.Format ("[{0}]{1}", c.RemoteMachineName, c.RemoteEndPoint.ToString ());
+			return String.Format ("[{0}]{1}", _client.RemoteMachineName, _client.RemoteEndPoint.ToString ());
 		}
 		#endregion
 
 		#region Constructor
-		public BluetoothClientStreamDevice (BluetoothClient bthc)
+		public BluetoothClientStreamDevice (BluetoothClient client)
 		{
-			c = bthc;
-			ns = c.GetStream ();
+			_client = client;
+			_stream = _client.GetStream ();
 		}
 		#endregion
 
@@ -123,11 +123,11 @@ namespace MsrLib.Bluetooth
 				(byte[] buffer, int offset, int count,
 				AsyncCallback callback, object state)
 		{
-			return ns.BeginRead (buffer, offset, count, callback, state);
+			return _stream.BeginRead (buffer, offset, count, callback, state);
 		}
 		public int EndRead (IAsyncResult asyncResult)
 		{
-			return ns.EndRead (asyncResult);
+			return _stream.EndRead (asyncResult);
 		}
 		#endregion
 	}
