@@ -272,10 +272,10 @@ namespace WelsaLor
                 }
 
                 if (resp.CodecCookie == null) resp.CodecCookie = req.CodecCookie;
-                MemoryStream latwr = new MemoryStream ();
-                MemoryStream latrd = new MemoryStream ();
-                fm.Codec.Encode (latwr, resp);
-                byte[] allresp = latwr.ToArray ();
+                MemoryStream responseStream = new MemoryStream ();
+                MemoryStream scrubbedStream = new MemoryStream ();
+                fm.Codec.Encode (responseStream, resp);
+                byte[] allresp = responseStream.ToArray ();
                 // The response is sent before masking. The token and track fields are then masked
                 // in place, and the object is encoded again only for the log.
                 fm.SendResponse(allresp);
@@ -292,12 +292,12 @@ namespace WelsaLor
                     if (r.Track1 != null) r.Track1 = "MaskedForSecurity";
                     if (r.Track2 != null) r.Track2 = "MaskedForSecurity";
                 }
-                fm.Codec.Encode (latrd, resp);
-                byte[] allscrubresp = latrd.ToArray ();
+                fm.Codec.Encode (scrubbedStream, resp);
+                byte[] allscrubresp = scrubbedStream.ToArray ();
                 _logger.LogMessage (MsrLogLevel.Information, "A: [{0}]", 
                         ObviRia.RbaUtil.PrintableString2.CreatePrintableString (allscrubresp, 0, allscrubresp.Length, true));
-            } catch (Exception fubar) {
-                _logger.LogMessage (MsrLogLevel.Error, "Unhandle-able exception processing request: " + fubar.ToString ());
+            } catch (Exception ex) {
+                _logger.LogMessage (MsrLogLevel.Error, "Unhandle-able exception processing request: " + ex.ToString ());
             } finally {
                 Release();
             }
