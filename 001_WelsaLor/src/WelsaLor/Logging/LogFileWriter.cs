@@ -9,9 +9,9 @@ namespace WelsaLor.Logging
     internal class LogFileWriter
     {
         private string _filenameTemplate;
-        private static readonly byte[] wltfBuffer = new byte[4096];
-        private static readonly Encoding wltfEncoding = new UTF8Encoding(false);
-        private static readonly byte[] newlineUtf8 = wltfEncoding.GetBytes(Environment.NewLine);
+        private static readonly byte[] writeBuffer = new byte[4096];
+        private static readonly Encoding utf8Encoding = new UTF8Encoding(false);
+        private static readonly byte[] newlineUtf8 = utf8Encoding.GetBytes(Environment.NewLine);
 
         public LogFileWriter(string filenameTemplate)
         {
@@ -37,10 +37,10 @@ namespace WelsaLor.Logging
 
             // The shared static buffer serializes all writers across every instance and every
             // file.
-            lock (wltfBuffer)
+            lock (writeBuffer)
             {
-                var encoding = wltfEncoding;
-                var buffer = wltfBuffer;
+                var encoding = utf8Encoding;
+                var buffer = writeBuffer;
                 int idx = 0;
 
                 using (var fw = new FileStream(filename, FileMode.Append, FileAccess.Write, FileShare.Read, 8))
