@@ -41,8 +41,8 @@ namespace ObviRia
 			flds.FallbackReason = _msrFallback;
 
 			if (cashback_amt==null) {
-				string slco = GetVariable(RbaVar_CashBackAmount, DefaultTimeout);
-				int cb = int.Parse(slco, NumberStyles.Integer, CultureInfo.InvariantCulture);
+				string cashbackText = GetVariable(RbaVar_CashBackAmount, DefaultTimeout);
+				int cb = int.Parse(cashbackText, NumberStyles.Integer, CultureInfo.InvariantCulture);
 				cashback_amt = ((decimal)cb)*0.01m;
 			}
 			flds.CashBackAmount = cashback_amt;

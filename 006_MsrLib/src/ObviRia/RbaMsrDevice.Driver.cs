@@ -406,13 +406,13 @@ namespace ObviRia
 
             // get RBA version
             string version;
-            string[] fudev = GetFixedUnitData().Split(FS_array);
-            version = fudev[8];
+            string[] fixedUnitData = GetFixedUnitData().Split(FS_array);
+            version = fixedUnitData[8];
             _compatFlags = GetCompatFlags(version);
 
             log.LogMessage(MsrLogLevel.Verbose, "RBA version: {0} Compat flags: {1}", version, _compatFlags);
 
-            string modelNo = fudev[1];
+            string modelNo = fixedUnitData[1];
             if (modelNo == "iUC285")
             {
                 _fakeTransMode = true;
@@ -528,9 +528,9 @@ namespace ObviRia
             string kludges = ReadSetting("EnableKludges", RbaConfig_EnableKludges, "0");
             kludges = kludges.Trim();
             if (kludges.Length > 0) {
-                int kint;
-                kint = int.Parse(kludges);
-                _kludges = (KludgeOptions)kint;
+                int kludgeBits;
+                kludgeBits = int.Parse(kludges);
+                _kludges = (KludgeOptions)kludgeBits;
             }
             log.LogMessage(MsrLogLevel.Information, "Initialize(): Enabled kludges: {0}", _kludges);
 

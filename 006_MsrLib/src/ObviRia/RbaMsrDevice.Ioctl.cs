@@ -791,8 +791,8 @@ namespace ObviRia
                     sb.Append(part);
                 }
                 string raw_bytes = sb.ToString();
-                ISigCapData sckd = RbaSigCapData.Create(raw_bytes, sigcap_bad);
-                fields.SigCapData = sckd;
+                ISigCapData sigCapData = RbaSigCapData.Create(raw_bytes, sigcap_bad);
+                fields.SigCapData = sigCapData;
 
                 fields.EventType = MsrEventType.SignatureData;
                 fields.NotificationType = MsrEventNotificationType.Informational;
