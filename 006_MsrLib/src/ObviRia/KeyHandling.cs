@@ -352,7 +352,7 @@ namespace ObviRia {
 	internal class SimObjectBase : IDisposable {
 		private int _lastError;
 		private string _lastMessage;
-		private RbaCommManager s;
+		private RbaCommManager _comm;
 		private bool _isDisconnected;
 		private bool _isDisposed;
 		private MessageReceivedCallback _mrc;
@@ -370,23 +370,23 @@ namespace ObviRia {
 		}
 
 		public LogShim Logger {
-			get { return this.s.Logger; }
-			set { this.s.Logger = value; }
+			get { return this._comm.Logger; }
+			set { this._comm.Logger = value; }
 		}
 
 		public SimObjectBase(RbaCommManager rbacomm) {
-			this.s = rbacomm;
+			this._comm = rbacomm;
 		}
 
 		public bool P2PEFailsafe {
-			get { return this.s.P2PEFailsafe; }
-			set { this.s.P2PEFailsafe = value; }
+			get { return this._comm.P2PEFailsafe; }
+			set { this._comm.P2PEFailsafe = value; }
 		}
 
 		public string DevicePath {
 			get {
-				if ( this.s == null ) return null;
-				return this.s.UnderlyingStream.DevicePath;
+				if ( this._comm == null ) return null;
+				return this._comm.UnderlyingStream.DevicePath;
 			}
 		}
 
@@ -431,9 +431,9 @@ namespace ObviRia {
 			this._lastError = 6;
 			this._lastMessage = "Object disposed";
 			this._isDisposed = true;
-			if ( this.s != null ) {
-				this.s.Dispose();
-				this.s = null;
+			if ( this._comm != null ) {
+				this._comm.Dispose();
+				this._comm = null;
 			}
 		}
 
@@ -449,7 +449,7 @@ namespace ObviRia {
 
 		public void StartRead() {
 			if ( IsDisposed ) throw new ObjectDisposedException("SimObject");
-			this.s.BeginReadMessage(ReadMessageCompleted, this.s);
+			this._comm.BeginReadMessage(ReadMessageCompleted, this._comm);
 		}
 
 		protected static int GetErrorCodeForException(Exception ex) {
@@ -495,13 +495,13 @@ namespace ObviRia {
 		#endregion read loop
 
 		public bool SendMessage(byte[] buffer, int offset, int count, SendMessageOptions opts) {
-			if ( s == null ) {
+			if ( _comm == null ) {
 				this._lastMessage = "Device disconnected";
 				this._lastError = 1617;
 				return false;
 			}
 			try {
-				bool ret = this.s.WriteMessage(buffer, offset, count, opts);
+				bool ret = this._comm.WriteMessage(buffer, offset, count, opts);
 				if ( !ret ) {
 					// write message did not receive ACK from Ingenico device
 					this._lastError = 31;
