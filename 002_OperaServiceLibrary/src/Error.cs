@@ -103,10 +103,10 @@ namespace OperaServiceLibrary
             // these will be coming from a different assembly so we can't key off of the exception type
             if (ex is FigaroException)
             {
-                FigaroException figex = (FigaroException)ex;
-                ec = (int)figex.errorCode;
+                FigaroException figaroEx = (FigaroException)ex;
+                ec = (int)figaroEx.errorCode;
 
-                if (figex.IsSystemException())
+                if (figaroEx.IsSystemException())
                     Logger.WriteEventLog(ec, ex.ToString());
             }
             else

@@ -654,8 +654,8 @@ namespace OperaServiceLibrary {
 			rsi.treq = Serialize.Deserialize<TransactionRequest>((string)row["transRequest"]);
 			//	we're going to forward the db-stored transaction request to Freeway
 			long tid = (long)r["transactionId"];
-			string xtreq = (string)r["transRequest"];
-			rsi.treq = Serialize.Deserialize<TransactionRequest>(xtreq);
+			string requestXml = (string)r["transRequest"];
+			rsi.treq = Serialize.Deserialize<TransactionRequest>(requestXml);
 			var oreq = new DataRowEx(da.ExecuteDataRow(CommandType.StoredProcedure, "GetRequestInfoByRequestId",
 				new SqlParameter("@requestId", r.ToString("requestId"))));
 			var trans = new DataRowEx(da.ExecuteDataRow(CommandType.StoredProcedure, "GetByTransactionId",
@@ -667,9 +667,9 @@ namespace OperaServiceLibrary {
 			// id before the replay is sent.
 			long rt = FccRequestId(rsi.treq.RequestId);
 			if (rt > 0) {
-				var trow = da.ExecuteDataRow(CommandType.StoredProcedure, "GetRequestInfoByAtlasRequestId",
+				var requestInfoRow = da.ExecuteDataRow(CommandType.StoredProcedure, "GetRequestInfoByAtlasRequestId",
 					new SqlParameter("@id", rt));
-				rsi.treq.RequestId = (string)trow["requestId"];
+				rsi.treq.RequestId = (string)requestInfoRow["requestId"];
 			}
 
 			Utilities.LogRequest(ib.context.entry, rsi.treq, "TransactionRequest");

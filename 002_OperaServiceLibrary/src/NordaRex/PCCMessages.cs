@@ -254,9 +254,9 @@ namespace OperaServiceLibrary.NordaRex
             esrr.TipAmount = TipAmount;
             esrr.InvoiceNumber = m.Fields[InvoiceNumberIdx];
 
-            PosiTouchStoreIDConfig stcfgref = PosiTouchStoreIDConfigMap.GetPosiTouchConfig(m.Fields[PrivateLabelFlagIdx]);
-			esrr.TerminalId = stcfgref.TerminalID;
-			esrr.StoreId = stcfgref.StoreID;
+            PosiTouchStoreIDConfig storeConfig = PosiTouchStoreIDConfigMap.GetPosiTouchConfig(m.Fields[PrivateLabelFlagIdx]);
+			esrr.TerminalId = storeConfig.TerminalID;
+			esrr.StoreId = storeConfig.StoreID;
 
             //set client environment string
             Assembly a = Assembly.GetExecutingAssembly();

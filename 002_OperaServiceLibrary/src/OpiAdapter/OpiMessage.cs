@@ -64,8 +64,8 @@ namespace OperaServiceLibrary.OpiAdapter
             DisplayEmptyCardInfo = System.Configuration.ConfigurationManager.AppSettings["opiDisplayEmptyCardInfo"];
         }
 
-        private static readonly MultiTypeXmlSerializer Mtxs = new MultiTypeXmlSerializer(typeof(OpiRequest), typeof(OpiTokenRequest));
-        private static readonly MultiTypeXmlSerializer Mtxs2 = new MultiTypeXmlSerializer(typeof(POSResponse));
+        private static readonly MultiTypeXmlSerializer RequestSerializer = new MultiTypeXmlSerializer(typeof(OpiRequest), typeof(OpiTokenRequest));
+        private static readonly MultiTypeXmlSerializer ResponseSerializer = new MultiTypeXmlSerializer(typeof(POSResponse));
         private static readonly IFormatProvider OpiCulture = CultureInfo.InvariantCulture;
 
         private string Serialize<T>(T obj)
@@ -1115,7 +1115,7 @@ namespace OperaServiceLibrary.OpiAdapter
 
                 if (d.id != 0)
                 {
-                    posResponse = (POSResponse)Mtxs2.DeserializeXml(d.posResponse);
+                    posResponse = (POSResponse)ResponseSerializer.DeserializeXml(d.posResponse);
                 }
             }
 
@@ -1337,7 +1337,7 @@ namespace OperaServiceLibrary.OpiAdapter
 
         internal void LogMaskedOpiTokenRequest(object message)
         {
-            OpiTokenRequest d = (OpiTokenRequest)Mtxs.DeserializeXml(message.ToString());
+            OpiTokenRequest d = (OpiTokenRequest)RequestSerializer.DeserializeXml(message.ToString());
 
             foreach (var i in d.CardInfo)
             {
@@ -1388,7 +1388,7 @@ namespace OperaServiceLibrary.OpiAdapter
         {
             try
             {
-                object request = Mtxs.DeserializeXml(message.ToString());
+                object request = RequestSerializer.DeserializeXml(message.ToString());
 
                 if (request.GetType() == typeof(OpiRequest))
                 {
