@@ -87,14 +87,14 @@ namespace FenbeVan
             AddFraming(stm, fmt, raw_treq);
 
             // Set the object version now - parse the message
-            StandardMessageData stmex = new StandardMessageData();
+            StandardMessageData parsedData = new StandardMessageData();
             // Parses the unframed bytes; the length prefix would not parse as part of the message.
-            Synolix.Codec.Standard.StandardCodecUtil.ParseStandardMessage(raw_treq, stmex);
+            Synolix.Codec.Standard.StandardCodecUtil.ParseStandardMessage(raw_treq, parsedData);
 
             StandardMessageCodecBase enc = new POSRequestCodec();
             // ObjectMessage comes from re-decoding the encoded bytes, so it shows what the
             // receiver would read, not the typed text.
-            stm.ObjectMessage = enc.Decode(stmex);
+            stm.ObjectMessage = enc.Decode(parsedData);
 
             return stm;
         }

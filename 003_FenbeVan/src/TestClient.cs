@@ -351,7 +351,7 @@ namespace FenbeVan
 		void DoSubmitXML()
 		{
 			var ep = ParseEndPoint(txtXMLServer.Text);
-			var rrrq = GetCurrentRequest();
+			var request = GetCurrentRequest();
 			var posrq = (POSRequest)GetCurrentRequest();
 			txtTextRequest.Text = "";
 			txtTextRequest.Text = xml;
@@ -373,8 +373,8 @@ namespace FenbeVan
 			POSRequest posrq;
 			try
 			{
-				var xsrq = new XmlSerializer(typeof(POSRequest));
-				var parsedrq = (POSRequest)xsrq.Deserialize(new StringReader(txtTextRequest.Text.Trim()));
+				var requestSerializer = new XmlSerializer(typeof(POSRequest));
+				var parsedrq = (POSRequest)requestSerializer.Deserialize(new StringReader(txtTextRequest.Text.Trim()));
 				posrq = parsedrq;
 				txtRawRequest.Text = HexDump(Encoding.ASCII.GetBytes(txtTextRequest.Text));
 				pgRequest.SelectedObject = new AutoExpandableTypeDescriptor(parsedrq);
@@ -410,7 +410,7 @@ namespace FenbeVan
 			//
 			// Get the request
 			//
-			var rrrq = GetCurrentRequest();
+			var request = GetCurrentRequest();
 			var posrq = (POSRequest)GetCurrentRequest();
 
 			//
@@ -456,7 +456,7 @@ namespace FenbeVan
 			var fcc_meta = messageFormatter.CreateCookieData(mm);
 			// The cookie carries the metadata (interface name, transport data, lane) into the
 			// encoder, so it must be set before EncodeMessage.
-			rrrq.CodecCookie = fcc_meta;
+			request.CodecCookie = fcc_meta;
 
 			//
 			// Serialize the request
@@ -464,7 +464,7 @@ namespace FenbeVan
 			var sw = new StringWriter ();
 			var raw_mreq = new MemoryStream ();
 			// EncodeMessage writes the wire bytes to the stream and a readable form to the writer.
-			messageFormatter.EncodeMessage(raw_mreq, rrrq, sw);
+			messageFormatter.EncodeMessage(raw_mreq, request, sw);
 			var raw_treq = raw_mreq.ToArray();
 
 			txtTextRequest.Text = sw.ToString();
