@@ -10,9 +10,9 @@ namespace MsrLib
 		private HostResponseData _hrd;
 		private ProcessAuthResponseCallback _cb;
 
-		public AuthorizeEventCallbacks (IMsrOperation ownerOperation, IMsrLogger logger, ProcessAuthResponseCallback parcb) : base(ownerOperation, logger, true)
+		public AuthorizeEventCallbacks (IMsrOperation ownerOperation, IMsrLogger logger, ProcessAuthResponseCallback processAuthResponseCallback) : base(ownerOperation, logger, true)
 		{
-			_cb = parcb;
+			_cb = processAuthResponseCallback;
 		}
 
 		/// <summary>

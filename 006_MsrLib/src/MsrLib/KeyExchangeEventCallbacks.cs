@@ -10,7 +10,7 @@ namespace MsrLib
 	/// </summary>
 	internal class KeyExchangeEventCallbacks : AuthorizeEventCallbacks, IKeyExchangeEventCallbacks
 	{
-		public KeyExchangeEventCallbacks (IMsrOperation ownerOperation, IMsrLogger logger, LoadKeysCallback lkcb) : base(ownerOperation, logger, new ProcessAuthResponseCallback(lkcb))
+		public KeyExchangeEventCallbacks (IMsrOperation ownerOperation, IMsrLogger logger, LoadKeysCallback loadKeysCallback) : base(ownerOperation, logger, new ProcessAuthResponseCallback(loadKeysCallback))
 		{
 		}
 

@@ -1174,9 +1174,9 @@ namespace MsrLib
 
     private void OnSettingChanged(Atom setting, object newValue)
     {
-      SettingChangedCallback sccb = this.SettingChanged;
-      if (sccb != null)
-        sccb(setting, newValue);
+      SettingChangedCallback handler = this.SettingChanged;
+      if (handler != null)
+        handler(setting, newValue);
     }
 
     public object GetSetting(string name)

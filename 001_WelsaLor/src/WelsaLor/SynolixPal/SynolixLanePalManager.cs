@@ -55,8 +55,8 @@ namespace WelsaLor.SynolixPal
 				_logger.LogMessage("Will check for updates every {0} minute(s)", iv);
 				// The interval is in minutes and the timer wants milliseconds, e.g. 5 becomes 5 *
 				// 60 * 1000 = 300000; a very large minute count overflows int here.
-				var updiv = iv * 60 * 1000;
-				_updateCheckTimer = new System.Threading.Timer(AutoUpdateCheck, null, updiv, updiv);
+				var intervalMs = iv * 60 * 1000;
+				_updateCheckTimer = new System.Threading.Timer(AutoUpdateCheck, null, intervalMs, intervalMs);
 			}
 		}
 
