@@ -59,21 +59,21 @@ namespace MsrLib
 
 		#region Global State Machine
 
-		public override HostSupportAction AfterBadAuthResponse (PaymentState bb, HostResponseData result)
+		public override HostSupportAction AfterBadAuthResponse (PaymentState state, HostResponseData result)
 		{
-			return DoAfterAuthorize (bb, result, true);
+			return DoAfterAuthorize (state, result, true);
 		}
 
-		public override HostSupportAction AfterAuthorize (PaymentState bb, HostResponseData result)
+		public override HostSupportAction AfterAuthorize (PaymentState state, HostResponseData result)
 		{
-			return DoAfterAuthorize (bb, result, false);
+			return DoAfterAuthorize (state, result, false);
 		}
 
-		private HostSupportAction DoAfterAuthorize (PaymentState bb, HostResponseData result, bool macFail)
+		private HostSupportAction DoAfterAuthorize (PaymentState state, HostResponseData result, bool macFail)
 		{
 			HostSupportAction retry = HostSupportAction.None;
 
-			if (bb.InteracMode) {
+			if (state.InteracMode) {
 				if (result.Offline)
 					// Nothing to do issuer has not been consulted
 					return HostSupportAction.None;

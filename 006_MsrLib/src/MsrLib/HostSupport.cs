@@ -61,12 +61,12 @@ namespace MsrLib
 			}
 		}
 
-		public override HostSupportAction AfterBadAuthResponse (PaymentState bb, HostResponseData result)
+		public override HostSupportAction AfterBadAuthResponse (PaymentState state, HostResponseData result)
 		{
 			return HostSupportAction.None;
 		}
 
-		public override HostSupportAction AfterAuthorize (PaymentState bb, HostResponseData result)
+		public override HostSupportAction AfterAuthorize (PaymentState state, HostResponseData result)
 		{
 			return HostSupportAction.None;
 		}

@@ -14,9 +14,9 @@ namespace MsrLib
 		{
 		}
 
-		public abstract HostSupportAction AfterBadAuthResponse (PaymentState bb, HostResponseData result);
+		public abstract HostSupportAction AfterBadAuthResponse (PaymentState state, HostResponseData result);
 
-		public abstract HostSupportAction AfterAuthorize (PaymentState bb, HostResponseData result);
+		public abstract HostSupportAction AfterAuthorize (PaymentState state, HostResponseData result);
 
 		public abstract void AfterKeyLoad (PaymentState state, HostResponseData hrd, bool isKeyExchange);
 

@@ -122,19 +122,19 @@ namespace MsrLib
 		/// <summary>
 		/// Bad and good responses advance the counter alike.
 		/// </summary>
-		public override HostSupportAction AfterBadAuthResponse(PaymentState bb, HostResponseData result)
+		public override HostSupportAction AfterBadAuthResponse(PaymentState state, HostResponseData result)
 		{
-			return DoAfterAuthorize (bb, result, true);
+			return DoAfterAuthorize (state, result, true);
 		}
 
-		public override HostSupportAction AfterAuthorize(PaymentState bb, HostResponseData result)
+		public override HostSupportAction AfterAuthorize(PaymentState state, HostResponseData result)
 		{
-			return DoAfterAuthorize (bb, result, false);
+			return DoAfterAuthorize (state, result, false);
 		}
 
-		private HostSupportAction DoAfterAuthorize(PaymentState bb, HostResponseData result, Boolean macFail)
+		private HostSupportAction DoAfterAuthorize(PaymentState state, HostResponseData result, Boolean macFail)
 		{
-            if (bb.InteracMode)
+            if (state.InteracMode)
             {
                 ChaseControlData ccd = ChaseControlData.Parse(result.HostControlData);
 

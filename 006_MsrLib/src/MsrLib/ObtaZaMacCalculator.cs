@@ -15,17 +15,17 @@ namespace MsrLib
 			_hostSupport = hostSupport;
 		}
 
-		public override byte[] GetTransactionRequestMacBlock (PaymentState bb)
+		public override byte[] GetTransactionRequestMacBlock (PaymentState state)
 		{
 			throw new NotSupportedException ("No transaction request MAC block layout for " + _hostSupport.GetType ().Name);
 		}
 
-		public override byte[] GetTransactionResponseMacBlock (PaymentState bb)
+		public override byte[] GetTransactionResponseMacBlock (PaymentState state)
 		{
 			throw new NotSupportedException ("No transaction response MAC block layout for " + _hostSupport.GetType ().Name);
 		}
 
-		public override byte[] GetKeyLoadResponseMacBlock (PaymentState bb)
+		public override byte[] GetKeyLoadResponseMacBlock (PaymentState state)
 		{
 			throw new NotSupportedException ("No key load response MAC block layout for " + _hostSupport.GetType ().Name);
 		}

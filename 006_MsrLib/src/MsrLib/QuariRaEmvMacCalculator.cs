@@ -3,10 +3,10 @@ using System.Text;
 
 namespace MsrLib {
     internal abstract class MacCalculator {
-        public abstract byte[] GetTransactionRequestMacBlock(PaymentState bb);
-        public abstract byte[] GetTransactionResponseMacBlock(PaymentState bb);
+        public abstract byte[] GetTransactionRequestMacBlock(PaymentState state);
+        public abstract byte[] GetTransactionResponseMacBlock(PaymentState state);
 
-        public abstract byte[] GetKeyLoadResponseMacBlock(PaymentState bb);
+        public abstract byte[] GetKeyLoadResponseMacBlock(PaymentState state);
     }
 
     internal class QuariRaEmvMacCalculator : MacCalculator {
