@@ -465,7 +465,7 @@ namespace WelsaLor
             if (Utilities.UtilityFuncs.IsGivexNetwork(rsp.networkData?.network))
             {
                if (r.Decision == "A" ||
-                   GivexUtil.GixexErrorCodeManager.GetPrintErrorCodes(_logger).ShouldPrint(rsp.ccAuthReply?.processorResponseCode))
+                   GivexUtil.GivexErrorCodeManager.GetPrintErrorCodes(_logger).ShouldPrint(rsp.ccAuthReply?.processorResponseCode))
                {
                   r.MaskedCardNumber = Utilities.Scrubber.MaskGivexNumber(tranRequest.CardNumber);
                   r.SignatureRequired = false;

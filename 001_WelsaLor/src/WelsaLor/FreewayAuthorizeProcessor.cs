@@ -906,7 +906,7 @@ namespace WelsaLor
             // decline code that is configured to print, but only when track 2 is present.
             if (UtilityFuncs.IsGivexNetwork(rsp.networkData?.network))
             {
-                if (rsp.decision == "ACCEPT" || (GixexErrorCodeManager.GetPrintErrorCodes(this._logger).ShouldPrint(rsp.ccAuthReply?.processorResponseCode) && !string.IsNullOrEmpty(freewayRequestMessage.pos?.track2)))
+                if (rsp.decision == "ACCEPT" || (GivexErrorCodeManager.GetPrintErrorCodes(this._logger).ShouldPrint(rsp.ccAuthReply?.processorResponseCode) && !string.IsNullOrEmpty(freewayRequestMessage.pos?.track2)))
                 {
                     fard.accountNumberMasked = Scrubber.MaskGivexNumber(freewayRequestMessage.pos.track2);
                 }

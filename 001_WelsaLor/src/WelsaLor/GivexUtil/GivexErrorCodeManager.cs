@@ -9,7 +9,7 @@ namespace WelsaLor.GivexUtil
     /// Loads the list of gift-card error codes to print from a tab-separated file, with path set by
     /// config.
     /// </summary>
-    class GixexErrorCodeManager
+    class GivexErrorCodeManager
     {
         private const string CONFIG_GivexFile = "GivExFile";
         private const string DEFAULT_GivexFile = @"C:\ProgramData\PellaRen\Freeway Commerce Connect\Givex.DAT";
