@@ -132,7 +132,7 @@ namespace WelsaLor
 			// The length slot is written as 0 and filled in afterwards. It counts from just after
 			// the slot, so it includes the level and type.
 			int hdrLen0 = (int)bw.Seek(0, SeekOrigin.Current);
-			bw.Write((int)0);
+			bw.Write(0);
 			int hdrLen1 = (int)bw.Seek(0, SeekOrigin.Current);
 			bw.Write(POI_PROXY_MSGLEVEL_V1);	// version level
 			bw.Write(POI_PROXY_MSGTYPE_INIT);	// message type

@@ -118,7 +118,7 @@ namespace WelsaLor
         public void BeginReceive()
         {
             _sock.BeginReceive(_rxBuffer, 0, _rxBuffer.Length, SocketFlags.None,
-                               ReceiveComplete, (object)null);
+                               ReceiveComplete, null);
         }
         private void ReceiveComplete(IAsyncResult iar)
         {

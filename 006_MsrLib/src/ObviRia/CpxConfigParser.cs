@@ -9,7 +9,7 @@ namespace ObviRia
     /// </summary>
     public static int DecodeBase95Digit(char ch)
     {
-      return ch - (char)' ';
+      return ch - ' ';
     }
 
     public static char ReadChar(string record, ref int offset)

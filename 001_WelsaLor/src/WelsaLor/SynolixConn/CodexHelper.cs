@@ -104,7 +104,7 @@ namespace WelsaLor.SynolixConn
 	    // big-endian message length header
             ms = new MemoryStream(buf.Length + 4);
             // The length prefix is big-endian, e.g. 300 bytes is written as 00 00 01 2C.
-            int len = IPAddress.HostToNetworkOrder((int)buf.Length);
+            int len = IPAddress.HostToNetworkOrder(buf.Length);
 	    byte[] b = BitConverter.GetBytes(len);
 	    ms.Write(b, 0, b.Length);
             ms.Write(buf, 0, buf.Length);
