@@ -14,8 +14,7 @@ namespace OperaServiceLibrary
         /// </summary>
         internal Object DoIt(object message)
         {
-            POSResponse rv = RunRequest((POSRequest)message);
-            return rv;
+            return RunRequest((POSRequest)message);
         }
     }
 }

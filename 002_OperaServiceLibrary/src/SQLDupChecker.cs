@@ -35,8 +35,7 @@ namespace OperaServiceLibrary
                 {
                     // The stored result must be XML for POSResponse, as TrackDups writes it.
                     string result = (string)dr["result"];
-                    POSResponse prespose = Serialize.Deserialize<POSResponse>(result, false);
-                    return prespose;
+                    return Serialize.Deserialize<POSResponse>(result, false);
                 }
             }
             return null;

@@ -1017,8 +1017,7 @@ namespace FenbeVan
 			if (response.StatusCode == System.Net.HttpStatusCode.OK)
 			{
 				Stream st = response.GetResponseStream();
-				string text = new System.IO.StreamReader(st).ReadToEnd();
-				return text;
+				return new System.IO.StreamReader(st).ReadToEnd();
 			}
 			else
 				return null;
@@ -1188,8 +1187,7 @@ namespace FenbeVan
 			var img = Image.FromStream(new MemoryStream(data));
 			if (img != null)
 			{
-				var fcc_img = new FccSignatureDataImage("oldpng", img);
-				return fcc_img;
+				return new FccSignatureDataImage("oldpng", img);
 			}
 
 			return null;

@@ -34,8 +34,7 @@ namespace WelsaLor
             // Then fill the rest with random characters:
             while (sb.Length < 32)
                 sb.Append(Base36[r.Next(Base36.Length)]);
-            string id = sb.ToString();
-            return id;
+            return sb.ToString();
         }
 
         /// <summary>

@@ -27,8 +27,7 @@ namespace WelsaLor
             ISynolixAgent SC = new SynolixAgent(_logger, _cfg);
             // Passing an instance makes WCF host this one object for all calls, so the service
             // must be single-instance and its state is shared.
-            ServiceHost host = new ServiceHost(SC, uri_list);
-            return host;
+            return new ServiceHost(SC, uri_list);
         }
 
         protected override Binding CreateBinding(Type t, BindingType bindingType)

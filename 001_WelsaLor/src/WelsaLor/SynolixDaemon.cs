@@ -113,8 +113,7 @@ namespace WelsaLor
                     (xmlfile, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
                 {
                     var o = deserializer.Deserialize(sr);
-                    var rm = (LaneConfigMap)o;
-                    return rm;
+                    return (LaneConfigMap)o;
                 }
             }
             catch (Exception ex)

@@ -512,8 +512,7 @@ namespace WelsaLor
             TransactionResponse trsp = DoTransaction(treq);
             // A null result from DoTransaction passes through as null instead of being converted.
             if (trsp == null) return null; 
-            WelsaLor.Compatibility.TransactionResponseV1 v1rsp = CompatV1.ConvertToV1Response(trsp);
-            return v1rsp;
+            return CompatV1.ConvertToV1Response(trsp);
         }
 
         /// <summary>

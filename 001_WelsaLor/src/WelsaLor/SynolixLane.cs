@@ -1856,8 +1856,7 @@ namespace WelsaLor
                         po.PaymentMode = PaymentMode.TestCard;
                         // A void does not use the device. It reverses through the processor using
                         // _transState and _e from the previous transaction on this lane.
-                        TransactionResponse _void = DoVoid( req );
-                        return _void;
+                        return DoVoid( req );
                     case TransactionType.Inquiry:
                     case TransactionType.Deactivate:
                         po.PaymentMode = PaymentMode.TestCard;
@@ -2992,8 +2991,7 @@ namespace WelsaLor
             
 			if( dev.Properties.Driver == "rba" ) {
 				try {
-					bool x = (bool) dev.Ioctl( IOCTL_RBA_GET_CARD_INSERTED, null );
-					return x;
+					return (bool) dev.Ioctl( IOCTL_RBA_GET_CARD_INSERTED, null );
 				} catch( Exception ) {
 					// Ignored
 				}

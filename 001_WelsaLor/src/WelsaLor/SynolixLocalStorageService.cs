@@ -196,8 +196,7 @@ namespace WelsaLor
 						XmlSerializer xser = new XmlSerializer(typeof(SimpleConfigSettings));
 						try
 						{
-							SimpleConfigSettings cfg = (SimpleConfigSettings)xser.Deserialize(stm);
-							return cfg;
+							return (SimpleConfigSettings)xser.Deserialize(stm);
 						}
 						catch
 						{

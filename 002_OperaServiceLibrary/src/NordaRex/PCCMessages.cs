@@ -138,8 +138,7 @@ namespace OperaServiceLibrary.NordaRex
         {
             get
             {
-                decimal d = System.Convert.ToDecimal(m.Fields[TransAmountIdx]);
-                return d;
+                return System.Convert.ToDecimal(m.Fields[TransAmountIdx]);
             }
         }
 

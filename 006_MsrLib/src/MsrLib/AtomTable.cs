@@ -136,8 +136,7 @@ namespace MsrLib
 		private int GetNextFreeIndex ()
 		{
 			if (freeList.Count > 0) {
-				int idx = freeList.Pop ();
-				return idx;
+				return freeList.Pop ();
 			}
 
 

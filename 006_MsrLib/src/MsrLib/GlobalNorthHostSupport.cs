@@ -193,8 +193,7 @@ namespace MsrLib
 		{
 			var scriptResults = f.IssuerScriptResults;
 			if (scriptResults != null) {
-				bool rv = !state.InteracMode;
-				return rv;
+				return !state.InteracMode;
 			}
 			return false;
 		}

@@ -54,8 +54,7 @@ namespace MsrLib
                     return (T)value;
                 }
                 else {
-                    T returnValue = (T)Enum.Parse( typeof( T ), value.ToString(), true );
-                    return returnValue;
+                    return (T)Enum.Parse( typeof( T ), value.ToString(), true );
                 }
             }
             catch ( Exception ex ) {

@@ -132,8 +132,7 @@ namespace ObviRia
             _is.Write(buffer, offset, count);
         }
         int ReadFromStream(byte[] buffer, int offset, int count) {
-            int read = _is.Read(buffer, offset, count);
-            return read;
+            return _is.Read(buffer, offset, count);
         }
 
 

@@ -668,8 +668,7 @@ namespace ObviRia
                 throw new MsrFailureException("66.x command failed with status code " + status);
             // result[3] reports whether the command ran. result[4] is the verification outcome,
             // and callers treat '0' as a match.
-            char macResult = (char)result[4];
-            return macResult;
+            return (char)result[4];
         }
 
         private bool SendInteracMacCalculateCommand(IScriptCommandApi api)

@@ -701,8 +701,7 @@ namespace ObviRia
 
             total *= 100m;
 
-            int val = (int)total;
-            return val;
+            return (int)total;
         }
 
         bool SendTenderAmount()

@@ -196,8 +196,7 @@ namespace ObviRia
         {
             String name = (String)arg;
 
-            String value = GetVariable(name, 15000);
-            return value;
+            return GetVariable(name, 15000);
         }
 
         private object IoctlWriteVariable(object arg)

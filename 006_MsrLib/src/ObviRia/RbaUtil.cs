@@ -149,8 +149,7 @@ namespace ObviRia
             if (controlName == "DEL") return 0x7F;
             // Returns -1 for a name not in the table, because Array.IndexOf reports a miss that
             // way.
-            int chNum = Array.IndexOf(ControlNames, controlName);
-            return chNum;
+            return Array.IndexOf(ControlNames, controlName);
         }
 
 

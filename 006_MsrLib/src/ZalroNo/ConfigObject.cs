@@ -705,8 +705,7 @@ namespace ZalroNo {
             /// the clone shares no object that could be changed in place.
             /// </summary>
             public AIDProperties Clone() {
-                AIDProperties clonedAID = (AIDProperties)MemberwiseClone();
-                return clonedAID;
+                return (AIDProperties)MemberwiseClone();
             }
         }
 

@@ -502,12 +502,10 @@ namespace OperaServiceLibrary.SyroLix {
             private static char GetFirstDigit(byte b) {
                 // '0' | n maps 0 to 9 onto the characters '0' to '9'. Nybbles 0xA to 0xF become
                 // ':' through '?', which is why the callers compare the result with '9'.
-                char digit = (char)('0' | ((b >> 4) & 0xF));
-                return digit;
+                return (char)('0' | ((b >> 4) & 0xF));
             }
             private static char GetSecondDigit(byte b) {
-                char digit = (char)('0' | (b & 0xF));
-                return digit;
+                return (char)('0' | (b & 0xF));
             }
             public string GetStringValue(ChipDataElement element) {
                 if (element == null) throw new ArgumentNullException("element");
@@ -574,12 +572,10 @@ namespace OperaServiceLibrary.SyroLix {
                 throw new Exception("Non-decimal digit in BCD string");
             }
             private static char GetFirstDigit(byte b) {
-                char digit = (char)('0' | ((b >> 4) & 0xF));
-                return digit;
+                return (char)('0' | ((b >> 4) & 0xF));
             }
             private static char GetSecondDigit(byte b) {
-                char digit = (char)('0' | (b & 0xF));
-                return digit;
+                return (char)('0' | (b & 0xF));
             }
             public string GetStringValue(ChipDataElement element) {
                 if (element == null) throw new ArgumentNullException("element");

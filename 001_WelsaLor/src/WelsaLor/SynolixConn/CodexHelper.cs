@@ -112,8 +112,7 @@ namespace WelsaLor.SynolixConn
             // send message and return bytes sent
             byte[] payload = ms.ToArray();
             s.Write(payload, 0, payload.Length);
-            int sendLen = payload.Length;
-            return sendLen;
+            return payload.Length;
         }
 
 
@@ -171,8 +170,7 @@ namespace WelsaLor.SynolixConn
 			return null;
 
 		// get the full packet now knowing its length
-		object results = Receive(receiveLength);
-		return results;
+		return Receive(receiveLength);
 	}
 
         public object Receive(int packetLen)

@@ -21,8 +21,7 @@ namespace Synolix.Codec.Standard
             /// ping.
             /// </summary>
             public MessageBase GetResponseMessage() {
-                var resp = new PingMessage(MsgData);
-                return resp;
+                return new PingMessage(MsgData);
             }
         }
 
@@ -37,8 +36,7 @@ namespace Synolix.Codec.Standard
         /// Keeps the raw message data instead of building a typed message.
         /// </summary>
         public override MessageBase Decode(StandardMessageData md) {
-            var p = new PingMessage(md);
-            return p;
+            return new PingMessage(md);
         }
 
         protected override void Encode(StreamWriter w, MessageBase message) {

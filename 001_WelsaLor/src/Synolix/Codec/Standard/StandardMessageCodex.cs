@@ -150,8 +150,7 @@ namespace Synolix.Codec.Standard
 		private static ErrorRequest DecodeFailedMessage(StandardMessageData md, Exception ex)
 		{
 			var resp = CreateErrorResponse(ex);
-			var req = new ErrorRequest(resp);
-			return req;
+			return new ErrorRequest(resp);
 		}
 
 		private static MessageBase DecodeInvalidMessageType(StandardMessageData md)
@@ -159,8 +158,7 @@ namespace Synolix.Codec.Standard
 			var resp = new ErrorResponse();
 			resp.Decision = "E";
 			resp.Message = "Invalid message type " + md.FunctionCode;
-			var req = new ErrorRequest(resp);
-			return req;
+			return new ErrorRequest(resp);
 		}
 
 		/// <summary>
