@@ -196,7 +196,7 @@ namespace ObviRia
         {
             String name = (String)arg;
 
-            return GetVariable(name, 15000);
+            return GetVariable(name, DefaultTimeout);
         }
 
         private object IoctlWriteVariable(object arg)
