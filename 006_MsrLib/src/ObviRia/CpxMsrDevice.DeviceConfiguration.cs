@@ -447,7 +447,7 @@ namespace ObviRia
             MsrInputEventFields inputEvt;
             // When the E2EE tag FF1D is present, card data comes from it. Otherwise it comes from
             // plain tag 57 (0x57 is 87 decimal).
-            ChipDataElement tag_6i = chipData[0xff1d];
+            ChipDataElement tag_6i = chipData[CpxTlvParser.ChipTag_VegaE2EEData];
             if (tag_6i != null)
             {
                 Parse6IResult tag_6i_result = Parse_ChipTag_VegaE2EEData(tag_6i.Value);
@@ -538,7 +538,7 @@ namespace ObviRia
             // Tag 8A is the authorization response code. Response codes 08 and 10 also get a DF19
             // text element built from a fixed template with the code inserted, for example
             // "Y1Z1Y2Z2Y3Z3" + "08" + "050104".
-            if ((tg = tags[0x8a]) != null)
+            if ((tg = tags[ChipTags.AuthorisationResponseCode]) != null)
             {
                 outputTags.Add(tg);     // Authorization Response Code
                 string str = tg.StringValue;
@@ -551,11 +551,11 @@ namespace ObviRia
 
             // If the host sent no tag 89, it is synthesized from the approval code, padded to 6
             // characters with 'L'. If there is neither, tag 89 is omitted.
-            if ((tg = tags[0x89]) == null)
+            if ((tg = tags[ChipTags.AuthorisationCode]) == null)
             {
                 if ((result.ApprovalCode != null) && (result.ApprovalCode.Length > 0))
                 {
-                    tg = ChipDataElement.CreateText(0x89, PadTo(result.ApprovalCode, 6, 'L'));
+                    tg = ChipDataElement.CreateText(ChipTags.AuthorisationCode, PadTo(result.ApprovalCode, 6, 'L'));
                 }
             }
             if (tg != null)
@@ -563,17 +563,17 @@ namespace ObviRia
                 outputTags.Add(tg);     // Authorization Code
             }
 
-            if ((tg = tags[0x91]) != null)
+            if ((tg = tags[ChipTags.IssuerAuthenticationData]) != null)
             {
                 outputTags.Add(tg);     // Issuer Authentication Data
             }
 
-            if ((tg = tags[0x71]) != null)
+            if ((tg = tags[ChipTags.IssuerScriptTemplate1]) != null)
             {
                 outputTags.Add(tg);     // Issuer Script Template 1
             }
 
-            if ((tg = tags[0x72]) != null)
+            if ((tg = tags[ChipTags.IssuerScriptTemplate2]) != null)
             {
                 outputTags.Add(tg);     // Issuer Script Template 2
             }

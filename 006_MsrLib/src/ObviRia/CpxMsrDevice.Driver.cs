@@ -788,19 +788,19 @@ namespace ObviRia
 			{
 				ChipDataElement ctag;
 
-				if ((ctag = f.ChipData[0x9F37]) != null)
+				if ((ctag = f.ChipData[ChipTags.UnpredictableNumber]) != null)
 					_paymentState.UnpredictableNumber = ctag.StringValue;
 
-				if ((ctag = f.ChipData[0xDF03]) != null)
+				if ((ctag = f.ChipData[CpxTlvParser.ChipTag_Vega_TACDefault]) != null)
 					_paymentState.TACDefault = ChipTags.Formats.b.GetStringValue(ctag);
 
-				if ((ctag = f.ChipData[0xDF04]) != null)
+				if ((ctag = f.ChipData[CpxTlvParser.ChipTag_Vega_TACDenial]) != null)
 					_paymentState.TACDenial = ChipTags.Formats.b.GetStringValue(ctag);
 
-				if ((ctag = f.ChipData[0xDF05]) != null)
+				if ((ctag = f.ChipData[CpxTlvParser.ChipTag_Vega_TACOnline]) != null)
 					_paymentState.TACOnline = ChipTags.Formats.b.GetStringValue(ctag);
 
-				if ((ctag = f.ChipData[0xDF11]) != null)
+				if ((ctag = f.ChipData[CpxTlvParser.ChipTag_VegaIssuerScriptResults]) != null)
 					f.IssuerScriptResults = HexUtil.HexFromBytes(ctag.Value);
 			}
 
