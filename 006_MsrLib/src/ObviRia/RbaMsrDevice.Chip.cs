@@ -216,14 +216,14 @@ namespace ObviRia
 		{
 			MsrLibUtil.ParseChipData(flds, cd);
 
-			ChipDataElement acctsel = cd[0x1000];
+			ChipDataElement acctsel = cd[RbaChipDataParser.ChipTag_Rba_InteracAccountType];
 			if (acctsel!=null)
 				flds.AccountType = _paymentState.AccountType = acctsel.StringValue=="0" ? AccountType.Checking : AccountType.Savings;
 			else
 				flds.AccountType = _paymentState.AccountType;
 
 			// PIN block and PIN key serial number
-			ChipDataElement pinblock = cd[0x99];
+			ChipDataElement pinblock = cd[RbaChipDataParser.ChipTag_Rba_OnlinePin];
 			if (pinblock != null) {
 				string data = pinblock.StringValue;
 				flds.PinBlock = data.Substring(0, 16);
@@ -265,7 +265,7 @@ namespace ObviRia
 				
 			} else if (mode=="11") {
 				string track3 = cd[0xFF21].StringValue;
-				flds.Track2Masked = MsrLib.ChipTags.Track2EquivalentFormatter.Instance.GetStringValue(cd[0x2057]);
+				flds.Track2Masked = MsrLib.ChipTags.Track2EquivalentFormatter.Instance.GetStringValue(cd[RbaChipDataParser.ChipTag_Rba_MaskedTrack2]);
 
 				string[] track3words = track3.Split(':');
 
@@ -288,8 +288,8 @@ namespace ObviRia
 
 			foreach (ChipDataElement el in cd) {
 				switch (el.TagId) {
-				case 0x5F20:
-				case 0x9F0B:
+				case MsrLib.ChipTags.CardholderName:
+				case MsrLib.ChipTags.CardholderNameExtended:
 					candidates.Add(el);
 					break;
 				}
@@ -307,9 +307,9 @@ namespace ObviRia
 
 			foreach (ChipDataElement el in cd) {
 				switch (el.TagId) {
-				case 0x57:
-				case 0x5F20:
-				case 0x9F0B:
+				case MsrLib.ChipTags.Track2EquivalentData:
+				case MsrLib.ChipTags.CardholderName:
+				case MsrLib.ChipTags.CardholderNameExtended:
 				case 0xFF1F:
 				case 0xFF21:
 					candidates.Add(el);
@@ -786,7 +786,7 @@ namespace ObviRia
 			// Request any tags missing from the 33.02 data
 			int[] missingTags = null;
 			if (_paymentOptions.EnableCardReadEvent)
-				missingTags = emvp_02.GetMissingTags(new int[]{0x5F36});
+				missingTags = emvp_02.GetMissingTags(new int[]{MsrLib.ChipTags.TransactionCurrencyExponent});
 
 			emvp_10 = null;
 			if (missingTags!=null && missingTags.Length > 0) {

@@ -66,10 +66,10 @@ namespace ObviRia {
           this._paymentState.QuickChipProcessing = true;
           this.log.LogMessage(MsrLib.Logging.MsrLogLevel.Debug3, "Sending 'Could Not Go Online' for QuickChip");
           List<ChipDataElement> elems = new List<ChipDataElement>();
-          elems.Add(new ChipDataElement(0x1004, new byte[] {
+          elems.Add(new ChipDataElement(RbaChipDataParser.ChipTag_Rba_HostResponseAvailable, new byte[] {
             0x30
           }));
-          elems.Add(new ChipDataElement(0x8A, new byte[] { 0x5A, 0x33 }));
+          elems.Add(new ChipDataElement(MsrLib.ChipTags.AuthorisationResponseCode, new byte[] { 0x5A, 0x33 }));
           StringBuilder sb1 = new StringBuilder();
           sb1.Append("33.04.0000\u001C").Append(RbaChipDataFormatter.FormatChipData(elems));
           if (!this.SendMessage(sb1.ToString())) {
@@ -220,8 +220,8 @@ namespace ObviRia {
       if (!this.FillInputEventFromChipData(f, f.ChipData))
         return; // an error occurred
       // Completion code
-      string cc = cd.GetStringValue(0x1003);
-      string err = cd.GetStringValue(0x1010);
+      string cc = cd.GetStringValue(RbaChipDataParser.ChipTag_Rba_ConfirmationResponseCode);
+      string err = cd.GetStringValue(RbaChipDataParser.ChipTag_Rba_ErrorResponseCode);
       bool verifyCvm = false;
       // A forced fallback makes every completion be treated as a "CDIV" failure, whatever error
       // code the device reported.
@@ -329,7 +329,7 @@ namespace ObviRia {
       // The signature check runs after the completion event has been raised, and only for
       // approvals ('A').
       if (verifyCvm && _sigcapEnabled) {
-        byte[] b = cd.GetRawValue(0x9f34);
+        byte[] b = cd.GetRawValue(MsrLib.ChipTags.CardholderVerificationMethodCVMResults);
         if (b != null && b.Length > 0) {
           // Tag 0x9F34 is the CVM results; the low six bits of its first byte give the CVM code,
           // and the top two bits are control flags that are masked off.

@@ -979,7 +979,7 @@ namespace ObviRia
                                      (byte)'0'
                                  };
 
-                cdl.Add(new ChipDataElement(0x1004, tvrData));
+                cdl.Add(new ChipDataElement(RbaChipDataParser.ChipTag_Rba_HostResponseAvailable, tvrData));
 
                 // local approvals are still approvals, so we need this one
                 // too
@@ -989,7 +989,7 @@ namespace ObviRia
                                          (byte)'0', (byte)'0'
                                      };
 
-                    cdl.Add(new ChipDataElement(0x1011, tsiData));
+                    cdl.Add(new ChipDataElement(RbaChipDataParser.ChipTag_Rba_SpecialCaseAuth, tsiData));
                 }
             }
             else if (r.ReasonCode == "201")
@@ -997,7 +997,7 @@ namespace ObviRia
                 byte[] tsiData = {
                                      (byte)'0', (byte)'1'
                                  };
-                cdl.Add(new ChipDataElement(0x1011, tsiData));
+                cdl.Add(new ChipDataElement(RbaChipDataParser.ChipTag_Rba_SpecialCaseAuth, tsiData));
             }
 
             // check if we did QuickChip:
@@ -1033,7 +1033,7 @@ namespace ObviRia
                 !r.SuppressSignaturePrompt &&
                 !_cancelSignaturePrompt)
             {
-                byte[] cvmResult = _quickchipChipData.GetRawValue(0x9F34);
+                byte[] cvmResult = _quickchipChipData.GetRawValue(MsrLib.ChipTags.CardholderVerificationMethodCVMResults);
 
                 if (cvmResult != null &&
                     cvmResult.Length > 0)

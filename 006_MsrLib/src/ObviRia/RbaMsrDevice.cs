@@ -663,7 +663,7 @@ namespace ObviRia
         {
             if (cd == null) return false;
 
-            byte[] aid = cd.GetRawValue(0x84);
+            byte[] aid = cd.GetRawValue(MsrLib.ChipTags.DedicatedFileDFName);
             if (aid == null) return false;
 
             if (IsInteracAid(aid)) return true;
@@ -679,7 +679,7 @@ namespace ObviRia
         {
             if (cd == null) return false;
 
-            byte[] aid = cd.GetRawValue(0x4F);
+            byte[] aid = cd.GetRawValue(MsrLib.ChipTags.ApplicationIdentifierAIDcard);
             if (aid == null) return false;
 
             string aidList = MsrLibConfig.GetStringSetting(_kernel, "emvQuickChipAidList");
