@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Microsoft.Win32;
+using ChipTags = OperaServiceLibrary.SyroLix.ChipTags;
 namespace WelsaLor
 {
     internal class SynolixDispatcher : IRequestDispatcher
@@ -377,48 +378,48 @@ namespace WelsaLor
                     // always clear Tags for each transaction
                     sb.Clear();
 
-                    tr.emvAID = chip.GetPrintableValue(0x0084)?.ToUpper();
-                    tr.emvTVR = chip.GetPrintableValue(0x0095)?.ToUpper();
-                    tr.emvIAD = chip.GetPrintableValue(0x9f10)?.ToUpper();
-                    tr.emvTSI = chip.GetPrintableValue(0x009b)?.ToUpper();          // tag: 9b
-                    tr.emvARC = chip.GetPrintableValue(0x008a)?.ToUpper();
+                    tr.emvAID = chip.GetPrintableValue(ChipTags.DedicatedFileDFName)?.ToUpper();
+                    tr.emvTVR = chip.GetPrintableValue(ChipTags.TerminalVerificationResults)?.ToUpper();
+                    tr.emvIAD = chip.GetPrintableValue(ChipTags.IssuerApplicationData)?.ToUpper();
+                    tr.emvTSI = chip.GetPrintableValue(ChipTags.TransactionStatusInformation)?.ToUpper();          // tag: 9b
+                    tr.emvARC = chip.GetPrintableValue(ChipTags.AuthorisationResponseCode)?.ToUpper();
 
-                    tr.Tag50 = chip.GetPrintableValue(0x0050);                      // (Text) Application Label
-                    tr.Tag5F2A = chip.GetPrintableValue(0x5F2A)?.ToUpper();         // Transaction Currency Code
-                    tr.Tag5F34 = chip.GetPrintableValue(0x5F34)?.ToUpper();         // EMV Sequence Number
-                    tr.Tag82 = chip.GetPrintableValue(0x0082)?.ToUpper();           // Application Interchange Profile
-                    tr.Tag95 = chip.GetPrintableValue(0x0095)?.ToUpper();           // (Bitmap) Terminal Verification Results
-                    tr.Tag9A = chip.GetPrintableValue(0x009A)?.ToUpper();           // Transaction Date
-                    tr.Tag9C = chip.GetPrintableValue(0x009C)?.ToUpper();           // Transaction Type
+                    tr.Tag50 = chip.GetPrintableValue(ChipTags.ApplicationLabel);                      // (Text) Application Label
+                    tr.Tag5F2A = chip.GetPrintableValue(ChipTags.TransactionCurrencyCode)?.ToUpper();         // Transaction Currency Code
+                    tr.Tag5F34 = chip.GetPrintableValue(ChipTags.ApplicationPrimaryAccountNumberPANSequenceNumber)?.ToUpper();         // EMV Sequence Number
+                    tr.Tag82 = chip.GetPrintableValue(ChipTags.ApplicationInterchangeProfile)?.ToUpper();           // Application Interchange Profile
+                    tr.Tag95 = chip.GetPrintableValue(ChipTags.TerminalVerificationResults)?.ToUpper();           // (Bitmap) Terminal Verification Results
+                    tr.Tag9A = chip.GetPrintableValue(ChipTags.TransactionDate)?.ToUpper();           // Transaction Date
+                    tr.Tag9C = chip.GetPrintableValue(ChipTags.TransactionType)?.ToUpper();           // Transaction Type
                     decimal temp;
-                    string amt = chip.GetPrintableValue(0x9F02)?.ToUpper();
-                    string amtO = chip.GetPrintableValue(0x9F03)?.ToUpper();
+                    string amt = chip.GetPrintableValue(ChipTags.AmountAuthorisedNumeric)?.ToUpper();
+                    string amtO = chip.GetPrintableValue(ChipTags.AmountOtherNumeric)?.ToUpper();
                     // The tag carries the amount in minor units, so 000000001234 becomes 12.34. A
                     // missing or non-numeric value leaves the field unset instead of failing the
                     // response.
                     if (decimal.TryParse(amt, out temp)) tr.Tag9F02 = (temp / 100).ToString("F2");  // Amount Authorized
                     if (decimal.TryParse(amtO, out temp)) tr.Tag9F03 = (temp / 100).ToString("F2");  // Amount Other
-                    string sTag9F07 = chip.GetPrintableValue(0x9F07);
+                    string sTag9F07 = chip.GetPrintableValue(ChipTags.ApplicationUsageControl);
                     // Keeps only the middle of the value: the first three characters and the last
                     // one are dropped. For example a 10-character value keeps the characters at
                     // index 3 to 8, six in all. Values shorter than 4 are skipped so Substring
                     // cannot be given a negative length.
                     if (sTag9F07 != null && sTag9F07.Length >= 4) tr.Tag9F07 = sTag9F07.ToUpper().Substring(3, sTag9F07.Length - 4);
-                    tr.Tag9F0D = chip.GetPrintableValue(0x9F0D)?.ToUpper();          // IAC Default
-                    tr.Tag9F0E = chip.GetPrintableValue(0x9F0E)?.ToUpper();           // IAC Denial
-                    tr.Tag9F0F = chip.GetPrintableValue(0x9F0F)?.ToUpper();           // IAC Online
-                    tr.Tag9F10 = chip.GetPrintableValue(0x9F10)?.ToUpper();        // Issuer Application Data
-                    tr.Tag9F12 = chip.GetPrintableValue(0x9F12)?.ToUpper();          // Application Preferred Name
-                    tr.Tag9F1A = chip.GetPrintableValue(0x9F1A)?.ToUpper();  // Terminal Country Code
-                    tr.Tag9F26 = chip.GetPrintableValue(0x9F26)?.ToUpper();        // Cryptogram
-                    tr.Tag9F27 = chip.GetPrintableValue(0x9F27)?.ToUpper();               // Cryptogram Information Data
-                    tr.Tag9F34 = chip.GetPrintableValue(0x9F34)?.ToUpper();        // CVM Results
+                    tr.Tag9F0D = chip.GetPrintableValue(ChipTags.IssuerActionCodeDefault)?.ToUpper();          // IAC Default
+                    tr.Tag9F0E = chip.GetPrintableValue(ChipTags.IssuerActionCodeDenial)?.ToUpper();           // IAC Denial
+                    tr.Tag9F0F = chip.GetPrintableValue(ChipTags.IssuerActionCodeOnline)?.ToUpper();           // IAC Online
+                    tr.Tag9F10 = chip.GetPrintableValue(ChipTags.IssuerApplicationData)?.ToUpper();        // Issuer Application Data
+                    tr.Tag9F12 = chip.GetPrintableValue(ChipTags.ApplicationPreferredName)?.ToUpper();          // Application Preferred Name
+                    tr.Tag9F1A = chip.GetPrintableValue(ChipTags.TerminalCountryCode)?.ToUpper();  // Terminal Country Code
+                    tr.Tag9F26 = chip.GetPrintableValue(ChipTags.ApplicationCryptogram)?.ToUpper();        // Cryptogram
+                    tr.Tag9F27 = chip.GetPrintableValue(ChipTags.CryptogramInformationData)?.ToUpper();               // Cryptogram Information Data
+                    tr.Tag9F34 = chip.GetPrintableValue(ChipTags.CardholderVerificationMethodCVMResults)?.ToUpper();        // CVM Results
                     // Only the first two hex digits (the first byte) select the CVM text.
                     // Convert.ToInt16 with base 16 accepts the "0x" prefix added here.
                     if (tr.Tag9F34 != null && tr.Tag9F34.Length >= 2)
                         tr.CVMMethod = decodeCVM("0x" + tr.Tag9F34.Substring(0, 2));
-                    tr.Tag9F36 = chip.GetPrintableValue(0x9F36)?.ToUpper();  // Application Transaction Counter
-                    tr.Tag9F37 = chip.GetPrintableValue(0x9F37)?.ToUpper();  // Terminal Random Number
+                    tr.Tag9F36 = chip.GetPrintableValue(ChipTags.ApplicationTransactionCounterATC)?.ToUpper();  // Application Transaction Counter
+                    tr.Tag9F37 = chip.GetPrintableValue(ChipTags.UnpredictableNumber)?.ToUpper();  // Terminal Random Number
 
                     string val;
                     val = trsp.TACDefault; if (val != null) tr.TagDF03 = val.ToUpper();
@@ -427,13 +428,13 @@ namespace WelsaLor
 
                     // These assignments repeat the ones above with the same sources, so the values
                     // are unchanged; any edit must be made in both places.
-                    tr.Tag50 = chip.GetPrintableValue(0x0050);                      // (Text) Application Label
-                    tr.Tag5F2A = chip.GetPrintableValue(0x5F2A)?.ToUpper();         // Transaction Currency Code
-                    tr.Tag5F34 = chip.GetPrintableValue(0x5F34)?.ToUpper();         // EMV Sequence Number
-                    tr.Tag82 = chip.GetPrintableValue(0x0082)?.ToUpper();           // Application Interchange Profile
-                    tr.Tag95 = chip.GetPrintableValue(0x0095)?.ToUpper();           // (Bitmap) Terminal Verification Results
-                    tr.Tag9A = chip.GetPrintableValue(0x009A)?.ToUpper();           // Transaction Date
-                    tr.Tag9C = chip.GetPrintableValue(0x009C)?.ToUpper();           // Transaction Type
+                    tr.Tag50 = chip.GetPrintableValue(ChipTags.ApplicationLabel);                      // (Text) Application Label
+                    tr.Tag5F2A = chip.GetPrintableValue(ChipTags.TransactionCurrencyCode)?.ToUpper();         // Transaction Currency Code
+                    tr.Tag5F34 = chip.GetPrintableValue(ChipTags.ApplicationPrimaryAccountNumberPANSequenceNumber)?.ToUpper();         // EMV Sequence Number
+                    tr.Tag82 = chip.GetPrintableValue(ChipTags.ApplicationInterchangeProfile)?.ToUpper();           // Application Interchange Profile
+                    tr.Tag95 = chip.GetPrintableValue(ChipTags.TerminalVerificationResults)?.ToUpper();           // (Bitmap) Terminal Verification Results
+                    tr.Tag9A = chip.GetPrintableValue(ChipTags.TransactionDate)?.ToUpper();           // Transaction Date
+                    tr.Tag9C = chip.GetPrintableValue(ChipTags.TransactionType)?.ToUpper();           // Transaction Type
 
                     // place in Tag Data
                     sb.Append(tr.emvAID != null ? "emvAID: " + tr.emvAID : "");
