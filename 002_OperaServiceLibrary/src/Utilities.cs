@@ -10,6 +10,7 @@ using WelsaLor.Utilities;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using ChipTags = OperaServiceLibrary.SyroLix.ChipTags;
 
 namespace OperaServiceLibrary
 {
@@ -527,53 +528,53 @@ namespace OperaServiceLibrary.ReceiptData
                 string temp;
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.Clear();
-                tr.emvAID = cdata.GetPrintableValue(0x84)?.ToUpper();
-                tr.emvTVR = cdata.GetPrintableValue(0x95)?.ToUpper();
-                tr.emvIAD = cdata.GetPrintableValue(0x9F10)?.ToUpper();
-                tr.emvTSI = cdata.GetPrintableValue(0x9B)?.ToUpper();
-                tr.emvARC = cdata.GetPrintableValue(0x8A)?.ToUpper();
-                tr.Tag50 = cdata.GetPrintableValue(0x50);
-                tr.Tag5F2A = cdata.GetPrintableValue(0x5F2A)?.ToUpper();
-                tr.Tag5F34 = cdata.GetPrintableValue(0x5F34)?.ToUpper();
-                tr.Tag82 = cdata.GetPrintableValue(0x82)?.ToUpper();
-                tr.Tag95 = cdata.GetPrintableValue(0x95)?.ToUpper();
-                tr.Tag9A = cdata.GetPrintableValue(0x9A)?.ToUpper();
-                tr.Tag9C = cdata.GetPrintableValue(0x9C)?.ToUpper();
+                tr.emvAID = cdata.GetPrintableValue(ChipTags.DedicatedFileDFName)?.ToUpper();
+                tr.emvTVR = cdata.GetPrintableValue(ChipTags.TerminalVerificationResults)?.ToUpper();
+                tr.emvIAD = cdata.GetPrintableValue(ChipTags.IssuerApplicationData)?.ToUpper();
+                tr.emvTSI = cdata.GetPrintableValue(ChipTags.TransactionStatusInformation)?.ToUpper();
+                tr.emvARC = cdata.GetPrintableValue(ChipTags.AuthorisationResponseCode)?.ToUpper();
+                tr.Tag50 = cdata.GetPrintableValue(ChipTags.ApplicationLabel);
+                tr.Tag5F2A = cdata.GetPrintableValue(ChipTags.TransactionCurrencyCode)?.ToUpper();
+                tr.Tag5F34 = cdata.GetPrintableValue(ChipTags.ApplicationPrimaryAccountNumberPANSequenceNumber)?.ToUpper();
+                tr.Tag82 = cdata.GetPrintableValue(ChipTags.ApplicationInterchangeProfile)?.ToUpper();
+                tr.Tag95 = cdata.GetPrintableValue(ChipTags.TerminalVerificationResults)?.ToUpper();
+                tr.Tag9A = cdata.GetPrintableValue(ChipTags.TransactionDate)?.ToUpper();
+                tr.Tag9C = cdata.GetPrintableValue(ChipTags.TransactionType)?.ToUpper();
 
                 //DOLLAR AMOUNT, AUTHORISED (NUMERIC)
-                temp = cdata.GetPrintableValue(0x9F02)?.ToUpper();
+                temp = cdata.GetPrintableValue(ChipTags.AmountAuthorisedNumeric)?.ToUpper();
                 decimal t;
                 // The amount is in minor units. For example, "000000001234" becomes 12.34. A
                 // missing or non-numeric value leaves the field unset.
                 if (decimal.TryParse(temp, out t)) tr.Tag9F02 = (t / 100).ToString("F2");
 
                 //DOLLAR AMOUNT, OTHER (NUMERIC)
-                temp = cdata.GetPrintableValue(0x9F03)?.ToUpper();
+                temp = cdata.GetPrintableValue(ChipTags.AmountOtherNumeric)?.ToUpper();
                 if (decimal.TryParse(temp, out t)) tr.Tag9F03 = (t / 100).ToString("F2");
 
                 // Skips the first three characters and the last one. For example, "ABCDEFG" gives
                 // "DEF", and a four-character value gives an empty string.
-                temp = cdata.GetPrintableValue(0x9F07); if (temp != null && temp.Length >= 4) tr.Tag9F07 = temp.ToUpper().Substring(3, temp.Length - 4);
-                tr.Tag9F0D = cdata.GetPrintableValue(0x9F0D)?.ToUpper();
-                tr.Tag9F0E = cdata.GetPrintableValue(0x9F0E)?.ToUpper();
-                tr.Tag9F0F = cdata.GetPrintableValue(0x9F0F)?.ToUpper();
-                tr.Tag9F10 = cdata.GetPrintableValue(0x9F10)?.ToUpper();
-                tr.Tag9F12 = cdata.GetPrintableValue(0x9F12)?.ToUpper();
-                tr.Tag9F1A = cdata.GetPrintableValue(0x9F1A)?.ToUpper();
-                tr.Tag9F26 = cdata.GetPrintableValue(0x9F26)?.ToUpper();
-                tr.Tag9F27 = cdata.GetPrintableValue(0x9F27)?.ToUpper();
+                temp = cdata.GetPrintableValue(ChipTags.ApplicationUsageControl); if (temp != null && temp.Length >= 4) tr.Tag9F07 = temp.ToUpper().Substring(3, temp.Length - 4);
+                tr.Tag9F0D = cdata.GetPrintableValue(ChipTags.IssuerActionCodeDefault)?.ToUpper();
+                tr.Tag9F0E = cdata.GetPrintableValue(ChipTags.IssuerActionCodeDenial)?.ToUpper();
+                tr.Tag9F0F = cdata.GetPrintableValue(ChipTags.IssuerActionCodeOnline)?.ToUpper();
+                tr.Tag9F10 = cdata.GetPrintableValue(ChipTags.IssuerApplicationData)?.ToUpper();
+                tr.Tag9F12 = cdata.GetPrintableValue(ChipTags.ApplicationPreferredName)?.ToUpper();
+                tr.Tag9F1A = cdata.GetPrintableValue(ChipTags.TerminalCountryCode)?.ToUpper();
+                tr.Tag9F26 = cdata.GetPrintableValue(ChipTags.ApplicationCryptogram)?.ToUpper();
+                tr.Tag9F27 = cdata.GetPrintableValue(ChipTags.CryptogramInformationData)?.ToUpper();
 
                 //CARDHOLDER VERIFICATION METHOD (CVM) RESULTS
-                tr.Tag9F34 = cdata.GetPrintableValue(0x9F34)?.ToUpper();
+                tr.Tag9F34 = cdata.GetPrintableValue(ChipTags.CardholderVerificationMethodCVMResults)?.ToUpper();
                 // Only the first byte, which is two hex characters, decides the CVM method.
                 if (tr.Tag9F34 != null && tr.Tag9F34.Length >= 2)
                     tr.CVMMethod = decodeCVM("0x" + tr.Tag9F34.Substring(0, 2));
 
                 //APPLICATION TRANSACTION COUNTER (ATC)
-                tr.Tag9F36 = cdata.GetPrintableValue(0x9F36)?.ToUpper();
+                tr.Tag9F36 = cdata.GetPrintableValue(ChipTags.ApplicationTransactionCounterATC)?.ToUpper();
 
                 //UNPREDICTABLE NUMBER
-                tr.Tag9F37 = cdata.GetPrintableValue(0x9F37)?.ToUpper();
+                tr.Tag9F37 = cdata.GetPrintableValue(ChipTags.UnpredictableNumber)?.ToUpper();
 
                 //printed only on declines
                 var defaultTAC = trsp.TACDefault;
@@ -586,13 +587,13 @@ namespace OperaServiceLibrary.ReceiptData
                 if (onlineTAC != null)
                     tr.TagDF05 = onlineTAC.ToUpper();
 
-                tr.Tag50 = cdata.GetPrintableValue(0x50);
-                tr.Tag5F2A = cdata.GetPrintableValue(0x5F2A)?.ToUpper();
-                tr.Tag5F34 = cdata.GetPrintableValue(0x5F34)?.ToUpper();
-                tr.Tag82 = cdata.GetPrintableValue(0x82)?.ToUpper();
-                tr.Tag95 = cdata.GetPrintableValue(0x95)?.ToUpper();
-                tr.Tag9A = cdata.GetPrintableValue(0x9A)?.ToUpper();
-                tr.Tag9C = cdata.GetPrintableValue(0x9C)?.ToUpper();
+                tr.Tag50 = cdata.GetPrintableValue(ChipTags.ApplicationLabel);
+                tr.Tag5F2A = cdata.GetPrintableValue(ChipTags.TransactionCurrencyCode)?.ToUpper();
+                tr.Tag5F34 = cdata.GetPrintableValue(ChipTags.ApplicationPrimaryAccountNumberPANSequenceNumber)?.ToUpper();
+                tr.Tag82 = cdata.GetPrintableValue(ChipTags.ApplicationInterchangeProfile)?.ToUpper();
+                tr.Tag95 = cdata.GetPrintableValue(ChipTags.TerminalVerificationResults)?.ToUpper();
+                tr.Tag9A = cdata.GetPrintableValue(ChipTags.TransactionDate)?.ToUpper();
+                tr.Tag9C = cdata.GetPrintableValue(ChipTags.TransactionType)?.ToUpper();
 
                 //Store all the EMV tags in a string
                 stringBuilder.Append(tr.emvAID != null ? "emvAID: " + tr.emvAID : "");
