@@ -137,7 +137,7 @@ namespace OperaServiceLibrary
                 switch (element.TagId)
                 {
 
-                    case 0x57:  // this one is important because it is encoded and needs to be ASCII
+                    case ChipTags.Track2EquivalentData:  // this one is important because it is encoded and needs to be ASCII
                         bytes = null;
                         try
                         {
@@ -159,9 +159,9 @@ namespace OperaServiceLibrary
 
                     case 0x56:
                     case 0x58:
-                    case 0x5a:
-                    case 0x5f24:
-                    case 0x5f34: // skip PAN Sequence Number
+                    case ChipTags.ApplicationPrimaryAccountNumberPAN:
+                    case ChipTags.ApplicationExpirationDate:
+                    case ChipTags.ApplicationPrimaryAccountNumberPANSequenceNumber: // skip PAN Sequence Number
                         // Don't pass on any of these...
                         break;
 
@@ -170,7 +170,7 @@ namespace OperaServiceLibrary
                         // Don't pass these on
                         break;
 
-                    case 0x61:
+                    case ChipTags.ApplicationTemplate:
                     case 0x62:
                     case 0xbf64:
                         // The value is parsed as a nested tag list; the container tag is not added
