@@ -700,15 +700,15 @@ namespace MsrLib
         public static void ParseChipData(MsrEventFields f, ChipData cd)
         {
             // The scale is read once, before the loop, so the tag order inside cd does not matter.
-            int powerOfTen = cd.GetNumericValue(0x5F36) ?? 2;
+            int powerOfTen = cd.GetNumericValue(ChipTags.TransactionCurrencyExponent) ?? 2;
             foreach (ChipDataElement elem in cd)
             {
                 switch (elem.TagId)
                 {
-                    case 0x0057: //TAG_TRACK2_EQUIVALENT
+                    case ChipTags.Track2EquivalentData: //TAG_TRACK2_EQUIVALENT
                         f.Track2 = (SecretString)ChipTags.Formats.Decode_cn(elem);
                         break;
-                    case 0x9F02: //TAG_AMOUNT_NUMERIC
+                    case ChipTags.AmountAuthorisedNumeric: //TAG_AMOUNT_NUMERIC
                         f.TransactionAmount = (decimal)elem.GetBcdValue() / PowersOf10.Get(powerOfTen);
                         break;
                 }
@@ -725,10 +725,10 @@ namespace MsrLib
             {
                 switch (elem.TagId)
                 {
-                    case 0x0057: //TAG_TRACK2_EQUIVALENT
+                    case ChipTags.Track2EquivalentData: //TAG_TRACK2_EQUIVALENT
                         f.Track2 = (SecretString)(ChipTags.Formats.Decode_cn(elem));
                         break;
-                    case 0x9F02: //TAG_AMOUNT_NUMERIC
+                    case ChipTags.AmountAuthorisedNumeric: //TAG_AMOUNT_NUMERIC
                         f.TransactionAmount = (decimal)elem.GetBcdValue() / 100m;
                         break;
                 }
@@ -812,15 +812,15 @@ namespace MsrLib
             int dccCurrencyScale = opt.DccCurrencyScale.Value;
             decimal dccExchangeRate = opt.DccExchangeRate.Value;
 
-            int srcCurrencyScale = prevTags.GetNumericValue(0x5F36).Value;
+            int srcCurrencyScale = prevTags.GetNumericValue(ChipTags.TransactionCurrencyExponent).Value;
             decimal srcAmount = prevTags.GetNumericValue(40731, srcCurrencyScale).Value;
 
             // The currency code is always written. The scale tag is written only when the scale
             // differs from the source scale.
-            lst.Add(ChipDataElement.CreateBcd(0x5F2A, dccCurrencyCode));
+            lst.Add(ChipDataElement.CreateBcd(ChipTags.TransactionCurrencyCode, dccCurrencyCode));
             if (dccCurrencyScale != srcCurrencyScale)
             {
-                lst.Add(ChipDataElement.CreateBin(0x5F36, dccCurrencyScale, 1));
+                lst.Add(ChipDataElement.CreateBin(ChipTags.TransactionCurrencyExponent, dccCurrencyScale, 1));
             }
             // A zero amount or a rate of exactly 1 leaves the amount tag out, so the card keeps
             // its source amount.
