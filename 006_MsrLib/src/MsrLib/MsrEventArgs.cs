@@ -135,7 +135,7 @@ namespace MsrLib
             }
             else if (ChipData != null)
             {
-               _nameOnCard = ChipData.GetPrintableValue(0x5F20);
+               _nameOnCard = ChipData.GetPrintableValue(ChipTags.CardholderName);
             }
          }
 
