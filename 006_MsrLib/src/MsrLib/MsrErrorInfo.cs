@@ -11,7 +11,7 @@ namespace MsrLib {
 		/// in the hopes that another will be identified.
 		/// </para>
 		/// </summary>
-		public static readonly MsrErrorInfo MsrDeviceNotAttached = new MsrErrorInfo(0x20000001, "No MSR device attached", null);
+		public static readonly MsrErrorInfo MsrDeviceNotAttached = new MsrErrorInfo(MsrErrors.MsrDeviceNotAttached, "No MSR device attached", null);
 		/// <summary>
 		/// Numeric code of this error.
 		/// </summary>
