@@ -1218,7 +1218,7 @@ namespace FpeLib
             long amount = (long)(tenderAmount * 100);
 
             // Send the value as "implied decimal" (essentially, the value is in pennies).
-            b.SetEmvTag(0x9F02, amount, n12);
+            b.SetEmvTag(ChipTags.AmountAuthorisedNumeric, amount, n12);
         }
 
         private void DoBeginPayment(PaymentOptions p, Action<PosPortalMessageBuilder> setup)
@@ -1248,7 +1248,7 @@ namespace FpeLib
             SetTenderAmount(b, p.TenderAmount);
 
             // The cash-back amount, tag 9F03, is always sent as zero.
-            b.SetEmvTag(0x9F03, 0, n12);
+            b.SetEmvTag(ChipTags.AmountOtherNumeric, 0, n12);
 
             // The setup delegate runs after the standard tags and before the screen change, so it
             // can override tag values or prompts for this attempt, as ProcessInvalidSwipeCard
@@ -1562,7 +1562,7 @@ namespace FpeLib
         {
             if (string.IsNullOrEmpty(_debit_aid_list))
                 return false;
-            return MsrLib.AidListCheck.IsAidOnList(cd.GetRawValue(0x84), _debit_aid_list);
+            return MsrLib.AidListCheck.IsAidOnList(cd.GetRawValue(ChipTags.DedicatedFileDFName), _debit_aid_list);
         }
 
         void PopulateCardDataFields(MsrOperationEventFields f, PosPortalMessageData data)
@@ -1634,8 +1634,8 @@ namespace FpeLib
                 if (f.ChipData != null)
                 {
                     // emv
-                    f.Track2Masked = f.ChipData.GetStringValue(0x2057, ChipTags.Track2EquivalentFormatter.Instance);
-                    f.PanMasked = f.ChipData.GetStringValue(0x205A, ChipTags.Track2EquivalentFormatter.Instance);
+                    f.Track2Masked = f.ChipData.GetStringValue(FpeChipDataParser.ChipTag_MaskedTrack2, ChipTags.Track2EquivalentFormatter.Instance);
+                    f.PanMasked = f.ChipData.GetStringValue(FpeChipDataParser.ChipTag_MaskedPan, ChipTags.Track2EquivalentFormatter.Instance);
                     f.Track2Encrypted = data.Items[FpeVar_EmvTag_EmvTagEncrypted57];
                 }
                 else
@@ -1973,8 +1973,8 @@ namespace FpeLib
             // The amount is resent here, so an amount changed during the card-read event reaches
             // the chip. The same truncation to minor units as SetTenderAmount applies.
             long amount = (long)(_paymentOptions.TenderAmount * 100);
-            b.SetEmvTag(0x9F02, amount, n12);
-            b.SetEmvTag(0x9F03, 0, n12);
+            b.SetEmvTag(ChipTags.AmountAuthorisedNumeric, amount, n12);
+            b.SetEmvTag(ChipTags.AmountOtherNumeric, 0, n12);
             b.SetVariable(FpeVar_EmvStep, EmvStep_ContinueEmv);
             SendMessage(b.ToByteArray());
         }
@@ -2146,10 +2146,10 @@ namespace FpeLib
                 f.EntryMode = (data.Items[FpeVar_EmvStep] == EmvStep_CLEMV ? EntryMode.RfidICC : EntryMode.ICC);
 
                 // Tag 9F44 gives the decimal exponent of the amounts, defaulting to 2 when absent.
-                int exp = (int?)cd.GetNumericValue(0x9F44) ?? 2;
+                int exp = (int?)cd.GetNumericValue(ChipTags.ApplicationCurrencyExponent) ?? 2;
 
-                f.TransactionAmount = cd.GetNumericValue(0x9F02, exp);
-                f.CashBackAmount = cd.GetNumericValue(0x9F03, exp);
+                f.TransactionAmount = cd.GetNumericValue(ChipTags.AmountAuthorisedNumeric, exp);
+                f.CashBackAmount = cd.GetNumericValue(ChipTags.AmountOtherNumeric, exp);
 
                 _hostResponseMode = HostResponseMode.Emv;
                 OnOperationEvent(f);
