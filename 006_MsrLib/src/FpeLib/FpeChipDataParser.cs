@@ -48,11 +48,11 @@ namespace FpeLib
         {
             switch (tagId)
             {
-                case 0x0057:  // Track2
-                case 0x005A:  // PAN
+                case MsrLib.ChipTags.Track2EquivalentData:  // Track2
+                case MsrLib.ChipTags.ApplicationPrimaryAccountNumberPAN:  // PAN
                 case 0x0056:  // Track1
                     return 0x2000 | tagId;
-                case 0x9F1F:
+                case MsrLib.ChipTags.Track1DiscretionaryData:
                 case 0x9F2F:
                 case 0x9F6B:
                     return 0;
@@ -178,9 +178,9 @@ namespace FpeLib
                 switch (tagId)
                 {
                     // text
-                    case 0x0050:
-                    case 0x5F20:
-                    case 0x9F12:
+                    case MsrLib.ChipTags.ApplicationLabel:
+                    case MsrLib.ChipTags.CardholderName:
+                    case MsrLib.ChipTags.ApplicationPreferredName:
                         return ChipDataElement.CreateText(tagId, fd.Value);
 
                     // hex
