@@ -88,7 +88,7 @@ namespace ObviRia
             }
         }
 
-        static readonly int[] E2EEIgnoreTags = { 0x57, 0x5A, 0x5F24 };
+        static readonly int[] E2EEIgnoreTags = { MsrLib.ChipTags.Track2EquivalentData, MsrLib.ChipTags.ApplicationPrimaryAccountNumberPAN, MsrLib.ChipTags.ApplicationExpirationDate };
 
         public const int ChipTag_VegaE2EEData = 0xFF1D;
         
