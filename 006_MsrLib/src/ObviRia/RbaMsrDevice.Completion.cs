@@ -36,9 +36,9 @@ namespace ObviRia {
       {
         int[] missingTags;
         missingTags = this.emvp_03.GetMissingTags(new int[] {
-        0x5F36,
-        0x5F20,
-        0x9F0B
+        MsrLib.ChipTags.TransactionCurrencyExponent,
+        MsrLib.ChipTags.CardholderName,
+        MsrLib.ChipTags.CardholderNameExtended
       });
         // Clears parser results left from an earlier 3310 retrieval so Got3303Data merges only the
         // tags fetched for this message.
@@ -177,22 +177,22 @@ namespace ObviRia {
       }
       {
         int[] compat = new int[] {
-        0x4F,
-        0x50,
-        0x5F20,
-        0x5F28,
-        0x5F2D,
-        0x5F30,
-        0x5F34,
-        0x5F36,
-        0x9F02,
-        0x9F07,
-        0x9F0B,
-        0x9F11,
-        0x9F12,
-        0x9F1A,
-        0x9F1B,
-        0x9F1E
+        MsrLib.ChipTags.ApplicationIdentifierAIDcard,
+        MsrLib.ChipTags.ApplicationLabel,
+        MsrLib.ChipTags.CardholderName,
+        MsrLib.ChipTags.IssuerCountryCode,
+        MsrLib.ChipTags.LanguagePreference,
+        MsrLib.ChipTags.ServiceCode,
+        MsrLib.ChipTags.ApplicationPrimaryAccountNumberPANSequenceNumber,
+        MsrLib.ChipTags.TransactionCurrencyExponent,
+        MsrLib.ChipTags.AmountAuthorisedNumeric,
+        MsrLib.ChipTags.ApplicationUsageControl,
+        MsrLib.ChipTags.CardholderNameExtended,
+        MsrLib.ChipTags.IssuerCodeTableIndex,
+        MsrLib.ChipTags.ApplicationPreferredName,
+        MsrLib.ChipTags.TerminalCountryCode,
+        MsrLib.ChipTags.TerminalFloorLimit,
+        MsrLib.ChipTags.InterfaceDeviceIFDSerialNumber
       };
         int[] missingTags = this.emvp_05.GetMissingTags(compat);
         this.emvp_10 = null;
