@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using ObviRia;
 using OperaServiceLibrary.SyroLix;
+using ChipTags = MsrLib.ChipTags;
 
 namespace ZalroNo
 {
@@ -42,33 +43,33 @@ namespace ZalroNo
         {
             var elems = new List<ChipDataElement>();
             ConfigObject.EMVProperties emv = _config.EMV;
-            AddBcd(elems, 0x9F1A, emv.CountryCode);
-            AddBcd(elems, 0x5F2A, emv.CurrencyCode);
-            AddBcd(elems, 0x9F35, emv.TerminalType);
-            AddBcd(elems, 0x9F33, emv.TerminalCapabilities);
-            AddBcd(elems, 0x9F40, emv.AdditionalTerminalCapabilities);
-            AddBcd(elems, 0x9F15, _config.Terminal.MerchantCatCode);
-            AddText(elems, 0x9F1C, _config.Host.TerminalID);
-            AddText(elems, 0x9F16, _config.Host.MerchantID);
+            AddBcd(elems, ChipTags.TerminalCountryCode, emv.CountryCode);
+            AddBcd(elems, ChipTags.TransactionCurrencyCode, emv.CurrencyCode);
+            AddBcd(elems, ChipTags.TerminalType, emv.TerminalType);
+            AddBcd(elems, ChipTags.TerminalCapabilities, emv.TerminalCapabilities);
+            AddBcd(elems, ChipTags.AdditionalTerminalCapabilities, emv.AdditionalTerminalCapabilities);
+            AddBcd(elems, ChipTags.MerchantCategoryCode, _config.Terminal.MerchantCatCode);
+            AddText(elems, ChipTags.TerminalIdentification, _config.Host.TerminalID);
+            AddText(elems, ChipTags.MerchantIdentifier, _config.Host.MerchantID);
             if (!string.IsNullOrEmpty(serial))
-                AddText(elems, 0x9F1E, serial.Length > 8 ? serial.Substring(serial.Length - 8) : serial);
+                AddText(elems, ChipTags.InterfaceDeviceIFDSerialNumber, serial.Length > 8 ? serial.Substring(serial.Length - 8) : serial);
 
             foreach (ConfigObject.RIDProperties rid in _config.RIDList)
             {
                 foreach (ConfigObject.AIDProperties aid in rid.AIDList)
                 {
                     var t = new List<ChipDataElement>();
-                    AddBcd(t, 0x9F06, aid.AID);
-                    AddBcd(t, 0x9F09, aid.AppVersion);
+                    AddBcd(t, ChipTags.ApplicationIdentifierAIDterminal, aid.AID);
+                    AddBcd(t, ChipTags.ApplicationVersionNumber2, aid.AppVersion);
                     AddBcd(t, CpxTlvParser.ChipTag_Vega_TACDefault, aid.TACDefault);
                     AddBcd(t, CpxTlvParser.ChipTag_Vega_TACDenial, aid.TACDenial);
                     AddBcd(t, CpxTlvParser.ChipTag_Vega_TACOnline, aid.TACOnline);
-                    t.Add(ChipDataElement.CreateBin(0x9F1B, aid.FloorLimit, 4));
+                    t.Add(ChipDataElement.CreateBin(ChipTags.TerminalFloorLimit, aid.FloorLimit, 4));
                     t.Add(ChipDataElement.CreateBin(0xDF15, aid.Threshold, 4));
                     t.Add(ChipDataElement.CreateBin(0xDF16, aid.TargetPercentage, 1));
                     t.Add(ChipDataElement.CreateBin(0xDF17, aid.MaxTargetPercentage, 1));
-                    AddBcd(t, 0x97, aid.DefaultTDOL);
-                    AddBcd(t, 0x9F49, aid.DefaultDDOL);
+                    AddBcd(t, ChipTags.TransactionCertificateDataObjectListTDOL, aid.DefaultTDOL);
+                    AddBcd(t, ChipTags.DynamicDataAuthenticationDataObjectListDDOL, aid.DefaultDDOL);
                     t.Add(new ChipDataElement(0xDF18, new byte[] { aid.EnablePartialSelection ? (byte)1 : (byte)0 }));
                     elems.Add(new ChipDataElement(Tag_AidTemplate, CpxTlvParser.EncodeTlvData(t)));
                 }
@@ -77,8 +78,8 @@ namespace ZalroNo
             foreach (ConfigObject.CAKey key in _config.CAKeys)
             {
                 var t = new List<ChipDataElement>();
-                AddBcd(t, 0x9F06, key.RID);
-                AddBcd(t, 0x9F22, key.Index);
+                AddBcd(t, ChipTags.ApplicationIdentifierAIDterminal, key.RID);
+                AddBcd(t, ChipTags.CertificationAuthorityPublicKeyIndex2, key.Index);
                 AddBcd(t, 0xDF02, key.Modulus);
                 AddBcd(t, 0xDF03, key.Exponent);
                 AddBcd(t, 0xDF04, key.Hash);
@@ -90,8 +91,8 @@ namespace ZalroNo
             if (cless.ContactlessSupport == TxnObject.ContactlessSupportType.PINPad)
             {
                 var t = new List<ChipDataElement>();
-                AddBcd(t, 0x9F33, cless.TerminalCapabilities);
-                AddBcd(t, 0x9F40, cless.AddTerminalCapabilities);
+                AddBcd(t, ChipTags.TerminalCapabilities, cless.TerminalCapabilities);
+                AddBcd(t, ChipTags.AdditionalTerminalCapabilities, cless.AddTerminalCapabilities);
                 t.Add(ChipDataElement.CreateBin(0xDF21, cless.MSRContactlessCVMRequiredLimit, 4));
                 elems.Add(new ChipDataElement(Tag_ContactlessTemplate, CpxTlvParser.EncodeTlvData(t)));
             }
