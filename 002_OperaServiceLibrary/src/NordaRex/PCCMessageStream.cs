@@ -31,12 +31,10 @@ namespace OperaServiceLibrary.NordaRex
         /// </summary>
         private byte[] msgbuf = new byte[512];
 
-        private ISLMessageEventArgs lastRdrEvent = null;
         private readonly Queue<ISLMessageEventArgs> newMessageEvents = new Queue<ISLMessageEventArgs>();
         private IAsyncResult pendingRead = null;
         void rdr_EventReceived(object sender, ISLMessageEventArgs e)
         {
-            this.lastRdrEvent = e;
             if (e.EventType == ISLMessageEventType.NewMessage)
                 this.newMessageEvents.Enqueue(e);
         }
@@ -63,8 +61,6 @@ namespace OperaServiceLibrary.NordaRex
 
 		public IStreamMessage GetMessage (WaitHandle abortSignal)
 		{
-            // Cleared so that an event left from an earlier call is not taken as a new message.
-            lastRdrEvent = null;
             IStreamMessage response;
             if (newMessageEvents.Count > 0)
             {
