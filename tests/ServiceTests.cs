@@ -67,6 +67,16 @@ namespace Tests
                 Assert.Matches("<TransactionId>0+[1-9][0-9]*</TransactionId>", reply);
                 Assert.Matches("<ApprovalCode>[0-9A-F]{6}</ApprovalCode>", reply);
 
+                // A re-auth of the sale from a clear track 2 reaches the gateway once; the void
+                // of the sale that follows it must not send it again.
+                string[] kept = Directory.GetFiles(Path.Combine(Path.GetTempPath(), "FreewayStandIn"), "request.*");
+                Assert.Contains("<Decision>A</Decision>", Post("<POSRequest><RequestType>Auth</RequestType><RequestId>" +
+                    System.Text.RegularExpressions.Regex.Match(reply, "<RequestId>(\\w+)<").Groups[1].Value + "</RequestId>" +
+                    "<Pos_track2>4111111111111111=3012101</Pos_track2><ChargeAmount>12.21</ChargeAmount><StoreId>S1</StoreId><TerminalId>T1</TerminalId>" +
+                    "<ClientEnvironment>POS</ClientEnvironment><MerchantReferenceCode>MRC-T1</MerchantReferenceCode><InvoiceNumber>501</InvoiceNumber></POSRequest>"));
+                Assert.Single(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "FreewayStandIn"), "request.*").Except(kept),
+                    f => File.ReadAllLines(f)[1] == "12.21");
+
                 Assert.StartsWith("HTTP/1.1 400", Post(""));
             });
         }

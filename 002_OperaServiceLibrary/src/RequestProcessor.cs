@@ -1479,9 +1479,10 @@ namespace OperaServiceLibrary {
 			LogStripping(entryName + "Request", Serialize.SerializeToXmlWithScrubbing(treqMasked, "<CardNumber>", "<CvNumber>"));
 
 			var start = DateTime.Now;
-			// Requests carrying card data, encrypted track 2 or clear track 2 go through terminal
-			// emulation. All others go straight to the gateway.
-			if (!(string.IsNullOrEmpty(rsi.cardData) && string.IsNullOrEmpty(rsi.preq.Pos_track2e)) || !string.IsNullOrEmpty(rsi.preq.Pos_track2))
+			// The request's own treq goes through terminal emulation, which sends rsi.treq, when
+			// the request carries card data, encrypted track 2 or clear track 2. All others, such
+			// as the void of a re-auth, go straight to the gateway.
+			if (treq == rsi.treq && (!(string.IsNullOrEmpty(rsi.cardData) && string.IsNullOrEmpty(rsi.preq.Pos_track2e)) || !string.IsNullOrEmpty(rsi.preq.Pos_track2)))
 				trsp = EmulateSynolix();
 			else {
 				trsp = freewayDispatcher.AuthorizePayment(treq);
