@@ -62,6 +62,7 @@ namespace Tests
             var f = new MsrEventFields();
             MsrLibUtil.ParseChipData(f, cd);
             Assert.Equal(12.34m, f.TransactionAmount);
+            Assert.Equal(12.34m, ChipDataElement.CreateBin(0x81, 1234, 4).GetBinValue(2)); // amount, binary
             Assert.Equal("4111111111111111=25121010", f.Track2.ToNativeString());
 
             Assert.Equal(tlv, cd.SerializeTLV());

@@ -380,10 +380,10 @@ namespace OperaServiceLibrary.SyroLix
             return info.GetBinValue(this);
         }
 
-        public int GetBinValue(int exponent)
+        public decimal GetBinValue(int exponent)
         {
             var info = GetTagInfo(true);
-            return info.GetBinValue(this);
+            return info.GetBinValue(this, exponent);
         }
     }
 
