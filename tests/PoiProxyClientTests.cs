@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using MsrLib;
 using MsrLib.Logging;
 using WelsaLor.SynolixConn;
 using Xunit;
@@ -21,7 +25,9 @@ namespace Tests
             foreach (var s in pairs)
             {
                 var b = Encoding.UTF8.GetBytes(s);
-                bw.Write((byte)b.Length);
+                if (b.Length > 127)
+                    bw.Write((byte)(0x80 | b.Length >> 7));
+                bw.Write((byte)(b.Length & 0x7F));
                 bw.Write(b);
             }
             var msg = new MemoryStream();
@@ -50,6 +56,40 @@ namespace Tests
             client.Start();
             Assert.True(client.WaitUntilReady(5000));
             Assert.False(client.Success);
+        }
+
+        class Callbacks : IMsrDeviceEnumeratorCallbacks
+        {
+            public EnumeratedDevice Device;
+            public IMsrLogger Logger { get { return NullMsrLogger.NullLogger; } }
+            public bool AcceptingNewDevices { get { return true; } }
+            public void DeviceAttached(EnumeratedDevice device) { Device = device; }
+            public bool DeviceAttachedSync(EnumeratedDevice device) { return true; }
+        }
+
+        // MsrLib's listener for the same message: a value of 128 bytes or more reads its two-byte length.
+        [Fact]
+        public void MsrLibListenerReadsLongValue()
+        {
+            var cb = new Callbacks();
+            var listener = new PoiProxyDeviceListener(0);
+            listener.SetCallbackObject(cb);
+            listener.Start();
+            try
+            {
+                int port = ((IPEndPoint)listener.LocalEndPoint).Port;
+                using (var c = new TcpClient("127.0.0.1", port))
+                {
+                    var msg = InitMessage(2, "DevicePath", "COM" + new string('1', 150), "Host", "till7");
+                    c.GetStream().Write(msg, 0, msg.Length);
+                    Assert.True(SpinWait.SpinUntil(() => cb.Device != null, 5000));
+                    Assert.Equal("till7", cb.Device.Properties["Host"]);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
     }
 }

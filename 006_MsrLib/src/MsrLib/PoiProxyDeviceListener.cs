@@ -17,6 +17,7 @@ namespace MsrLib
 
 		const ulong POI_PROXY_MAGIC = 0x504F4950524F5859;
 		const int POI_PROXY_MSGLEVEL_V1 = 1;
+		const int POI_PROXY_MAX_MSGLEN = 256 * 1024;
 
 		const int POI_PROXY_MSGTYPE_INIT = 1;
 		[Flags]
@@ -96,7 +97,7 @@ namespace MsrLib
 					return;
 				}
 				int msgLength = BitConverter.ToInt32 (r.Data, 0);
-				if (msgLength < 0) {
+				if (msgLength < 0 || msgLength > POI_PROXY_MAX_MSGLEN) {
 					FailMessage ("Invalid message length " + msgLength);
 					return;
 				}
@@ -119,7 +120,7 @@ namespace MsrLib
 					rv = (rv << 7) | (b & 127);
 					b = br.ReadByte ();
 				}
-				rv |= b;
+				rv = (rv << 7) | b;
 				return rv;
 			}
 
