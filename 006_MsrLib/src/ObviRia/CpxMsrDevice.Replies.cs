@@ -339,7 +339,7 @@ namespace ObviRia
                     case SmartCardCmdType.WaitInsert: {
                         if (_inReadState) {
                             // Hrm... apparently the chip doesn't talk EMV - bummer.
-                            DoMsrFallback(MsrFallbackReasonCode.EmvNotSupported, FallbackMode.NoFallback, null);
+                            DoMsrFallback(MsrFallbackReasonCode.EmvNotSupported, FallbackMode.BrandNotPresent, null);
                         } else {
                             log.LogMessage(MsrLogLevel.Information, "Got SC insert notification, but inReadState == false!");
                         }
