@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
+using System.Reflection;
 using System.Threading;
 using MsrLib;
 using MsrLib.Logging;
@@ -72,6 +74,17 @@ namespace Tests
                 MsrLibKernel.Uninitialize();
                 terminal.Stop();
             }
+        }
+
+        // A "[Strings:en]" section of the CPX config file gives the strings a script's {NAME} takes.
+        [Fact]
+        public void ConfigFileStringsAreLoaded()
+        {
+            var cfg = new ObviRia.CpxMsrDevice.DeviceConfiguration();
+            object parser = Activator.CreateInstance(typeof(ObviRia.CpxMsrDevice).GetNestedType("V2ConfigFileParser", BindingFlags.NonPublic), cfg);
+            IniFileParser.Parse(new StringReader("[Strings:en]\nGREETING=Hello there\n"),
+                (IniFileParserCallback)Delegate.CreateDelegate(typeof(IniFileParserCallback), parser, "ProcessIniEntry"));
+            Assert.Equal("Hello there", cfg.ResolveString(0, "GREETING", null));
         }
 
         // A reboot the terminal accepts (it ACKs the ER. command) goes through.

@@ -494,6 +494,10 @@ namespace ObviRia
                             ProcessScriptDefinition(entry);
                             break;
 
+                        case "strings":
+                            ProcessStringsEntry(entry);
+                            break;
+
                         case "rid":
                             ProcessRidEntry(entry);
                             break;
@@ -695,6 +699,17 @@ namespace ObviRia
                         cfg.Read.RetryLimit = Int32.Parse(entry.Value);
                         break;
                 }
+            }
+
+            private void ProcessStringsEntry(IniFileEntry entry)
+            {
+                if (entry.EntryType != IniEntryType.Entry)
+                {
+                    return;
+                }
+
+                // "[Strings:en]" holds the strings of one language, as WriteConfig writes them.
+                cfg.AddString((int)ParseLanguageCode(entry.SectionName), entry.Key, entry.Value);
             }
 
             /// <summary>
