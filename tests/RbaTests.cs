@@ -50,6 +50,8 @@ namespace Tests
             {
                 MsrDeviceLane lane = AttachLane(terminal, 3);
                 Assert.Equal(3, lane.LaneId);
+                terminal.ChipInserted = true;
+                Assert.True((bool)lane.Device.Ioctl(ObviRia.RbaMsrDevice.IOCTL_RBA_GET_CARD_INSERTED, null));
 
                 var read = new List<MsrOperationEventArgs>();
                 using (var op = lane.Device.OpenCardReadOperation(new CardReadOptions()))

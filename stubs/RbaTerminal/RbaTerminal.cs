@@ -8,7 +8,7 @@
 //  - 10. hard reset is answered with a 10. reset message when config 0007/0009 is "1";
 //  - 87. card read: a swipe, "23.0M<track 1>FS<track 2>", with tracks built from the card number
 //    (a P2PE terminal, "p2pe" on the command line: masked tracks, FS and the encrypted ones);
-//  - an empty message (the card-inserted query): "33.01.0000" with no card inserted;
+//  - 33.01.0000 (the card-inserted query): "33.01.0000" and the card status (ChipInserted);
 //  - 24. form: "24.0" and the first character of KeyedInput as the button pressed; 21./27. data
 //    entry and 25. terms: status '0' and KeyedInput as the entry; the form or prompt is kept in
 //    LastDisplay;
@@ -73,7 +73,7 @@ namespace RbaTerminal
 			// reset message.
 			string[] config = {
 				"0009", "0006", "1", "0007", "0022", "25", "0007", "0015", "0",
-				"0007", "00023", "1", "0005", "0002", "0", "0014", "0003", "0",
+				"0007", "0023", "1", "0005", "0002", "0", "0014", "0003", "0",
 				"0091", "0015", "0", "0008", "0001", "0", "0007", "0044", "0",
 				"0019", "0001", "0", "0014", "0004", "", "0014", "0005", "",
 				"0014", "0006", "", "0014", "0007", "", "0013", "0014", "0", "0007", "0009", "0" };
@@ -93,6 +93,11 @@ namespace RbaTerminal
 		/// The host's last 50. message: "50." serial, '0', transaction number, "AP" or "ER", ...
 		/// </summary>
 		public string LastAuthorizationReply { get; private set; }
+
+		/// <summary>
+		/// A chip card sits in the reader, as the card-inserted query reports it.
+		/// </summary>
+		public bool ChipInserted { get; set; }
 
 		/// <summary>
 		/// What the "user" keys in on a form or a data entry prompt; "1" by default.
@@ -213,9 +218,10 @@ namespace RbaTerminal
 			string body = dot < 0 ? "" : message.Substring(dot + 1);
 			switch (id)
 			{
-				case "":
-					// The driver's card-inserted query: no chip card in the reader.
-					Send("33.01.0000" + FS + "000");
+				case "33":
+					// The driver's card-inserted query, 33.01.0000: 'I' when a chip card is in the reader.
+					if (body == "01.0000")
+						Send("33.01.0000" + FS + (ChipInserted ? "00I" : "000"));
 					break;
 				case "01":
 				case "04":

@@ -806,7 +806,7 @@ namespace ObviRia
 
         bool QueryChipCardInserted()
         {
-            string reply = SendMessageWaitReply("", DefaultTimeout, Is3301Response);
+            string reply = SendMessageWaitReply("33.01.0000", DefaultTimeout, Is3301Response);
 
             if (reply == null) {
                 return false;

@@ -54,7 +54,7 @@ namespace ObviRia
         private static readonly RbaConfigParam RbaConfig_EmvEnabled = new RbaConfigParam("0019", "0001");
         private static readonly RbaConfigParam RbaConfig_TerminalCountry = new RbaConfigParam("0007", "0044");
         private static readonly RbaConfigParam RbaConfig_ContactlessMode = new RbaConfigParam("0008", "0001");
-        private static readonly RbaConfigParam RbaConfig_PostTransactionBehavior = new RbaConfigParam("0007", "00023");
+        private static readonly RbaConfigParam RbaConfig_PostTransactionBehavior = new RbaConfigParam("0007", "0023");
         // Though I'm sure there are config options for these
         internal static readonly char[] FS_array = new char[] { '\x1c' };
         internal static readonly char[] GS_array = new char[] { '\x1d' };
