@@ -258,6 +258,8 @@ namespace ObviRia
 					}
 					tsd = new TeliumSredData();
 					tsd.errorMessage = ex.Message;
+					AbortRead("SRED parse failed: " + tsd.errorMessage, MsrOperationResult.DriverError);
+					return false;
 				}
 
 				// Keep the masked PAN for fallback to magstripe when using SRED
@@ -825,8 +827,10 @@ namespace ObviRia
 				info.EntryMode = EntryMode.ICC;
 				info.TransactionAmount = _paymentOptions.TenderAmount;
 
-				if (!FillInputEventFromChipData(info, cd))
+				if (!FillInputEventFromChipData(info, cd)) {
 					AbortRead("Error parsing chip data", MsrOperationResult.DriverError);
+					return;
+				}
 
 				CardReadEventCallbacks cb = new CardReadEventCallbacks(CurrentOperation, logShim);
 				cb.EventComplete += new Action<MsrEventInternalCallbacks>(chip_cardRead_EventComplete);
