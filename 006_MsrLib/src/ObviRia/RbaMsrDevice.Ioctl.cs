@@ -526,7 +526,7 @@ namespace ObviRia
             bool valid_bin;
             if (cardNum.Length >= 6)
             {
-                string bin = cardNum.Substring(4, 6);
+                string bin = cardNum.Substring(0, 6);
                 string scode = serviceCode;
                 bool assume = _msrFallback != FallbackMode.NoFallback ||
                             flds.EntryMode == EntryMode.Rfid;
