@@ -71,6 +71,12 @@ namespace WelsaLor
 
             SocketError sockerr;
             _client.BeginReceive (buffer, offset, length, SocketFlags.None, out sockerr, new AsyncCallback (ReceiveComplete), null);
+            // A receive that fails at once runs no callback, so the error is handled here as
+            // ReceiveComplete handles one.
+            if (sockerr != SocketError.Success) {
+                _logger.LogMessage (MsrLogLevel.Warning, "Error reading from {0}: {1}", _clientAddress, sockerr);
+                KillConnection ();
+            }
         }
 
         #endregion
@@ -250,8 +256,10 @@ namespace WelsaLor
             FramedMessage fm = (FramedMessage)arg;
             try {
                 byte[] rawreq = fm.Request;
-                _logger.LogMessage (MsrLogLevel.Information, "Q: [{0}]",
-                        ObviRia.RbaUtil.PrintableString2.CreatePrintableString (rawreq, 0, rawreq.Length, true));
+                // The card number (a card number, track data or a token) and the card code are
+                // masked in the logged request, as the tracks of the response are below.
+                _logger.LogMessage (MsrLogLevel.Information, "Q: [{0}]", System.Text.RegularExpressions.Regex.Replace (
+                        ObviRia.RbaUtil.PrintableString2.CreatePrintableString (rawreq, 0, rawreq.Length, true), "(cardNumber|cvNumber)=[^\\[]*", "$1=MaskedForSecurity"));
                 
                 // Every request gets the connection's drop token, so work in progress can notice
                 // when the client has gone.
