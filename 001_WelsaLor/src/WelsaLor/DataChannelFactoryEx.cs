@@ -53,8 +53,11 @@ namespace WelsaLor
             {
                 if (_channelState != ChannelState.Opening)
                     return;
-                _channelState = ChannelState.Opened;
+                // Opened is set after the base has passed the channel on, so a failure the base
+                // reports while doing so (OnDataChannelFailed) is still raised.
                 base.OnDataChannelOpened(channel);
+                if (_channelState == ChannelState.Opening)
+                    _channelState = ChannelState.Opened;
             }
         }
 
