@@ -57,6 +57,20 @@ namespace Tests
             Assert.False(File.Exists(month));
         }
 
+        // The agent's logger still queues an Error that the event log refuses, as it does for a
+        // user without administrative rights (here Mono's event store cannot be created).
+        [Fact]
+        public void AgentLoggerKeepsAnErrorTheEventLogRefuses()
+        {
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:/proc/no-event-log");
+            try
+            {
+                using (var log = new WelsaLor.Logging.WelsaLorLogger("evt", MsrLogLevel.Information, false))
+                    Assert.Null(Record.Exception(() => log.LogMessage(MsrLogLevel.Error, "refused by the event log")));
+            }
+            finally { Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null); }
+        }
+
         // A transaction entry (not Info) goes to Log_Add with the fields taken from its request and response.
         [Fact]
         public void DatabaseSinkAddsTransactionRow()

@@ -232,13 +232,20 @@ namespace WelsaLor.Logging
 
             if (level == MsrLogLevel.Error)
             {
-                // Creating an event source needs administrative rights, so it can throw the first
-                // time.
-                if (!EventLog.SourceExists(evtLogsrc))
+                // Creating an event source needs administrative rights, so without them this
+                // throws; the message still goes to the log file.
+                try
                 {
-                    EventLog.CreateEventSource(evtLogsrc, evtLogType);
+                    if (!EventLog.SourceExists(evtLogsrc))
+                    {
+                        EventLog.CreateEventSource(evtLogsrc, evtLogType);
+                    }
+                    EventLog.WriteEntry(evtLogsrc, message, EventLogEntryType.Error, evtLogID);
                 }
-                EventLog.WriteEntry(evtLogsrc, message, EventLogEntryType.Error, evtLogID);
+                catch
+                {
+                    // ignore
+                }
             }
 
             var entry = new QueuedMessage(message);
