@@ -97,5 +97,46 @@ namespace Tests
             }
             finally { service.Close(); }
         }
+
+        class Approve : IRequestDispatcher
+        {
+            public MessageBase Dispatch(RequestBase request) { return new TransactionResponse { Decision = "A" }; }
+        }
+
+        // The agent logs a request from the server with its card number and card code masked.
+        [Fact]
+        public void RequestIsLoggedWithTheCardDataMasked()
+        {
+            string name = Guid.NewGuid().ToString("N");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var server = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+            {
+                var log = new WelsaLor.Logging.WelsaLorLogger(name, MsrLib.Logging.MsrLogLevel.Information, false);
+                new ClientConnection(listener.AcceptSocket(), log, new Approve()).StartReadingNextMessage();
+                var pad = new CodexHelper(server.GetStream(), "agent", null, null);
+                pad.Send(new TransactionRequest { LaneId = 1, TransactionAmount = 5m, TransactionType = TransactionType.Purchase,
+                    CardNumber = "4111111111111111", CvNumber = "123" }, "POITRANS_REQ");
+                Assert.IsType<TransactionResponse>(pad.Receive(false));
+                log.Dispose();
+            }
+            listener.Stop();
+            string text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log", "FCC-" + name + "-" + DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
+            Assert.Contains("cardNumber=MaskedForSecurity[x1C]cvNumber=MaskedForSecurity", text);
+            Assert.DoesNotContain("4111111111111111", text);
+        }
+
+        // A channel whose opened handler throws is disposed and reported failed, so the agent
+        // connects again instead of waiting for an event that never comes.
+        [Fact]
+        public void OpenedHandlerThatThrowsIsReportedAsFailure()
+        {
+            var factory = new PoiProxyClientFactory(new DataChannelContext(), new StreamChannel(new MemoryStream()), new KeyValuePair<string, string>[0]);
+            bool failed = false;
+            factory.DataChannelOpened += c => { throw new InvalidOperationException(); };
+            factory.DataChannelFailed += (s, e) => failed = true;
+            factory.SendPoiProxyInit();
+            Assert.True(failed);
+        }
     }
 }
