@@ -1037,7 +1037,7 @@ namespace WelsaLor
                     // Host codes "3022" and "3024" count as approved for the full request amount
                     // when offline approval is allowed. Otherwise the host's approved amount
                     // stands.
-                    if ((authDataTemp.HostErrorCode.Equals("3022") || authDataTemp.HostErrorCode.Equals("3024")) && AllowOfflineApproval(e))
+                    if ((authDataTemp.HostErrorCode == "3022" || authDataTemp.HostErrorCode == "3024") && AllowOfflineApproval(e))
                         _transres.ApprovedAmount = _transreq.TransactionAmount;
                     else
                         _transres.ApprovedAmount = authData.ApprovedAmount;
@@ -1112,7 +1112,7 @@ namespace WelsaLor
                     // Any reason code other than "100" overwrites the message with DECLINED when
                     // EnableAVS is null or "y" in any case. The host data is changed too, so the
                     // device shows the same text.
-                    if (!_transres.ErrorCode.Equals("100") && (_transreq.EnableAVS == null || _transreq.EnableAVS.ToLower().Equals("y")))
+                    if (_transres.ErrorCode != "100" && (_transreq.EnableAVS == null || _transreq.EnableAVS.ToLower().Equals("y")))
                     {
                         _transres.Message = "DECLINED";
                         authDataTemp.HostResponseData.Message = "DECLINED";
@@ -1517,12 +1517,12 @@ namespace WelsaLor
             }
             else if( e.ReversalRequired )
                 _transres.Message = "DECLINED";
-            else if( _authRsp != null && _authRsp.Decision.Substring(0,1) == "F" && AllowOfflineApproval(e) ) {
+            else if( _authRsp != null && _authRsp.Decision != null && _authRsp.Decision.Substring(0,1) == "F" && AllowOfflineApproval(e) ) {
                 _transres.Message = "ACCEPTED";
                 _transres.ErrorCode = "3021";
                 _transres.Decision = "A";
                 UpdateUIDeviceState( DeviceState.OfflineApproval );
-            } else if( _authRsp != null && _authRsp.Decision.Substring( 0, 1 ) == "F" && !AllowOfflineApproval( e ) ) {
+            } else if( _authRsp != null && _authRsp.Decision != null && _authRsp.Decision.Substring( 0, 1 ) == "F" && !AllowOfflineApproval( e ) ) {
                 _transres.Message = "DECLINED";
                 _transres.ErrorCode = "3022";
                 _transres.Decision = "R";
