@@ -103,13 +103,16 @@ namespace WelsaLor
 
                     // The button flag is cleared before the offer is shown so an earlier press
                     // cannot end this wait and a press answering the offer is not lost. There is
-                    // no timeout: the thread blocks every half second until a button is pressed.
+                    // no timeout of its own: the thread checks every half second until a button is
+                    // pressed, or the link the request came on drops (the caller gave up), which
+                    // ends the inquiry through the catch below.
                     SynolixAgent.setUiButtonPressed(false);
                     UpdateUIDCC(DCCinformation);
                     useraccepted = false;
 
                     while (SynolixAgent.getUiButtonPressed() == false)
                     {
+                        req.CancellationToken.ThrowIfCancellationRequested();
                         Thread.Sleep(500);
                     }
 
