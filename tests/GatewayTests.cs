@@ -26,6 +26,14 @@ namespace Tests
             Assert.Equal(10.00m, approved.ApprovedAmount);
             Assert.Equal("1229", approved.ExpiryDate);
             Assert.Equal("R", Sale(10.13m).Decision);
+
+            // A hotel sale whose rate lookup runs offline goes on without DCC.
+            var offline = new FigaroFreewayDispatcher(new ConfigHelper(new NameValueCollectionConfigProvider(new NameValueCollection())), NullMsrLogger.NullLogger).AuthorizePayment(new TransactionRequest
+            {
+                StoreId = "S1", TerminalId = "T1", CardNumber = "4111111111111111", ExpiryDate = "1229", MaskedCardNumber = "411111XXXXXX1111", TransactionAmount = 10.00m,
+                TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode, UseDcc = true, IndustryDataType = "hotel", ForceOffline = true
+            });
+            Assert.False(offline.DccElected);
         }
     }
 }

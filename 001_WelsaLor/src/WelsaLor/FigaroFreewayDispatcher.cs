@@ -248,6 +248,9 @@ namespace WelsaLor
             // dccService must be cleared so the main request that follows does not run the lookup
             // again.
             reqmsg.dccService = null; // spring clean dcc
+            // A lookup that failed or ran offline brings no rate, so the sale goes without DCC.
+            if (String.IsNullOrEmpty(dccResponse.exchangeRate) || String.IsNullOrEmpty(dccResponse.foreignAmount) || String.IsNullOrEmpty(dccResponse.foreignCurrency))
+               dccResponse = null;
          }
          else if (treq.UseDcc && !String.IsNullOrEmpty(treq.ExchangeRate) && !String.IsNullOrEmpty(treq.ForeignAmt) && !String.IsNullOrEmpty(treq.ForeignCurrency))
          {
@@ -524,6 +527,9 @@ namespace WelsaLor
             dccResponse = MakeAuthorizeResponseData(reqmsg, treq.ForceOffline);
             dccResponse.useDCC = td.UseDcc;
             reqmsg.dccService = null; // spring clean dcc
+            // A lookup that failed or ran offline brings no rate, so the sale goes without DCC.
+            if (String.IsNullOrEmpty(dccResponse.exchangeRate) || String.IsNullOrEmpty(dccResponse.foreignAmount) || String.IsNullOrEmpty(dccResponse.foreignCurrency))
+               dccResponse = null;
          }
 
          GetHotelData(reqmsg, treq);
