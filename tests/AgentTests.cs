@@ -145,6 +145,19 @@ namespace Tests
             }, 30);
         }
 
+        // The gateway's reply without its codes, or with nothing in it at all.
+        class BareReplyProcessor : FreewayAuthorizeProcessor, IAuthorizeProcessor
+        {
+            readonly bool _empty;
+            public BareReplyProcessor(bool empty) : base(new ConfigHelper(new NameValueCollectionConfigProvider(new NameValueCollection())), NullMsrLogger.NullLogger) { _empty = empty; }
+            FigaroAuthorizeResponseData IAuthorizeProcessor.AuthorizePayment(TransactionRequest treq, PaymentStateData psd, MsrOperationEventArgs e)
+            {
+                var r = _empty ? new FigaroAuthorizeResponseData { HostResponseData = new HostResponseData() } : AuthorizePayment(treq, psd, e);
+                r.HostErrorCode = r.HostResponseData.ReasonCode = r.HostResponseData.ProcessorResponseCode = null;
+                return r;
+            }
+        }
+
         // A sale the server sends over the agent connection runs on the lane (card read,
         // authorization at the gateway stand-in) and comes back approved with the masked card
         // number; a declined amount ends declined and a stand-alone refund is approved; a token
@@ -174,6 +187,15 @@ namespace Tests
                 }, 30);
                 Assert.Equal("411111XXXXXX1111", token.MaskedCardNumber);
                 Assert.EndsWith("1111", token.Token);
+
+                // A host reply without a reason code, approved or with no decision at all, is
+                // answered all the same.
+                var lane = (SynolixLane)MsrLibKernel.GetLane(1, false);
+                Func<TransactionRequest> sale12 = () => new TransactionRequest { LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 12.00m, TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode };
+                TransactionResponse bare = lane.RunTransaction(sale12(), new BareReplyProcessor(false));
+                Assert.Equal("A", bare.Decision);
+                Assert.True(bare.authAndCaptureOnly);
+                Assert.Equal("DECLINED", lane.RunTransaction(sale12(), new BareReplyProcessor(true)).Message);
             });
         }
 
@@ -315,6 +337,14 @@ namespace Tests
                 agent.UseDCC(true);
                 Assert.True(inquiry.Result.DccElected);
                 Assert.Equal("9.00", inquiry.Result.ForeignAmount);
+                // The server gives up on an offer nobody answers and drops the link; the inquiry
+                // then ends and tells the UI there is no offer.
+                Assert.Throws<Exception>(() => conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.00m, DCCInquiryOnly = true,
+                    UseDcc = true, MaskedCardNumber = "411111XXXXXX1111"
+                }, 3));
+                Assert.True(SpinWait.SpinUntil(() => System.Linq.Enumerable.Contains(ui.States, DeviceState.NoDCC), 5000));
             }));
         }
 
