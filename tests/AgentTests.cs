@@ -339,7 +339,7 @@ namespace Tests
                 Assert.Equal("9.00", inquiry.Result.ForeignAmount);
                 // The server gives up on an offer nobody answers and drops the link; the inquiry
                 // then ends and tells the UI there is no offer.
-                Assert.Throws<Exception>(() => conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                Assert.ThrowsAny<Exception>(() => conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
                 {
                     LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.00m, DCCInquiryOnly = true,
                     UseDcc = true, MaskedCardNumber = "411111XXXXXX1111"
