@@ -200,7 +200,8 @@ namespace Tests
         }
 
         // A token of type 100 on an FPE lane: the FPE driver posts its card read with no result,
-        // and the read still gets the tokenizer's token.
+        // and the read still gets the tokenizer's token. The read asked for while the idle screen
+        // of the attach comes up waits for it (its idle would end the read).
         [Fact]
         public void FpeLaneTokenOfType100()
         {
@@ -212,7 +213,7 @@ namespace Tests
                 }, 30);
                 Assert.Equal("A", token.Decision);
                 Assert.False(string.IsNullOrEmpty(token.Token));
-            }, new RbaTerminal.FpeTerminal(0, "4111111111111111"));
+            }, new RbaTerminal.FpeTerminal(0, "4111111111111111") { IdleFormTime = 500 });
         }
 
         // On an FPE lane a sale sent at once after a declined one, as the decline's end form goes

@@ -4,7 +4,7 @@
 //  - "T": "T" and the terminal type code; "G", "b2": only ACKed;
 //  - "v" with GV fields: one "v" reply with a GV record for each variable (status '0' and its
 //    value, or '1' for a variable it does not have); SV fields set variables;
-//  - "v" with an FN field shows that form: "idle" fires the idle event; "cardread" fires a swipe
+//  - "v" with an FN field shows that form: "idle" fires the idle event (after IdleFormTime); "cardread" fires a swipe
 //    (rswipe) and goes idle; "EMV_InsertCard" (a payment) fires tswipe; "authorize" fires authorize;
 //    "payendsig" and "tcsig" fire a signature (tsig with sig), "payendnosig" none, and each then goes idle
 //    after showing its message for MessageTime (a second), unless the host sends a message (the next
@@ -55,6 +55,11 @@ namespace RbaTerminal
 		/// How long an end form shows its message before it goes idle, in milliseconds.
 		/// </summary>
 		public int MessageTime = 1000;
+
+		/// <summary>
+		/// How long the idle form takes to come up before its idle event, in milliseconds.
+		/// </summary>
+		public int IdleFormTime;
 
 		/// <summary>
 		/// The files written to it, by name, as the host sent them.
@@ -139,6 +144,7 @@ namespace RbaTerminal
 			switch (form)
 			{
 				case "idle":
+					Thread.Sleep(IdleFormTime);
 					Fire("idle");
 					break;
 				case "cardread":

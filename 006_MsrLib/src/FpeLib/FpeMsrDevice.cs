@@ -124,8 +124,8 @@ namespace FpeLib
         bool _goingToIdleScreen;
 
         // Reset while a form that ends in the device's idle (the idle screen, a payment) is shown;
-        // a payment begins once it is set (or the device is removed), so that idle does not end
-        // the new payment.
+        // a payment or card read begins once it is set (or the device is removed), so that idle
+        // does not end the new operation.
         readonly ManualResetEvent _idle = new ManualResetEvent(true);
 
         NameValueCollection _variables;
@@ -203,6 +203,12 @@ namespace FpeLib
         {
             _idle.WaitOne();
             return base.CreatePaymentOperation(options);
+        }
+
+        public override IMsrCardReadOperation OpenCardReadOperation(CardReadOptions options)
+        {
+            _idle.WaitOne();
+            return base.OpenCardReadOperation(options);
         }
 
         void HandleSigCapData(PosPortalMessageData data)
