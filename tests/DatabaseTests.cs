@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using OperaServiceLibrary;
 using WelsaLor;
@@ -64,6 +65,43 @@ namespace Tests
             {
                 DataTable table = da.ExecuteDataTable(CommandType.StoredProcedure, "Offline_Process");
                 Assert.Contains(table.Rows.Cast<DataRow>(), r => (long)r["transactionId"] == SqlServer.ToId(rsi.prsp.TransactionId));
+            }
+        }
+
+        // Two offline sales the gateway declined wait in Declines; a ReplayDeclines request to the
+        // service replays them in order. The first is approved now and what is saved for the
+        // second, declined again, carries no approval of the first.
+        [Fact]
+        public void DeclineReplaySavesEachRowsOwnAnswer()
+        {
+            var db = new SqlServer();
+            string[] ids = Array.ConvertAll(new[] { 10.00m, 10.13m }, amount =>
+            {
+                RequestStateInfo rsi = db.AccessDatabaseBefore(NewSale());
+                rsi.treq = new TransactionRequest { StoreId = "S1", TerminalId = "T1", CardNumber = "4111111111111111", ExpiryDate = "1229",
+                    TransactionAmount = amount, TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode };
+                rsi.prsp.ErrorCode = "0";
+                db.OfflineAdd(rsi);
+                using (var da = new DataAccessBase("FCC"))
+                    da.ExecuteNonQuery(CommandType.StoredProcedure, "Offline_MoveToDecline", new SqlParameter("@id", da.ExecuteDataRow(
+                        CommandType.StoredProcedure, "GetOfflineTransactionByID", new SqlParameter("@requestID", rsi.fccRequestId))["id"]));
+                return rsi.fccRequestId;
+            });
+            try
+            {
+                ServiceTests.WithService(() => ServiceTests.Post("<POSRequest><RequestType>ReplayDeclines</RequestType></POSRequest>"));
+                using (var da = new DataAccessBase("FCC"))
+                {
+                    Func<string, string> saved = id => (string)da.ExecuteDataRow(CommandType.Text, "SELECT posResponse FROM Requests WHERE id = @id",
+                        new SqlParameter("@id", id))[0];
+                    Assert.Contains("<Decision>A</Decision>", saved(ids[0]));
+                    Assert.DoesNotContain("<ApprovalCode>", saved(ids[1]));
+                }
+            }
+            finally
+            {
+                using (var da = new DataAccessBase("FCC"))
+                    da.ExecuteNonQuery(CommandType.Text, "DELETE FROM Declines WHERE requestId IN (@a, @b)", new SqlParameter("@a", ids[0]), new SqlParameter("@b", ids[1]));
             }
         }
     }

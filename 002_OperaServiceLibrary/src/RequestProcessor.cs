@@ -615,6 +615,9 @@ namespace OperaServiceLibrary {
 					DataTable t = da.ExecuteDataTable(CommandType.StoredProcedure, "Decline_Process");
 					foreach (DataRow r in t.Rows) {
                         var ib = new InputBase(new HttpRequestContext(null, "DeclineDaemon"));
+						// A new state object per row, so one row's responses never leak into the
+						// next. The log entry is carried over.
+						rsi = new RequestStateInfo() { entry = rsi.entry };
 						if (DateTime.Now - (DateTime)r["dateUtc"] > new TimeSpan(declineDays, 0, 0, 0)) {
 							DeclinePrune(da, r, ib);
                             ib.context.entry.LogMessage("Request " + (string)r["requestId"] + " pruned due to date");
@@ -697,15 +700,18 @@ namespace OperaServiceLibrary {
 		}
 
         /*
-         * Tries to flag a row as completed in the offline database. If it fails to do so, it calls VoidTransaction
-         * as a last-ditch effort, since the merchant could not record this transaction in the offline table locally.
+         * Tries to flag a row as completed in the offline database. If it fails to do so after the row's replay was
+         * approved, it calls VoidTransaction as a last-ditch effort, since the merchant could not record this transaction
+         * in the offline table locally. A row pruned by age was never replayed, so its failure is only logged.
          */
 		private void DeclinePrune(DataAccessBase da, DataRow row, InputBase ib) {
 			try {
 				da.ExecuteNonQuery(CommandType.StoredProcedure, "Decline_prune",
 					new SqlParameter("@id", row["id"]));
-			} catch {
-				VoidTransaction();
+			} catch (Exception e) {
+				ib.context.entry.LogMessage(e);
+				if (rsi.trsp.Decision == "A")
+					VoidTransaction();
 			}
 		}
 
