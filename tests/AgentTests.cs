@@ -161,12 +161,18 @@ namespace Tests
         // A sale the server sends over the agent connection runs on the lane (card read,
         // authorization at the gateway stand-in) and comes back approved with the masked card
         // number; a declined amount ends declined and a stand-alone refund is approved; a token
-        // request on the P2PE terminal gets the card's token from CardStor.
+        // request on the P2PE terminal gets the card's token from CardStor. A void with no approved
+        // sale before it on the lane is refused.
         [Fact]
         public void LaneSaleThroughTheAgentConnection()
         {
             RunAgent((conn, httpPort, terminal) =>
             {
+                Assert.Equal("R", conn.SubmitTransactionRequest(new LogEntry("Test"), new TransactionRequest
+                {
+                    LaneId = 1, StoreId = "S1", TerminalId = "T1", TransactionType = TransactionType.Void
+                }, 30).Decision);
+
                 TransactionResponse sale = LaneSale(conn, 10.00m);
                 Assert.Equal("A", sale.Decision);
                 Assert.Equal("411111XXXXXX1111", sale.MaskedCardNumber);
@@ -197,6 +203,37 @@ namespace Tests
                 Assert.True(bare.authAndCaptureOnly);
                 Assert.Equal("DECLINED", lane.RunTransaction(sale12(), new BareReplyProcessor(true)).Message);
             });
+        }
+
+        // A DCC offer on a lane whose reader reports no type waits for the client UI's answer; a
+        // payment aborted meanwhile (here the server's link drops) ends without an authorization.
+        [Fact]
+        public void LaneDccOfferEndsWithItsAbortedPayment()
+        {
+            string bins = System.Configuration.ConfigurationManager.AppSettings["binRangeFile"];
+            Directory.CreateDirectory(Path.GetDirectoryName(bins));
+            File.WriteAllText(bins, "HEADER\n411111\nFOOTER\n");
+            RunAgent((conn, httpPort, terminal) =>
+            {
+                var reader = new IdTechTests.SecureMag();
+                MsrLibKernel.RegisterMsrDeviceEnumerator(new IdTechTests.OneDeviceEnumerator(new EnumeratedHidDevice(reader)), 5);
+                Assert.True(SpinWait.SpinUntil(() => MsrLibKernel.GetLane(5, false)?.Device != null, 10000));
+                var link = new CancellationTokenSource();
+                var req = new TransactionRequest
+                {
+                    LaneId = 5, StoreId = "S1", TerminalId = "T1", TransactionAmount = 10.00m, UseDcc = true,
+                    TransactionType = TransactionType.Purchase, TransactionMode = TransactionMode.SaleMode, CancellationToken = link.Token
+                };
+                var sale = System.Threading.Tasks.Task.Run(() => ((SynolixLane)MsrLibKernel.GetLane(5, false)).RunTransaction(req,
+                    new FreewayAuthorizeProcessor(new ConfigHelper(new NameValueCollectionConfigProvider(new NameValueCollection())), NullMsrLogger.NullLogger)));
+                // swiped until the payment has begun and takes the swipe for its offer
+                Assert.True(SpinWait.SpinUntil(() => { reader.Swipe(IdTechTests.Report(0x87)); return SpinWait.SpinUntil(() => req.ForeignAmt != null, 500); }, 10000));
+                Thread.Sleep(2000); // the offer waits a second, then the UI's answer
+                link.Cancel();
+                Assert.True(sale.Wait(10000));
+                Assert.Null(sale.Result.ApprovalCode);
+            });
+            File.Delete(bins);
         }
 
         // A token of type 100 on an FPE lane: the FPE driver posts its card read with no result,

@@ -71,7 +71,7 @@ namespace Tests
         /// encryption flags (TDES, KSN present), the masked tracks, both tracks enciphered (padded
         /// to 8 bytes), the KSN, then LRC, checksum and ETX.
         /// </summary>
-        static byte[] Report(byte format)
+        internal static byte[] Report(byte format)
         {
             var body = new List<byte> { format, 0x80, 0x03, (byte)Track1.Length, (byte)Track2.Length, 0, 0x41 };
             body.AddRange(Encoding.ASCII.GetBytes(Track1 + Track2));
@@ -83,7 +83,7 @@ namespace Tests
             return report.ToArray();
         }
 
-        sealed class OneDeviceEnumerator : IMsrDeviceEnumerator
+        internal sealed class OneDeviceEnumerator : IMsrDeviceEnumerator
         {
             readonly EnumeratedDevice _device;
             IMsrDeviceEnumeratorCallbacks _callbacks;
@@ -99,7 +99,7 @@ namespace Tests
         /// The reader's HID side: input reports the test queues, and a feature report answer
         /// (ACK, STX, field, length, value, ETX, LRC) to a get-field request for the serial number.
         /// </summary>
-        sealed class SecureMag : IHidDevice, IHidDeviceInfo
+        internal sealed class SecureMag : IHidDevice, IHidDeviceInfo
         {
             readonly BlockingCollection<byte[]> _reports = new BlockingCollection<byte[]>();
             byte _field;

@@ -949,9 +949,10 @@ namespace WelsaLor
 
         public void ReverseAuthorization(PaymentStateData psd, MsrOperationEventArgs e)
         {
-            string voidReasonCode = e.GetReversalReasonCodeString();
+            // A void after an approval comes with no failure event, so no reason or chip data.
+            string voidReasonCode = e == null ? null : e.GetReversalReasonCodeString();
 
-            VoidFailedTransaction(voidReasonCode, "MsrLib triggered", e.GetChipDataString());
+            VoidFailedTransaction(voidReasonCode, "MsrLib triggered", e == null ? null : e.GetChipDataString());
         }
 
         public HostResponseData RequestKeyExchange(TransactionRequest treq, MsrOperationEventArgs e)

@@ -954,13 +954,16 @@ namespace WelsaLor
                             }
 
                                 // With no reader type reported, the decision comes from the client
-                                // UI. This loop polls every 500 ms with no time limit until a
-                                // button is pressed.
+                                // UI. This loop polls every 500 ms until a button is pressed. When
+                                // the operation is over meanwhile (a lane timeout or a dropped link
+                                // aborted it), the payment ends without an authorization.
                                 if ((msrType == null)&&(!nodccinformation))
                                 {
                                     SynolixAgent.setUiButtonPressed(false);
                                     while (SynolixAgent.getUiButtonPressed() == false)
                                     {
+                                        if (op.AsyncCompleted)
+                                            return;
                                         System.Threading.Thread.Sleep(500);
                                         
                                     }
@@ -2790,20 +2793,24 @@ namespace WelsaLor
         }
 
         /// <summary>
-        /// Reverses the previous authorization through the processor using the request's RequestId.
-        /// _transState and _e must come from an earlier transaction on this lane. The returned
+        /// Reverses the previous authorization through the processor using the request's RequestId,
+        /// or the previous transaction's when the request names none.
+        /// _transState, and _e when there was a failure, come from an earlier transaction on this
+        /// lane; with no approved transaction before it, the void is refused. The returned
         /// request id is masked by Scrubber.Scrub with its 4 and 4 arguments, and the log line is
         /// masked the same way.
         /// </summary>
         private TransactionResponse DoVoid( TransactionRequest req ) {
+            if( _proc == null || string.IsNullOrEmpty( _transres.ApprovalCode ) )
+                return FillErrorResponse( null, "R", "3138", "No transaction to void" );
             TransactionResponse response = new TransactionResponse();
-            _transState.RequestID = req.RequestId;
+            _transState.RequestID = req.RequestId ?? _transres.RequestId;
             _transState.StoreId = req.StoreId;
             _transState.TerminalId = req.TerminalId;
             _transState.ProductName = _prodName;
             _transState.ProductVersion = _prodVersion;
             _proc.ReverseAuthorization( _transState, _e );
-            String requestId = req.RequestId;
+            String requestId = _transState.RequestID;
             base.Logger.LogMessage(MsrLogLevel.Low, "Voided Transaction for requestID" + Logging.Scrubber.Scrub(requestId,4,4));
             response.ApprovalCode = _transState.ApprovalCode;
             response.ApprovedAmount = _transState.ApprovedAmount;
